@@ -39,8 +39,8 @@ internal static class AccountCheckCommand
         // Both runs must share these settings, differing only in account and daily-loss mode, or
         // the comparison would measure more than the account's discipline.
         RunSettings Settings(AccountProfile p, DailyLossMode mode) => new(
-            opts.Root, Instrument.ByRoot(opts.Root), priceStep: 0.5m, slip, slip,
-            dailyLossMode: mode, account: p);
+            opts.Root, Instrument.ByRoot(opts.Root), CommissionPerSide: 0.5m, slip, slip,
+            DailyLossMode: mode, Account: p);
 
         IReadOnlyDictionary<ContractSymbol, Bar[]> data = ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root);
         AccountProfile lucid = AccountProfile.LucidFlex50k;

@@ -22,7 +22,7 @@ internal static class BarsFromTicksCommand
         }
         var stored = store.StoredBarFiles(instrument.Root)
             .FirstOrDefault(f => f.Contract.ToString() == opts.Contract
-                && string.Equals(f.Origin, opts.Source, StringComparison.OrdinalIgnoreCase));
+                && string.Equals(f.Source, opts.Source, StringComparison.OrdinalIgnoreCase));
         // The stored entry is a tuple; a default one, meaning no file matched contract and source,
         // has a null third item.
         if (stored.Item3 == null)
@@ -36,8 +36,8 @@ internal static class BarsFromTicksCommand
             Console.Error.WriteLine($"An import of {instrument.Root} is running (lock {ImportLock.PathFor(opts.DataRoot, instrument.Root)}) — try again after it.");
             return 3;
         }
-        BarsFromTicksResult r = BarsFromTicks.Fill(stored.Origin, stored.Contract, store, CorrectBarsCommand.BackupDir(opts), opts.Reason);
-        string head = $"{stored.Origin}/{stored.Contract}: last stored minute {BarsFromTicks.Ny(r.LastStoredBefore)} NY; added {r.Added} minutes";
+        BarsFromTicksResult r = BarsFromTicks.Fill(stored.Source, stored.Contract, store, CorrectBarsCommand.BackupDir(opts), opts.Reason);
+        string head = $"{stored.Source}/{stored.Contract}: last stored minute {BarsFromTicks.Ny(r.LastStoredBefore)} NY; added {r.Added} minutes";
         // FirstAdded and LastAdded are read only when something was written, where they are set.
         string tail = r.Written ? $" {BarsFromTicks.Ny(r.FirstAdded!.Value)}..{BarsFromTicks.Ny(r.LastAdded!.Value)} NY from {r.TicksUsed:N0} ticks ({r.DaysRead} days of ticks)" : " (no ticks after it)";
         Console.WriteLine(head + tail);
@@ -45,7 +45,7 @@ internal static class BarsFromTicksCommand
             // The ticks stopped inside this minute; the half-known minute stays out.
             Console.WriteLine($"Last minute {BarsFromTicks.Ny(dropped)} NY left out: the ticks stopped inside it.");
         foreach (var gap in r.Gaps)
-            Console.WriteLine($"No trades {BarsFromTicks.Ny(gap.From)}..{BarsFromTicks.Ny(gap.To)} NY ({gap.MinutesOfSession} min of session): a holiday's close or ticks lost.");
+            Console.WriteLine($"No trades {BarsFromTicks.Ny(gap.From)}..{BarsFromTicks.Ny(gap.To)} NY ({gap.MarketMinutes} min of session): a holiday's close or ticks lost.");
         Console.WriteLine($"Backup: {(r.Written ? r.BackupPath : "none")}\nLog: {r.LogPath}");
         return 0;
     }

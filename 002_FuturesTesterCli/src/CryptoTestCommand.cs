@@ -47,6 +47,7 @@ internal static class CryptoTestCommand
                         slippagePct = decimal.Parse(Value(args, ref i).Replace(',', '.'),
                             NumberStyles.Number, CultureInfo.InvariantCulture);
                         break;
+                    case "crypto-test": break;
                     case "--reports":
                     case "--from":
                     case "--data":

@@ -32,25 +32,25 @@ internal static class DiscoverCommand
         var ctx = new DiscoveryContext(
             name,
             opts.Root,
-            Data: ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root),
-            DefaultSettings: defaults,
-            Define: s => module.Build(s, opts.Root, null),
-            Execution: (s, account) => new RunSettings(
+            Bars: ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root),
+            Base: defaults,
+            Build: s => module.Build(s, opts.Root, null),
+            Settings: (s, account) => new RunSettings(
                 opts.Root, Instrument.ByRoot(opts.Root), 0.50m,
                 module.SlippageTicks(s), module.SlippageTicks(s),
                 Engine.Replay.DailyLossMode.ClosedOnly, account),
             From: opts.From,
             To: opts.To,
             Registry: new(RunRegistry.DefaultPath(opts.DataRoot)),
-            UserLogin: "cli",
-            Profiles: new[] { AccountProfile.LucidFlex50k },
-            ThreadLimit: TestService.Cores(opts.Cores, Environment.ProcessorCount, TestService.PerformanceCores()),
+            CodeVersion: "cli",
+            Accounts: new[] { AccountProfile.LucidFlex50k },
+            Parallelism: TestService.Cores(opts.Cores, Environment.ProcessorCount, TestService.PerformanceCores()),
             Criteria: new DiscoveryCriteria(100, 0.5, 0.5, 0.05, 24, 6, 6, 0.6, 0.5, 2, 0.6, 0.5, 3, 0.05, 0.1, "60/20/20", 300, 4),
             Plan: (module.Plan ?? throw new ArgumentException("Для стратегии «" + name + "» нет плана исследования"))
                 .WithViewed(new(RunRegistry.DefaultPath(opts.DataRoot)), opts.Root, DateTime.UtcNow),
-            RunDir: runDir,
-            Source: opts.Sets is { Count: > 0 } ? "настройки из --set" : "настройки по умолчанию",
-            Replan: null);
+            StateDir: runDir,
+            StartFrom: opts.Sets is { Count: > 0 } ? "настройки из --set" : "настройки по умолчанию",
+            PlanAtFinal: null);
 
         // Captured by the progress callback. It holds the last stage printed, so each stage is
         // printed once.

@@ -136,8 +136,8 @@ internal static class Reports
         // Any merge or analysis that favours earlier inputs therefore sees Rithmic ahead of other
         // providers.
         var barFiles = store.StoredBarFiles(instrument.Root)
-            .OrderBy(f => f.provider == "rithmic" ? 0 : 1)
-            .Select(f => (f.provider, f.contract, bars: BarFile.Read(f.path)))
+            .OrderBy(f => f.Source == "rithmic" ? 0 : 1)
+            .Select(f => (provider: f.Source, contract: f.Contract, bars: BarFile.Read(f.Path)))
             .ToList();
 
         var metals = SessionCalendar.IsMetals(instrument.Root);

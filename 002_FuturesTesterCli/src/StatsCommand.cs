@@ -29,7 +29,7 @@ internal static class StatsCommand
         // Daily loss mode follows --strict-dll, and the same flag adds the -strict suffix to the
         // report name so that strict and trailing reports never overwrite each other.
         var settings = new RunSettings(
-            opts.Root, instrument, 0.50m, RiskPercent: 1, MaxContracts: 1,
+            opts.Root, instrument, 0.50m,
             DailyLossMode: opts.StrictDll ? DailyLossMode.Strict : DailyLossMode.Trailing);
         var series = ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root);
 

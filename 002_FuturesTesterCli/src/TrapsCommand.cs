@@ -61,7 +61,7 @@ internal static class TrapsCommand
         var rows = TrapResearch.Run(tape, continuous, instrument, calendar, [5, 15, 60], 0.50m);
         // The split starts at the first trap found; with no traps it falls back to --from.
         var firstDate = rows.Count > 0 ? rows[0].TradingDate : opts.From;
-        var split = TrapResearch.MarkParts(rows, firstDate, opts.To);
+        var split = TrapResearch.MarkParts(rows, firstDate, opts.To, opts.Forward ?? "1/3");
         return (rows, split, tape);
     }
 

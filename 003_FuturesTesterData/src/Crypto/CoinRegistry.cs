@@ -38,8 +38,8 @@ public sealed class CoinRegistry
                 throw new InvalidDataException($"exchangeInfo: {s.Symbol} twice");
         // Unreadable entries count only when no readable entry has the same name, and of
         // duplicates the first reason is kept.
-        var brokenExists = info.Unreadable.Where(u => !byName.ContainsKey(u.Name))
-            .GroupBy(u => u.Name).ToDictionary(g => g.Key, g => g.First().Why);
+        var brokenExists = info.Unreadable.Where(u => !byName.ContainsKey(u.Symbol))
+            .GroupBy(u => u.Symbol).ToDictionary(g => g.Key, g => g.First().Field);
 
         var known = previous?.Coins.ToDictionary(c => c.Symbol) ?? [];
 

@@ -78,6 +78,44 @@ public static class ColumnFile
         return (result, formatVersion);
     }
 
+    /// <summary>
+    /// Writes the columns, all of one length, with the header <see cref="Read"/> checks, Brotli-compressed at
+    /// <paramref name="quality"/>, in one atomic replace of the file.
+    /// </summary>
+    public static void Write(string path, string magic, int formatVersion, long[][] columns, int quality = DefaultQuality)
+    {
+        long rows = columns.Length > 0 ? columns[0].Length : 0;
+        // One row count stands in the header for every column.
+        if (columns.Any(c => c.Length != rows)) throw new ArgumentException($"{Path.GetFileName(path)}: columns of different lengths");
+
+        var buf = new List<byte>();
+        buf.AddRange(Encoding.ASCII.GetBytes(magic));
+        Span<byte> head = stackalloc byte[20];
+        BinaryPrimitives.WriteInt32LittleEndian(head, Version);
+        BinaryPrimitives.WriteInt32LittleEndian(head[4..], columns.Length);
+        BinaryPrimitives.WriteInt64LittleEndian(head[8..], rows);
+        BinaryPrimitives.WriteInt32LittleEndian(head[16..], formatVersion);
+        buf.AddRange(head.ToArray());
+
+        var col = new List<byte>();
+        Span<byte> size = stackalloc byte[8];
+        foreach (var column in columns)
+        {
+            col.Clear();
+            long prev = 0;
+            foreach (long v in column) { WriteVarint(col, v - prev); prev = v; }
+            BinaryPrimitives.WriteInt64LittleEndian(size, col.Count);
+            buf.AddRange(size.ToArray());
+            buf.AddRange(col);
+        }
+
+        var raw = buf.ToArray();
+        using var packed = new MemoryStream();
+        using (var br = new BrotliStream(packed, new BrotliCompressionOptions { Quality = quality }, leaveOpen: true))
+            br.Write(raw);
+        Storage.AtomicFile.Write(path, packed.GetBuffer().AsSpan(0, (int)packed.Length));
+    }
+
     private static void WriteVarint(List<byte> buf, long v)
     {
         // Zigzag maps small negatives to small unsigned values: 0, -1, 1, -2 become 0, 1, 2, 3.

@@ -15,6 +15,8 @@ public sealed class CryptoStore
     private const string TradeMagic = "FCT1";
     private const string MarkMagic = "FCK1";
     private const long DayMs = 86_400_000;
+    /// <summary>One minute in milliseconds, the step of the minute files.</summary>
+    public const long MsPerMinute = 60_000;
 
     /// <summary>Корінь сховища, `{datasets}/crypto/binance-um`.</summary>
     public string Root { get; }
@@ -308,7 +310,7 @@ public sealed class CryptoStore
         var (c, source) = ColumnFile.Read(path, TradeMagic, 4);
         // Only the two known sources are accepted, so an unknown header value is never cast to
         // TradeSource.
-        if (source is not ((int)TradeSource.AggTrades or (int)TradeSource.Fills))
+        if (source is not ((int)TradeSource.Aggregated or (int)TradeSource.Raw))
             throw new InvalidDataException($"{Path.GetFileName(path)}: unknown source {source}");
         var trades = new List<CryptoTrade>(c[0].Length);
         for (var i = 0; i < c[0].Length; i++)

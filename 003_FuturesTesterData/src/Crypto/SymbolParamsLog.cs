@@ -25,7 +25,7 @@ public sealed class SymbolParamsLog(string root)
     /// <summary>В каждую строку входит дата записи.</summary>
     public Dictionary<string, List<(DateOnly Day, SymbolParams Params)>> Read()
     {
-        var result = new Dictionary<string, List<(DateOnly, SymbolParams)>>(StringComparer.Ordinal);
+        var result = new Dictionary<string, List<(DateOnly Day, SymbolParams Params)>>(StringComparer.Ordinal);
         if (!File.Exists(Path))
         {
             return result;

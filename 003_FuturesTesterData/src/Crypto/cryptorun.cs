@@ -1,5 +1,3 @@
-using FuturesTester.Data.Candles.Source;
-
 namespace FuturesTester.Data.Crypto;
 
 public sealed partial record CryptoJob(string Symbol, DateOnly? From = null, DateOnly? To = null, bool Bulk = false)
@@ -22,5 +20,5 @@ public sealed class CryptoRunResult
     public List<string> Known { get; } = [];
 
     /// <summary>Red — if the run or any report has problems.</summary>
-    public bool Red => Problems.Count > 0 || Reports.Any(r => r.Problems.Count > 0);
+    public bool Red => Problems.Count > 0 || Reports.Any(r => r.Report.Problems.Count > 0);
 }

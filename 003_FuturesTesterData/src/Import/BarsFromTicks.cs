@@ -87,11 +87,11 @@ public static class BarsFromTicks
 				result.TicksUsed++;
 				if (current is { } growing && growing.OpenTimeMs == minute)
 				{
-					growing.High = Math.Max(growing.High, tick.Price);
-					growing.Low = Math.Min(growing.Low, tick.Price);
-					growing.Close = tick.Price;
-					growing.Volume += tick.Size;
-					current = growing;
+					current = growing with
+					{
+						High = Math.Max(growing.High, tick.Price), Low = Math.Min(growing.Low, tick.Price),
+						Close = tick.Price, Volume = growing.Volume + tick.Size,
+					};
 				}
 				else
 				{

@@ -7,6 +7,12 @@ public sealed class DataStore(string root)
 {
     public string Root { get; } = root;
 
+    /// <summary>
+    /// Whether the store is split into shards rather than one file per instrument: it is, one bar file per
+    /// contract and one tick file per contract and trading day (the paths below).
+    /// </summary>
+    public static bool Sharded => true;
+
     /// <summary>Bar file for one contract: root/bars/{source}/{root}/{contract}.m1.</summary>
     public string BarPath(string source, ContractSymbol c) =>
         Path.Combine(Root, "bars", source.ToLowerInvariant(), c.Root, $"{c}.m1");
