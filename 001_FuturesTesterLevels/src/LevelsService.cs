@@ -125,7 +125,7 @@ public sealed class LevelsService : IClosedBarObserver
         {
             if (!InRange(c.PriceTicks, current2, options.SearchDepthPercent)) continue;
             int body = c.BodyBreakthroughs, wick = c.WickTouches;
-            levels.Add(new(c.Period, c.Kind, c.PriceTicks, c.CandleDate, body == 0 && wick == 0 ? LevelBreakStatus.Unbroken : LevelBreakStatus.WickOnly, body, wick, Distance(c.PriceTicks, current2), false, false));
+            levels.Add(new(c.Period, c.Kind, c.PriceTicks, c.CandleDate, body == 0 && wick == 0 ? LevelBreakStatus.Unbroken : LevelBreakStatus.BrokenOnce, body, wick, Distance(c.PriceTicks, current2), false, false));
         }
         // The developing day's high and low are offered as unbroken daily levels marked true,
         // unless a completed level already sits at that exact price.

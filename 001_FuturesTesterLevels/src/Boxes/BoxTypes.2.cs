@@ -50,36 +50,3 @@ public enum BoxEvent
     /// </summary>
     NewBoxAccepted,
 }
-
-/// <summary>One box or trap as the snapshot reports it.</summary>
-/// <param name="Kind">Whether it is a box or a trap.</param>
-/// <param name="Side">The trap side, none for boxes.</param>
-/// <param name="StartBar">First bar the box uses.</param>
-/// <param name="EndBar">Last bar the box uses.</param>
-/// <param name="StartTimeMs">Open time of the first bar of the box.</param>
-/// <param name="EndTimeMs">Open time of the last bar of the box.</param>
-/// <param name="Top">The top price line.</param>
-/// <param name="Bottom">The bottom price line.</param>
-/// <param name="Alive">False once a run outside it became a new box.</param>
-/// <param name="Live">Whether it is a trap still pending at the last bar.</param>
-/// <param name="Decided">The bar that decided it: for a box the bar that replaced it, for a trap its last bar.</param>
-/// <param name="Above">Touches of the top within one tolerance.</param>
-/// <param name="Below">Touches of the bottom within one tolerance.</param>
-public sealed record BoxRecord(
-    BoxKind Kind, BoxSide Side,
-    int StartBar, int EndBar, long StartTimeMs, long EndTimeMs,
-    int Top, int Bottom,
-    bool Alive, bool Live, int? Decided, int Above, int Below);
-
-/// <summary>
-/// The tracker's view after the latest bar: the current box, the run
-/// pending outside it, and what the latest bar did. The fields describe the
-/// bar last fed; <see cref="BoxEvent.TrapConfirmed"/> also names the trap
-/// that bar finished.
-/// </summary>
-public sealed record BoxState(
-    int LastBar, long LastTimeMs,
-    int BoxStart, long BoxStartMs, int Top, int Bottom, bool Accepted,
-    BoxSide RunSide, int RunStart, int RunCount, int? TrapHigh,
-    int Above, int Below,
-    BoxEvent Happened, BoxRecord? Trap);

@@ -1,5 +1,4 @@
 using FuturesTester.Data.Calendar;
-using FuturesTester.Data.ContractChain;
 using FuturesTester.Data.Import;
 using FuturesTester.Data.Instruments;
 using FuturesTester.Data.MotiveWave;
@@ -62,7 +61,7 @@ public static class InstrumentCheck
         }
 
         var files = store.StoredBarFiles(root)
-            .Select(f => (f.Source, f.Contract, Bars: BarFile.Read(f.File)))
+            .Select(f => (f.Source, f.Contract, Bars: BarFile.Read(f.Path)))
             .ToList();
 
         // Nothing below can be built without stored minutes, so the report ends here with a Red.
@@ -504,10 +503,10 @@ public static class InstrumentCheck
     }
 
     private static string Calendar(CalendarGroup group) =>
-        group == CalendarGroup.CmeMetals ? "металлы COMEX" : "индексы CME";
+        group == CalendarGroup.Metals ? "металлы COMEX" : "индексы CME";
 
     private static string Roll(RollRule rule) =>
-        rule == RollRule.Cme6Quarter ? "G J M Q Z, за 2 рабочих дня до первого дня поставки" : "H M U Z, вторник перед третьей пятницей";
+        rule == RollRule.GoldBeforeFirstNotice ? "G J M Q Z, за 2 рабочих дня до первого дня поставки" : "H M U Z, вторник перед третьей пятницей";
 
     private static string Ny(long ms) =>
         TradingCalendar.ToNewYork(ms).ToString("yyyy-MM-dd HH:mm");

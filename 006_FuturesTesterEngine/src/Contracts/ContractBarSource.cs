@@ -25,14 +25,14 @@ public static class ContractBarSource
             {
                 long previous = long.MinValue;
                 long segmentStart = long.MinValue;
-                var readBars = BarFile.Read(file.File);
+                var readBars = BarFile.Read(file.Path);
                 for (var i = 0; i < readBars.Length; i++)
                 {
                     var b = readBars[i];
                     // Each file must hold positive-volume, minute-aligned bars in strictly rising
                     // order; anything else stops the load.
                     if (!b.IsConsistent || b.Volume <= 0 || b.OpenTimeMs % 60_000 != 0 || b.OpenTimeMs <= previous)
-                        throw new InvalidDataException($"{file.File}: invalid minute at {b.OpenTimeMs}");
+                        throw new InvalidDataException($"{file.Path}: invalid minute at {b.OpenTimeMs}");
                     if (segmentStart == long.MinValue) segmentStart = b.OpenTimeMs;
                     previous = b.OpenTimeMs;
                     if (!covered.Any(s => b.OpenTimeMs >= s.Start && b.OpenTimeMs <= s.End))

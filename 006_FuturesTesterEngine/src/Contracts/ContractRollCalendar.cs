@@ -14,8 +14,8 @@ public static class ContractRollCalendar
     /// </summary>
     private static (char[] Months, bool Observed) Of(RollRule rule) => rule switch
     {
-        RollRule.EquityIndex => (Quarterly, false),
-        RollRule.Metal => (Gold, true),
+        RollRule.QuarterlyBeforeThirdFriday => (Quarterly, false),
+        RollRule.GoldBeforeFirstNotice => (Gold, true),
         _ => throw new ArgumentOutOfRangeException(nameof(rule), $"No roll for {rule}"),
     };
 
@@ -24,9 +24,9 @@ public static class ContractRollCalendar
         var rule = Instrument.ByRoot(expiring.Root).Roll;
         switch (rule)
         {
-            case RollRule.EquityIndex:
+            case RollRule.QuarterlyBeforeThirdFriday:
                 return expiring.ThirdFriday().AddDays(-3);
-            case RollRule.Metal:
+            case RollRule.GoldBeforeFirstNotice:
                 // Two business days before First Notice Day.
                 calendar ??= SessionCalendar.ForRoot(expiring.Root);
                 var notice = FirstNoticeDay(expiring, calendar);

@@ -68,7 +68,7 @@ public static class RollSpreadCalculator
             : continuous;
         if (twoDay.Length == 0)
         {
-            return new RollSpread(from, to, firstNewDate, null, 0, null, UsedDefault: true);
+            return new RollSpread(from, to, firstNewDate, null, 0, null, IsApproximate: true);
         }
 
         var diffs = twoDay.Select(x => x.Diff).Order().ToArray();

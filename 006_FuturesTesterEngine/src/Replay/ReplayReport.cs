@@ -19,7 +19,7 @@ public static class ReplayReport
                     : "; MLL после DLL в тот же день в исследовательском прогоне"
                 : "");
         // The incomplete-run warning comes before the heading so it is the report's first line.
-        if (result.Halt != RunHalt.Completed)
+        if (result.Halt != RunHalt.None)
         {
             // A range is shown only when both the first and last processed bar are known.
             string firstBar = result.FirstProcessedBarMs is { } first

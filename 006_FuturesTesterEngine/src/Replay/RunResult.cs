@@ -1,8 +1,4 @@
 using FuturesTester.Engine.Execution;
-using FuturesTester.Engine.Indicators;
-using FuturesTester.Engine.Rules;
-using FuturesTester.Engine.Strategies;
-using FuturesTester.Engine.Time;
 
 namespace FuturesTester.Engine.Replay;
 
@@ -57,7 +53,7 @@ public sealed record RunResult(RunHalt Halt, DateOnly? AtDate, long? AtBarMs,
     public IReadOnlyList<long> SameMinuteStopEntryTimes => Fills
         .Where(f => f.Reason == FillReason.Entry)
         .Select(f => f.BarOpenMs)
-        .Intersect(Fills.Where(f => f.Reason is FillReason.Stop or FillReason.GoalExit or FillReason.ClosePositionCommand)
+        .Intersect(Fills.Where(f => f.Reason is FillReason.Stop or FillReason.Target or FillReason.MarketExit)
             .Select(f => f.BarOpenMs))
         .OrderBy(x => x)
         .ToArray();

@@ -9,6 +9,8 @@ public sealed record TradingSession(DateOnly Date, long OpenMs, long CloseMs, bo
 
 /// <summary>CME trading sessions. Bounded historical resources: 2019-2021 daily pause; early closes and 2025-11-28 halts.</summary>
 public sealed class SessionCalendar {
+    /// <summary>Length of one minute bar in milliseconds.</summary>
+    public const long MinuteMs = 60_000L;
     public static DateOnly LastCoveredDate => CmeSchedule.LastDate;
     public static DateOnly KnownThrough => CmeSchedule.KnownThrough;
     /// <summary>The observed holiday of the coverage choke, or null (D-141).</summary>
@@ -29,13 +31,13 @@ public sealed class SessionCalendar {
 
     /// <summary>Session calendar for an instrument. Crypto roots have no CME calendar.</summary>
     public static SessionCalendar ForRoot(string root) => Instrument.ByRoot(root).Calendar switch {
-        CalendarGroup.CmeEquity => new SessionCalendar(),
-        CalendarGroup.CmeMetals => new SessionCalendar(null, CmeSchedule.Metals),
-        CalendarGroup.CryptoContinuous => throw new ArgumentException($"{root}: у монеты нет календаря CME — её день 00:00–24:00 UTC (ContinuousSeries.Perpetual, D-157)"),
+        CalendarGroup.EquityIndex => new SessionCalendar(),
+        CalendarGroup.Metals => new SessionCalendar(null, CmeSchedule.Metals),
+        CalendarGroup.Crypto => throw new ArgumentException($"{root}: у монеты нет календаря CME — её день 00:00–24:00 UTC (ContinuousSeries.Perpetual, D-157)"),
         var other => throw new ArgumentOutOfRangeException(nameof(root), $"{root}: no CME calendar for {other}")
     };
     /// <summary>Precious metal without the 16:15–16:30 pause (D-152).</summary>
-    public static bool IsMetals(string root) => Instrument.ByRoot(root).Calendar == CalendarGroup.CmeMetals;
+    public static bool IsMetals(string root) => Instrument.ByRoot(root).Calendar == CalendarGroup.Metals;
     public string Kind => _schedule.Kind;
     /// <summary>
     /// A holiday row with an early close still yields a session but is not counted as a business
