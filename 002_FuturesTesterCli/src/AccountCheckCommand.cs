@@ -48,13 +48,13 @@ internal static class AccountCheckCommand
         // Engine run: the account's rules act inside the replay, stopping a position at the daily
         // limit.
         SegmentedRunResult engine = SegmentedRunner.Run(data, opts.From, opts.To, definition.Factory,
-            Settings(lucid, DailyLossMode.StopAtMoment));
+            Settings(lucid, DailyLossMode.Strict));
         // Control: the same strategy without any balance rules — its trades, none filtered by the account.
         SegmentedRunResult raw = SegmentedRunner.Run(data, opts.From, opts.To, definition.Factory,
-            Settings(lucid.TradeRulesOnly, DailyLossMode.None));
+            Settings(lucid.TradeRulesOnly, DailyLossMode.Research));
         // The layer is charged with the strict run's costs so both columns pay the same slippage
         // per trade.
-        AccountLayerResult layer = AccountLayer.Play(raw.AllTrades, lucid, LayerCosts.Of(Settings(lucid, DailyLossMode.StopAtMoment)));
+        AccountLayerResult layer = AccountLayer.Play(raw.AllTrades, lucid, LayerCosts.Of(Settings(lucid, DailyLossMode.Strict)));
 
         Console.WriteLine($"Runs done in {sw.Elapsed.TotalSeconds:F0} s");
         Directory.CreateDirectory(opts.ReportsRoot);
@@ -90,8 +90,8 @@ internal static class AccountCheckCommand
         sb.AppendLine($"| Попыток счёта (с обрывами по данным) | {engine.Segments.Count} | {layer.Attempts.Count} |");
         sb.AppendLine($"| Сдано | {engine.ExamsPassed} | {layer.Passed} |");
         sb.AppendLine($"| Слито | {engine.AccountsBreached} | {layer.Breached} |");
-        sb.AppendLine($"| Прервано пропуском в данных | {engine.Segments.Count(s => s.End == AttemptEnd.Data)} | {layer.Unknown} (только позиция, открытая во время пропуска) |");
-        sb.AppendLine($"| Сделок на счёте | {et.Length} (+{ei} незавершённых) | {lt.Length} (обрезано: лимит дня {lt.Count(t => t.Fate == LayerFate.Wiped)}, слив {lt.Count(t => t.Fate == LayerFate.Breached)}, неизвестно {lt.Count(t => t.Fate == LayerFate.Unknown)}) |");
+        sb.AppendLine($"| Прервано пропуском в данных | {engine.Segments.Count(s => s.End == AttemptEnd.InterruptedByData)} | {layer.Unknown} (только позиция, открытая во время пропуска) |");
+        sb.AppendLine($"| Сделок на счёте | {et.Length} (+{ei} незавершённых) | {lt.Length} (обрезано: лимит дня {lt.Count(t => t.Fate == LayerFate.CutAtDailyLimit)}, слив {lt.Count(t => t.Fate == LayerFate.CutAtMaxLoss)}, неизвестно {lt.Count(t => t.Fate == LayerFate.Unknown)}) |");
         sb.AppendLine($"| Итог на счёте | {Money(et.Sum(t => t.NetDollars))} | {Money(layer.Net)} |");
         sb.AppendLine($"| Дней с дневным лимитом | {engine.DailyLossDays.Count} | {layer.DailyLimitDays} |");
         sb.AppendLine($"| Стратегия без правил баланса: сделок / итог | — | {raw.AllTrades.Count(t => t.IsComplete)} / {Money(raw.AllTrades.Where(t => t.IsComplete).Sum(t => t.NetDollars))} |")

@@ -55,10 +55,10 @@ internal static class CryptoSymbolsCommand
         var supported = registry.Coins.Where(c => c.Supported).ToList();
         Console.WriteLine($"Символов: {registry.Coins.Count}. Берём в версию 1: {supported.Count} — " +
             $"торгуются {supported.Count(c => c.State == CoinState.Trading)}, " +
-            $"сняты {supported.Count(c => c.State == CoinState.Removed)} " +
+            $"сняты {supported.Count(c => c.State == CoinState.Delisted)} " +
             $"(из них тип не подтверждён биржей {supported.Count(c => !c.Confirmed)}, " +
             $"история до перезапуска {supported.Count(c => c.HistoryOf != null)}), " +
-            $"ещё не торгуются {supported.Count(c => c.State == CoinState.PreTrading)}, " +
+            $"ещё не торгуются {supported.Count(c => c.State == CoinState.NotYetTrading)}, " +
             $"состояние неизвестно {supported.Count(c => c.State == CoinState.Unknown)}.");
         // Unsupported coins are grouped by their note, the commonest reason first, with three
         // example symbols each.

@@ -108,8 +108,8 @@ internal static class CryptoTestCommand
             $"единица цены {market.Coin.Instrument.TickSize.ToString(CultureInfo.InvariantCulture)}, " +
             $"лот {market.Coin.Instrument.PointValue.ToString(CultureInfo.InvariantCulture)}");
         Console.WriteLine(
-            $"  шаг заявки: из параметров биржи {period.Count(d => d.StepFrom == StepSource.Exchange)} дн., " +
-            $"из цен дня {period.Count(d => d.StepFrom == StepSource.Bars)} дн.; " +
+            $"  шаг заявки: из параметров биржи {period.Count(d => d.StepFrom == StepSource.Parameters)} дн., " +
+            $"из цен дня {period.Count(d => d.StepFrom == StepSource.Prices)} дн.; " +
             $"шаги (в единицах): {string.Join(", ", period.GroupBy(d => d.StepUnits).OrderBy(g => g.Key).Select(g => $"{g.Key} — {g.Count()} дн."))}");
 
         // Дни с шагом, который встречается меньше 30 дней за период.
@@ -200,7 +200,7 @@ internal static class CryptoTestCommand
             {
                 Console.WriteLine(
                     $"      {RefusedTrades.SignalUtc(entry):yyyy-MM-dd HH:mm} UTC  " +
-                    $"{(entry.Side == TradeSide.Buy ? "покупка" : "продажа")} {entry.Quantity} лот. — {entry.Why}");
+                    $"{(entry.Side == TradeSide.Long ? "покупка" : "продажа")} {entry.Quantity} лот. — {entry.Why}");
             }
             if (shown < refused.Count)
             {

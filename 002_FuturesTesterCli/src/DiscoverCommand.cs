@@ -38,7 +38,7 @@ internal static class DiscoverCommand
             Settings: (s, account) => new RunSettings(
                 opts.Root, Instrument.ByRoot(opts.Root), 0.50m,
                 module.SlippageTicks(s), module.SlippageTicks(s),
-                Engine.Replay.DailyLossMode.ClosedOnly, account),
+                Engine.Replay.DailyLossMode.Research, account),
             From: opts.From,
             To: opts.To,
             Registry: new(RunRegistry.DefaultPath(opts.DataRoot)),

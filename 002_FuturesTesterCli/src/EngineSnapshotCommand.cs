@@ -62,10 +62,10 @@ internal static class EngineSnapshotCommand
             if (unavailable != null) { text.AppendLine($"## {module.Name}: {unavailable}"); continue; }
             var definition = module.Build(module.Defaults, opts.Root, null);
             var settings = new RunSettings(opts.Root, instrument, 0.50m, module.SlippageTicks(module.Defaults), module.SlippageTicks(module.Defaults),
-                DailyLossMode.ClosedOnly, null);
+                DailyLossMode.Research, null);
             // The with expression makes a copy, so settings itself keeps the original account.
             var rulesOnly = settings with { Account = settings.Profile.TradeRulesOnly };
-            var segmentedStrict = SegmentedRunner.Run(data, opts.From, opts.To, definition.Factory, settings with { DailyLossMode = DailyLossMode.IncludeOpen });
+            var segmentedStrict = SegmentedRunner.Run(data, opts.From, opts.To, definition.Factory, settings with { DailyLossMode = DailyLossMode.Strict });
             text.AppendLine($"## {module.Name} strict: segments {segmentedStrict.Segments.Count}, trades {segmentedStrict.AllTrades.Count}");
             foreach (var segment in segmentedStrict.Segments)
             {

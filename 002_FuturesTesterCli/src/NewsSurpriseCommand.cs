@@ -236,7 +236,7 @@ internal static class NewsSurpriseCommand
         foreach (var g in rows.GroupBy(r => r.Event.Group).OrderByDescending(g => g.Count()))
         {
             var basis = good.GetValueOrDefault(g.Key);
-            md.AppendLine($"| {g.Key} | {g.Count(r => r.Part == Back)} | {g.Count(r => r.Part == Forward)} | {Pct(g.Count(r => r.Event.Surprise != 0), g.Count())} | {Pct(g.Count(r => r.Event.AtrTicks != null), g.Count())} | {(basis > 0 ? "вверх" : basis < 0 ? "вниз" : "не понять")} |");
+            md.AppendLine($"| {g.Key} | {g.Count(r => r.Part == Back)} | {g.Count(r => r.Part == Forward)} | {Pct(g.Count(r => r.Event.Surprise != 0), g.Count())} | {Pct(g.Count(r => r.Event.Z != null), g.Count())} | {(basis > 0 ? "вверх" : basis < 0 ? "вниз" : "не понять")} |");
         }
 
         md.AppendLine().AppendLine("## 2. Как рынок читает данные в первые 5 минут").AppendLine();

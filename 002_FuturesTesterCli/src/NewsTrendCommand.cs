@@ -101,7 +101,7 @@ internal static class NewsTrendCommand
         // The 0.5 commission here matches the 0.50 per side used for the cost in the report.
         var settings = new RunSettings(
             opts.Root, instrument, 0.5m, fade.SlippageTicks, fade.SlippageTicks,
-            FuturesTester.Engine.Replay.DailyLossMode.ClosedDayRealized,
+            FuturesTester.Engine.Replay.DailyLossMode.Research,
             FuturesTester.Engine.Risk.AccountProfile.LucidFlex50k.TradeRulesOnly);
         var fades = new List<(string Part, TradeRecord Trade, int Trend5, int Trend15)>();
         foreach (var (part, from, to) in new[]
@@ -235,7 +235,7 @@ internal static class NewsTrendCommand
                 {
                     // Side is mapped to +1 for buy and −1 for sell so it compares directly with
                     // the trend sign.
-                    var set = fades.Where(x => x.Part == part && test(pick(x), x.Trade.Side == FuturesTester.Engine.Execution.TradeSide.Buy ? 1 : -1))
+                    var set = fades.Where(x => x.Part == part && test(pick(x), x.Trade.Side == FuturesTester.Engine.Execution.TradeSide.Long ? 1 : -1))
                         .Select(x => (double)x.Trade.NetDollars).ToArray();
                     if (set.Length == 0) continue;
                     // Unlike section 2, these amounts are net dollars from the engine, already

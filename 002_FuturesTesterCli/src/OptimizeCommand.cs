@@ -54,7 +54,7 @@ internal static class OptimizeCommand
                 // Slippage comes from the strategy's own settings and is used for both sides;
                 // StrictDll picks how the daily loss limit treats trades.
                 return new(opts.Root, Instrument.ByRoot(opts.Root), 0.50m, slippage, slippage,
-                    opts.StrictDll ? Engine.Replay.DailyLossMode.PrecedeTrades : Engine.Replay.DailyLossMode.CloseExcluded);
+                    opts.StrictDll ? Engine.Replay.DailyLossMode.Strict : Engine.Replay.DailyLossMode.Research);
             },
             opts.From, opts.To, opts.Forward ?? "1/3", registry, "cli", opts.MinTrades, TestService.Cores(opts.Cores, Environment.ProcessorCount, TestService.PerformanceCores())),
             default,

@@ -30,7 +30,7 @@ internal static class StatsCommand
         // report name so that strict and trailing reports never overwrite each other.
         var settings = new RunSettings(
             opts.Root, instrument, 0.50m,
-            DailyLossMode: opts.StrictDll ? DailyLossMode.Strict : DailyLossMode.Trailing);
+            DailyLossMode: opts.StrictDll ? DailyLossMode.Strict : DailyLossMode.Research);
         var series = ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root);
 
         StrategyTestResult result;

@@ -5,4 +5,4 @@ namespace FuturesTester.Web;
 /// <summary>
 /// Prices are whole ticks, as in the other chart types.
 /// </summary>
-public readonly record struct ChartCandle(long TimeMs, int Open, int High, int Low, int Close);
+public record struct ChartCandle(long TimeMs, int Open, int High, int Low, int Close);

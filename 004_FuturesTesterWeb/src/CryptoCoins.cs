@@ -90,7 +90,7 @@ public sealed class CryptoCoins
       // Полки раздельно: скачанные по обороту и торгуемые, которых на диске ещё нет.
       found = r.Coins.Where(c => v.Stored.Contains(c.Symbol)).OrderByDescending(c => v.Turnover.TryGetValue(c.Symbol, out var t) ? t : -1.0)
         .ThenBy(c => c.Symbol, StringComparer.Ordinal).Take(TopShown)
-        .Concat(r.Coins.Where(c => !v.Stored.Contains(c.Symbol) && c.Supported && c.State == CoinState.Live).OrderByDescending(c => v.Turnover.TryGetValue(c.Symbol, out var t) ? t : -1.0)
+        .Concat(r.Coins.Where(c => !v.Stored.Contains(c.Symbol) && c.Supported && c.State == CoinState.Trading).OrderByDescending(c => v.Turnover.TryGetValue(c.Symbol, out var t) ? t : -1.0)
           .ThenBy(c => c.Symbol, StringComparer.Ordinal).Take(TopShown))
         .ToList();
     }
@@ -109,7 +109,7 @@ public sealed class CryptoCoins
     return new
     {
       all = SupportedCount,
-      listed = r.Coins.Count(c => c.Supported && c.State == CoinState.Live),
+      listed = r.Coins.Count(c => c.Supported && c.State == CoinState.Trading),
       turnoverUtc = v.TurnoverUtc, stored = v.Stored.Count,
       shown = found.Select(c => Status(c, v)).ToArray(),
     };
@@ -190,7 +190,7 @@ public sealed class CryptoCoins
     var state = !c.Supported ? "unsupported" : queued ? "queued" : downloaded ? "loaded" : "absent";
     // Почему скачивать нечего: не поддержана, ещё не торгуется или минуток нет в архиве.
     var note = !c.Supported ? c.Note
-      : c.State == CoinState.PreTrading ? "ещё не торгуется — минуток в архиве нет"
+      : c.State == CoinState.NotYetTrading ? "ещё не торгуется — минуток в архиве нет"
       : !c.InMonthly && !c.InDaily ? "в архиве Binance нет её минуток" : null;
     var (mb, sec) = !downloaded || queued ? Estimate(c) : (null, null);
     var (diskMb, laneMb) = downloaded ? Sizes(c.Symbol) : (null, null);
@@ -427,7 +427,7 @@ public sealed class CryptoCoins
     iso is null ? "—" : string.Join('.', iso.Split('-').Reverse());
 
   private static IEnumerable<CoinEntry> ForAll(CoinRegistry registry, Snapshot view) =>
-    registry.Coins.Where(c => c.Supported && c.State == CoinState.Live && !view.Stored.Contains(c.Symbol)
+    registry.Coins.Where(c => c.Supported && c.State == CoinState.Trading && !view.Stored.Contains(c.Symbol)
       && (c.InMonthly || c.InDaily));
 
   /// Монетки, лежащие на диске, по алфавиту.
@@ -437,6 +437,18 @@ public sealed class CryptoCoins
     var ids = new List<string>();
     ids.AddRange(v.Stored.Order(StringComparer.Ordinal));
     return ids.ToArray();
+  }
+
+  /// Загрузить все: бюджет диска поднимается до `AllBudgetGb`, котировки всех торгуемых монет,
+  /// которых на диске ещё нет, встают в очередь массовыми задачами, служба будится.
+  public object LoadAll()
+  {
+    CryptoSettings.RaiseBudget(Store, AllBudgetGb);
+    var registry = Registry();
+    var jobs = registry is null ? new List<CryptoJob>()
+      : ForAll(registry, View()).Select(c => new CryptoJob(c.Symbol, null, null, true)).ToList();
+    var added = new CryptoQueue(Store).AddMany(jobs);
+    return new { added, waiting = Start(), disk = Disk() };
   }
 
   /// Остановить всё: убрать из очереди массовые задачи; вместе с ответом — состояние диска.

@@ -5,7 +5,7 @@ using FuturesTester.Engine.Replay;
 
 namespace FuturesTester.Web;
 
-/// <summary>Стратегия диагностики: каждое утро 09:34–10:00 ставит лонг 80 п ниже бара с профитом 80 п выше.</summary>
+/// <summary>Стратегия диагностики: каждое утро 09:34–10:00 входит в лонг по рынку со стопом 80 п ниже бара и профитом 80 п выше.</summary>
 public sealed class DiagnosticStrategy : IBarStrategy
 {
     private readonly List<DiagnosticOrder> orders = new();
@@ -26,15 +26,15 @@ public sealed class DiagnosticStrategy : IBarStrategy
             execution.Position is not null || execution.HasPendingEntry) return;
 
         // checked makes overflow near the type's limits throw instead of wrapping; for example, a
-        // close of 5000 gives a limit of 4920 and a target of 5080.
+        // close of 5000 gives a stop of 4920 and a target of 5080.
         var protect = checked(bar.Close - 80);
         var target = checked(bar.Close + 80);
-        // A close of 80 or less would give a limit price of zero or below, so that day is skipped
+        // A close of 80 or less would give a stop price of zero or below, so that day is skipped
         // and can be tried again on a later bar.
         if (protect <= 0) return;
 
-        execution.SubmitEntry(new EntryRequest(TradeSide.Long, EntryKind.Limit, 1, null, protect,
-            new[] { new ProfitTarget(target, 1) }, TrailingTarget: false));
+        execution.SubmitEntry(new EntryRequest(TradeSide.Long, EntryKind.Market, 1, null, protect,
+            new[] { new ProfitTarget(target, 1) }));
         orders.Add(new DiagnosticOrder(bar.OpenTimeMs, protect, target));
         _submittedOn = day;
     }

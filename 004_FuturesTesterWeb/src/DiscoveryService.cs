@@ -488,7 +488,7 @@ public sealed class DiscoveryService : IDisposable
             {
                 var slippage = module.SlippageTicks(s);
                 // Entry and exit slippage are the same module value for the given settings.
-                return new RunSettings(root, Instrument.ByRoot(root), 0.50m, slippage, slippage, DailyLossMode.Lucid, account);
+                return new RunSettings(root, Instrument.ByRoot(root), 0.50m, slippage, slippage, DailyLossMode.Research, account);
             }, from, to, _tests.Registry, tag ?? "web", accounts,
             TestService.Cores(request.Cores, Environment.ProcessorCount, TestService.PerformanceCores()),
             new DiscoveryCriteria(100, 0.5, 0.5, 0.05, 24, 6, 6, 0.6, 0.5, 2, 0.6, 0.5, 3, 0.05, 0.1, "60/20/20", 300, 4),

@@ -8,3 +8,9 @@ public sealed record LabBracketRequest(double? Stop, double? Target);
 /// and optionally quantity.
 public sealed record LabAmendRequest(
     double? Price, double? Stop, double? Target, int? Quantity = null);
+
+/// Body of an order: side buy/sell, kind market/limit/stop, prices in
+/// instrument units (a market order's price is ignored), the stop is required.
+public sealed record LabOrderRequest(
+    string Side, string Kind, int Quantity, double? Price, double? Stop, double? Target,
+    bool LegsFromFill = false, FuturesTester.Web.Lab.LabOrderSeen? Seen = null);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using FuturesTester.Engine;
 using FuturesTester.Web.Lab;
 
 public sealed record LabNoteRequest(int Trade, LabTradeNote Note);

@@ -4,7 +4,6 @@ using FuturesTester.Data;
 using FuturesTester.Engine.Execution;
 using FuturesTester.Engine.Replay;
 using System.Linq;
-using FuturesTester.Engine.Simulation;
 using FuturesTester.Levels;
 using Microsoft.AspNetCore.Http;
 

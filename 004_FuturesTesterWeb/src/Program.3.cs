@@ -85,7 +85,7 @@ app.MapPost("/api/replay/start", (StartReplayRequest request) =>
         return Results.BadRequest(new { error = "Date must be YYYY-MM-DD" });
     try
     {
-        var timeline = catalog.Build(date, request.StrictDll ? DailyLossMode.StrictDll : DailyLossMode.Disabled);
+        var timeline = catalog.Build(date, request.StrictDll ? DailyLossMode.Strict : DailyLossMode.Research);
         var id = Guid.NewGuid();
         sessions[id] = timeline;
         order.Enqueue(id);

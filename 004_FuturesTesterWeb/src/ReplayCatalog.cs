@@ -29,7 +29,7 @@ public sealed class ReplayCatalog
         _dates = new(BuildDates);
     }
     public IReadOnlyList<DateOnly> Dates => _dates.Value;
-    public ReplayTimeline Build(DateOnly date, DailyLossMode dailyLossMode = DailyLossMode.StopTrading)
+    public ReplayTimeline Build(DateOnly date, DailyLossMode dailyLossMode = DailyLossMode.Strict)
     {
         if (!Dates.Contains(date)) throw new ArgumentException($"No verified front-contract MNQ minutes for {date:yyyy-MM-dd}");
         // Warmup starts on the first of the month 24 months back, e.g. 2024-03-15 gives

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using FuturesTester.Data;
 using FuturesTester.Engine.Replay;
-using FuturesTester.Engine.Live;
 using FuturesTester.Levels;
 using FuturesTester.Statistics;
 using Microsoft.Net.Http.Headers;

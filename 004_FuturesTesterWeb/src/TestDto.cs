@@ -72,7 +72,7 @@ public static class TestDto
             Analysis = analysis,
             Period = period,
             Split = split,
-            Daily = r.Settings.DailyLossMode == DailyLossMode.Intraday,
+            Daily = r.Settings.DailyLossMode == DailyLossMode.Strict,
             CommissionPerSide = r.Settings.CommissionPerSide,
             Parts = parts,
             MonteCarlo = r.Parts.Select(p => p.MonteCarlo).ToArray()
@@ -148,7 +148,7 @@ public static class TestDto
     /// 1 × 0.01 × 0.0005 gives 0.5, so a commission of 0.2 counts and 0.5 does not.
     /// </summary>
     public static bool MakerEntry(ExecutionFill f, decimal tickValue, PercentFees fees)
-        => f.Reason == FillReason.LimitOrder && f.EntryKind == EntryKind.Passive
+        => f.Reason == FillReason.Entry && f.EntryKind == EntryKind.Limit
            && f.CommissionDollars < f.PriceTicks * (decimal)f.Quantity * tickValue * fees.Taker;
 
     /// <summary>
@@ -184,7 +184,7 @@ public static class TestDto
 
         decimal tickValue = rs.Instrument.TickValue;
         int makerComm = r.Segments.Sum(x => x.Run.Fills.Count(f => MakerEntry(f, tickValue, fees)));
-        int limitFills = r.Segments.Sum(x => x.Run.Fills.Count(f => f.Reason == FillReason.LimitOrder));
+        int limitFills = r.Segments.Sum(x => x.Run.Fills.Count(f => f.Reason == FillReason.Entry && f.EntryKind == EntryKind.Limit));
         // Окно, которое прогон видел: с начала первого дня до начала дня после последнего.
         long from = CryptoStore.DayStartMs(r.From), to = CryptoStore.DayStartMs(r.To.AddDays(1));
         var fundings = rs.Fundings ?? Array.Empty<FundingPoint>();
@@ -205,7 +205,7 @@ public static class TestDto
             Fundings = r.Segments.Sum(x => x.Run.FundingsPaid),
             FundingUnobservableFlips = r.Segments.Sum(x => x.Run.FundingsWithoutMark),
             FundingTimeline = fundingInWindow.Count,
-            StopExits = trades.Count(t => t.LastExitReason == FillReason.StopLoss),
+            StopExits = trades.Count(t => t.LastExitReason == FillReason.Stop),
             MarginMinutes = r.Segments.Sum(x => x.Run.MarginMinutes),
             UnobservableMarginMinutes = r.Segments.Sum(x => x.Run.MarginMinutesWithoutMark),
             EntryMarginUnknown = r.Segments.Sum(x => x.Run.MarginEntryMinutesUnknown),
@@ -339,14 +339,14 @@ public static class TestDto
                 Net = account?.Net,
                 Fates = account is null ? null : new
                 {
-                    Passed = account.Trades.Count(t => t.Fate == LayerFate.Passed),
-                    Breached = account.Trades.Count(t => t.Fate == LayerFate.Breached),
-                    Stopped = account.Trades.Count(t => t.Fate == LayerFate.Stopped),
-                    AfterTarget = account.Trades.Count(t => t.Fate == LayerFate.AfterTarget),
-                    NotTaken = account.Trades.Count(t => t.Fate == LayerFate.NotTaken),
-                    Unfinished = account.Trades.Count(t => t.Fate == LayerFate.Unfinished)
+                    Passed = account.Trades.Count(t => t.Fate == LayerFate.Taken),
+                    Breached = account.Trades.Count(t => t.Fate == LayerFate.CutAtMaxLoss),
+                    Stopped = account.Trades.Count(t => t.Fate == LayerFate.CutAtDailyLimit),
+                    AfterTarget = account.Trades.Count(t => t.Fate == LayerFate.NotPlayed),
+                    NotTaken = account.Trades.Count(t => t.Fate == LayerFate.Blocked),
+                    Unfinished = account.Trades.Count(t => t.Fate == LayerFate.Unknown)
                 },
-                FirmDailyLimit = r.DailyLossMode == DailyLossMode.Intraday,
+                FirmDailyLimit = r.DailyLossMode == DailyLossMode.Strict,
                 InitialBalance = profile.InitialBalance,
                 MaxLossAmount = profile.MaxLossAmount,
                 DailyLossLimit = profile.DailyLossLimit,

@@ -171,9 +171,9 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
             {
                 var slippageTicks = module.SlippageTicks(s);
                 return new RunSettings(root, Instrument.ByRoot(root), 0.50m, slippageTicks, slippageTicks,
-                    request.StrictDll ? DailyLossMode.Strict : DailyLossMode.MotiveFirst, account);
-            }, from, to, request.Forward, _registry.Value, app: "web", minTrades: Math.Max(1, request.MinTrades),
-            cores: Cores(request.Cores, Environment.ProcessorCount, PerformanceCores()));
+                    request.StrictDll ? DailyLossMode.Strict : DailyLossMode.Research, account);
+            }, from, to, request.Forward, _registry.Value, CodeVersion: "web", MinTrades: Math.Max(1, request.MinTrades),
+            Parallelism: Cores(request.Cores, Environment.ProcessorCount, PerformanceCores()));
         // The job reports progress against total, the grid size computed above.
         var id = _jobs.Start(total, (cancel, progress) => OptimizationDto(Optimizer.Run(setup, cancel, progress), "cme"));
         return new { id, total };
@@ -209,8 +209,8 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
         var setup = new OptimizationSetup(
             request.Strategy, new Dictionary<ContractSymbol, Bar[]>(), baseSettings, varied,
             s => module.Build(s, coin.Symbol, null),
-            _ => market.Settings, from, to, request.Forward, _registry.Value, app: "web",
-            minTrades: Math.Max(1, request.MinTrades), cores: Cores(request.Cores, Environment.ProcessorCount, PerformanceCores())) { Series = market.Series };
+            _ => market.Settings, from, to, request.Forward, _registry.Value, CodeVersion: "web",
+            MinTrades: Math.Max(1, request.MinTrades), Parallelism: Cores(request.Cores, Environment.ProcessorCount, PerformanceCores())) { Series = market.Series };
         var id = _jobs.Start(total, (cancel, progress) => OptimizationDto(Optimizer.Run(setup, cancel, progress), "crypto"));
         return new { id, total };
     }
@@ -282,7 +282,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
         var tape = history(root).Tape;
         // Features are cached per root and built from the first tape seen for that root; later
         // tapes for the same root reuse them.
-        return VpRobots.Strategy(settings, tape, _features.GetOrAdd(root, _ => new MarketFeatures(tape)));
+        return VpRobots.Strategy(settings, tape, _features.GetOrAdd(root, _ => new MarketFeatures(tape, null)));
     }
 
     public object Run(TestRunRequest request)
@@ -303,7 +303,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
             0.50m,
             slippageTicks,
             slippageTicks,
-            request.StrictDll ? DailyLossMode.Strict : DailyLossMode.MotiveFirst,
+            request.StrictDll ? DailyLossMode.Strict : DailyLossMode.Research,
             AccountProfile.FromRequest(request.Account));
         // Runs are serialized because logs and the shared registry are written during the run;
         // Traps is cleared inside the lock right before the run so it holds only this run's
@@ -311,7 +311,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
         lock (_gate)
         {
             logs.Traps.Clear();
-            var result = StrategyTestRunner.Run(Bars(root), definition, from, to, request.Forward, runSettings, _registry.Value, Simulations, app: "web", final: request.Final);
+            var result = StrategyTestRunner.Run(Bars(root), definition, from, to, request.Forward, runSettings, _registry.Value, Simulations, codeVersion: "web", includeFinal: request.Final);
             var calendar = new ContinuousSeries(root, from, to, Bars(root), SessionCalendar.ForRoot(root));
             // Maps each session date to its accumulated roll adjustment; dates without an entry
             // fall back to the default of 0.
@@ -346,7 +346,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
         // For a module without coin defaults, this parse of the given settings is done only for
         // its side effect of rejecting them, before the coin is even looked up; its return value
         // is discarded.
-        if (module.CryptoDefaults is null) module.ForCoin(given); // подсказка «только для монет» услышит и пустой разбор
+        if (module.CryptoDefaults is null) module.ForCoin(given, null); // подсказка «только для монет» услышит и пустой разбор
         var coin = CoinOf(symbol);
         return (module, module.ForCoin(given, coin.Asset), coin);
     }
@@ -409,7 +409,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
             // The old entry is cleared before loading, so if Load throws, no stale market stays
             // cached under the old key.
             _market = null;
-            var value = CoinMarket.Load(dataRoot, coin.Symbol, from, to, cached: true, slippage, leverage: trading, deposit: depositAmount);
+            var value = CoinMarket.Load(dataRoot, coin.Symbol, from, to, withTape: true, slippage, leverage: trading, deposit: depositAmount);
             _market = (key, value);
             return value;
         }
@@ -427,9 +427,9 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
         {
             var market = Market(coin, from, to, request.Deposit, request.Leverage, request.Slippage);
             logs.Traps.Clear();
-            var result = StrategyTestRunner.Run(market.Series, definition, from, to, request.Forward, market.Settings, _registry.Value, Simulations, app: "web", final: request.Final);
+            var result = StrategyTestRunner.Run(market.Series, definition, from, to, request.Forward, market.Settings, _registry.Value, Simulations, codeVersion: "web", includeFinal: request.Final);
             var coinRun = new CoinRun(market, coin);
-            return TestDto.From(result, logs.Traps, coinRun: coinRun);
+            return TestDto.From(result, logs.Traps, coin: coinRun);
         }
     }
 

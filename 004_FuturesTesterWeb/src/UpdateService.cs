@@ -242,6 +242,104 @@ public sealed class UpdateService
     }
 
     /// <summary>
+    /// Спросить сайт: манифест по адресу <c>_manifestUrl</c> с подписью рядом (<c>.sig</c>, ECDSA
+    /// P-256, SHA-256, base64 DER) проверяется ключом службы; манифест — объект «канал → версия».
+    /// Новее текущей, не отложенная (важная — всегда) и не та, что не установилась, — предлагается.
+    /// Сайт не ответил — <see cref="AskSoon"/>, чтобы спросить снова скоро.
+    /// </summary>
+    public async Task Check(CancellationToken cancel = default)
+    {
+        if (!Enabled) return;
+        Answered = false;
+        UpdateManifest? offer;
+        try
+        {
+            // The client has no overall timeout (downloads are long), so the manifest gets its own.
+            using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+            limit.CancelAfter(TimeSpan.FromSeconds(20));
+            using var answer = await _http.GetAsync(Fresh(_manifestUrl), limit.Token);
+            if (answer.StatusCode is System.Net.HttpStatusCode.NotFound or System.Net.HttpStatusCode.Forbidden)
+            {
+                // The site answered that it offers nothing.
+                (Answered, AskSoon) = (true, false);
+                offer = null;
+            }
+            else
+            {
+                answer.EnsureSuccessStatusCode();
+                var body = await answer.Content.ReadAsByteArrayAsync(limit.Token);
+                var sig = await _http.GetStringAsync(
+                    Fresh(new Uri(_manifestUrl, Path.GetFileName(_manifestUrl.AbsolutePath) + ".sig")), limit.Token);
+                (Answered, AskSoon) = (true, false);
+                if (!Verify(body, sig))
+                {
+                    Console.WriteLine("Обновление: подпись манифеста не сходится — предложение не принято.");
+                    return;
+                }
+                var channels = JsonSerializer.Deserialize<Dictionary<string, UpdateManifest>>(body,
+                    new JsonSerializerOptions(JsonSerializerDefaults.Web));
+                offer = channels?.GetValueOrDefault(_channel);
+            }
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or JsonException)
+        {
+            // Only the caller's cancellation goes out; a timeout or a dead line is "no answer".
+            if (cancel.IsCancellationRequested) throw;
+            AskSoon = true;
+            Console.WriteLine("Обновление: сайт не ответил (" + e.GetType().Name + ").");
+            return;
+        }
+
+        lock (_gate)
+        {
+            // A running download, an install under way or the install message are left alone.
+            if (_state is "downloading" or "installing" or "done") return;
+            if (offer != null && Current != null && Newer(offer.Version, Current) && offer.Version != _failedVersion
+                && (offer.Important || !Dismissed(offer.Version)))
+            {
+                _offer = offer;
+                if (_state == "idle") _state = "available";
+            }
+            else if (_state == "available")
+                (_state, _offer) = ("idle", null);
+        }
+    }
+
+    /// <summary>
+    /// Снова предложить версию, которая не скачалась или не установилась: запись о неудаче
+    /// стирается, и сайт спрашивается заново.
+    /// </summary>
+    public async Task Retry(CancellationToken cancel = default)
+    {
+        lock (_gate)
+        {
+            if (_state == "failed")
+            {
+                try { File.Delete(FailedPath); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+                (_failedVersion, _error) = (null, null);
+                _state = _offer != null ? "available" : "idle";
+            }
+        }
+        await Check(cancel);
+    }
+
+    /// <summary>Подпись сайта его ключом; без неё манифест мог быть подменён по дороге.</summary>
+    private bool Verify(byte[] body, string signature)
+    {
+        try
+        {
+            using var ecdsa = ECDsa.Create();
+            ecdsa.ImportFromPem(_publicKey);
+            return ecdsa.VerifyData(body, Convert.FromBase64String(signature.Trim()),
+                HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException or ArgumentException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Закрыть сообщение об установке или отложить предложенную версию на <see cref="RemindAfter"/>;
     /// важное обновление не откладывается.
     /// </summary>
@@ -359,7 +457,7 @@ public sealed class UpdateService
                 offer.Summary, offer.Notes);
             // The pending record is written only after the file is in place; on the next start
             // Resume compares its version with the running one to decide between done and failed.
-            AtomicFile.WriteText(PendingPath, JsonSerializer.Serialize(pending), sync: true);
+            AtomicFile.WriteText(PendingPath, JsonSerializer.Serialize(pending), durable: true);
 
             lock (_gate)
             {

@@ -151,7 +151,7 @@ public sealed class AccountSim
             // The risk model sees the lower of the intratrade low and the closing balance, so a
             // drawdown that recovered can still breach the maximum floor.
             var outcome = _risk.Observe(Math.Min(worst, _a.Balance));
-            if (outcome == RiskOutcome.MaxLossLimitReached || _a.Balance <= _risk.MaxLossFloor)
+            if (outcome == RiskOutcome.AccountBreached || _a.Balance <= _risk.MaxLossFloor)
             {
                 attemptStopped = true;
                 // When a cut at the daily floor also crosses the maximum floor, it is relabeled as
@@ -178,7 +178,7 @@ public sealed class AccountSim
 
         // A maximum loss breach takes priority over a data interruption, and either one takes
         // priority over a pass. When end stays null, the attempt carries on into the next day.
-        if (attemptStopped || _risk.Outcome == RiskOutcome.MaxLossLimitReached)
+        if (attemptStopped || _risk.Outcome == RiskOutcome.AccountBreached)
             end = AttemptEnd.MaxLossBreached;
         else if (dataEnded)
             end = AttemptEnd.InterruptedByData;

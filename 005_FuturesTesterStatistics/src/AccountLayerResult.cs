@@ -8,7 +8,7 @@ public sealed record LayerTrade(TradeRecord Trade, decimal Net, LayerFate Fate, 
     /// <summary>
     /// Every fate but those listed is treated as not played and excluded from the account's net.
     /// </summary>
-    public bool Played => Fate is LayerFate.Played or LayerFate.CompletedThis or LayerFate.RanOut or LayerFate.Unknown;
+    public bool Played => Fate is LayerFate.Taken or LayerFate.CutAtDailyLimit or LayerFate.CutAtMaxLoss or LayerFate.Unknown;
 }
 
 /// <summary>What trades cost under one grouping — slippage in ticks through the contract's tick value, plus commission per side.</summary>

@@ -47,7 +47,7 @@ public sealed record CoinMarket(
         var warmupFrom = SegmentedRunner.WarmupStart(from);
         // Bars are loaded from the warmup start, not from the requested start, so the first
         // requested day already has history behind it.
-        var coin = CoinData.Load(store, symbol, warmupFrom, to, warmupBars: 0);
+        var coin = CoinData.Load(store, symbol, warmupFrom, to);
         // Fails when there are no days at all, and also when every loaded day has an empty bar
         // array. The message shows the warmup range, not only the requested one.
         if (coin.Days.Count == 0 || coin.Days.All(d => d.Bars.Length == 0))
@@ -55,7 +55,7 @@ public sealed record CoinMarket(
         var series = ContinuousSeries.Perpetual(symbol, warmupFrom, to, coin.Days
             .ToDictionary(d => d.Date, d => new PerpetualDay(d.Bars, d.FromExchange, d.QuietMinutesMs)));
         // The tape is optional. With withTape false, RunSettings later gets a null Tape.
-        var tape = withTape ? new CoinTape(store, coin, CoinTape.EntryLagR.Spot) : null;
+        var tape = withTape ? new CoinTape(store, coin) : null;
         var (settings, brackets, noMarginWhy, gaps) = Money(store, coin, warmupFrom, to, from, tape,
             slippageRate, fees, leverage, deposit);
         return new CoinMarket(coin, series, tape, settings) { Brackets = brackets, NoMarginWhy = noMarginWhy, FundingGaps = gaps };
@@ -109,14 +109,14 @@ public sealed record CoinMarket(
         // Limits are supplied only once the coin's exchange parameters are known. Otherwise
         // LimitsAt stays null.
         var settings = new RunSettings(symbol, coin.Instrument, 0m, 0, 0,
-            Daily: DailyLossMode.Auto,
+            DailyLossMode: DailyLossMode.Research,
             Account: account,
-            StepAt: coin.StepAt,
+            OrderStepAt: coin.StepAt,
             Tape: tape == null ? null : tape.NewReader,
             Fees: fees ?? PercentFees.BinanceRegular,
             SlippageRate: slippageRate,
             LimitsAt: coin.ParamsKnownFrom == null ? null : limits, // из бирже-эры параметры монеты из снимка дата на дату
-            FundingRates: rates, Margin: margin);
+            Fundings: rates, Margin: margin);
         // Brackets are returned only when margin is modelled, so a caller never sees brackets
         // alongside a non-null reason.
         return (settings, marginWhy == null ? brackets : null, marginWhy, fundingGaps);

@@ -1,4 +1,3 @@
-using FuturesTester.Data;
 using FuturesTester.Engine.Replay;
 using FuturesTester.Engine.Risk;
 
@@ -119,7 +118,7 @@ public static class MonteCarlo
                     count++;
 
                     // пол MLL проверяется и по балансу конца дня, ещё до закрытия дня
-                    if (risk.Outcome == RiskOutcome.BreachedMae || balance <= risk.MaxLossFloor)
+                    if (risk.Outcome == RiskOutcome.AccountBreached || balance <= risk.MaxLossFloor)
                     {
                         breachDays.Add(count);
                         settled = true;
@@ -135,7 +134,7 @@ public static class MonteCarlo
                         // CloseDay runs only after the floor check and only for fully known days,
                         // so pass and consistency tracking see only complete days.
                         risk.CloseDay(balance);
-                        if (risk.Outcome == RiskOutcome.BreachedMae) { breachDays.Add(count); settled = true; }
+                        if (risk.Outcome == RiskOutcome.AccountBreached) { breachDays.Add(count); settled = true; }
                         else if (risk.ExamPassed) { passDays.Add(count); settled = true; }
                     }
                 }
@@ -195,12 +194,12 @@ public static class MonteCarlo
                     day = day.AddDays(1);
                     count++;
 
-                    if (risk.Outcome == RiskOutcome.BreachedMae) { breachDays.Add(count); break; }
+                    if (risk.Outcome == RiskOutcome.AccountBreached) { breachDays.Add(count); break; }
                     if (risk.ExamPassed) { passDays.Add(count); break; }
                 }
                 // The inner break only leaves the block, so this check stops drawing further
                 // blocks once the path is decided.
-                if (risk.Outcome is RiskOutcome.BreachedMae || risk.ExamPassed) break;
+                if (risk.Outcome is RiskOutcome.AccountBreached || risk.ExamPassed) break;
             }
             if (limitThisPath) withLimit++;
         }

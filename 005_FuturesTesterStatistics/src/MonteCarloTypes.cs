@@ -2,11 +2,6 @@ using FuturesTester.Engine.Risk;
 
 namespace FuturesTester.Statistics;
 
-public sealed record MonteCarloDay(
-    DateOnly Date,
-    decimal Pnl,
-    decimal Low);
-
 /// <summary>
 /// Defaults give 2000 runs of 250 days from fixed seed 31, resampling 5-day blocks; null profile
 /// and costs are allowed.

@@ -44,7 +44,7 @@ public static class RandomEntryBaseline
         var days = series.Days.Where(d => d.Available).ToDictionary(d => d.Date);
         // Stop points are keyed by the processed-through date of each finished segment, so a
         // non-ending strategy looks up its day's limit here.
-        var limits = run.Segments.Where(s => s.Run.Halt == RunHalt.Finished && s.Run.LastProcessedBarMs.HasValue)
+        var limits = run.Segments.Where(s => s.Run.Halt == RunHalt.None && s.Run.LastProcessedBarMs.HasValue)
             .ToDictionary(s => s.Run.ProcessedThroughDate!.Value, s => s.Run.LastProcessedBarMs!.Value);
 
         var ordered = series.Days.ToList();
@@ -64,7 +64,7 @@ public static class RandomEntryBaseline
                 // The draw may walk only up to the earliest point that any non-blown segment
                 // processed at or beyond this trade's entry. If no segment qualifies, there is no
                 // limit.
-                var halt = run.Segments.Where(s => s.Run.Halt != RunHalt.Blown && s.Run.LastProcessedBarMs.HasValue && s.Run.LastProcessedBarMs >= trade.EntryTimeMs)
+                var halt = run.Segments.Where(s => s.Run.Halt != RunHalt.MaxLossLimit && s.Run.LastProcessedBarMs.HasValue && s.Run.LastProcessedBarMs >= trade.EntryTimeMs)
                     .Select(s => s.Run.LastProcessedBarMs!.Value).DefaultIfEmpty(long.MaxValue).Min();
                 var hour = HalfHour(trade.EntryTimeMs);
                 // Only bars with a successor are drawn, because a market entry placed on bar i
@@ -117,7 +117,7 @@ public static class RandomEntryBaseline
         Array.Sort(means);
         return new RandomBaselineResult(simulations, candidates.Count, skipped, strategyMean,
             means.Average(),
-            StrategyStatistics.Percentile(means, 0.05m), StrategyStatistics.Percentile(means, 0.50m), StrategyStatistics.Percentile(means, 0.95m),
+            StrategyStatistics.Percentile(means, 0.05), StrategyStatistics.Percentile(means, 0.50), StrategyStatistics.Percentile(means, 0.95),
             atLeast);
     }
 

@@ -18,7 +18,7 @@ public sealed record RunSettings(
     decimal CommissionPerSide = 0.50m,
     int StopSlippageTicks = 1,
     int MarketSlippageTicks = 1,
-    DailyLossMode DailyLossMode = DailyLossMode.StaticInitialBalance,
+    DailyLossMode DailyLossMode = DailyLossMode.Research,
     AccountProfile? Account = null,
     Func<long, int>? OrderStepAt = null, // per-session order size (ES's 2020 deleverage); null = the fixed 1-contract default
     Func<ITradeTape>? Tape = null, // a fresh trade tape per run — see ExecutionEngine's comment on why it's a factory
@@ -46,7 +46,7 @@ public sealed record RunSettings(
         // overflow the rust core's solver (fixed-point P&L in tenths). Futures keep their 40-contract cap; the cap is still a
         // persisted fact (each run's MaxContracts lands in results.db), so crypto uses the widest value the core can carry —
         // finite and honest, not unbounded.
-        MaxContracts = Instrument.Calendar == CalendarGroup.Crypto24x7 ? int.MaxValue : 40
+        MaxContracts = Instrument.Calendar == CalendarGroup.Crypto ? int.MaxValue : 40
     };
 }
 

@@ -63,10 +63,7 @@ public sealed class StrategyModules
             [],
             (_, _, _) => StrategyCatalog.Diagnostic,
             _ => StrategyCatalog.Diagnostic.Description,
-            FitSweep: null, Discoverable: true, CanCalibrateEntry: false,
-            SupportsTime: false, SupportsCancelReason: false,
-            FitSlippage: null, Prepare: null, FitBlocker: null,
-            DescribeParameters: StrategyCatalog.Diagnostic.Parameters),
+            Plan: null, Slippage: null, Start: null, NotReady: null),
 
         new(
             "BoxTrap", "Ловушки боксов (конструктор)", "Ловушки боксов",
@@ -77,9 +74,8 @@ public sealed class StrategyModules
             (settings, root, logs) =>
                 StrategyCatalog.BoxTrap(BoxTrapOptions.ForInstrument(settings, root), logs?.Traps),
             settings => BoxTrapOptions.FromParameters(settings).Describe(),
-            DiscoveryPlan.For("BoxTrap"), Discoverable: true, CanCalibrateEntry: true,
-            SupportsTime: true, SupportsCancelReason: true,
-            DescribeParameters: new BoxTrapOptions(SlippageTicks: 0.02).ToParameters()),
+            DiscoveryPlan.For("BoxTrap"), Optimizable: true,
+            CryptoDefaults: new BoxTrapOptions(StopBufferPercent: BoxTrapOptions.CoinStopBufferPercent).ToParameters()),
 
         new(
             "NewsFade", "Новости: против разгона (конструктор)", "Новости",
@@ -90,10 +86,9 @@ public sealed class StrategyModules
             (settings, _, logs) =>
                 StrategyCatalog.NewsFade(NewsFadeOptions.FromParameters(settings), news(), logs?.News),
             settings => NewsFadeOptions.FromParameters(settings).Describe(),
-            DiscoveryPlan.For("NewsFade"), Discoverable: false, CanCalibrateEntry: true,
-            SupportsTime: true, SupportsCancelReason: true,
-            FitSlippage: settings => NewsFadeOptions.FromParameters(settings).SlippageTicks,
-            FitBlocker: () => news().Count == 0
+            DiscoveryPlan.For("NewsFade"), Optimizable: true,
+            Slippage: settings => NewsFadeOptions.FromParameters(settings).SlippageTicks,
+            NotReady: () => news().Count == 0
                 ? "Календаря новостей нет: запустите news-import" : null),
     ];
 }

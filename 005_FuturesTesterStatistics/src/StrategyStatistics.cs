@@ -1,5 +1,3 @@
-using FuturesTester.Engine;
-
 namespace FuturesTester.Statistics;
 
 public sealed record StatisticsSummary(int Trades, int Wins, int Losses, int Flat,

@@ -35,7 +35,7 @@ public static partial class StrategyTestRunner
 {
     /// <summary>
     /// These names are shown in reports, and the backtest name also decides what is marked
-    /// Revealed; changing that text changes what is counted as revealed.
+    /// Shown; changing that text changes what is counted as shown.
     /// </summary>
     public const string WholePart = "весь период";
     public const string BacktestPart = "бэктест";
@@ -135,7 +135,7 @@ public static partial class StrategyTestRunner
             partFrom, partTo, isForward, summary.Trades, summary.NetDollars, summary.ExpectancyR,
             context.CodeVersion,
             // Всё, кроме бэктеста, считается просмотренным.
-            Revealed: name != BacktestPart));
+            Shown: name != BacktestPart));
         // The counts are read per strategy name across the whole registry, not just for this run.
         var report = new ReportInput(context.Strategy.Name, context.Parameters,
             result, summary, random,

@@ -122,8 +122,7 @@ public static class TradeLedger
                 GrossDollars = open.GrossDollars + fill.GrossDollars,
                 CommissionDollars = open.CommissionDollars + fill.CommissionDollars,
                 StopOnEntryMinute = open.StopOnEntryMinute
-                    || ((fill.Reason == FillReason.StopLoss || fill.Reason == FillReason.BreakevenStop
-                        || fill.Reason == FillReason.TrailingStop)
+                    || (fill.Reason == FillReason.Stop
                         && fill.BarOpenMs == open.EntryTimeMs),
                 IsComplete = openQuantity == 0
             };

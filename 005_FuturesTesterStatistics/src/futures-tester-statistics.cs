@@ -7,7 +7,6 @@ using FuturesTester.Data.Storage;
 using FuturesTester.Engine.Contracts;
 using FuturesTester.Engine.Execution;
 using FuturesTester.Engine.Replay;
-using FuturesTester.Engine.Research;
 using FuturesTester.Engine.Risk;
 using FuturesTester.Engine.Sessions;
 using FuturesTester.Levels;
@@ -173,7 +172,7 @@ public static class SegmentedRunner
             if (stallEnd) { skipped.Add(ended); start = Max(ended, first.Date).AddDays(1); continue; }
             // A source break or an intraday gap still keeps the segment, but its date is also
             // listed as skipped.
-            if (result.Halt is RunHalt.SourceBreak or RunHalt.IntraDayGap) skipped.Add(ended);
+            if (result.Halt is RunHalt.DataError or RunHalt.DataGap) skipped.Add(ended);
 
             var trades = TradeLedger.Build(
                 result.Fills, result.DailyLocks, CostModel.From(engine), index,
@@ -212,11 +211,11 @@ public static class SegmentedRunner
     {
         // Only instruments on the always-open calendar are checked; every other calendar passes
         // through.
-        if (settings.Instrument.Calendar != CalendarGroup.FxAlways) return;
+        if (settings.Instrument.Calendar != CalendarGroup.Crypto) return;
         var profile = settings.Profile;
         if (profile.DailyLossLimit != null || profile.MaxLossAmount != null ||
             profile.ProfitTarget != null || profile.ConsistencyShare != null ||
-            settings.DailyLossMode == DailyLossMode.Trailing)
+            settings.DailyLossMode == DailyLossMode.Strict)
             throw new ArgumentException(settings.Root + ": счёт с лимитами (дневной, общий, цель) " +
                 "для монеты пока не считается — только без правил баланса " +
                 "(Binance фьючерсы, пункт 4 плана)");
@@ -228,11 +227,11 @@ public static class SegmentedRunner
     /// </summary>
     private static AttemptEnd EndOf(RunHalt halt) => halt switch
     {
-        RunHalt.ReachedEnd => AttemptEnd.ReachedEnd,
-        RunHalt.SourceBreak or RunHalt.TimeGap or RunHalt.MarketClosed or RunHalt.IntraDayGap
+        RunHalt.None => AttemptEnd.ReachedEnd,
+        RunHalt.DataError or RunHalt.DataUnavailable or RunHalt.DataGap
             => AttemptEnd.InterruptedByData,
         RunHalt.RiskFillUnknown => AttemptEnd.RiskFillUnknown,
-        RunHalt.MaxLossBreached => AttemptEnd.MaxLossBreached,
+        RunHalt.MaxLossLimit => AttemptEnd.MaxLossBreached,
         RunHalt.ProfitTargetReached => AttemptEnd.Passed,
         _ => AttemptEnd.StrategyError,
     };

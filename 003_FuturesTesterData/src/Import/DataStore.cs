@@ -8,10 +8,10 @@ public sealed class DataStore(string root)
     public string Root { get; } = root;
 
     /// <summary>
-    /// Whether the store is split into shards rather than one file per instrument: it is, one bar file per
-    /// contract and one tick file per contract and trading day (the paths below).
+    /// Whether a contract's bars are split into shards: they are not, one bar file per contract (the paths
+    /// below), so the futures series starts where the CME calendars are verified.
     /// </summary>
-    public static bool Sharded => true;
+    public static bool Sharded => false;
 
     /// <summary>Bar file for one contract: root/bars/{source}/{root}/{contract}.m1.</summary>
     public string BarPath(string source, ContractSymbol c) =>

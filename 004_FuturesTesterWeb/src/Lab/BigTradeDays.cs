@@ -132,15 +132,15 @@ public sealed class BigTradeDays(ITickDays source,
             var ms = ticks[start].TimeMs;
             long buy = 0, sell = 0;
             double buyNotional = 0, sellNotional = 0;
-            // SideLess until a sided tick appears; a block of only side-less ticks emits nothing.
-            var block = Data.MotiveWave.Aggressor.SideLess;  // the block's first resolved side
+            // Unknown until a sided tick appears; a block of only side-less ticks emits nothing.
+            var block = Data.MotiveWave.Aggressor.Unknown;  // the block's first resolved side
             // Relies on the ticks being time-sorted; an out-of-order timestamp would split one
             // timestamp into two blocks.
             for (; start < ticks.Count && ticks[start].TimeMs == ms; start++)
             {
                 var t = ticks[start];
-                if (t.Side == Data.MotiveWave.Aggressor.SideLess) continue;
-                if (block == Data.MotiveWave.Aggressor.SideLess) block = t.Side;
+                if (t.Side == Data.MotiveWave.Aggressor.Unknown) continue;
+                if (block == Data.MotiveWave.Aggressor.Unknown) block = t.Side;
                 // Notional is kept in double so the mean price stays fractional; e.g. 5 at 100 and
                 // 15 at 102 emits 20 at 101.5.
                 if (t.Side == Data.MotiveWave.Aggressor.Buy) { buy += t.Size; buyNotional += (double)t.Price * t.Size; }

@@ -204,7 +204,7 @@ public sealed class LabCatalog(string dataRoot, string? storeDir = null)
         GC.Collect(GC.MaxGeneration, GCCollectionMode.Aggressive, true, true);
     }
 
-    public (Engine.Contracts.ContinuousSeries Series, MinuteTape Tape, BigTradeDays BigTrades) History(string root)
+    public (Engine.Contracts.ContinuousSeries Bars, MinuteTape Minutes, BigTradeDays BigTrades) History(string root)
     {
         NotACoin(root);
         var (series, tape) = Load(root);

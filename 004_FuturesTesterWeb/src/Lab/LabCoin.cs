@@ -1,6 +1,4 @@
 using System.Globalization;
-using FuturesTester.Data;
-using FuturesTester.Engine;
 using FuturesTester.Engine.Risk;
 using FuturesTester.Levels;
 

@@ -1,4 +1,3 @@
-using FuturesTester.Engine;
 using FuturesTester.Levels;
 
 namespace FuturesTester.Web.Lab;
@@ -37,11 +36,11 @@ public sealed record LabBars(
     long SegmentStartMs,         // where "all data" begins
     string Contract,
     IReadOnlyList<LabSeries> Series,
-    IReadOnlyList<LabBigTrade> BigTrades = null,
+    IReadOnlyList<LabBigTrade>? BigTrades = null,
     long? BigTradesFromMs = null,       // epoch-ms of the window start, set when BigTrades is non-null
-    string BigTradesNote = null,        // "NQM6 @2026-05-01T00:00:00Z" / "q_NQU6_20260508_145030" / "post-ts_event data" / null
-    LabBigTradeThresholds BigTradesThresholds = null, // what got scanned — null when BigTrades is
-    IReadOnlyList<LabProfile> Profiles = null);       // completed session/day volume profiles, oldest first
+    string? BigTradesNote = null,        // "NQM6 @2026-05-01T00:00:00Z" / "q_NQU6_20260508_145030" / "post-ts_event data" / null
+    LabBigTradeThresholds? BigTradesThresholds = null, // what got scanned — null when BigTrades is
+    IReadOnlyList<LabProfile>? Profiles = null);       // completed session/day volume profiles, oldest first
 
 /// <summary>A volume-profile histogram over an epoch-ms range — one session ("sess")
 /// or one day ("day"). V[i] is total volume in the price bin starting at From + i*Bin.</summary>

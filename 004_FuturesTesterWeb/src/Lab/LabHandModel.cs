@@ -14,7 +14,7 @@ public sealed record LabHandTrade(
     int? TargetTicks,
     bool Closed,
     double? R,
-    LabTradeNote Note,
+    LabTradeNote? Note,
     int FillIndex = -1,
     string Kind = "market",
     string? Exit = null,
@@ -32,6 +32,16 @@ public sealed class LabUndoRequiredException : Exception
 {
     private int actions;
     private long targetMs;
+
+    /// <summary>
+    /// Actions is how many journal actions the move would drop; TargetMs is the minute the move
+    /// was headed for, so the client can repeat it with leave.
+    /// </summary>
+    public LabUndoRequiredException(int actions, long targetMs, string message) : base(message)
+    {
+        this.actions = actions;
+        this.targetMs = targetMs;
+    }
 
     public int Actions => actions;
     public long TargetMs => targetMs;

@@ -19,5 +19,5 @@ public sealed record LabHandOrder(
     string Fate,
     int Minutes,
     int? Trade,
-    LabTradeNote Note,
-    LabOrderSeen Seen);
+    LabTradeNote? Note,
+    LabOrderSeen? Seen);

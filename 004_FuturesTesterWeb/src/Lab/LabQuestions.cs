@@ -1,4 +1,3 @@
-using FuturesTester.Web.Indicators;
 using System.Text.RegularExpressions;
 
 namespace FuturesTester.Web.Lab;

@@ -17,7 +17,7 @@ namespace FuturesTester.Web.Lab
     public enum ProfileKind { Month, Week, Day, Hour }
 
     /// <summary>Chart aggregation timeframe.</summary>
-    public enum LabTimeframe { M1, M5, M15, H1, H4, D1, W1, MN }
+    public enum LabTimeframe { M1, M5, M15, M30, H1, H4, D1, W1, MN }
 
     /// <summary>Execution action verbs.</summary>
     public enum LabActionKind { Entry, Cancel, BreakEven, Exit, Strict, Robot, Bracket, Amend }

@@ -6,7 +6,7 @@ using FuturesTester.Levels;
 namespace FuturesTester.Web.Lab;
 
 /// <summary>Признаки рыночной среды на минутной ленте: ATR, пропуски в свечах, уровни, профиль дня, крупные сделки.</summary>
-public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades)
+public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades = null)
 {
     /// <summary>Настройки построения уровней.</summary>
     public static readonly LevelOptions Levels = new(3, 3, 50, 30);
@@ -59,13 +59,13 @@ public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades)
         // Until the snapshot is ready, no levels are used and both nearest-level fields come out
         // null.
         var levels = snapshot.IsReadyForTrading
-            ? snapshot.Levels.Where(l => l.BreakStatus == LevelBreakStatus.Intact && !l.ExcludeFromTrading).ToArray()
+            ? snapshot.Levels.Where(l => l.BreakStatus == LevelBreakStatus.Unbroken && !l.ExcludeFromTrading).ToArray()
             : Array.Empty<PriceLevel>();
         var resistance = levels.Where(l => l.PriceTicks > price).MinBy(l => l.PriceTicks);
         var support = levels.Where(l => l.PriceTicks < price).MaxBy(l => l.PriceTicks);
         var ma = tape.Indicators.Median(MedianMode.Globex);
         var vwap = tape.Indicators.Vwap(VwapAnchor.Cme).Values[i];
-        var profile = tape.Profiles.Build(ProfileKind.Day, dayStart, i, withPoc: false);
+        var profile = tape.Profiles.Build(ProfileKind.Day, dayStart, i, finished: false);
         // The POC is the middle of its row, VAH the top edge of its row, VAL the bottom edge, all
         // shifted by the tape adjustment to match raw prices.
         var pocTicks = profile.FromTicks + (profile.PocRow + 0.5) * profile.BinTicks + adjustment;

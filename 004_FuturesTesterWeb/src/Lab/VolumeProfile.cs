@@ -1,5 +1,4 @@
 using FuturesTester.Data.Calendar;
-using FuturesTester.Data.Levels;
 
 namespace FuturesTester.Web.Lab;
 

@@ -1,8 +1,6 @@
 // Value objects for the 80% Value Rule cross-symbol validation results
 // and the VP width variants.
 
-using System.Collections.Generic;
-using System.Linq;
 
 namespace FuturesTester.Web.Research;
 

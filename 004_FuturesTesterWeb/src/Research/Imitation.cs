@@ -1,7 +1,3 @@
-using FuturesTester.Data;
-using FuturesTester.Engine;
-using FuturesTester.Levels;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>Сделка из твоего лога, без денег — только то, что нужно для сопоставления.</summary>

@@ -15,7 +15,7 @@ public sealed class LabVpFacts(LevelsService levels, MarketFeatures features) : 
         if (!snapshot.IsReadyForTrading) return [];
         // Only levels that are not broken and not excluded from trading are returned, as prices in
         // ticks.
-        return snapshot.Levels.Where(l => l.BreakStatus == LevelBreakStatus.NotBroken && !l.ExcludeFromTrading)
+        return snapshot.Levels.Where(l => l.BreakStatus == LevelBreakStatus.Unbroken && !l.ExcludeFromTrading)
             .Select(l => l.PriceTicks).ToArray();
     }
 

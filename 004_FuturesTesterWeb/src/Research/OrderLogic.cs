@@ -1,6 +1,3 @@
-using FuturesTester.Data;
-using FuturesTester.Levels;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>
@@ -156,7 +153,8 @@ public static class OrderLogic
         {
             bool InWindow(ScanPlace p) => SetupScan.IsPlace(p.TimeMs, g.From, g.To);
 
-            var mineG = mine.Where(o => o.Side == g.Side && o.Kind == g.Kind).ToList();
+            var mineG = mine.Where(o => o.Side == g.Side && o.Kind == g.Kind)
+                .Select(o => o with { Ref = Nearest(places[byIndex[o.Index]], g.Side, g.Kind, o.OffsetAtr, options.Band)?.Ref ?? "" }).ToList();
             var maxN = mineG.Count(o => o.Fate == "filled");
             var maxC = mineG.Count(o => o.Fate == "cancelled");
             var maxE = mineG.Count(o => o.Fate == "expired");
@@ -195,11 +193,11 @@ public static class OrderLogic
             double LearnShare(LogicOrder o) => hisPlaces.Length == 0 ? 0 : hisPlaces.Count(k =>
                 OrderLogic.Allowed(g.Side, g.Kind, OrderLogic.RefOffset(places[k], g.Side, g.Kind, o.Ref), maxOff)
                 && Math.Abs(places[k].OffsetAtr(g.Side, o.Price) - (o.OffsetAtr - OrderLogic.RefOffset(places[k], g.Side, g.Kind, o.Ref))) <= 0.5) / (double)hisPlaces.Length;
-            // Price placebo: the share of his other orders in the group whose markets put this
-            // order's price within 0.5 of their deviations. It is only computed for two or more
+            // Price placebo: the share of his other orders in the group whose places put this
+            // order's price within 0.5 ATR of their close. It is only computed for two or more
             // orders, because the divisor is Count − 1.
             double PeerShare(LogicOrder o) => mineG.Count(p =>
-                p.Index != o.Index && SetupRules.Devs(places[byIndex[p.Index]].Market, g.Side, o.Price) <= 0.5) / (double)(mineG.Count - 1);
+                p.Index != o.Index && SetupRules.Devs(places[byIndex[p.Index]], g.Side, o.Price) <= 0.5) / (double)(mineG.Count - 1);
             var placebo = mineG.Average(LearnShare);
             double? placeboPrice = mineG.Count >= 2 ? Math.Round(mineG.Average(PeerShare), 3) : (double?)null;
             var refs = labeled.Where(x => x.Near != null).GroupBy(x => x.Near!.Value.Ref)
@@ -506,6 +504,6 @@ public static class OrderLogic
     {
         var xs = list.Select(o => o.Minutes).OrderBy(x => x).ToArray();
         // With an empty list there is no median, so the result is null rather than zero.
-        return xs.Length > 0 ? SetupRules.Quantile(xs, 0.5) : null;
+        return xs.Length > 0 ? SetupRules.Quantile(xs.Select(x => (double)x).ToArray(), 0.5) : null;
     }
 }

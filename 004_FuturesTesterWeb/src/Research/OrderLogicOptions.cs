@@ -1,11 +1,3 @@
-using System.Collections.Concurrent;
-using System.Collections.Immutable;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-using FuturesTester.Engine;
-using FuturesTester.Web;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>

@@ -3,7 +3,6 @@ using FuturesTester.Engine.Replay;
 using FuturesTester.Engine.Sessions;
 using FuturesTester.Data.Calendar;
 using FuturesTester.Data.Instruments;
-using FuturesTester.Data.Storage;
 using FuturesTester.Web.Lab;
 
 namespace FuturesTester.Web.Research
@@ -92,7 +91,7 @@ namespace FuturesTester.Web.Research
                 // Offset is measured in M5 ATRs from the bar close: a buy limit 6 ticks under the
                 // close with ATR 12 gives -0.5.
                 double offset = (p - tape.RawBar(o.Index).Close) / atr.Value;
-                logicOrders.Add(new LogicOrder(o.Index, o.TradingDate, o.Side, o.Kind, Math.Round(offset, 4), o.Fate, o.Minutes));
+                logicOrders.Add(new LogicOrder(o.Index, o.TradingDate, o.Side, o.Kind, Math.Round(offset, 4), o.Fate, o.Minutes, p));
             }
             // Only orders on or before the learning cutoff shape the groups; later ones stay in
             // logicOrders for the search.

@@ -1,5 +1,3 @@
-using FuturesTester.Web.Research;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>

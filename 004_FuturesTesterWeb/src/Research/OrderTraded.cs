@@ -1,6 +1,3 @@
-using FuturesTester.Engine;
-using FuturesTester.Statistics;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>One order strategy: a reference and the rule it follows.</summary>

@@ -1,7 +1,6 @@
 namespace FuturesTester.Web.Research;
 
 using FuturesTester.Data.Calendar;
-using FuturesTester.Levels.Indicators;
 
 /// <summary>
 /// Исследование совокупности условий. <c>fade</c> — заявка лимита на уровне

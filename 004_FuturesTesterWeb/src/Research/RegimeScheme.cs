@@ -1,5 +1,3 @@
-using FuturesTester.Statistics;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>

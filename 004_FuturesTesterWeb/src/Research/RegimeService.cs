@@ -1,11 +1,8 @@
 using System.Diagnostics;
 using FuturesTester.Data.Instruments;
-using FuturesTester.Data.Storage;
-using FuturesTester.Engine;
 using FuturesTester.Engine.Contracts;
 using FuturesTester.Engine.Replay;
 using FuturesTester.Engine.Sessions;
-using FuturesTester.Statistics;
 using FuturesTester.Web.Lab;
 
 namespace FuturesTester.Web.Research;
@@ -137,7 +134,7 @@ public static class RegimeService
             variants,
             places,
             traps,
-            reversal: (k, side) =>
+            market: (k, side) =>
             {
                 var p = places[k];
                 var day = tape.DayAt(p.Index);
@@ -145,12 +142,12 @@ public static class RegimeService
                 // bar offset within the day.
                 int first = tape.LastAtOrBefore(day.Bars[0].OpenTimeMs);
 
-                var (outcome, entered) = SetupScan.Outcomes(
+                var (outcome, blocked) = SetupScan.Outcomes(
                     day.Bars, day.Session, p.Index - first, CutoffMs(day), side, p.Market.AtrM5, Exit, instrument, 0.50m, 1);
 
-                return (outcome[0], entered);
+                return (outcome[0], blocked);
             },
-            model: (k, side, kind, offsetAtr) =>
+            order: (k, side, kind, offsetAtr) =>
             {
                 var p = places[k];
                 var day = tape.DayAt(p.Index);

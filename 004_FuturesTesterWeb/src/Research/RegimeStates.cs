@@ -1,8 +1,3 @@
-using System.Runtime.CompilerServices;
-
-using FuturesTester.Engine;
-using FuturesTester.Statistics;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>

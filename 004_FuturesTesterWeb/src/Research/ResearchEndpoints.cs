@@ -1,18 +1,10 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using FuturesTester.Data.Bars;
-using FuturesTester.Data.Ticks;
-using FuturesTester.Engine.Config;
-using FuturesTester.Statistics;
-using FuturesTester.Tpo;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>
 /// Outcome of one simulated value-area trade; Unknown marks a result the simulation could not
 /// settle, and the tick and millisecond fields default to zero when unset.
 /// </summary>
-public readonly record struct VpOutcome(double R, bool Filled, bool Unknown, string Exit,
+public record struct VpOutcome(double R, bool Filled, bool Unknown, string Exit,
     int StopTicks = 0, int TargetTicks = 0, long EntryMs = 0, int EntryTicks = 0, long ExitMs = 0, int ExitTicks = 0);
 /// <summary>
 /// One trade log row; TargetTicks is null when the trade had no target.

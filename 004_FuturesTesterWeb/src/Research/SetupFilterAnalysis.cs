@@ -1,12 +1,3 @@
-using FuturesTester.Data;
-using FuturesTester.Data.Bars;
-using FuturesTester.Data.Research;
-using FuturesTester.Engine;
-using FuturesTester.Engine.Fees;
-using FuturesTester.Levels.Analysis;
-using FuturesTester.Statistics;
-using FuturesTester.Web.Backtest;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>

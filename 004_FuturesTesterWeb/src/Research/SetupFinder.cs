@@ -1,7 +1,3 @@
-using FuturesTester.Data;
-using FuturesTester.Engine;
-using FuturesTester.Statistics;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>One condition of a rule: a sample feature tested against a cut(numeric) - or one specific level (a

@@ -252,6 +252,10 @@ public static class SetupRules
         return conds;
     }
 
+    /// <summary>Насколько цена <paramref name="price"/> (тики) далека от закрытия места — в ATR(M5), по модулю;
+    /// без ATR — NaN.</summary>
+    internal static double Devs(ScanPlace p, int side, int price) => Math.Abs(p.OffsetAtr(side, price));
+
     internal static double Quantile(double[] sorted, double q)
     {
         var pos = q * (sorted.Length - 1);

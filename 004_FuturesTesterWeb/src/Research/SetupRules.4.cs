@@ -35,6 +35,12 @@ public static class SetupRulesService
         return [..all.GroupBy(t=>Key(t.Note!.Setup)).Select(g=>Count(g.First().Note!.Setup!.Trim(),g,learnTo)).OrderByDescending(c=>c.Learning).ThenByDescending(c=>c.Usable).ThenBy(c=>c.Setup,StringComparer.Create(new("ru-RU"),true))];
     }
 
+    /// <summary>
+    /// День особый по календарю биржи: сессии нет, праздник или раннее закрытие.
+    /// </summary>
+    public static bool IsNews(SessionCalendar calendar, DateOnly date)
+        => calendar.Get(date) is not { IsEarlyClose: false } || !calendar.IsBusinessDay(date);
+
     private static SetupCount Count(string name,IEnumerable<LabHandTrade> trades,DateOnly learnTo)
     {
         List<LabHandTrade> list=[..trades];

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 
 namespace FuturesTester.Web.Research;
 

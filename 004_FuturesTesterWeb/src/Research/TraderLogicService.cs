@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 using FuturesTester.Data.Calendar;
 using FuturesTester.Data.Instruments;
 using FuturesTester.Engine.Contracts;
@@ -182,8 +180,8 @@ List<LogicGroupSpec> placed = groups.Where(g => g.Exit >= 0).ToList();
 if (past.Count == 0 || placed.Count == 0)
 {
 TraderLogicResult empty = TraderLogic.Search(root, Array.Empty<ScanPlace>(), Array.Empty<LogicExample>(), Array.Empty<LogicGroupSpec>(), grid, parts, options, null, news).Result;
-var none = empty with { Trades = mine.Count, Later = mine.Count - past.Count };
-none.Note = "Ваших сделок до " + parts.BackTo.ToString("dd.MM.yyyy") + ": " + past.Count + ". Учиться не на чем — торгуйте в «Реплее» на датах раньше этой.";
+var none = empty with { Trades = mine.Count, Later = mine.Count - past.Count,
+Note = "Ваших сделок до " + parts.BackTo.ToString("dd.MM.yyyy") + ": " + past.Count + ". Учиться не на чем — торгуйте в «Реплее» на датах раньше этой." };
 return none;
 }
 

@@ -75,7 +75,7 @@ public static class TrapResearch
                 for (var k = Math.Max(0, startEvents); k < observer.States.Count; k++)
                 {
                     var state = observer.States[k];
-                    if (state.Event != BoxEvent.Trap || state.Trap is null) { continue; }
+                    if (state.Event != BoxEvent.TrapConfirmed || state.Trap is null) { continue; }
                     if (observers.ContainsKey(tf))
                     {
                         // The row is built before lastTrap is updated below, so it sees the
@@ -138,7 +138,7 @@ public static class TrapResearch
             return double.IsNaN(raw) ? double.NaN : raw / 2d + accumulation;
         }
         var snapshot = levels.Snapshot(new LevelOptions(3, 3, 50, 30, null));
-        var known = snapshot.Levels.Where(l => l.BreakStatus == LevelBreakStatus.Intact && !l.ExcludeFromTrading).ToArray();
+        var known = snapshot.Levels.Where(l => l.BreakStatus == LevelBreakStatus.Unbroken && !l.ExcludeFromTrading).ToArray();
         var aboveKnown = known.Where(l => l.PriceTicks > price);
         var belowKnown = known.Where(l => l.PriceTicks < price);
         // Intact, tradable levels between the protected edge and the trap's extreme.
@@ -194,8 +194,8 @@ public static class TrapResearch
             Alternations = lastSide != "" && lastSide != sideName ? lastPosition + 1 : 0,
             HigherRun = HigherRun(),
             HigherLastTrap = HigherTrap(),
-            LevelAboveAtr = Round(Atr(aboveKnown.Select(l => l.PriceTicks).DefaultIfEmpty(double.NaN).Min())),
-            LevelBelowAtr = Round(Atr(belowKnown.Select(l => l.PriceTicks).DefaultIfEmpty(double.NaN).Max())),
+            LevelAboveAtr = Round(Atr(aboveKnown.Select(l => (double)l.PriceTicks).DefaultIfEmpty(double.NaN).Min())),
+            LevelBelowAtr = Round(Atr(belowKnown.Select(l => (double)l.PriceTicks).DefaultIfEmpty(double.NaN).Max())),
             LevelsSwept = swept,
             MedianDayAtr = Round(Atr(Line(medians[0]))),
             MedianWeekAtr = Round(Atr(Line(medians[1]))),

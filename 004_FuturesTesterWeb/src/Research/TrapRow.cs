@@ -1,6 +1,4 @@
 using System.Globalization;
-using FuturesTester.Data;
-using FuturesTester.Engine;
 
 namespace FuturesTester.Web.Research;
 

@@ -1,6 +1,5 @@
 using FuturesTester.Data.Calendar;
 using FuturesTester.Data.Instruments;
-using FuturesTester.Data.Storage;
 using FuturesTester.Engine.Contracts;
 using FuturesTester.Engine.Replay;
 using FuturesTester.Web.Lab;

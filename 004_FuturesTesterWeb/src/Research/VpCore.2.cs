@@ -99,7 +99,7 @@ public static class VpCore
                     : Enumerable.Range(periods[h].StartIndex, periods[h].EndIndex - periods[h].StartIndex + 1).Select(tape.DayIndexAt).Distinct().Count();
                 // A too-short period is cached as null, so it is neither rebuilt nor used for any
                 // later minute.
-                builds[h] = rows = days < need ? null : tape.Profiles.Build(kind, periods[h].StartIndex, periods[h].EndIndex, removeBackwardGap: true);
+                builds[h] = rows = days < need ? null : tape.Profiles.Build(kind, periods[h].StartIndex, periods[h].EndIndex, finished: true);
             }
             if (rows is null) continue;
             // The adjustment of the decision minute, not of the profile period, shifts the levels;

@@ -1,6 +1,5 @@
 namespace FuturesTester.Web.Research;
 
-using FuturesTester.Web.Lab;
 
 /// <summary>
 /// Держатель VP-1: день относится к одной из трёх групп и ему назначается вариант схемы из

@@ -1,9 +1,3 @@
-using FuturesTester.Data;
-using FuturesTester.Engine;
-using FuturesTester.Engine.Contracts;
-using FuturesTester.Levels;
-using FuturesTester.Statistics;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>

@@ -108,6 +108,7 @@ public static class VpRobots
          new DiscoverySecondary("protect", "None|P1|P2|P3|P4"),
          // Три наборных фильтра сессий (D-114) — готовые варианты.
          new DiscoverySecondary("sessions", "america|europe,america|asia,europe,america")],
+        RiskKey: null, SlippageKey: null, RiskLadder: [],
         Seen: [new DiscoverySeen(SeenFrom, SeenTo, "итоги volume profile за 2 года смотрели в D-113 – D-117")]);
 
     /// <summary>База перебора: один вариант с параметрами по умолчанию поверх настроек экрана.</summary>
@@ -137,7 +138,7 @@ public static class VpRobots
             (s, root, _) => onTape(root, s),
             s => Describe(FromScreen(s)),
             DiscoveryPlan(), false, false, true, true,
-            discoveryBase: screen => DiscoveryBase(screen));
+            Start: screen => DiscoveryBase(screen));
 
     /// <summary>Стратегия исследования: один вариант или микс по настройкам экрана.</summary>
     public static StrategyDefinition? Strategy(IReadOnlyDictionary<string, string>? screen,

@@ -1,9 +1,5 @@
 namespace FuturesTester.Web.Research;
 
-using System.Text.Json;
-using FuturesTester.Data;
-using FuturesTester.Engine;
-using FuturesTester.Levels;
 
 /// <summary>One row of the scenario matrix: a (price-logic × stop) combination evaluated on the signal set.</summary>
 public sealed record VpScenarioRow(string Key, string Scenario, string Stop, string Reduce, int Trades, double? WinShare, double? MeanR, double SumR, double NetDollars, double? RandomMeanR, IReadOnlyList<VpScenarioMonth> Months, double? BaseSumR = null);

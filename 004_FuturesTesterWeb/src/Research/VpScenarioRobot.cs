@@ -1,5 +1,4 @@
 using FuturesTester.Data.Calendar;
-using FuturesTester.Data.Storage;
 using FuturesTester.Engine.Execution;
 using FuturesTester.Engine.Replay;
 using FuturesTester.Web.Lab;
@@ -108,7 +107,7 @@ public sealed partial class VpScenarioRobot : IBarStrategy
 
             int t2 = Target(d, side, close, risk, i);
             execution.SubmitEntry(new EntryRequest(
-                side > 0 ? TradeSide.Long : TradeSide.Short, EntryKind.Market, _o.Contracts,
+                side > 0 ? TradeSide.Long : TradeSide.Short, EntryKind.Market, _o.Contracts, null,
                 StopPriceTicks: stop,
                 Targets: [new ProfitTarget(t2, _o.Contracts)]));
 
@@ -355,7 +354,7 @@ public sealed partial class VpScenarioRobot : IBarStrategy
         while (end >= start && tape.TimeAt(end) >= close) end--;
         if (end - start + 1 < RthMinMinutes) return null;  // no real RTH session in this period
 
-        var p = tape.Profiles.Build(ProfileKind.Day, start, end, intersectWindow: true);
+        var p = tape.Profiles.Build(ProfileKind.Day, start, end, finished: true);
         // checked turns an adjustment outside int range into an overflow exception instead of a
         // silent wrap.
         int adjustment = checked((int)tape.Adjustment(j));

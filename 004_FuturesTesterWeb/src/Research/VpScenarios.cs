@@ -112,7 +112,7 @@ public static class VpScenarios
         // ceiling below.
         TimeOnly? open = !sessions.HasFlag(VpSessions.Asia) ? sessions.HasFlag(VpSessions.Europe) ? new TimeOnly(2, 59) : new(9, 29) : null;
         LevelsService levels = new(calendar);
-        MarketFeatures robotMarket = new(tape);
+        MarketFeatures robotMarket = new(tape, null);
         Facts facts = new();
         ExecutionEngine[] engines = variants.Select(_ => new ExecutionEngine(instrument, 0.50m, 1, 1)).ToArray();
         VpScenarioRobot[] robots = [.. variants.Select(v => new VpScenarioRobot(v, tape, facts))];
@@ -148,7 +148,7 @@ public static class VpScenarios
                 if (b.OpenTimeMs > cutoff || open is { } t && (nyc < t || nyc >= new TimeOnly(17, 0))) continue;
                 int i = origin + j; minutes.Add(j);
                 LevelSnapshot s = levels.Snapshot(MarketFeatures.Levels);
-                facts.LevelsAt[i] = s.IsReadyForTrading ? [.. s.Levels.Where(l => l.BreakStatus == LevelBreakStatus.Active && !l.ExcludeFromTrading).Select(l => l.PriceTicks)] : [];
+                facts.LevelsAt[i] = s.IsReadyForTrading ? [.. s.Levels.Where(l => l.BreakStatus == LevelBreakStatus.Unbroken && !l.ExcludeFromTrading).Select(l => l.PriceTicks)] : [];
                 facts.AtrAt[i] = robotMarket.AtrM5Exact(i);
             }
             if (!extra || minutes.Count == 0) continue;
@@ -262,7 +262,7 @@ public static class VpScenarios
             ExecutionFill entry = fills[seen];
             // Fills that are not planned entries are skipped one at a time until an entry lines
             // up.
-            if (entry.Reason != FillReason.EntryExecuted || entry.Plan is null) { seen++; continue; }
+            if (entry.Reason != FillReason.Entry || entry.Plan is null) { seen++; continue; }
             ExecutionFill exit = fills[seen + 1];
             int sign = entry.Side == TradeSide.Long ? 1 : -1;
             if (sign * (entry.Plan.PlannedEntryPriceTicks - entry.Plan.InitialStopPriceTicks) <= 0)
@@ -278,7 +278,7 @@ public static class VpScenarios
             VpLevels? l = VpCore.Levels(tape, ProfileKind.Day, [origin])[0];
             // A market exit before the cutoff is labelled a time exit; at or after it, a market
             // exit.
-            string how = exit.Reason switch { FillReason.StopExecuted => "Stop", FillReason.TargetExecuted => "Target", _ => exit.BarOpenMs < cutoff ? "TimeExit" : "MarketExit" };
+            string how = exit.Reason switch { FillReason.Stop => "Stop", FillReason.Target => "Target", _ => exit.BarOpenMs < cutoff ? "TimeExit" : "MarketExit" };
             int session = VpCore.SessionOf((entry.EntrySubmittedAtMs ?? entry.BarOpenMs) + 60000);
             // A session index below zero falls back to the first session name.
             trades.Add(new(tape.DayAt(origin).Date, "", VpCore.SessionNames[Math.Max(0, session)], sign > 0 ? "Long" : "Short",

@@ -1,7 +1,5 @@
 using FuturesTester.Data.Instruments;
-using FuturesTester.Engine.Contracts;
 using FuturesTester.Engine.Sessions;
-using FuturesTester.Levels;
 using FuturesTester.Web.Lab;
 
 namespace FuturesTester.Web.Research;
@@ -82,7 +80,7 @@ public static class VpStage2
                 a.Count == 0 ? null : a.Average(t => t.R));
         }).ToList();
         return (new Vp80Root(root, trades.Count, Mean(trades.Select(t => t.R)), chance, exact,
-            medians.Count == 0 ? null : Math.Round(Median(medians), 3), exactTrades.Count,
+            medians.Count == 0 ? null : Math.Round(Median(medians)!.Value, 3), exactTrades.Count,
             Mean(exactTrades.Select(t => t.R)), trades), cells);
     }
 

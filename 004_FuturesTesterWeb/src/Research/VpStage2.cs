@@ -1,6 +1,3 @@
-using FuturesTester.Data;
-using FuturesTester.Statistics;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>Этап 2 VP: корень × правило 80% и корень × ширина зоны.</summary>

@@ -1,7 +1,3 @@
-using System.Text.Json;
-using FuturesTester.Engine;
-using FuturesTester.Levels;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>One switchable volume-profile arm: its key, title and level source. <c>Medians</c> is whether

@@ -1,12 +1,3 @@
-using System.Buffers;
-using System.Collections.Generic;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using FuturesTester.Engine;
-using FuturesTester.Engine.Runtime;
-using FuturesTester.Statistics;
-using FuturesTester.Web;
-
 namespace FuturesTester.Web.Research;
 
 /// <summary>

@@ -57,14 +57,14 @@ public sealed record DiscoveryPlan(string Strategy,
     }
 
     /// <summary>Дополняет план днями, уже открывавшимися в журнале прогонов или прошедшими бэктест</summary>
-    public DiscoveryPlan WithViewed(FuturesTester.Data.Chart.RunRegistry registry, string root, DateTime beforeUtc,
+    public DiscoveryPlan WithViewed(RunRegistry registry, string root, DateTime beforeUtc,
                                     string? exceptCode = null)
     {
         var seen = new List<DiscoverySeen>(Seen ?? []);
         seen.AddRange(registry.Viewed(Strategy, root, beforeUtc, exceptCode)
-            .Select(v => new DiscoverySeen(v.From, v.To, $"журнал прогонов{On(v.Roots, root)}: первое открытие {v.First.ToLocalTime():dd.MM.yyyy}")));
+            .Select(v => new DiscoverySeen(v.From, v.To, $"журнал прогонов{On(v.Strategy, root)}: первое открытие {v.At.ToLocalTime():dd.MM.yyyy}")));
         seen.AddRange(registry.Tried(Strategy, root, beforeUtc, exceptCode)
-            .Select(v => new DiscoverySeen(v.From, v.To, $"{TriedWhy}{On(v.Roots, root)}: первый {v.First.ToLocalTime():dd.MM.yyyy}", FinalOnly: true)));
+            .Select(v => new DiscoverySeen(v.From, v.To, $"{TriedWhy}{On(v.Strategy, root)}: первый {v.At.ToLocalTime():dd.MM.yyyy}", FinalOnly: true)));
         // A new plan is returned and this one is left as it was; the earlier Seen entries stay
         // first, followed by viewed runs, then tried runs.
         return this with { Seen = [.. seen] };

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FuturesTester.Statistics.WalkForward;
 
 namespace FuturesTester.Statistics.Discovery;
 
@@ -24,6 +23,7 @@ public static class DiscoveryReport
         DiscoveryVerdict.Overfit => "Не держится — подгонка",
         DiscoveryVerdict.NoEdge => "Преимущества нет",
         DiscoveryVerdict.Error => "Ошибка",
+        DiscoveryVerdict.RejectedNoTrades => "Мало сделок",
         _ => "Идёт исследование",
     };
 

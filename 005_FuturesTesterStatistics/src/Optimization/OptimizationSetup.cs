@@ -1,4 +1,3 @@
-using FuturesTester.Data.Diagnostics;
 using FuturesTester.Data.Instruments;
 using FuturesTester.Data.Storage;
 using FuturesTester.Engine.Contracts;

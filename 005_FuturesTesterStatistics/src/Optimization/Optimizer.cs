@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using FuturesTester.Statistics.Forward;
 using FuturesTester.Engine.Replay;
 
 namespace FuturesTester.Statistics.Optimization;
@@ -66,7 +65,7 @@ public static class Optimizer
                         var runSettings = configured with
                         {
                             Account = configured.Profile.TradeRulesOnly,
-                            DailyLossMode = DailyLossMode.Realized
+                            DailyLossMode = DailyLossMode.Research
                         };
                         // Ranking uses only [From, searchTo). When no forward split is given,
                         // searchTo is simply To.
@@ -85,9 +84,9 @@ public static class Optimizer
                             Enough: summary.Trades >= setup.MinTrades,
                             AboveThreshold: false,
                             Error: null,
-                            LayerNet: layer.Net,
-                            LayerPassed: layer.Passed,
-                            LayerBreached: layer.Breached);
+                            AccountNet: layer.Net,
+                            AccountPassed: layer.Passed,
+                            AccountBreached: layer.Breached);
 
                         if (periods is not null)
                         {
@@ -122,9 +121,9 @@ public static class Optimizer
                             Enough: false,
                             AboveThreshold: false,
                             Error: ex.Message,
-                            LayerNet: 0m,
-                            LayerPassed: 0,
-                            LayerBreached: 0);
+                            AccountNet: 0m,
+                            AccountPassed: 0,
+                            AccountBreached: 0);
                     }
                     // Every combination counts toward progress, failed ones included. Interlocked
                     // keeps the count exact across threads.
@@ -155,11 +154,10 @@ public static class Optimizer
                 StrategyTestRunner.RunParameters(definition, setup.Settings(row.Settings)),
                 setup.From,
                 searchTo,
-                Challenge: false,
                 Trades: row.Trades,
-                Net: row.NetDollars,
+                NetDollars: row.NetDollars,
                 ExpectancyR: expectancyR[i],
-                Code: setup.CodeVersion,
+                CodeVersion: setup.CodeVersion,
                 Forward: false));
         }
         if (periods is not null && periods.FinalFrom is not null)
@@ -173,11 +171,10 @@ public static class Optimizer
                     StrategyTestRunner.RunParameters(defs[winnerIndex]!, setup.Settings(rows[winnerIndex]!.Settings)),
                     periods.ForwardFrom,
                     periods.ForwardTo,
-                    Challenge: false,
                     Trades: 0,
-                    Net: 0,
+                    NetDollars: 0,
                     ExpectancyR: 0,
-                    Code: setup.CodeVersion,
+                    CodeVersion: setup.CodeVersion,
                     Forward: true));
         }
 

@@ -1,11 +1,5 @@
-using FuturesTester.Engine.BacktestTypes;
-using FuturesTester.Engine.Levels;
-using FuturesTester.Engine.Money;
-using FuturesTester.Engine.Optimization;
 using FuturesTester.Engine.Replay;
 using FuturesTester.Engine.Sessions;
-using FuturesTester.Engine.Strategies;
-using FuturesTester.Engine.Trading;
 
 namespace FuturesTester.Statistics.Optimization;
 
@@ -47,7 +41,7 @@ public static class WalkForward
             var best = new[] { setup.Ranges }.Concat(setup.MoreRanges ?? Array.Empty<IReadOnlyList<ParameterRange>>())
                 .SelectMany((ranges, g) => Optimizer.Run(
                         new OptimizationSetup(setup.Strategy, setup.Bars, setup.Base, ranges,
-                            setup.Build, setup.Settings, start, trainTo,
+                            setup.Build, setup.Settings, start, trainTo, Forward: "",
                             Registry: setup.Registry, CodeVersion: setup.CodeVersion,
                             MinTrades: opts.MinTrades, Parallelism: setup.Parallelism),
                         cancel).Rows.Where(
@@ -69,7 +63,7 @@ public static class WalkForward
                 var frozen = runSettings with
                 {
                     Account = runSettings.Profile.TradeRulesOnly,
-                    DailyLossMode = DailyLossMode.Off,
+                    DailyLossMode = DailyLossMode.Research,
                 };
                 var test = SegmentedRunner.Run(setup.Bars, testFrom, testTo,
                     setup.Build(best.Settings).Factory, frozen);

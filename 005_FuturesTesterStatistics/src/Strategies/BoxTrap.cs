@@ -39,7 +39,7 @@ public sealed class BoxTrapStrategy : IBarStrategy, IClosedBarObserver
         for (; _statesSeen < _boxes.States.Count; _statesSeen++)
         {
             BoxState state = _boxes.States[_statesSeen];
-            if (state is not null && state.Event == BoxEvent.Trapped && state.Trap is not null)
+            if (state is not null && state.Event == BoxEvent.TrapConfirmed && state.Trap is not null)
             {
                 _trap = state;
                 _trapMs = bar.OpenTimeMs;
@@ -174,7 +174,7 @@ public sealed class BoxTrapStrategy : IBarStrategy, IClosedBarObserver
     private int? NearestLevel(int entry, int d)
     {
         int[] levels = _levels.Snapshot(new LevelOptions(3, 3, 50, 30, null)).Levels
-            .Where(l => l.BreakStatus == LevelBreakStatus.None && !l.ExcludeFromTrading && (l.PriceTicks - entry) * d >= 1)
+            .Where(l => l.BreakStatus == LevelBreakStatus.Unbroken && !l.ExcludeFromTrading && (l.PriceTicks - entry) * d >= 1)
             .Select(l => l.PriceTicks)
             .ToArray();
         // The nearest unbroken level beyond entry: lowest above for a long, highest below for a

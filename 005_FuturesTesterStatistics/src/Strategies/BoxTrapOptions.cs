@@ -62,7 +62,7 @@ public sealed partial record BoxTrapOptions(
     public TrapSizing Sizing { get; init; } = Sizing;
     /// <summary>Риск на сделку в долларах при <see cref="TrapSizing.Risk"/>.</summary>
     public decimal RiskDollars { get; init; } = RiskDollars;
-    /// <summary>Число контрактов при <see cref="TrapSizing.Fixed"/>.</summary>
+    /// <summary>Число контрактов при <see cref="TrapSizing.Contracts"/>.</summary>
     public int Contracts { get; init; } = Contracts;
     public bool Asia { get; init; } = Asia;
     public bool Europe { get; init; } = Europe;

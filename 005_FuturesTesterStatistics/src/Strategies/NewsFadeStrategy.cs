@@ -218,13 +218,13 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
 
         var contracts = _o.Contracts;
 
-        if (_o.Sizing == NewsSizing.Risk)
+        if (_o.Sizing == TrapSizing.Risk)
         {
             // Contracts = risk budget / per-contract cost of being stopped out.
             var distance = _o.Stop == NewsStop.Level ? Math.Abs(entry - stop) : Math.Max(1, (int)Math.Round(atr));
             var perContract = CostModel.PerContract(
                 execution, side > 0 ? TradeSide.Long : TradeSide.Short, entry,
-                checked(entry - side * distance), EntryKind.MarketNow, now.OpenTimeMs + M);
+                checked(entry - side * distance), EntryKind.Market, now.OpenTimeMs + M);
 
             // The result is rounded down, so risk per trade never exceeds RiskDollars at the
             // modelled cost.
@@ -237,12 +237,11 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
 
         var submitted = execution.SubmitEntry(new EntryRequest(
             side > 0 ? TradeSide.Long : TradeSide.Short,
-            EntryKind.MarketNow,
+            EntryKind.Market,
             contracts,
-            StopLoss: null,
-            StopLossTick: stop,
-            Targets: target is { } t2 ? [new ProfitTarget(t2, contracts)] : [],
-            MayReverse: false));
+            null,
+            stop,
+            target is { } t2 ? [new ProfitTarget(t2, contracts)] : []));
 
         // A refused entry starts no clock and writes no log row.
         if (!submitted) return;
