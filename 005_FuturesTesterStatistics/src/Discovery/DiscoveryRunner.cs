@@ -271,7 +271,10 @@ public static class DiscoveryRunner
             .ThenBy(r => r.Index)
             .FirstOrDefault();
 
-        /// <summary>Bonferroni over every combination tried so far, at the criteria's alpha.</summary>
+        /// <summary>
+        /// Bonferroni over every combination tried so far. ChanceThreshold divides 5% by the count,
+        /// so the count is scaled by 5% / Alpha to put the bar at the criteria's alpha.
+        /// </summary>
         private double Threshold() =>
             Optimizer.ChanceThreshold((int)Math.Ceiling(Math.Max(1, _st.Combinations) * 0.05 / _k.Alpha));
 
