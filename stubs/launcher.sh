@@ -7,11 +7,13 @@
 # installer named in updates/pending.json) is only reported: this stand-in installs nothing.
 #
 # Usage: stubs/launcher.sh [FuturesTester.Web.dll]
-#   default dll: 004_FuturesTesterWeb/bin/Debug/net10.0/FuturesTester.Web.dll (after `dotnet build FuturesTester.sln`)
+#   default dll (after `dotnet build FuturesTester.sln`): the copy in FuturesTester.Cli's output folder, where the
+#   Cli the site starts for coin runs stands beside it; without it, 004_FuturesTesterWeb's own output
 #   data: FUTURES_TESTER_DATA, default <repo>/data; address: FUTURES_TESTER_URL, default http://127.0.0.1:5074
 set -u
 repo=$(cd "$(dirname "$0")/.." && pwd)
-dll=${1:-$repo/004_FuturesTesterWeb/bin/Debug/net10.0/FuturesTester.Web.dll}
+dll=${1:-$repo/002_FuturesTesterCli/bin/Debug/net10.0/FuturesTester.Web.dll}
+[ -f "$dll" ] || dll=$repo/004_FuturesTesterWeb/bin/Debug/net10.0/FuturesTester.Web.dll
 export FUTURES_TESTER_SUPERVISED=1
 export FUTURES_TESTER_DATA=${FUTURES_TESTER_DATA:-$repo/data}
 export FUTURES_TESTER_PARENT_PID=$$

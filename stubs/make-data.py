@@ -1,14 +1,16 @@
 #!/usr/bin/env python3
 """Makes a data folder for the stand-ins behind outside.py (it stands in for no server itself).
 
-  python3 stubs/make-data.py --out DIR [--coins BTCUSDT,ETHUSDT] [--days 3] [--last YYYY-MM-DD] [--seed 1]
+  python3 stubs/make-data.py --out DIR [--coins BTCUSDT,ETHUSDT] [--days 3] [--last YYYY-MM-DD] [--listed 48] [--seed 1]
 
 DIR/binance/      a small market: for each coin, trades made minute by minute (a random walk on the
                   coin's price step), and from them the archive's daily files of --days days ending on
                   --last (default: yesterday UTC): klines 1m, markPriceKlines 1m, aggTrades, trades;
                   funding every 8 h (monthly archive files for months that have ended, the rest in
                   live/); live/ klines and mark minutes of the days after --last up to the last closed
-                  minute; exchange/<SYMBOL>.json (exchangeInfo entry, fundingInfo, margin brackets).
+                  minute; exchange/<SYMBOL>.json (exchangeInfo entry, fundingInfo, margin brackets),
+                  also for --listed more symbols (X01USDT...) that the exchange describes but that
+                  have no data (the program keeps a brackets table only when it lists 50 coins).
 DIR/tradingview/  US (and a few EU) calendar events from the month of the first day to 14 days past today.
 DIR/google/       clients.json (client "stand-in-client", secret "stand-in-secret"), account.json.
 DIR/google-client.json  the matching client file for the web program (copy it beside its binaries).
@@ -109,7 +111,7 @@ def exchange_entry(symbol, first, pd, qd):
                 {"filterType": "MARKET_LOT_SIZE", "stepSize": step, "maxQty": "120", "minQty": step},
                 {"filterType": "MAX_NUM_ORDERS", "limit": 200},
                 {"filterType": "MAX_NUM_ALGO_ORDERS", "limit": 10},
-                {"filterType": "MIN_NOTIONAL", "notional": "100"},
+                {"filterType": "MIN_NOTIONAL", "notional": "5"},
                 {"filterType": "PERCENT_PRICE", "multiplierUp": "1.0500", "multiplierDown": "0.9500",
                  "multiplierDecimal": "4"}],
             "orderTypes": ["LIMIT", "MARKET", "STOP", "STOP_MARKET", "TAKE_PROFIT", "TAKE_PROFIT_MARKET"],
@@ -125,7 +127,16 @@ def exchange_entry(symbol, first, pd, qd):
             "riskBrackets": brackets}
 
 
-def binance(out, coins, first, last, rnd):
+def write_entry(out, symbol, entry):
+    folder = os.path.join(out, "binance", "exchange")
+    os.makedirs(folder, exist_ok=True)
+    with open(os.path.join(folder, symbol + ".json"), "w") as f:
+        json.dump(entry, f, indent=1)
+
+
+def binance(out, coins, first, last, listed, rnd):
+    for i in range(1, listed + 1):
+        write_entry(out, f"X{i:02d}USDT", exchange_entry(f"X{i:02d}USDT", first, 3, 1))
     now = int(time.time() * 1000) // MINUTE * MINUTE
     archive = os.path.join(out, "binance", "archive", "data", "futures", "um")
     this_month = ms(datetime.now(timezone.utc).date().replace(day=1))
@@ -162,10 +173,7 @@ def binance(out, coins, first, last, rnd):
             write_zip(f"{archive}/monthly/fundingRate/{symbol}/{name}.zip", name + ".csv", FUNDING,
                       [f for f in funding if start <= f[0] < stop])
         write_csv(os.path.join(live, "fundingRate.csv"), FUNDING, [f for f in funding if f[0] >= this_month])
-        folder = os.path.join(out, "binance", "exchange")
-        os.makedirs(folder, exist_ok=True)
-        with open(os.path.join(folder, symbol + ".json"), "w") as f:
-            json.dump(exchange_entry(symbol, first, pd, qd), f, indent=1)
+        write_entry(out, symbol, exchange_entry(symbol, first, pd, qd))
 
 
 def calendar(out, first, rnd):
@@ -246,12 +254,13 @@ def main():
     p.add_argument("--coins", default="BTCUSDT,ETHUSDT")
     p.add_argument("--days", type=int, default=3)
     p.add_argument("--last", help="last archived day, YYYY-MM-DD (default: yesterday UTC)")
+    p.add_argument("--listed", type=int, default=48, help="symbols described by the exchange without data")
     p.add_argument("--seed", type=int, default=1)
     a = p.parse_args()
     last = date.fromisoformat(a.last) if a.last else datetime.now(timezone.utc).date() - timedelta(days=1)
     first = last - timedelta(days=a.days - 1)
     rnd = random.Random(a.seed)
-    binance(a.out, [c.strip() for c in a.coins.split(",") if c.strip()], first, last, rnd)
+    binance(a.out, [c.strip() for c in a.coins.split(",") if c.strip()], first, last, a.listed, rnd)
     calendar(a.out, first, rnd)
     google_and_updates(a.out)
     print(f"data for {a.coins} {first}..{last} (live minutes to now) in {os.path.abspath(a.out)}")

@@ -34,6 +34,7 @@ from urllib.parse import urlsplit
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 sys.path.insert(0, HERE)
+sys.dont_write_bytecode = True  # no __pycache__ in the repository
 
 from stubhttp import Request, Response  # noqa: E402
 import binance  # noqa: E402

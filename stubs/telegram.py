@@ -13,7 +13,7 @@ import threading
 import time
 from urllib.parse import parse_qs
 
-from stubhttp import Response, json_response
+from stubhttp import json_response
 
 TOKEN = re.compile(r"^/bot(\d+):([A-Za-z0-9_-]+)/(\w+)$")
 
