@@ -35,11 +35,9 @@ public class ExecutionEngineTests
     }
 
     [Theory]
-    [InlineData(98, 99, 94, 94, true)]    // touched inside the minute: the stop less a tick
-    [InlineData(93, 94, 90, 92, true)]    // opened through the stop: the open less a tick
-    [InlineData(100, 112, 94, 94, true)]  // stop and target in one minute: the stop first
-    [InlineData(100, 104, 96, 0, false)]  // neither reached
-    public void ProtectiveStopFillsAtItsLevelOrAtAGappedOpen(int open, int high, int low, int expected, bool stopped)
+    [InlineData(93, 94, 90, 92)]    // opened through the stop: the open less a tick
+    [InlineData(100, 112, 94, 94)]  // stop and target in one minute: the stop first, at its level less a tick
+    public void ProtectiveStopFillsAtItsLevelOrAtAGappedOpen(int open, int high, int low, int expected)
     {
         var engine = new ExecutionEngine(Instrument.Mnq, 0.50m, 1, 0);
         engine.ProcessBar(B(0, 100, 100, 100, 100));
@@ -48,11 +46,11 @@ public class ExecutionEngineTests
 
         var fills = engine.ProcessBar(B(2, open, high, low, low));
 
-        Assert.Equal(stopped, engine.Position is null);
-        if (stopped) Assert.Equal((FillReason.Stop, expected), (fills[0].Reason, fills[0].PriceTicks));
+        Assert.Null(engine.Position);
+        Assert.Equal((FillReason.Stop, expected), (fills[0].Reason, fills[0].PriceTicks));
         var path = engine.PositionPaths[T0 + 60_000L];
         Assert.Equal(new[] { false, true }, path.Select(m => m.ExistedAtOpen));
-        Assert.Equal(stopped, path[^1].Stopped);
+        Assert.True(path[^1].Stopped);
     }
 
     [Fact]

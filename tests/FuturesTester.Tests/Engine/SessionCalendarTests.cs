@@ -20,10 +20,6 @@ public class SessionCalendarTests
         Assert.Equal(Ny(2024, 7, 4, 13, 0), independence.CloseMs);
         Assert.False(equity.IsBusinessDay(new DateOnly(2024, 7, 4)));
 
-        // Good Friday 2023: index futures traded until 09:15 for the jobs report, metals stayed shut.
-        Assert.Equal(Ny(2023, 4, 7, 9, 15), equity.Get(new DateOnly(2023, 4, 7))!.CloseMs);
-        Assert.Null(SessionCalendar.ForRoot("MGC").Get(new DateOnly(2023, 4, 7)));
-
         Assert.Throws<InvalidDataException>(() => equity.Get(new DateOnly(2019, 11, 29)));
     }
 

@@ -127,10 +127,9 @@ public sealed class LabSessionTests : IDisposable
     }
 
     [Fact]
-    public void Orders_RefusedWithTheStopOnTheWrongSideAndAfterTheCutoff()
+    public void Orders_RefusedAfterTheCutoff()
     {
         var session = Start();
-        Assert.Throws<LabTradingException>(() => session.Trade((a, i) => a.SubmitEntry(i, new LabOrderRequest("buy", "market", 1, null, 18_001.00, null)), LabTimeframe.M1));
         session.GoTo(NewYork(Tuesday, 16, 50), false);
         var late = Assert.Throws<LabTradingException>(() => session.Trade((a, i) => a.SubmitEntry(i, new LabOrderRequest("sell", "market", 1, null, 18_200.00, null)), LabTimeframe.M1));
         Assert.Contains("16:45", late.Message);

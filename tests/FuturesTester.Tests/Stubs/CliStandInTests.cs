@@ -35,6 +35,21 @@ public class CliStandInTests
     }
 
     [Fact]
+    public void CryptoSymbols_RegistersEveryListedCoin()
+    {
+        using var stub = new StandIn("--coins BTCUSDT,ETHUSDT --days 1");
+
+        var (code, output) = stub.Cli("crypto-symbols", "--data", stub.Store, "--reports", stub.Dir);
+
+        Assert.True(code == 0, output);
+        var listed = Directory.GetFiles(Path.Combine(stub.Data, "binance", "exchange"), "*.json")
+            .Select(Path.GetFileNameWithoutExtension).Order().ToList();
+        var registry = CoinRegistry.Load(CoinRegistry.PathIn(new CryptoStore(stub.Store)));
+        Assert.Equal(listed, registry.Coins.Select(c => c.Symbol).Order().ToList());
+        Assert.All(registry.Coins, c => Assert.Equal(CoinState.Trading, c.State));
+    }
+
+    [Fact]
     public void CryptoRun_LoadsWhatWasQueued()
     {
         using var stub = new StandIn("--coins BTCUSDT --days 2");

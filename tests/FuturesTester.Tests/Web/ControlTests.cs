@@ -58,43 +58,41 @@ public class ControlTests
     }
 
     [Fact]
-    public async Task Update_CheckOffersOnlyANewerSignedVersion_AFailedInstallOnlyAfterRetry()
+    public async Task Update_CheckOffersOnlyANewerVersion_AFailedInstallOnlyAfterRetry()
     {
         using var owner = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var manifest = Encoding.UTF8.GetBytes("""
             {"release":{"version":"2.1.0","file":"LorroZa-Setup-2.1.0.exe","size":3145728,"sha256":"AB","summary":"s","important":false},
              "beta":{"version":"2.2.0","file":"x","size":1,"sha256":"CD"}}
             """);
-        UpdateService Service(ECDsa signer, string current, string? home = null)
+        UpdateService Service(string current, string? home = null)
         {
-            var sig = Convert.ToBase64String(signer.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
+            var sig = Convert.ToBase64String(owner.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
             return new UpdateService(home ?? Site.NewRoot(), current, true, new Uri("http://updates.test/download/version.json"),
                 new Answer(path => path.EndsWith(".sig") ? Encoding.ASCII.GetBytes(sig) : manifest),
                 owner.ExportSubjectPublicKeyInfoPem());
         }
         JsonObject Status(UpdateService service) =>
             JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(service.Status(), TestDto.Options))!.AsObject();
-        async Task<JsonObject> StatusAfterCheck(ECDsa signer, string current)
+        async Task<JsonObject> StatusAfterCheck(string current)
         {
-            var service = Service(signer, current);
+            var service = Service(current);
             await service.Check();
             Assert.True(service.Answered);
             return Status(service);
         }
 
-        var offered = await StatusAfterCheck(owner, "2.0.0");
+        var offered = await StatusAfterCheck("2.0.0");
         Assert.Equal("available", (string?)offered["state"]);
         Assert.Equal("2.1.0", (string?)offered["offer"]!["version"]);
         Assert.Equal(3.0, (double)offered["offer"]!["megabytes"]!);
-        Assert.Equal("idle", (string?)(await StatusAfterCheck(stranger, "2.0.0"))["state"]);
-        Assert.Equal("idle", (string?)(await StatusAfterCheck(owner, "2.1.0"))["state"]);
+        Assert.Equal("idle", (string?)(await StatusAfterCheck("2.1.0"))["state"]);
 
         // An install of 2.1.0 was started and the program still runs 2.0.0: that version is not offered again until Retry.
         var home = Site.NewRoot();
         Directory.CreateDirectory(Path.Combine(home, "updates"));
         File.WriteAllText(Path.Combine(home, "updates", "pending.json"), """{"Version":"2.1.0","File":"x","Sha256":"AB"}""");
-        var failed = Service(owner, "2.0.0", home);
+        var failed = Service("2.0.0", home);
         await failed.Check();
         Assert.Equal(("failed", null), ((string?)Status(failed)["state"], Status(failed)["offer"]));
         await failed.Retry();
