@@ -309,7 +309,7 @@ public sealed class UpdateService
     /// Снова предложить версию, которая не скачалась или не установилась: запись о неудаче
     /// стирается, и сайт спрашивается заново.
     /// </summary>
-    public async Task Retry(CancellationToken cancel = default)
+    public async Task Retry()
     {
         lock (_gate)
         {
@@ -320,7 +320,7 @@ public sealed class UpdateService
                 _state = _offer != null ? "available" : "idle";
             }
         }
-        await Check(cancel);
+        await Check();
     }
 
     /// <summary>Подпись сайта его ключом; без неё манифест мог быть подменён по дороге.</summary>

@@ -80,9 +80,9 @@ public static class ColumnFile
 
     /// <summary>
     /// Writes the columns, all of one length, with the header <see cref="Read"/> checks, Brotli-compressed at
-    /// <paramref name="quality"/>, in one atomic replace of the file.
+    /// <see cref="DefaultQuality"/>, in one atomic replace of the file.
     /// </summary>
-    public static void Write(string path, string magic, int formatVersion, long[][] columns, int quality = DefaultQuality)
+    public static void Write(string path, string magic, int formatVersion, long[][] columns)
     {
         long rows = columns.Length > 0 ? columns[0].Length : 0;
         // One row count stands in the header for every column.
@@ -111,7 +111,7 @@ public static class ColumnFile
 
         var raw = buf.ToArray();
         using var packed = new MemoryStream();
-        using (var br = new BrotliStream(packed, new BrotliCompressionOptions { Quality = quality }, leaveOpen: true))
+        using (var br = new BrotliStream(packed, new BrotliCompressionOptions { Quality = DefaultQuality }, leaveOpen: true))
             br.Write(raw);
         Storage.AtomicFile.Write(path, packed.GetBuffer().AsSpan(0, (int)packed.Length));
     }
