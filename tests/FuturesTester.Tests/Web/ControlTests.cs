@@ -37,11 +37,11 @@ public class ControlTests
         var config = Directory.CreateDirectory(Path.Combine(root, ".config", "zentrader")).FullName;
         using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
             File.WriteAllText(Path.Combine(config, "license-signing.pem"), key.ExportPkcs8PrivateKeyPem());
+        // The upload goes to the yc stand-in, which keeps what it is sent in YC_STUB_DIR.
         var bin = Directory.CreateDirectory(Path.Combine(root, "yandex-cloud", "bin")).FullName;
-        var uploads = Path.Combine(root, "uploads.txt");
-        File.WriteAllText(Path.Combine(bin, "yc"), $"#!/bin/sh\necho \"$*\" >> '{uploads}'\n");
-        File.SetUnixFileMode(Path.Combine(bin, "yc"), (UnixFileMode)0b111_101_101);
-        using var site = Site.Start(root);
+        File.CreateSymbolicLink(Path.Combine(bin, "yc"), Path.Combine(Stubs.StandIn.Repo, "stubs", "bin", "yc"));
+        var uploads = Path.Combine(root, "yc");
+        using var site = Site.Start(root, new Dictionary<string, string> { ["YC_STUB_DIR"] = uploads });
 
         var set = await site.Http.PostAsJsonAsync("/api/admin/licenses",
             new { action = "set", email = "Trader@Example.com", name = "T", cme = true, until = "2027-03-01" });
@@ -51,7 +51,9 @@ public class ControlTests
         Assert.Equal((long)entry["seq"]!, (long?)entry["published"]);
         var list = await site.Http.GetFromJsonAsync<JsonArray>("/api/admin/licenses");
         Assert.Equal("2027-03-01", (string?)Assert.Single(list!)!["until"]);
-        Assert.Contains($"licenses/{LicenseService.IdOf("trader@example.com")}.json.sig", File.ReadAllText(uploads));
+        var published = Path.Combine(uploads, "storage", "lorroza.pro", "licenses", LicenseService.IdOf("trader@example.com") + ".json");
+        Assert.Contains("2027-03-01", File.ReadAllText(published));
+        Assert.True(File.Exists(published + ".sig"));
 
         var blank = await site.Http.PostAsJsonAsync("/api/admin/licenses", new { action = "set", email = " ", until = "2027-03-01" });
         Assert.Equal((HttpStatusCode)422, blank.StatusCode);
