@@ -265,19 +265,8 @@ public static class SetupRules
         return sorted[lo] + (sorted[(int)Math.Ceiling(pos)] - sorted[lo]) * (pos - lo);
     }
 
-    internal static ulong[] Mask(SetupRuleCondition c, int[] rows, (double[] X, string[] C)[] feats)
-    {
-        var mask = new ulong[(rows.Length + 63) / 64];
-        var k = c.Value is not null ? Array.IndexOf(Categories, c.Feature) : Array.IndexOf(Numbers, c.Feature);
-        for (var i = 0; i < rows.Length; i++)
-        {
-            var f = feats[rows[i]];
-            var ok = c.Value is not null ? f.C[k] == c.Value
-                : c.Op == ">=" ? f.X[k] >= c.Threshold : f.X[k] <= c.Threshold;
-            if (ok) mask[i >> 6] |= 1UL << i;
-        }
-        return mask;
-    }
+    internal static ulong[] Mask(SetupRuleCondition c, int[] rows, (double[] X, string[] C)[] feats) =>
+        FeatureNames.Default.Mask(c, rows, feats);
     internal static void And(ulong[] into, ulong[] other)
     {
         for (var k = 0; k < into.Length; k++) into[k] &= other[k];

@@ -18,7 +18,7 @@ public sealed record FomcDay(DateOnly Date, bool Fomc, long AnnouncedMs, int Bef
     /// </summary>
     public int? Price(int minutesAfter)
     {
-        int i = FomcStudy.Last(After, AnnouncedMs + (minutesAfter - 1) * FomcStudy.Minute);
+        int i = NewsSurpriseStudy.Last(After, AnnouncedMs + (minutesAfter - 1) * FomcStudy.Minute);
         return i >= 0 ? After[i].Close : null;
     }
 }
@@ -49,7 +49,7 @@ public static class FomcStudy
     /// </summary>
     public static FomcDay? Day(DateOnly date, IReadOnlyList<Bar> bars, long announcedMs, bool fomc)
     {
-        int before = Last(bars, announcedMs - Minute);
+        int before = NewsSurpriseStudy.Last(bars, announcedMs - Minute);
         if (before < 0 || bars[before].OpenTimeMs < announcedMs - 5 * Minute) return null;
         double atr = NewsSurpriseStudy.Atr5(bars, announcedMs);
         if (atr <= 0) return null;
@@ -123,18 +123,5 @@ public static class FomcStudy
         foreach (Bar bar in day.After.Where(b => b.OpenTimeMs >= fromMs && b.OpenTimeMs < end))
             worst = Math.Min(worst, dir > 0 ? bar.Low - entry : entry - bar.High);
         return new FomcTrade(dir * (exit - entry) - slipOut, worst);
-    }
-
-    /// <summary>The index of the last bar opening at or before the time, or -1; bars sorted by open time.</summary>
-    internal static int Last(IReadOnlyList<Bar> bars, long atOrBeforeMs)
-    {
-        int lo = 0, hi = bars.Count;
-        while (lo < hi)
-        {
-            int mid = (lo + hi) / 2;
-            if (bars[mid].OpenTimeMs <= atOrBeforeMs) lo = mid + 1;
-            else hi = mid;
-        }
-        return lo - 1;
     }
 }

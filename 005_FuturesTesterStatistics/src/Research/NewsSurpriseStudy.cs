@@ -148,7 +148,7 @@ public static class NewsSurpriseStudy
     /// Binary search that requires minutes to be sorted by OpenTimeMs. It returns the index of the
     /// last bar opening at or before the time, or -1 if there is none.
     /// </summary>
-    private static int Last(IReadOnlyList<Bar> minutes, long atOrBeforeMs)
+    internal static int Last(IReadOnlyList<Bar> minutes, long atOrBeforeMs)
     {
         int lo = 0, hi = minutes.Count;
         while (lo < hi)
