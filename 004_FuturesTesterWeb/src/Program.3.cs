@@ -103,7 +103,7 @@ app.MapPost("/api/replay/{id:guid}/previous", (Guid id) => sessions.TryGetValue(
 
 // The lab folder sits beside the directory that holds the run registry's default file.
 var labRoot = Path.Combine(Path.GetDirectoryName(RunRegistry.DefaultPath(data))!, "lab");
-var lab = new LabCatalog(data, labRoot);
+var lab = new LabCatalog(data, labRoot) { Strategies = StrategyCatalog.All };
 var voice = new LabVoiceNotes(Path.Combine(labRoot, "vnotes"));
 var vpMixes = new VpMixStore(Path.Combine(labRoot, "vp-mixes.json"));
 app.MapGet("/api/vp/mixes", () => Results.Ok(vpMixes.All()));

@@ -147,6 +147,21 @@ public class GroupTests(GroupSite fixture) : IClassFixture<GroupSite>
     }
 
     [Fact]
+    public async Task LabRobot_DiagnosticLongSetBeforeTheOpen_TradesAsTheStrategyTestDoes()
+    {
+        var report = await Json(Http.PostAsJsonAsync("/api/test/run", new { strategy = "DiagnosticLong", from = "2024-01-09", to = "2024-01-09" }));
+        var tested = Assert.Single(report["parts"]![0]!["trades"]!.AsArray())!;
+        var id = (string)(await Json(Http.PostAsJsonAsync("/api/lab/start", new { date = "2024-01-09", root = "MNQ" })))["sessionId"]!;
+        await Json(Http.PostAsJsonAsync($"/api/lab/{id}/robot?tf=M1", new { strategy = "DiagnosticLong" }));
+        await Json(Http.PostAsJsonAsync($"/api/lab/{id}/move", new { minutes = 120 }));
+        var account = await Json(Http.GetAsync($"/api/lab/{id}/account?tf=M1"));
+        var trade = Assert.Single(account["trades"]!.AsArray())!;
+        Assert.False((bool)trade["hand"]!);
+        Assert.Equal((long)tested["entry"]!, (long)trade["entryMs"]!);
+        Assert.Equal((int)tested["entryPriceTicks"]! * 0.25, (double)trade["entryPrice"]!);
+    }
+
+    [Fact]
     public async Task LabProfileQuestionsAndVoiceNotes_ProfileKept_SilentRecordingIs422()
     {
         var questions = await Http.GetFromJsonAsync<JsonObject>("/api/lab/questions");
