@@ -191,12 +191,15 @@ public sealed class LicenseService
     }
 
     /// <summary>The site's own key. Without this a licence file could be forged or replaced in transit.</summary>
-    private bool Verify(byte[] body, string signature)
+    private bool Verify(byte[] body, string signature) => Verify(_publicKey, body, signature);
+
+    /// <summary>A body signed with the key's pair (ECDSA, SHA-256, base64 DER); the update manifest is checked the same way.</summary>
+    internal static bool Verify(string publicKey, byte[] body, string signature)
     {
         try
         {
             using var ecdsa = ECDsa.Create();
-            ecdsa.ImportFromPem(_publicKey);
+            ecdsa.ImportFromPem(publicKey);
             return ecdsa.VerifyData(body, Convert.FromBase64String(signature.Trim()),
                 HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         }

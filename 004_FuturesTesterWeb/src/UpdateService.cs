@@ -271,7 +271,7 @@ public sealed class UpdateService
                 var sig = await _http.GetStringAsync(
                     Fresh(new Uri(_manifestUrl, Path.GetFileName(_manifestUrl.AbsolutePath) + ".sig")), limit.Token);
                 (Answered, AskSoon) = (true, false);
-                if (!Verify(body, sig))
+                if (!LicenseService.Verify(_publicKey, body, sig))
                 {
                     Console.WriteLine("Обновление: подпись манифеста не сходится — предложение не принято.");
                     return;
@@ -321,22 +321,6 @@ public sealed class UpdateService
             }
         }
         await Check();
-    }
-
-    /// <summary>Подпись сайта его ключом; без неё манифест мог быть подменён по дороге.</summary>
-    private bool Verify(byte[] body, string signature)
-    {
-        try
-        {
-            using var ecdsa = ECDsa.Create();
-            ecdsa.ImportFromPem(_publicKey);
-            return ecdsa.VerifyData(body, Convert.FromBase64String(signature.Trim()),
-                HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
-        }
-        catch (Exception e) when (e is FormatException or CryptographicException or ArgumentException)
-        {
-            return false;
-        }
     }
 
     /// <summary>
