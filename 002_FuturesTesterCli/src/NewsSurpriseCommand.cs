@@ -246,7 +246,7 @@ internal static class NewsSurpriseCommand
         foreach (var g in rows.GroupBy(r => r.Event.Group).OrderByDescending(g => g.Count()))
             foreach (var part in new[] { Back, Forward })
             {
-                var events = g.Where(r => r.Part == part).Select(r => r.Event).ToArray();
+                var events = g.Where(r => r.Part == part && r.Event.Reaction is not null && r.Event.Surprise != 0).Select(r => r.Event).ToArray();
                 var sign = good.GetValueOrDefault(g.Key);
                 if (events.Length == 0) continue;
                 // When a group's back sign is 0, the raw surprise direction (sign 1) is used
