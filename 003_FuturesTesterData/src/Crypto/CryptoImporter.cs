@@ -27,6 +27,7 @@ public sealed class CryptoImporter
     private long? _used;
     private bool _exchangeDown;
     private long? _othersBytes;
+    private string? _othersFor;
 
     public const int MaxMarkHolesAsked = 100;
 
@@ -1591,8 +1592,9 @@ public sealed class CryptoImporter
         // ABCD.
         var own = Path.GetFullPath(_store.SymbolDir(symbol)).TrimEnd(Path.DirectorySeparatorChar)
                   + Path.DirectorySeparatorChar;
-        // Files of the other symbols are summed only once per importer and cached; only this
+        // Files of the other symbols are summed once per symbol in turn and cached; only this
         // symbol's directory is walked again on each call.
+        if (_othersFor != symbol) { _othersBytes = null; _othersFor = symbol; }
         var others = _othersBytes ??= Sum(new DirectoryInfo(_store.Root).EnumerateFiles("*", SearchOption.AllDirectories)
             .Where(f => !f.FullName.StartsWith(own, StringComparison.Ordinal)));
         return others + (Directory.Exists(own)
