@@ -113,9 +113,9 @@ public sealed partial class CryptoRunner
             var stored = StoredSymbols(result.Problems);
             // Монеты с докачанными сделками — первыми, остальные — после.
             var ordered = stored.Where(x => { try { return SymbolManifest.Load(_store.ManifestPath(x), x).TradesKeptUp; }
-              catch (Exception ex) when (ex is System.Text.Json.JsonException or IOException) { return false; } })
+              catch (Exception ex) when (ex is System.Text.Json.JsonException or IOException or InvalidDataException) { return false; } })
                 .Concat(stored.Where(x => { try { return !SymbolManifest.Load(_store.ManifestPath(x), x).TradesKeptUp; }
-                    catch (Exception ex) when (ex is System.Text.Json.JsonException or IOException) { return true; } }))
+                    catch (Exception ex) when (ex is System.Text.Json.JsonException or IOException or InvalidDataException) { return true; } }))
                 .ToList();
             foreach (var symbol in ordered)
             {
