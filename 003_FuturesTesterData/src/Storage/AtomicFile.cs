@@ -23,9 +23,9 @@ public static class AtomicFile
         // empty string for it.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
 
-        // Exclusive, so two writers of the same file cannot interleave into the
-        // temp name; the rename below is what readers see.
-        string tmp = path + ".tmp";
+        // Each write has its own exclusive temp name, so two writers of the same file cannot
+        // interleave into it; the rename below is what readers see.
+        string tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         FileStream stream;
         // A failed open is retried with the same budget and pauses as the rename.
         Retry(() => new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None), out stream);
