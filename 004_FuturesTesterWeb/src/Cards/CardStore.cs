@@ -45,7 +45,7 @@ public sealed class CardStore
                     result.Add(new CardSummary(c.Id, c.Title, c.Status, c.UpdatedUtc, c.Rules.Count,
                         c.Rules.Count(r => r.Status == "согласовано"), c.Marks.Count, c.Images.Count, c.Strategy));
                 }
-                catch (Exception e) when (e is JsonException or InvalidDataException or IOException)
+                catch (Exception e) when (e is JsonException or InvalidDataException or IOException or KeyNotFoundException)
                 {
                     // A damaged card is still listed with its folder's write time and zero counts.
                     // Its status "повреждена" is not one of CardStatuses.

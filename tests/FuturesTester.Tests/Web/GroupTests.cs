@@ -215,6 +215,9 @@ public class GroupTests(GroupSite fixture) : IClassFixture<GroupSite>
         Assert.Equal(png, await file.Content.ReadAsByteArrayAsync());
         var summary = Assert.Single((await Http.GetFromJsonAsync<JsonArray>("/api/cards"))!, c => (string?)c!["id"] == id)!;
         Assert.Equal((1, 1, 1, "описана"), ((int)summary["rules"]!, (int)summary["marks"]!, (int)summary["images"]!, (string?)summary["status"]));
+        // A card folder left without its card file is listed as damaged; the list still answers.
+        var empty = Directory.CreateDirectory(Path.Combine(FuturesTester.Web.Cards.CardFolder.For(fixture.Site.Data), new string('e', 32))).Name;
+        Assert.Equal("повреждена", (string?)Assert.Single((await Http.GetFromJsonAsync<JsonArray>("/api/cards"))!, c => (string?)c!["id"] == empty)!["status"]);
         Assert.Equal(HttpStatusCode.OK, (await Http.DeleteAsync($"/api/cards/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync($"/api/cards/{id}")).StatusCode);
     }
