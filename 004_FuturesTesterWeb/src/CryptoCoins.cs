@@ -480,11 +480,11 @@ public sealed class CryptoCoins
     var freeGb = Math.Round(free / 1073741824.0, 1);
     var queueN = queued;
     var leftN = left.Count;
-    // Estimate returns MB, yet this is named Gb and is rounded to whole units.
-    var leftGb = Math.Round(left.Sum(c => Estimate(c).Mb ?? 0));
+    // Estimate returns MB (1e6 bytes); they are converted to the same GB as `have`.
+    var leftGb = Math.Round(left.Sum(c => Estimate(c).Mb ?? 0) * 1e6 / 1073741824.0, 1);
     var leftMin = Math.Round(left.Sum(c => Estimate(c).Min ?? 0));
-    // This sums the time estimate (Min) of the queued bulk jobs.
-    var queueGb = Math.Round(v.Queue.Where(j => j.Bulk).Sum(j => registry?.Find(j.Symbol) is { } e ? Estimate(e).Min ?? 0 : 0));
+    // This sums the size estimate (Mb) of the queued bulk jobs, converted to GB.
+    var queueGb = Math.Round(v.Queue.Where(j => j.Bulk).Sum(j => registry?.Find(j.Symbol) is { } e ? Estimate(e).Mb ?? 0 : 0) * 1e6 / 1073741824.0, 1);
     return new
     {
       everything, have, budget, freeGb, queue = queueN,
