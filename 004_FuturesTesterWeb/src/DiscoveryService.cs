@@ -571,11 +571,12 @@ public sealed class DiscoveryService : IDisposable
                 var now = DateTime.Now;
                 var today = now.ToString("yyyy-MM-dd");
                 // The nightly batch is due only within thirty minutes after the set time and once
-                // per local day; a site down through that half hour skips the night.
+                // per night, dated by the local day its half hour opens; a site down through that
+                // half hour skips the night.
                 var due = schedule.Enabled && schedule.Jobs.Count > 0
                     && TimeOnly.TryParseExact(schedule.Time, "H:mm", out var start)
-                    && schedule.LastRunDate != today
-                    && TimeOnly.FromDateTime(now) >= start && TimeOnly.FromDateTime(now) <= start.AddMinutes(30);
+                    && TimeOnly.FromDateTime(now) - start <= TimeSpan.FromMinutes(30)
+                    && schedule.LastRunDate != (today = now.Subtract(TimeOnly.FromDateTime(now) - start).ToString("yyyy-MM-dd"));
                 var job = _queue.Next();
                 // A restart counts only when the host supplied a way to restart; otherwise the
                 // mark stays on disk.
