@@ -72,7 +72,7 @@ public static class OrderModel
             // Counting more than three in-session minutes without a bar before the next bar marks
             // the trace unresolved. The count restarts at every bar.
             for (var t = scan; t < bar.OpenTimeMs && t < cap; t += 60_000)
-                if (SessionCalendar.Contains(session, t) && ++gap > 3) return (null, null, stopW, true);
+                if (SessionCalendar.Contains(session, t) && ++gap > 3) return (fill, null, stopW, true);
             scan = bar.OpenTimeMs + 60_000L;
             if (fill is null)
             {
