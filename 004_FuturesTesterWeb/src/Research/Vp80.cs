@@ -75,9 +75,10 @@ public static class Vp80
             // close. The high and low still gather every minute of it.
             if (b.OpenTimeMs + 60_000 != openMs + (k + 1) * HalfHour) continue;
             fullyBeyond[k] = b.Close > r.Val && b.Close < r.Vah;
-            // With more than one half-hour required, the current and the previous half-hour must
-            // both have closed strictly inside the area.
-            var at = o.HalfHours == 1 ? fullyBeyond[k] : fullyBeyond[k] && fullyBeyond.GetValueOrDefault(k - 1);
+            // Every required half-hour, ending with the current one, must have closed strictly
+            // inside the area.
+            var at = k - (o.HalfHours - 1) >= 0
+                && Enumerable.Range(k - (o.HalfHours - 1), o.HalfHours).All(x => fullyBeyond.GetValueOrDefault(x));
             if (!at) continue;
             var first = k - (o.HalfHours - 1);
             // The stop sits one tick beyond both the near edge and the extreme of the qualifying
