@@ -161,12 +161,12 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
         if (module.NotReady?.Invoke() is { } broken) throw new ArgumentException(broken);
         // Builds once with the base settings only to throw the same validation errors a single run
         // would, before any bars are loaded or a job is queued.
-        Build(request.Strategy, baseSettings); // та же проверка настроек, что у обычного прогона
+        Build(request.Strategy, baseSettings, root); // та же проверка настроек, что у обычного прогона
         var bars = Bars(root);
         var account = AccountProfile.FromRequest(request.Account);
         var setup = new OptimizationSetup(
             request.Strategy, bars, baseSettings, varied,
-            s => Build(request.Strategy, s),
+            s => Build(request.Strategy, s, root),
             s =>
             {
                 var slippageTicks = module.SlippageTicks(s);
