@@ -41,7 +41,8 @@ public static class NewsCalendar
             static string? Str(string name, in JsonElement e) =>
                 e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
             static double? Num(string name, in JsonElement e) =>
-                e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
+                e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble()
+                : v.ValueKind == JsonValueKind.String && double.TryParse(v.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? (double?)d : null;
 
             var id = Str("id", e);
             var date = Str("date", e);

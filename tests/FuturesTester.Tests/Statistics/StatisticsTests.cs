@@ -192,16 +192,18 @@ public sealed class StatisticsTests : IDisposable
                "actual":353,"forecast":180,"previous":333,"date":"2024-02-02T13:30:00.000Z","period":"Jan","unit":"K"},
               {"id":"2","title":"Core Inflation Rate MoM","date":"2024-02-13T13:30:00Z","period":""},
               {"id":3,"title":"no string id","date":"2024-02-13T13:30:00Z"},
-              {"id":"4","title":"no date"}
+              {"id":"4","title":"no date"},
+              {"id":"5","title":"CPI","date":"2024-02-13T13:30:00Z","actual":"0.4","forecast":"0.3"}
             ]}
             """);
 
         var events = NewsCalendar.ParseTradingView(File.ReadAllText(answer));
 
-        Assert.Equal(["1", "2"], events.Select(e => e.Id));
+        Assert.Equal(["1", "2", "5"], events.Select(e => e.Id));
         Assert.Equal(new NewsEvent("1", new DateTimeOffset(2024, 2, 2, 13, 30, 0, TimeSpan.Zero).ToUnixTimeMilliseconds(),
             "Non Farm Payrolls", "Non Farm Payrolls", 1, 353, 180, 333, "Jan", "K"), events[0]);
         Assert.Equal((0, null, null), (events[1].Importance, events[1].Actual, events[1].Period));
+        Assert.Equal((0.4, 0.3), (events[2].Actual, events[2].Forecast));
 
         var cache = NewsCalendar.DefaultPath(Directory.CreateDirectory(Path.Combine(_dir, "data")).FullName);
         NewsCalendar.Save(cache, NewsCalendar.Merge([events[1] with { Title = "old" }], events));
