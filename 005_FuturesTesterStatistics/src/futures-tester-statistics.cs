@@ -120,7 +120,7 @@ public static class SegmentedRunner
         // Runs the balance-rule check before any attempt, so an unsupported setup fails before
         // work is done.
         RefuseBalanceRules(settings);
-        calendar ??= new SessionCalendar();
+        calendar ??= Instrument.IsCoin(settings.Root) ? new SessionCalendar() : SessionCalendar.ForRoot(settings.Root);
         var segments = new List<SegmentResult>();
         var skipped = new List<DateOnly>();
         var salary = 0m;
