@@ -8,12 +8,12 @@
 #
 # Usage: stubs/launcher.sh [FuturesTester.Web.dll]
 #   default dll (after `dotnet build FuturesTester.sln`): the copy in FuturesTester.Cli's output folder, where the
-#   Cli the site starts for coin runs stands beside it; without it, 004_FuturesTesterWeb's own output
+#   Cli the site starts for coin runs stands beside it; without it, FuturesTester.Web's own output
 #   data: FUTURES_TESTER_DATA, default <repo>/data; address: FUTURES_TESTER_URL, default http://127.0.0.1:5074
 set -u
 repo=$(cd "$(dirname "$0")/.." && pwd)
-dll=${1:-$repo/002_FuturesTesterCli/bin/Debug/net10.0/FuturesTester.Web.dll}
-[ -f "$dll" ] || dll=$repo/004_FuturesTesterWeb/bin/Debug/net10.0/FuturesTester.Web.dll
+dll=${1:-$repo/FuturesTester.Cli/bin/Debug/net10.0/FuturesTester.Web.dll}
+[ -f "$dll" ] || dll=$repo/FuturesTester.Web/bin/Debug/net10.0/FuturesTester.Web.dll
 export FUTURES_TESTER_SUPERVISED=1
 export FUTURES_TESTER_DATA=${FUTURES_TESTER_DATA:-$repo/data}
 export FUTURES_TESTER_PARENT_PID=$$

@@ -92,7 +92,7 @@ public sealed class StandIn : IDisposable
         {
             Path.Combine(here.FullName, "FuturesTester.Cli.dll"),
             Path.Combine(here.Parent!.Parent!.FullName, "FuturesTester.Cli", here.Name, "FuturesTester.Cli.dll"),
-            Path.Combine(Repo, "002_FuturesTesterCli", "bin", here.Parent.Name, here.Name, "FuturesTester.Cli.dll"),
+            Path.Combine(Repo, "FuturesTester.Cli", "bin", here.Parent.Name, here.Name, "FuturesTester.Cli.dll"),
         }.FirstOrDefault(File.Exists);
         return found ?? throw new FileNotFoundException("FuturesTester.Cli.dll is not built (dotnet build FuturesTester.sln)");
     }
