@@ -1,129 +1,104 @@
+using FuturesTester.Engine.Replay;
+using FuturesTester.Statistics.News;
+using FuturesTester.Statistics.Strategies;
+
 namespace FuturesTester.Statistics;
 
 /// <summary>
-/// Logs the options of the strategies that write some.
+/// Что именно прогонять: имя, описание, параметры и фабрика стратегии на сегмент.
+/// Параметры — ровно то, что ушло в конструктор: по ним прогон записывается в реестр.
 /// </summary>
-public sealed class StrategyLogs
-{
-    public List<Strategies.BoxTrapSetup> Traps { get; } = [];
+public sealed record StrategyDefinition(
+    string Name,
+    string Title,
+    string Description,
+    IReadOnlyDictionary<string, string> Parameters,
+    Func<SegmentContext, IBarStrategy> Factory);
 
-    public List<Strategies.NewsSetup> News { get; } = [];
-}
-
-/// <summary>
-/// A strategy as the catalog knows it.
-/// <para/>
-/// <c>Build</c> turns the values into the sequence to test; <c>Plan</c> — how the robot finds its settings;
-/// <c>Start</c> — where the robot picks up; <c>Describe</c> makes the settings readable; <c>NotReady</c> (if set)
-/// says what to do instead, as a message.
-/// <para/>
-/// <c>CryptoDefaults</c> (if set) says the strategy is offered for a crypto session too.
-/// </summary>
-public sealed record StrategyModule(string Name,
-                                    string Title,
-                                    string Short,
-                                    string Line,
-                                    string Description,
-                                    IReadOnlyDictionary<string, string> Defaults,
-                                    IReadOnlyList<string> FormKeys,
-                                    Func<IReadOnlyDictionary<string, string>, string, StrategyLogs, StrategyDefinition> Build,
-                                    Func<IReadOnlyDictionary<string, string>, string> Describe,
-                                    Discovery.DiscoveryPlan? Plan = null,
-                                    bool Robot = true,
-                                    bool Optimizable = false,
-                                    bool Configurable = true,
-                                    bool InLibrary = true,
-                                    Func<IReadOnlyDictionary<string, string>, int>? Slippage = null,
-                                    Func<IReadOnlyDictionary<string, string>, IReadOnlyDictionary<string, string>>? Start = null,
-                                    Func<string>? NotReady = null,
-                                    IReadOnlyDictionary<string, string>? CryptoDefaults = null)
+/// <summary>Каталог готовых стратегий: по имени даёт определение с уже связанной фабрикой.</summary>
+public static class StrategyCatalog
 {
     /// <summary>
-    /// Offered for a crypto session too — with <see cref="CryptoDefaults"/> as its defaults there.
+    /// These names are what Find matches and what runs are recorded under in the registry; renaming
+    /// one splits its history into a new strategy.
     /// </summary>
-    public bool Crypto => CryptoDefaults is not null;
+    public const string BoxTrapName = "BoxTrap";
+    public const string NewsFadeName = "NewsFade";
 
     /// <summary>
-    /// The crypto defaults with the given values over them. A coin's stop buffer is set in percent of the price,
-    /// so a changed tick buffer is refused; every crypto key needs a value, and a configurable strategy records
-    /// the asset it runs on.
+    /// Ловушки боксов по одному конкретному набору параметров. <paramref name="log"/> — куда класть
+    /// карточки ловушек для отчёта.
     /// </summary>
-    public Dictionary<string, string> ForCoin(IReadOnlyDictionary<string, string>? given, string? asset)
+    public static StrategyDefinition BoxTrap(BoxTrapOptions options, ICollection<BoxTrapSetup>? log = null) =>
+        new(BoxTrapName,
+            "Ловушки боксов (конструктор)",
+            options.Describe(),
+            options.ToParameters(),
+            context => new BoxTrapStrategy(options, context.Levels, log));
+
+    /// <summary>
+    /// Новости против разгона по одному набору параметров. Новости календаря разбираются один раз
+    /// (<see cref="NewsMoments.Build"/>), и каждая стратегия на сегмент получает уже готовый разбор.
+    /// </summary>
+    public static StrategyDefinition NewsFade(NewsFadeOptions options,
+        IReadOnlyList<NewsEvent> calendar, ICollection<NewsSetup>? log = null)
     {
-        // Only strategies with CryptoDefaults can run on a coin; the rest are refused with a
-        // message instead of falling back to the futures defaults.
-        if (CryptoDefaults is null)
-        {
-            throw new ArgumentException($"«{Short}» для крипты не предлагается (новости США и лента CME — не про монету)");
-        }
-
-        var values = new Dictionary<string, string>(CryptoDefaults);
-
-        // Given values win over the defaults; null given means the defaults alone.
-        foreach (var (key, value) in given ?? new Dictionary<string, string>())
-        {
-            values[key] = value;
-        }
-
-        // A coin's buffer is a percent of price, so only the default tick value may stand; any
-        // other value given for stop_buffer_ticks is refused rather than silently ignored. The
-        // values[...] lookup cannot miss, because the key came from CryptoDefaults.
-        if (CryptoDefaults.TryGetValue("stop_buffer_ticks", out var bufferTicks) && values["stop_buffer_ticks"] != bufferTicks)
-        {
-            throw new ArgumentException("Запас стопа монеты — в % цены (stop_buffer_pct); запас в тиках на монете не действует");
-        }
-
-        // Checked after merging, so a given key can blank out a default and still be caught; keys
-        // given beyond CryptoDefaults are not checked here.
-        foreach (var key in CryptoDefaults.Keys)
-        {
-            if (string.IsNullOrWhiteSpace(values[key]))
-            {
-                throw new ArgumentException($"«{key}»: для монеты нужно значение");
-            }
-        }
-
-        // Only a configurable strategy records the asset; a null asset leaves any given "asset"
-        // value in place.
-        if (Configurable && asset is not null)
-        {
-            values["asset"] = asset;
-        }
-
-        return values;
+        // The calendar is parsed once here, outside the factory, so every segment shares the same
+        // moments instead of re-parsing per segment.
+        var moments = NewsMoments.Build(calendar, options.GroupSet);
+        // The factory captures options and moments; each segment gets a new strategy object, but
+        // they share these captured values.
+        return new StrategyDefinition(NewsFadeName,
+            "Новости: против разгона (конструктор)",
+            options.Describe(),
+            options.ToParameters(),
+            // Цены уровней берутся из снимка уровней сегмента; исключённые из торговли не берутся.
+            context => new NewsFadeStrategy(options, moments,
+                () => context.Levels.Snapshot(new FuturesTester.Levels.LevelOptions(3, 3, 50, 30))
+                    .Levels
+                    .Where(l => !l.ExcludeFromTrading)
+                    .Select(l => l.PriceTicks)
+                    .ToArray(),
+                log));
     }
 
-    /// <summary>
-    /// The robot finds its own settings for it.
-    /// </summary>
-    public bool Discoverable => Plan is not null;
+    /// <summary>Стратегия по имени или null, если такой нет.</summary>
+    public static StrategyDefinition? Find(string name) =>
+        All.FirstOrDefault(s => s.Name == name);
 
     /// <summary>
-    /// Without a Slippage function every strategy pays one tick.
+    /// Диагностическая стратегия — намеренно тривиальная, в торговую не играет. Её назначение в
+    /// ином — проверить, что весь путь «стратегия → исполнение → статистика» в принципе работает
+    /// и даёт статистику, превышающую шум. Если на ней вылезает что-то некрасивое — это находка в
+    /// движке или конвейере, а не в стратегии, и такую находку нельзя получить иначе, как взяв в
+    /// качестве подопытного что-то заведомо простое.
     /// </summary>
-    public int SlippageTicks(IReadOnlyDictionary<string, string> settings) => Slippage?.Invoke(settings) ?? 1;
-
-    /// <summary>
-    /// What the robot runs a setting from: the strategy's own start if it has one, otherwise the defaults
-    /// with the asked values over them.
-    /// </summary>
-    public IReadOnlyDictionary<string, string> StartFrom(IReadOnlyDictionary<string, string>? asked)
-    {
-        // A strategy's own Start gets the asked values as they are, even null, and the defaults
-        // are not merged under them.
-        if (Start is not null)
+    public static readonly StrategyDefinition Diagnostic = new(
+        "DiagnosticLong",
+        "Диагностическая: одна покупка в день",
+        "Заведомо простая проверка пути «стратегия → исполнение → статистика», не поиск преимущества: одна покупка по рынку после 09:34 по Нью-Йорку, стоп и цель по 80 тиков от закрытия.",
+        new Dictionary<string, string>
         {
-            return Start(asked!);
-        }
+            ["entry"] = "09:34-10:00 NY, one long per day",
+            ["stop_ticks"] = "80",
+            ["target_ticks"] = "80",
+            ["quantity"] = "1",
+        },
+        _ => new DiagnosticLong());
 
-        // Copied so the shared Defaults stay untouched by the asked values.
-        var values = new Dictionary<string, string>(Defaults);
-
-        foreach (var (key, value) in asked ?? new Dictionary<string, string>())
-        {
-            values[key] = value;
-        }
-
-        return values;
-    }
+    /// <summary>
+    /// Все известные стратегии; по ним ищет <see cref="Find"/>.
+    /// </summary>
+    public static IReadOnlyList<StrategyDefinition> All { get; } =
+    [
+        Diagnostic,
+        BoxTrap(new BoxTrapOptions(15, TrapSides.Both, TrapEntry.Confirm, 3, TrapStop.Extreme,
+            1, 1, TrapTarget.Edge, 2, 0, TrapSizing.Risk, 300, 1,
+            Asia: true, Europe: true, Us: true, BoxAcceptBars: 12,
+            BoxTolerance: 0.3, BoxBack: 0.25)),
+        NewsFade(new NewsFadeOptions("cpi,nfp,fomc,ppi,retail,gdp,ism,pce,jolts", 5, 120, 3,
+            true, 1.5, NewsExit.Time, NewsStop.None, 1.5, 0.25, 6, 2, 1, 4,
+            TrapSizing.Risk, 200, 5),
+            Array.Empty<NewsEvent>()),
+    ];
 }
