@@ -376,9 +376,9 @@ public sealed class CryptoCoins
     double? PerDay(string sym)
     {
       if (!view.Stored.Contains(sym)) return null;
-      var keptUp = Kept(sym).Trades.Count;
+      var tapeDays = Kept(sym).Trades.Count;
       // MB per day is the stored tape size divided by the number of tape days on disk.
-      return keptUp == 0 ? null : Sizes(sym).LaneMb / keptUp;
+      return tapeDays == 0 ? null : Sizes(sym).LaneMb / tapeDays;
     }
     var perDay = PerDay(s);
     if (perDay is not null)

@@ -16,9 +16,9 @@ public sealed class DiagnosticStrategy : IBarStrategy
     public void OnBarClosed(ClosedBarsView bars, ExecutionEngine execution)
     {
         var bar = bars.Current;
-        var closeNy = TradingCalendar.ToNewYork(bar.OpenTimeMs);
+        var openNy = TradingCalendar.ToNewYork(bar.OpenTimeMs);
         var day = TradingCalendar.TradingDate(bar.OpenTimeMs);
-        var timeNy = TimeOnly.FromDateTime(closeNy);
+        var timeNy = TimeOnly.FromDateTime(openNy);
         // One entry per trading day at most; the window is 09:34 inclusive to 10:00 exclusive, New
         // York time, and nothing is submitted while a position or a pending entry exists.
         if (_submittedOn == day ||

@@ -64,7 +64,7 @@ public sealed class DiscoveryQueue
     {
         lock (_gate)
         {
-            var now = Read();
+            var q = Read();
             var batch = nowUtc.ToString("yyyyMMdd-HHmmss");
             var added = new List<QueueJob>();
             foreach (var request in requests)
@@ -73,13 +73,13 @@ public sealed class DiscoveryQueue
                 // A duplicate is checked only against Waiting jobs, including ones added earlier
                 // in this same call; a running or finished job with the same strategy and root
                 // does not block re-adding it.
-                if (now.Jobs.Concat(added).Any(j => j.State == Waiting && j.Request.Strategy == frozen.Strategy && j.Request.Root == frozen.Root))
+                if (q.Jobs.Concat(added).Any(j => j.State == Waiting && j.Request.Strategy == frozen.Strategy && j.Request.Root == frozen.Root))
                     continue;
                 added.Add(new QueueJob(
-                    $"{batch}-{now.Jobs.Count + added.Count + 1}", batch, frozen, Waiting, nowUtc.ToString("O")));
+                    $"{batch}-{q.Jobs.Count + added.Count + 1}", batch, frozen, Waiting, nowUtc.ToString("O")));
             }
             // Добавление снимает паузу: очередь идёт дальше сама.
-            Write(now with { Paused = false, Jobs = now.Jobs.Concat(added).ToList() });
+            Write(q with { Paused = false, Jobs = q.Jobs.Concat(added).ToList() });
             return added;
         }
     }

@@ -398,7 +398,7 @@ public sealed class DiscoveryService : IDisposable
     /// An estimate of the discovery trades over the given period: the latest run of the same
     /// strategy and root, its discovery trades per day scaled to this period's days.
     /// </summary>
-    private object? BackTradesGuess(string strategy, string root, DateOnly from, DateOnly to, DiscoveryCriteria k)
+    private object? BackTradesGuess(string strategy, string root, DateOnly from, DateOnly to, DiscoveryCriteria criteria)
     {
         // Runs is sorted newest first, so the latest matching run with picked trades is used; root
         // is compared exactly here, unlike the same-market match of PriorRuns.
@@ -409,7 +409,7 @@ public sealed class DiscoveryService : IDisposable
         if (prior is null) return null;
         SplitPeriods periods;
         // A saved state that no longer pieces together is just "no estimate to show".
-        try { periods = ForwardSplit.Parse(k.Split).Split(prior.From, prior.To); }
+        try { periods = ForwardSplit.Parse(criteria.Split).Split(prior.From, prior.To); }
         catch (ArgumentException) { return null; }
         // Example: 120 discovery trades over a 400-day discovery window give 0.3 per day; a
         // 200-day window is then guessed at 60. Both day counts are inclusive.

@@ -76,16 +76,16 @@ public sealed class ReplayTimeline
         var fills = current is null
             ? System.Array.Empty<ExecutionFill>()
             : _fills.Where(x => x.BarOpenMs <= current.Value).ToArray();
-        var chart = fills.Select(x => new ChartFill(x.BarOpenMs, x.PriceTicks, x.Quantity, x.Side.ToString(), x.Reason.ToString())).ToArray();
+        var chartFills = fills.Select(x => new ChartFill(x.BarOpenMs, x.PriceTicks, x.Quantity, x.Side.ToString(), x.Reason.ToString())).ToArray();
         bool atEnd = _cursor == _frames.Count - 1;
-        var current2 = _cursor >= 0 ? _frames[_cursor].Levels : null;
-        return new(TradingDate, current, bars, levels, chart, Trades(fills),
+        var snapshot = _cursor >= 0 ? _frames[_cursor].Levels : null;
+        return new(TradingDate, current, bars, levels, chartFills, Trades(fills),
             _cursor >= 0 ? _frames[_cursor].Position : null,
-            current2 is not null && current2.IsReadyForTrading && current2.IsHistoryComplete, _cursor < _frames.Count - 1,
+            snapshot is not null && snapshot.IsReadyForTrading && snapshot.IsHistoryComplete, _cursor < _frames.Count - 1,
             _cursor >= 0, atEnd,
             atEnd && _result.Halt != RunHalt.None ? _result.Halt.ToString() : null, atEnd ? _result.HaltDetails : null,
             _historyWarning,
-            current2?.DailyHistory ?? 0, current2?.WeeklyHistory ?? 0, current2?.MonthlyHistory ?? 0);
+            snapshot?.DailyHistory ?? 0, snapshot?.WeeklyHistory ?? 0, snapshot?.MonthlyHistory ?? 0);
     }
 
     /// <summary>

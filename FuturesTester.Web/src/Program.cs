@@ -23,11 +23,11 @@ CultureInfo.DefaultThreadCurrentCulture = culture;
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls(Environment.GetEnvironmentVariable("FUTURES_TESTER_URL") ?? "http://127.0.0.1:5074");
 var app = builder.Build();
-// When supervised, a null token stream means another instance already holds the data folder. The
+// When supervised, a null lock stream means another instance already holds the data folder. The
 // process then exits with code 3 before serving anything. The stream stays open until the process
 // ends.
-using var tokenStream = Supervised.Start(app, Environment.GetEnvironmentVariable("FUTURES_TESTER_DATA"));
-if (Supervised.On && tokenStream is null) return 3;       // второй экземпляр не стартует
+using var siteLock = Supervised.Start(app, Environment.GetEnvironmentVariable("FUTURES_TESTER_DATA"));
+if (Supervised.On && siteLock is null) return 3;       // второй экземпляр не стартует
 LocalOnly.UseLocalOnly(app);
 // Declared before the middleware because middleware has to be added before the static files and
 // endpoints below. It is only assigned further down, yet still before app.Run. The lambda captures
@@ -137,11 +137,11 @@ app.MapGet("/api/lab/{id:guid}/bars", (Guid id, string tf, int? count, long? bef
     var session = lab.Find(id);
     if (session is null) return Results.NotFound();
     if (!Enum.TryParse<LabTimeframe>(tf, true, out var timeframe)) return Results.BadRequest(new { error = "Unknown timeframe" });
-    MedianMode? median0 = null; VwapAnchor? vwapAnchor = null; BollingerSpec? boll = null;
+    MedianMode? medianMode = null; VwapAnchor? vwapAnchor = null; BollingerSpec? boll = null;
     if (!string.IsNullOrEmpty(median))
     {
         if (!Enum.TryParse<MedianMode>(median, true, out var m)) return Results.BadRequest(new { error = "median: globex, rth or mix" });
-        median0 = m;
+        medianMode = m;
     }
     if (!string.IsNullOrEmpty(vwap))
     {
@@ -165,7 +165,7 @@ app.MapGet("/api/lab/{id:guid}/bars", (Guid id, string tf, int? count, long? bef
     if (atr is < 2 or > 200) return Results.BadRequest(new { error = "atr: period 2-200" });
     // LabIndicators is built only when at least one indicator was asked for. Otherwise the session
     // receives null.
-    var indicators = median0 != null || vwapAnchor != null || boll != null || atr != null;
+    var anyIndicator = medianMode != null || vwapAnchor != null || boll != null || atr != null;
     BigTradeSettings? bigTrades = null;
     if (!string.IsNullOrEmpty(bt))
     {
@@ -199,7 +199,7 @@ app.MapGet("/api/lab/{id:guid}/bars", (Guid id, string tf, int? count, long? bef
             _ => throw new ArgumentException("vp: letters M, W, D, H")
         });
     return Results.Ok(session.Bars(timeframe, count ?? 600, before,
-        indicators ? new LabIndicators(median0, vwapAnchor, boll, atr) : null, bigTrades, profiles));
+        anyIndicator ? new LabIndicators(medianMode, vwapAnchor, boll, atr) : null, bigTrades, profiles));
 }));
 app.MapPost("/api/lab/{id:guid}/move", (Guid id, LabMoveRequest request) => Lab(() =>
 {
@@ -241,8 +241,8 @@ app.MapGet("/api/lab/rules/setups", (string? root) => Lab(() =>
     // Unlike the logic, orders and research routes, the root here is used as given, without
     // trimming or upper-casing.
     var r = root ?? "MNQ";
-    var history = SetupRulesService.Parts(lab.History(r).Minutes);
-    return Results.Ok(SetupRulesService.Counts(lab.Saved(r).ToList(), history.BackTo));
+    var parts = SetupRulesService.Parts(lab.History(r).Minutes);
+    return Results.Ok(SetupRulesService.Counts(lab.Saved(r).ToList(), parts.BackTo));
 }));
 app.MapGet("/api/lab/rules", (string? root, string? setup) => Lab(() =>
 {
@@ -303,18 +303,18 @@ app.MapGet("/api/research/regime", (string? root, string? windows, int? hold) =>
         .Select(x => int.TryParse(x, NumberStyles.None, CultureInfo.InvariantCulture, out var v) && v is >= 5 and <= 720 ? v
             : throw new ArgumentException("Окно «" + x + "»: целое число дней от 5 до 720")).Distinct().ToList();
     if (w.Count is 0 or > 6) throw new ArgumentException("Окон — от одного до шести");
-    var hold0 = hold ?? 30;
-    if (hold0 is < 5 or > 365) throw new ArgumentException("Срок — целое число дней от 5 до 365");
-    var data = lab.History(r);
-    return Results.Ok(RegimeService.Analyze(r, data.Bars, data.Minutes, FuturesTester.Engine.Sessions.SessionCalendar.ForRoot(r),
-        Instrument.ByRoot(r), data.BigTrades, new RegimeOptions(w, hold0)));
+    var holdDays = hold ?? 30;
+    if (holdDays is < 5 or > 365) throw new ArgumentException("Срок — целое число дней от 5 до 365");
+    var h = lab.History(r);
+    return Results.Ok(RegimeService.Analyze(r, h.Bars, h.Minutes, FuturesTester.Engine.Sessions.SessionCalendar.ForRoot(r),
+        Instrument.ByRoot(r), h.BigTrades, new RegimeOptions(w, holdDays)));
 }));
 app.MapGet("/api/research/regime-states", (string? root) => Lab(() =>
 {
     var r = string.IsNullOrWhiteSpace(root) ? "MNQ" : root.Trim().ToUpperInvariant();
-    var data = lab.History(r);
-    return Results.Ok(RegimeService.States(r, data.Bars, data.Minutes,
-        FuturesTester.Engine.Sessions.SessionCalendar.ForRoot(r), Instrument.ByRoot(r), data.BigTrades));
+    var h = lab.History(r);
+    return Results.Ok(RegimeService.States(r, h.Bars, h.Minutes,
+        FuturesTester.Engine.Sessions.SessionCalendar.ForRoot(r), Instrument.ByRoot(r), h.BigTrades));
 }));
 app.MapGet("/api/research/vp/scenarios", (string? root, string? from, string? to, string? sessions, string? minRR, string? maxRR,
     string? protect, CancellationToken cancel) => Lab(() =>
@@ -665,8 +665,8 @@ app.MapGet("/api/discovery/status", () => Lab(() => Results.Ok(discovery.Status(
 // Уже отсеянное по связке, инструменту и окну; нет — 404.
 app.MapGet("/api/discovery/seen", (string strategy, string root, string? from, string? to) => Lab(() =>
 {
-    var a = discovery.Seen(strategy, root, from, to);
-    return a is null ? Results.NotFound() : Results.Ok(a);
+    var seen = discovery.Seen(strategy, root, from, to);
+    return seen is null ? Results.NotFound() : Results.Ok(seen);
 }));
 app.MapGet("/api/busy", () =>
 {

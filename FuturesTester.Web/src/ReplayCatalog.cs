@@ -36,9 +36,9 @@ public sealed class ReplayCatalog
         // 2022-03-01, then is clamped to the first verified date.
         var first = new DateOnly(date.Year, date.Month, 1).AddMonths(-24);
         if (first < FirstVerifiedDate) first = FirstVerifiedDate;
-        var contract = new ContinuousSeries("MNQ", first, date, _bars.Value, _calendar);
-        var target = contract.Days.Single(x => x.Date == date);
-        var (levels, warmup) = LevelHistoryWarmup.Warm(contract.Days.Where(x => x.Date < date),
+        var warmupSeries = new ContinuousSeries("MNQ", first, date, _bars.Value, _calendar);
+        var target = warmupSeries.Days.Single(x => x.Date == date);
+        var (levels, warmup) = LevelHistoryWarmup.Warm(warmupSeries.Days.Where(x => x.Date < date),
             _calendar);
         // The observer feeds levels with the target day's own segment and adjustment rather than
         // the per-bar values it receives, so levels warmed on earlier days stay on the same price
@@ -104,9 +104,9 @@ public sealed class ReplayCatalog
             // The target shown is taken from the latest order submitted no later than this bar's
             // open.
             var order = Strategy?.Orders.LastOrDefault(x => x.SubmittedAtMs <= bar.OpenTimeMs);
-            PositionView? frame = position is null ? null : new(position.Side, position.RemainingQuantity,
+            PositionView? view = position is null ? null : new(position.Side, position.RemainingQuantity,
                 position!.EntryPriceTicks, position.StopPriceTicks, order?.TargetPriceTicks);
-            Frames.Add(new(bar, levels.Snapshot(_options), frame));
+            Frames.Add(new(bar, levels.Snapshot(_options), view));
         }
     }
 }

@@ -312,10 +312,10 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
         {
             logs.Traps.Clear();
             var result = StrategyTestRunner.Run(Bars(root), definition, from, to, request.Forward, runSettings, _registry.Value, Simulations, codeVersion: "web", includeFinal: request.Final);
-            var calendar = new ContinuousSeries(root, from, to, Bars(root), SessionCalendar.ForRoot(root));
+            var series = new ContinuousSeries(root, from, to, Bars(root), SessionCalendar.ForRoot(root));
             // Maps each session date to its accumulated roll adjustment; dates without an entry
             // fall back to the default of 0.
-            var adjustments = calendar.Days.ToDictionary(d => d.Date, d => d.AccumulatedAdjustmentTicks);
+            var adjustments = series.Days.ToDictionary(d => d.Date, d => d.AccumulatedAdjustmentTicks);
             return TestDto.From(result, logs.Traps, date => adjustments.GetValueOrDefault(date), logs.News);
         }
     }
@@ -396,10 +396,10 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
     {
         var depositAmount = deposit ?? 10_000m;
         var slippage = (slippagePercent ?? 0.0100m) / 100m;
-        var trading = leverage ?? 10;
+        var effectiveLeverage = leverage ?? 10;
         // The cache key includes the coin's MinutesTo and TradeDays, so a download that extends
         // the data changes the key and forces a reload instead of returning the old series.
-        var key = string.Join('|', coin.Symbol, from, to, depositAmount, trading, slippage,
+        var key = string.Join('|', coin.Symbol, from, to, depositAmount, effectiveLeverage, slippage,
             coin.MinutesTo, coin.TradeDays); // докачка расширяет диапазон — прежний ряд устарел
         lock (_marketGate)
         {
@@ -409,7 +409,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
             // The old entry is cleared before loading, so if Load throws, no stale market stays
             // cached under the old key.
             _market = null;
-            var value = CoinMarket.Load(dataRoot, coin.Symbol, from, to, withTape: true, slippage, leverage: trading, deposit: depositAmount);
+            var value = CoinMarket.Load(dataRoot, coin.Symbol, from, to, withTape: true, slippage, leverage: effectiveLeverage, deposit: depositAmount);
             _market = (key, value);
             return value;
         }
@@ -460,8 +460,8 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
         // The end is clamped to the session calendar's last covered date; the start is not, so a
         // window wholly past it yields a reversed range.
         if (to > SessionCalendar.LastCoveredDate) to = SessionCalendar.LastCoveredDate;
-        var calendar = new ContinuousSeries(root, from, to, Bars(root), SessionCalendar.ForRoot(root));
-        var candles = TestChart.Candles(calendar, request.FromMs, request.ToMs, request.Tf, request.TradeMs);
+        var cmeSeries = new ContinuousSeries(root, from, to, Bars(root), SessionCalendar.ForRoot(root));
+        var candles = TestChart.Candles(cmeSeries, request.FromMs, request.ToMs, request.Tf, request.TradeMs);
         return new { candles = candles.Select(c => new[] { c.TimeMs, c.Open, c.High, c.Low, c.Close }) };
     }
 

@@ -150,28 +150,28 @@ public sealed class UpdateService
 
             if (File.Exists(DonePath))
             {
-                var sealed_ = JsonSerializer.Deserialize<PendingUpdate>(AtomicFile.ReadAllText(DonePath));
-                if (sealed_ != null)
+                var installed = JsonSerializer.Deserialize<PendingUpdate>(AtomicFile.ReadAllText(DonePath));
+                if (installed != null)
                 {
                     // A done record only counts for the version now running; otherwise it is left
                     // from an older install.
-                    if (Same(sealed_.Version, Current!)) (_state, _installed) = ("done", sealed_);
+                    if (Same(installed.Version, Current!)) (_state, _installed) = ("done", installed);
                     else File.Delete(DonePath);
                 }
             }
 
             if (File.Exists(FailedPath))
             {
-                var refused = JsonSerializer.Deserialize<Dictionary<string, string>>(AtomicFile.ReadAllText(FailedPath))
+                var failedVersion = JsonSerializer.Deserialize<Dictionary<string, string>>(AtomicFile.ReadAllText(FailedPath))
                     ?.GetValueOrDefault("version");
-                if (refused != null)
+                if (failedVersion != null)
                 {
                     // A failure record for a version not newer than the running one is stale and
                     // removed.
-                    if (Newer(refused, Current!))
+                    if (Newer(failedVersion, Current!))
                     {
-                        (_failedVersion, _state, _error) = (refused, _state == "done" ? _state : "failed",
-                            "Версия " + refused + " не установилась — программа работает как раньше.");
+                        (_failedVersion, _state, _error) = (failedVersion, _state == "done" ? _state : "failed",
+                            "Версия " + failedVersion + " не установилась — программа работает как раньше.");
                     }
                     else File.Delete(FailedPath);
                 }

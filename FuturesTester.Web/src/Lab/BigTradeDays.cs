@@ -111,14 +111,14 @@ public sealed class BigTradeDays(ITickDays source,
                 }
                 return built;
             }
-            if (!_days.TryGetValue((contract, tradingDate), out var days))
+            if (!_days.TryGetValue((contract, tradingDate), out var prints))
             {
                 var ticks = source.Load(contract, tradingDate);
                 // A missing tick day is cached as null too, so the file is checked only once per
                 // contract and date.
-                _days[(contract, tradingDate)] = days = ticks is null ? null : Fold(ticks);
+                _days[(contract, tradingDate)] = prints = ticks is null ? null : Fold(ticks);
             }
-            return days;
+            return prints;
         }
     }
 
@@ -133,21 +133,21 @@ public sealed class BigTradeDays(ITickDays source,
             long buy = 0, sell = 0;
             double buyNotional = 0, sellNotional = 0;
             // Unknown until a sided tick appears; a block of only side-less ticks emits nothing.
-            var block = Data.MotiveWave.Aggressor.Unknown;  // the block's first resolved side
+            var firstSide = Data.MotiveWave.Aggressor.Unknown;  // the block's first resolved side
             // Relies on the ticks being time-sorted; an out-of-order timestamp would split one
             // timestamp into two blocks.
             for (; start < ticks.Count && ticks[start].TimeMs == ms; start++)
             {
                 var t = ticks[start];
                 if (t.Side == Data.MotiveWave.Aggressor.Unknown) continue;
-                if (block == Data.MotiveWave.Aggressor.Unknown) block = t.Side;
+                if (firstSide == Data.MotiveWave.Aggressor.Unknown) firstSide = t.Side;
                 // Notional is kept in double so the mean price stays fractional; e.g. 5 at 100 and
                 // 15 at 102 emits 20 at 101.5.
                 if (t.Side == Data.MotiveWave.Aggressor.Buy) { buy += t.Size; buyNotional += (double)t.Price * t.Size; }
                 else { sell += t.Size; sellNotional += (double)t.Price * t.Size; }
             }
             // The block's first resolved side is emitted first.
-            if (block == Data.MotiveWave.Aggressor.Sell)
+            if (firstSide == Data.MotiveWave.Aggressor.Sell)
             {
                 Emit(sell, sellNotional, Data.MotiveWave.Aggressor.Sell);
                 Emit(buy, buyNotional, Data.MotiveWave.Aggressor.Buy);

@@ -29,7 +29,7 @@ public static class CoinBigTrades
         {
             var ms = trades[start].TimeMs;
             double buy = 0, sell = 0, buyUsdt = 0, sellUsdt = 0, buyPx = 0, sellPx = 0;
-            var block = Aggressor.Unknown;  // the block's first resolved side
+            var firstSide = Aggressor.Unknown;  // the block's first resolved side
             for (; start < trades.Count && trades[start].TimeMs == ms; start++)
             {
                 var t = trades[start];
@@ -37,12 +37,12 @@ public static class CoinBigTrades
                 var usdt = t.Price / 1e8 * qty;
                 // A maker buyer means the taker sold, so the print is a sell.
                 var side = t.BuyerIsMaker ? Aggressor.Sell : Aggressor.Buy;  // the maker was the resting side
-                if (block == Aggressor.Unknown) block = side;
+                if (firstSide == Aggressor.Unknown) firstSide = side;
                 if (side == Aggressor.Buy) { buy += qty; buyUsdt += usdt; buyPx += t.Price * ticksPerUnit * qty; }
                 else { sell += qty; sellUsdt += usdt; sellPx += t.Price * ticksPerUnit * qty; }
             }
             // The block's first resolved side is emitted first.
-            if (block == Aggressor.Sell)
+            if (firstSide == Aggressor.Sell)
             {
                 Emit(sell, sellUsdt, sellPx, Aggressor.Sell);
                 Emit(buy, buyUsdt, buyPx, Aggressor.Buy);

@@ -118,8 +118,8 @@ public sealed partial class LabAccount
         // The ArgumentException is rethrown as LabTradingException so the caller sees the same
         // error type as every other rejected input.
         try { CoinMarket.CheckAccount(account.Deposit, account.Leverage, account.SlippageRate); }
-        catch (ArgumentException argumentOutOfRangeException)
-        { throw new LabTradingException(argumentOutOfRangeException.Message); }
+        catch (ArgumentException error)
+        { throw new LabTradingException(error.Message); }
         _coin = account;
         // Dropping the cached money forces a rebuild against the new deposit, leverage and
         // slippage on the next read.
@@ -451,12 +451,12 @@ public sealed partial class LabAccount
             return [];
         // Only amends made before the fill bar shaped the order. The loop stops at the next Entry
         // or Cancel.
-        var barTime = _tape.LastAtOrBefore(trade.EntryTimeMs);
+        var fillIndex = _tape.LastAtOrBefore(trade.EntryTimeMs);
         var order = _actions[at].Entry!;
         var plan = new LabDecisionPlan(_actions[at].Index, false, order.Kind, order.Quantity, order.EntryPriceTicks, order.StopPriceTicks,
             order.Targets.Count > 0 ? order.Targets[0].PriceTicks : null);
         var plans = new List<LabDecisionPlan> { plan };
-        for (var i = at + 1; i < _actions.Count && _actions[i].Index < barTime; i++)
+        for (var i = at + 1; i < _actions.Count && _actions[i].Index < fillIndex; i++)
         {
             var action = _actions[i];
             if (action.Kind is LabActionKind.Entry or LabActionKind.Cancel)

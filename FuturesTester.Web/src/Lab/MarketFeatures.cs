@@ -63,7 +63,7 @@ public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades = nu
             : Array.Empty<PriceLevel>();
         var resistance = levels.Where(l => l.PriceTicks > price).MinBy(l => l.PriceTicks);
         var support = levels.Where(l => l.PriceTicks < price).MaxBy(l => l.PriceTicks);
-        var ma = tape.Indicators.Median(MedianMode.Globex);
+        var medians = tape.Indicators.Median(MedianMode.Globex);
         var vwap = tape.Indicators.Vwap(VwapAnchor.Cme).Values[i];
         var profile = tape.Profiles.Build(ProfileKind.Day, dayStart, i, finished: false);
         // The POC is the middle of its row, VAH the top edge of its row, VAL the bottom edge, all
@@ -72,13 +72,13 @@ public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades = nu
         var vah = profile.FromTicks + (profile.VahRow + 1) * profile.BinTicks + adjustment;
         var val = profile.FromTicks + profile.ValRow * profile.BinTicks + adjustment;
 
-        var rth = FuturesTester.Data.Calendar.TradingCalendar.ToNewYork(tape.TimeAt(i));
-        var minutesOfDay = rth.Hour * 60 + rth.Minute;
+        var newYork = FuturesTester.Data.Calendar.TradingCalendar.ToNewYork(tape.TimeAt(i));
+        var minutesOfDay = newYork.Hour * 60 + newYork.Minute;
         // New York time: 18:00–03:00 is Asia, 03:00–09:30 Europe, the rest US.
         var session = minutesOfDay is >= 1080 or < 180 ? "asia" : minutesOfDay < 570 ? "europe" : "us";
 
         return new LabMarketContext(
-            rth.Hour, rth.Minute, session, day.Date.DayOfWeek.ToString(),
+            newYork.Hour, newYork.Minute, session, day.Date.DayOfWeek.ToString(),
             atrM5 is { } m5 ? Math.Round(m5, 3) : null, atrH1 is { } h1 ? Math.Round(h1, 3) : null,
             missM5, longestM5, missH1, longestH1,
             PastInAtr(15), PastInAtr(60),
@@ -86,7 +86,7 @@ public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades = nu
             resistance is null ? null : InAtr(resistance.PriceTicks), resistance?.Period.ToString(),
             support is null ? null : InAtr(support.PriceTicks), support?.Period.ToString(),
             snapshot.IsReadyForTrading,
-            InAtr(LineAt(ma[0])), InAtr(LineAt(ma[1])), InAtr(LineAt(ma[2])),
+            InAtr(LineAt(medians[0])), InAtr(LineAt(medians[1])), InAtr(LineAt(medians[2])),
             InAtr(double.IsNaN(vwap) ? double.NaN : vwap + adjustment),
             InAtr(pocTicks),
             price > vah ? "above" : price < val ? "below" : "inside",
@@ -151,10 +151,10 @@ public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades = nu
             {
                 // Часы закрытого биржевого дня: ни свечей, ни дыры.
                 if (!SessionCalendar.Contains(session, t)) { run = 0; continue; }
-                var short_ = tape.LastAtOrBefore(t);
+                var at = tape.LastAtOrBefore(t);
                 // A minute counts as present only if a bar starts at exactly that minute; the run
                 // of consecutive gaps resets on any present or out-of-session minute.
-                if (short_ >= 0 && tape.TimeAt(short_) == t) { run = 0; continue; }
+                if (at >= 0 && tape.TimeAt(at) == t) { run = 0; continue; }
                 missing++;
                 longest = Math.Max(longest, ++run);
             }

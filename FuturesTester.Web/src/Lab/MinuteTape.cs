@@ -70,8 +70,8 @@ public sealed class MinuteTape
     {
         // Adds back the same accumulated adjustment the constructor subtracted, so a price of 5000
         // stored with adjustment 12 returns as 5012.
-        int step = checked((int)Adjustment(index));
-        return checked(new Data.Storage.Bar(_time[index], _open[index] + step, _high[index] + step, _low[index] + step, _close[index] + step, _volume[index]));
+        int adjustment = checked((int)Adjustment(index));
+        return checked(new Data.Storage.Bar(_time[index], _open[index] + adjustment, _high[index] + adjustment, _low[index] + adjustment, _close[index] + adjustment, _volume[index]));
     }
 
     /// <summary>Last index with _time &lt;= utcMs, or -1.</summary>
@@ -159,10 +159,10 @@ public sealed class MinuteTape
     {
         var day = Days[_day[i]];
         long sess = day.Session.OpenMs;
-        int buckets = tf switch { LabTimeframe.M1 => 1, LabTimeframe.M5 => 5, LabTimeframe.M15 => 15, LabTimeframe.M30 => 30, LabTimeframe.H1 => 60, LabTimeframe.H4 => 240, _ => 0 };
-        if (buckets > 0)
+        int minutes = tf switch { LabTimeframe.M1 => 1, LabTimeframe.M5 => 5, LabTimeframe.M15 => 15, LabTimeframe.M30 => 30, LabTimeframe.H1 => 60, LabTimeframe.H4 => 240, _ => 0 };
+        if (minutes > 0)
         {
-            long width = buckets * 60_000L;
+            long width = minutes * 60_000L;
             // Buckets count from the session open, not from midnight: with the session open at
             // 18:00 and H4, a 19:30 minute falls in the 18:00 cell.
             long open = sess + ((_time[i] - sess) / width) * width;

@@ -92,7 +92,7 @@ public sealed class TapeIndicators(MinuteTape tape)
         int n = tape.Count;
         var values = new[] { new double[n], new double[n], new double[n] };
         var breaks = new[] { new List<int>(), new List<int>(), new List<int>() };
-        var few = new long[3];
+        var lastStep = new long[3];
         MedianState state = null;
         int lastSeg = -1, lastDay = -1;
         long rthAt = 0, closeAt = 0;
@@ -100,11 +100,11 @@ public sealed class TapeIndicators(MinuteTape tape)
         {
             if (tape.Segment(i) != lastSeg)
             {
-                // A new segment discards all ranges, so extremes never mix contracts; few is reset
+                // A new segment discards all ranges, so extremes never mix contracts; lastStep is reset
                 // so its first bar starts a step.
                 state = new MedianState(tape.TimeAt(i), tape.Coin);
                 lastSeg = tape.Segment(i);
-                Array.Fill(few, long.MinValue);
+                Array.Fill(lastStep, long.MinValue);
             }
             var day = tape.DayAt(i);
             if (tape.DayIndexAt(i) != lastDay)
@@ -130,7 +130,7 @@ public sealed class TapeIndicators(MinuteTape tape)
                 // The step key encodes range key and RTH/Globex choice, so switching source within
                 // one key also starts a new step.
                 long step = range.Key * 2 + (rth ? 1 : 0);
-                if (step != few[r]) { breaks[r].Add(i); few[r] = step; }
+                if (step != lastStep[r]) { breaks[r].Add(i); lastStep[r] = step; }
             }
         }
         List<IndicatorLine> lines = [];
