@@ -201,7 +201,7 @@ public sealed class CryptoCoins
       c.Symbol, AssetOf(c.Symbol), c.Supported, c.Supported ? null : c.Note, downloaded, first, last,
       trades.Count, trades.Count > 0 ? Day(trades.Min()) : null, trades.Count > 0 ? Day(trades.Max()) : null,
       queued, state, note, mb, sec, diskMb, laneMb,
-      view.Turnover.TryGetValue(c.Symbol, out var t) ? t : (double?)null, job?.Bulk ?? false,
+      view.Turnover.TryGetValue(c.Symbol, out var t) ? t : null, job?.Bulk ?? false,
       keptUp,
       tape.Count == 0 ? null : $"{tape.Min(j => j.From):yyyy-MM-dd}..{tape.Max(j => j.To):yyyy-MM-dd}",
       percent, part, at, eta, goingMb, ahead);
@@ -433,10 +433,7 @@ public sealed class CryptoCoins
   /// Монетки, лежащие на диске, по алфавиту.
   public string[] StoredSymbols()
   {
-    var v = View();
-    var ids = new List<string>();
-    ids.AddRange(v.Stored.Order(StringComparer.Ordinal));
-    return ids.ToArray();
+    return View().Stored.Order(StringComparer.Ordinal).ToArray();
   }
 
   /// Загрузить все: бюджет диска поднимается до `AllBudgetGb`, котировки всех торгуемых монет,
@@ -478,8 +475,6 @@ public sealed class CryptoCoins
     var have = Math.Round(_disk.Value.Bytes / 1073741824.0, 2);
     var budget = cfg.BudgetGb;
     var freeGb = Math.Round(free / 1073741824.0, 1);
-    var queueN = queued;
-    var leftN = left.Count;
     // Estimate returns MB (1e6 bytes); they are converted to the same GB as `have`.
     var leftGb = Math.Round(left.Sum(c => Estimate(c).Mb ?? 0) * 1e6 / 1073741824.0, 1);
     var leftMin = Math.Round(left.Sum(c => Estimate(c).Min ?? 0));
@@ -487,8 +482,8 @@ public sealed class CryptoCoins
     var queueGb = Math.Round(v.Queue.Where(j => j.Bulk).Sum(j => registry?.Find(j.Symbol) is { } e ? Estimate(e).Mb ?? 0 : 0) * 1e6 / 1073741824.0, 1);
     return new
     {
-      everything, have, budget, freeGb, queue = queueN,
-      left = leftN, leftGb, leftMin, queueGb,
+      everything, have, budget, freeGb, queue = queued,
+      left = left.Count, leftGb, leftMin, queueGb,
       now = Running() ? run?.Current : null,
       stopped = run?.Stopped,
     };

@@ -259,8 +259,7 @@ app.MapPost("/api/lab/vnotes", async (HttpRequest request, string key, string? h
     await request.Body.CopyToAsync(buffer, cancel);
     try
     {
-        var note = await voice.Add(key, buffer.ToArray(), hint, cancel);
-        return Results.Ok(note);
+        return Results.Ok(await voice.Add(key, buffer.ToArray(), hint, cancel));
     }
     catch (Exception e) when (e is InvalidOperationException or LabTradingException)
     {

@@ -89,7 +89,7 @@ public static class TestDto
         // When no fee schedule is set, the regular Binance rates are assumed. CoinPart uses the
         // same fallback, so the shown rates match the counted commissions.
         PercentFees f = rs.Fees ?? PercentFees.BinanceRegular;
-        var ins = new
+        return new
         {
             Symbol = c.Coin.Symbol,
             Asset = c.Coin.Asset,
@@ -119,7 +119,6 @@ public static class TestDto
             Note = c.Market.NoMarginWhy,
             Funding = c.Market.FundingGaps
         };
-        return ins;
     }
 
     /// <summary>

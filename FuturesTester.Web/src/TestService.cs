@@ -217,7 +217,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
 
     /// <summary>Состояние перебора и, когда готов, результат — той же формы, что у проверки.</summary>
     public object? OptimizeStatus(string id) => _jobs.Get(id) is { } job
-        ? new { id = job.Id, state = job.State, done = job.Done, total = job.Total, result = (object?)job.Result, error = job.Error }
+        ? new { id = job.Id, state = job.State, done = job.Done, total = job.Total, result = job.Result, error = job.Error }
         : null;
 
     public bool OptimizeStop(string id) => _jobs.Stop(id);
@@ -428,8 +428,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
             var market = Market(coin, from, to, request.Deposit, request.Leverage, request.Slippage);
             logs.Traps.Clear();
             var result = StrategyTestRunner.Run(market.Series, definition, from, to, request.Forward, market.Settings, _registry.Value, Simulations, codeVersion: "web", includeFinal: request.Final);
-            var coinRun = new CoinRun(market, coin);
-            return TestDto.From(result, logs.Traps, coin: coinRun);
+            return TestDto.From(result, logs.Traps, coin: new CoinRun(market, coin));
         }
     }
 

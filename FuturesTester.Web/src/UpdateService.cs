@@ -363,8 +363,7 @@ public sealed class UpdateService
             if (!Enabled || _offer == null || _state is not ("available" or "failed")) return false;
             offer = _offer;
             cancel = _download = new();
-            var total = offer.Size;
-            (_state, _done, _total, _error) = ("downloading", 0, total, null);
+            (_state, _done, _total, _error) = ("downloading", 0, offer.Size, null);
         }
         _ = Task.Run(() => Download(offer, cancel));
         return true;

@@ -54,9 +54,7 @@ public sealed class CardStore
                 }
             }
 
-            var sorted = new List<CardSummary>();
-            sorted.AddRange(result.OrderByDescending(x => x.UpdatedUtc));
-            return sorted;
+            return result.OrderByDescending(x => x.UpdatedUtc).ToList();
         }
     }
 
@@ -153,9 +151,7 @@ public sealed class CardStore
         {
             var c = Read(id);
             if (!c.Marks.Any(m => m.Id == markId)) throw new KeyNotFoundException("Пометки нет");
-            var marks = new List<CardMark>();
-            marks.AddRange(c.Marks.Select(m => m.Id == markId ? m with { Text = (text ?? "").Trim() } : m));
-            Write(c with { Marks = marks, UpdatedUtc = Next(c.UpdatedUtc) });
+            Write(c with { Marks = c.Marks.Select(m => m.Id == markId ? m with { Text = (text ?? "").Trim() } : m).ToList(), UpdatedUtc = Next(c.UpdatedUtc) });
         }
     }
 
@@ -165,9 +161,7 @@ public sealed class CardStore
         {
             var c = Read(id);
             if (!c.Marks.Any(m => m.Id == markId)) throw new KeyNotFoundException("Пометки нет");
-            var marks = new List<CardMark>();
-            marks.AddRange(c.Marks.Where(m => m.Id != markId));
-            Write(c with { Marks = marks, UpdatedUtc = Next(c.UpdatedUtc) });
+            Write(c with { Marks = c.Marks.Where(m => m.Id != markId).ToList(), UpdatedUtc = Next(c.UpdatedUtc) });
         }
     }
 
@@ -203,9 +197,7 @@ public sealed class CardStore
         {
             var c = Read(id);
             if (!c.Images.Any(i => i.Id == imageId)) throw new KeyNotFoundException("Картинки нет");
-            var images = new List<CardImage>();
-            images.AddRange(c.Images.Select(i => i.Id == imageId ? i with { Caption = (caption ?? "").Trim() } : i));
-            Write(c with { Images = images, UpdatedUtc = Next(c.UpdatedUtc) });
+            Write(c with { Images = c.Images.Select(i => i.Id == imageId ? i with { Caption = (caption ?? "").Trim() } : i).ToList(), UpdatedUtc = Next(c.UpdatedUtc) });
         }
     }
 
@@ -218,9 +210,7 @@ public sealed class CardStore
             var path = Path.Combine(_root, id, "images", image.File);
             // A file that is already gone does not stop the entry from being removed.
             if (File.Exists(path)) File.Delete(path);
-            var images = new List<CardImage>();
-            images.AddRange(c.Images.Where(i => i.Id != imageId));
-            Write(c with { Images = images, UpdatedUtc = Next(c.UpdatedUtc) });
+            Write(c with { Images = c.Images.Where(i => i.Id != imageId).ToList(), UpdatedUtc = Next(c.UpdatedUtc) });
         }
     }
 

@@ -133,9 +133,7 @@ public sealed class TapeIndicators(MinuteTape tape)
                 if (step != lastStep[r]) { breaks[r].Add(i); lastStep[r] = step; }
             }
         }
-        List<IndicatorLine> lines = [];
-        lines.AddRange(Enumerable.Range(0, 3).Select(r => new IndicatorLine(values[r], breaks[r].ToArray())));
-        return lines.ToArray();
+        return Enumerable.Range(0, 3).Select(r => new IndicatorLine(values[r], breaks[r].ToArray())).ToArray();
     }
 
     private (long Open, long Close) RthMs(DateOnly tradeDate) => tape.Coin ? (0, 0) :
