@@ -172,7 +172,7 @@ app.MapGet("/api/lab/{id:guid}/bars", (Guid id, string tf, int? count, long? bef
         var threshold = bt.Split(',');
         var open = (btopen ?? "03:00,09:30").Split(',');
         var coin = Instrument.IsCoin(session.Root);
-        var btMin = coin ? 10_000 : 10;
+        var btMin = coin ? CoinBigTrades.Floor : BigTradeDays.Floor;
         var btMax = coin ? int.MaxValue : 100_000;
         // Coin thresholds start at 10 000, with no upper bound beyond int range. Futures
         // thresholds run from 10 to 100 000. The two opens default to 03:00 and 09:30, the

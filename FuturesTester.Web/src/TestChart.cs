@@ -1,5 +1,6 @@
 using FuturesTester.Data;
 using FuturesTester.Engine.Contracts;
+using FuturesTester.Engine.Sessions;
 
 namespace FuturesTester.Web;
 
@@ -16,8 +17,7 @@ public static class TestChart
     public static IReadOnlyList<ChartCandle> Candles(
         ContinuousSeries series, long fromMs, long toMs, int timeframeMinutes, long tradeMs)
     {
-        // The long literal keeps the multiplication from overflowing int.
-        var barMs = timeframeMinutes * 60000L;
+        var barMs = timeframeMinutes * SessionCalendar.MinuteMs;
         // trade anina kadar acilmis son dolu gunun adjustment'i referans alinir
         var anchorOffset = series.Days
             .Where(d => d.Available && d.Bars.Count > 0 && d.Bars[0].OpenTimeMs <= tradeMs)

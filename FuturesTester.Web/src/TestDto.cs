@@ -4,6 +4,7 @@ using FuturesTester.Data.Crypto;
 using FuturesTester.Engine.Execution;
 using FuturesTester.Engine.Replay;
 using FuturesTester.Engine.Risk;
+using FuturesTester.Engine.Sessions;
 using FuturesTester.Statistics;
 using FuturesTester.Statistics.Strategies;
 
@@ -223,7 +224,7 @@ public static class TestDto
                 Years = RefusedTrades.ByYear(refused).Select(x => new { Year = x.Item1, Count = x.Item2 }).ToArray(),
                 Entries = refused.Select(x => new
                 {
-                    At = x.AtMs + 60_000, Side = x.Side.ToString(), Quantity = x.Quantity,
+                    At = x.AtMs + SessionCalendar.MinuteMs, Side = x.Side.ToString(), Quantity = x.Quantity,
                     Contracts = x.Quantity * lot, x.Sum, Need = x.Need, Free = x.Free,
                     Reason = RefusedTrades.Reason(x.Why), x.Why
                 }).ToArray()

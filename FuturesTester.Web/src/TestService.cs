@@ -246,7 +246,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
         {
             supported = Coins.SupportedCountOrNone(),
             modules = Modules.All.Where(m => m.Crypto).Select(m => new { name = m.Name, defaults = m.CryptoDefaults }),
-            deposit = 10_000m,
+            deposit = CoinMarket.DefaultDeposit,
             leverage = 10,
             slippagePercent = 0.0100m,
             feesPercent = new
@@ -394,7 +394,7 @@ public sealed partial class TestService(string dataRoot, LabHistory? history = n
 
     private CoinMarket Market(CoinStatus coin, DateOnly from, DateOnly to, decimal? deposit, int? leverage, decimal? slippagePercent)
     {
-        var depositAmount = deposit ?? 10_000m;
+        var depositAmount = deposit ?? CoinMarket.DefaultDeposit;
         var slippage = (slippagePercent ?? 0.0100m) / 100m;
         var effectiveLeverage = leverage ?? 10;
         // The cache key includes the coin's MinutesTo and TradeDays, so a download that extends

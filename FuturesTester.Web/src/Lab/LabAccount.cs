@@ -5,6 +5,7 @@ using FuturesTester.Engine.Contracts;
 using FuturesTester.Engine.Execution;
 using FuturesTester.Engine.Replay;
 using FuturesTester.Engine.Risk;
+using FuturesTester.Engine.Sessions;
 using FuturesTester.Statistics;
 
 namespace FuturesTester.Web.Lab;
@@ -417,7 +418,7 @@ public sealed partial class LabAccount
                 }
             }
             orders.Add(new LabHandOrder(action.Index, day.Date, entry.Side == TradeSide.Long ? 1 : -1, entry.Kind.ToString().ToLowerInvariant(), entry.EntryPriceTicks, entry.StopPriceTicks,
-                entry.Targets.Count > 0 ? entry.Targets[0].PriceTicks : null, state, (int)Math.Max(0, (until - barTime) / 60000), number, action.Note, action.Seen));
+                entry.Targets.Count > 0 ? entry.Targets[0].PriceTicks : null, state, (int)Math.Max(0, (until - barTime) / SessionCalendar.MinuteMs), number, action.Note, action.Seen));
         }
         return orders;
     }
@@ -719,17 +720,16 @@ public sealed partial class LabAccount
         // More than 3 missing minutes inside one day counts as a gap.
         var mid = sameDay && RiskControlledReplay.MissingMinutes(day.Session, predTime, time).Item1 > 3;
         var gaps = _tape.Segment(i) != _tape.Segment(i - 1) || skippedWeekend || sessionEnd || mid
-            || (!sameDay && RiskControlledReplay.MissingMinutes(day.Session, day.Session.OpenMs - 60000L, time).Item1 > 3);
+            || (!sameDay && RiskControlledReplay.MissingMinutes(day.Session, day.Session.OpenMs - SessionCalendar.MinuteMs, time).Item1 > 3);
         return gaps ? (skippedWeekend || sessionEnd || mid, mid, predTime) : null;
     }
 
     private string CoinGapWords(int i, (bool Day, bool Gap, long End) gap)
     {
-        var end = gap.End;
         var open = _engine.Position is not null ? "открытой позиции" : "рабочей заявке";
         // The message shows the first missing minute, which is the previous bar's time plus one
         // minute.
-        var stamp = DateTimeOffset.FromUnixTimeMilliseconds(end + 60_000).UtcDateTime.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
+        var stamp = DateTimeOffset.FromUnixTimeMilliseconds(gap.End + SessionCalendar.MinuteMs).UtcDateTime.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
         return $"Минутки монеты оборвались с {stamp} UTC при {open}: что было бы со сделкой, неизвестно (тест монеты здесь тоже обрывает часть). Шаг назад или новый счёт.";
     }
 
@@ -802,7 +802,7 @@ public sealed partial class LabAccount
             return long.MaxValue;
         // The cutoff is the earlier of the profile cutoff and one minute before session close, so
         // the final minute never opens a trade.
-        return Math.Min(RiskControlledReplay.CutoffMs(day.Date, _profile), day.Session.CloseMs - 60_000);
+        return Math.Min(RiskControlledReplay.CutoffMs(day.Date, _profile), day.Session.CloseMs - SessionCalendar.MinuteMs);
     }
 
     private int? Ticks(double? price, string name)

@@ -354,7 +354,7 @@ public sealed class LabCatalog(string dataRoot, string? storeDir = null)
                 try
                 {
                     var (settings, _, _, warnings) = CoinMarket.Money(store, coin, from, to, from,
-                        new Engine.Contracts.CoinTape(store, coin, 3), 0.0001m, null, 10, 10_000m);
+                        new Engine.Contracts.CoinTape(store, coin, 3), CoinMarket.DefaultSlippageRate, null, 10, CoinMarket.DefaultDeposit);
                     _failed = null;
                     return _money = new LabCoinMoney(settings, stamp, warnings);
                 }

@@ -1,3 +1,5 @@
+using FuturesTester.Statistics;
+
 namespace FuturesTester.Web.Lab;
 
 /// <summary>
@@ -9,5 +11,5 @@ public sealed record LabCoinAccount(decimal Deposit, int Leverage, decimal Slipp
     /// <summary>
     /// Slippage rate 0.0001 is 0.01%, so a 10,000 fill slips by 1.
     /// </summary>
-    public static LabCoinAccount Default { get; } = new(10_000m, 10, 0.0001m);
+    public static LabCoinAccount Default { get; } = new(CoinMarket.DefaultDeposit, 10, CoinMarket.DefaultSlippageRate);
 }

@@ -1,9 +1,9 @@
 namespace FuturesTester.Web.Lab;
 
 /// <summary>An order waiting in the blotter: a risk bracket to take when its price prints, or a
-/// pending §5 order edit to apply when that price prints. The desk's position is one net position
-/// with one shared exit (corrections to research_plan.md §5.3.3; a working order is not a
-/// position, so any number of these may rest on the blotter at once).</summary>
+/// pending order edit to apply when that price prints. The desk's position is one net position
+/// with one shared exit (a working order is not a position, so any number of these may rest on
+/// the blotter at once).</summary>
 public sealed record LabPending(string Side, string Kind, int Quantity, double? Price, double Stop, double? Target,
     double? NewPrice = null, double? NewStop = null, double? NewTarget = null, bool LegsFromFill = false,
     int? NewQuantity = null, bool Hand = false, LabTradeNote? Note = null, string? Voice = null);

@@ -374,7 +374,7 @@ public sealed class LabSession
     private (IReadOnlyList<LabBigTrade>, long?, string?, LabBigTradeThresholds) BigTrades(IReadOnlyList<TapePeriod> periods, int start, BigTradeSettings settings, long adjustment)
     {
         var fromMs = _tape.TimeAt(start);
-        var toMs = _tape.TimeAt(_cursor) + 60_000L;
+        var toMs = _tape.TimeAt(_cursor) + SessionCalendar.MinuteMs;
         var thresholds = new Dictionary<TradeSession, int>
         {
             [TradeSession.Asia] = settings.Asia,
@@ -438,7 +438,7 @@ public sealed class LabSession
             var finished = periods[k].EndIndex <= _cursor;
             var p = _tape.Profiles.Build(kind, periods[k].StartIndex, last, finished);
             var from = p.FromTicks + adjustment;
-            yield return new LabProfile(kind.ToString().ToLowerInvariant(), periods[k].TimeMs, _tape.TimeAt(last) + 60_000L, !finished,
+            yield return new LabProfile(kind.ToString().ToLowerInvariant(), periods[k].TimeMs, _tape.TimeAt(last) + SessionCalendar.MinuteMs, !finished,
                 from * tick, p.BinTicks * tick, p.Volumes,
                 (from + (p.PocRow + 0.5) * p.BinTicks) * tick, (from + (p.VahRow + 1) * p.BinTicks) * tick, (from + p.ValRow * (double)p.BinTicks) * tick,
                 last - periods[k].StartIndex + 1);
@@ -451,7 +451,7 @@ public sealed class LabSession
         lock (this)
         {
             var snapshot = LevelsAt(_cursor).Snapshot(new LevelOptions(bodies, wicks, 50, 30, merge));
-            var end = _tape.TimeAt(_cursor) + 60_000L;
+            var end = _tape.TimeAt(_cursor) + SessionCalendar.MinuteMs;
             var endDate = _tape.DayAt(_cursor).Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             var levels = snapshot.Levels.Select(l => new LabLevel(l.Period.ToString().ToLowerInvariant(), l.Kind.ToString().ToLowerInvariant(),
                 l.PriceTicks, _instrument.FromTicks(l.PriceTicks), l.BreakStatus.ToString(), l.IsProvisional, l.ExcludeFromTrading,
@@ -521,7 +521,7 @@ public sealed class LabSession
                     trade.IsComplete, trade.RMultiple is { } r ? (double)r : null, note,
                     fill, placed.Kind.ToString().ToLowerInvariant(), trade.IsComplete ? ExitOf(trade, fill, exit) : null,
                     _account.HasAction(LabActionKind.BreakEven, fill, exit),
-                    trade.ExitTimeMs is { } end ? (int)((end - trade.EntryTimeMs) / 60_000L) : null,
+                    trade.ExitTimeMs is { } end ? (int)((end - trade.EntryTimeMs) / SessionCalendar.MinuteMs) : null,
                     index, trade.EntryPriceTicks, atFill.StopTicks, atFill.TargetTicks));
             }
             return list;

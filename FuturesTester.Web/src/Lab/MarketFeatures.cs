@@ -42,7 +42,7 @@ public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades = nu
         // Изменение цены за последние minutes минут в ATR; null — если такой бар вне сегмента.
         double? PastInAtr(int minutes)
         {
-            var past = tape.LastAtOrBefore(tape.TimeAt(i) - minutes * 60_000L);
+            var past = tape.LastAtOrBefore(tape.TimeAt(i) - minutes * SessionCalendar.MinuteMs);
             // The move is taken from base closes and shifted onto the raw price so InAtr measures
             // the change itself; e.g. a 6-tick rise with ATR 4 gives 1.5.
             return past >= segmentStart ? InAtr(price + (now.Close - tape.BaseAt(past).Close)) : null;
@@ -99,10 +99,10 @@ public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades = nu
         // With no big-trade source or no data for the day, the field is null rather than zero
         // counts.
         if (prints == null) return null;
-        var barEnd = tape.TimeAt(i) + 60_000L;
+        var barEnd = tape.TimeAt(i) + SessionCalendar.MinuteMs;
         // Window is the 15 minutes ending at the close of bar i; prints below the session's size
         // threshold are ignored.
-        var from = barEnd - 15 * 60_000L;
+        var from = barEnd - 15 * SessionCalendar.MinuteMs;
         var settings = BigTradeSettings.Default;
         var bounds = settings.Bounds(day.Date);
         int buys = 0, sells = 0;
@@ -125,7 +125,7 @@ public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades = nu
         var k = LabSession.LastPeriodStartingAtOrBefore(periods, i);
         // A candle counts as closed only if it ends by the end of minute bar i: with M5, a candle
         // starting at 10:00 is closed at the 10:04 bar (ends 10:05), not at 10:03.
-        if (periods[k].TimeMs + minutes * 60_000L > tape.TimeAt(i) + 60_000L) k--;
+        if (periods[k].TimeMs + minutes * SessionCalendar.MinuteMs > tape.TimeAt(i) + SessionCalendar.MinuteMs) k--;
         return k >= 0 && periods[k].StartIndex >= segmentStart ? k : -1;
     }
 
@@ -147,7 +147,7 @@ public sealed class MarketFeatures(MinuteTape tape, BigTradeDays? bigTrades = nu
         {
             if (periods[p].StartIndex < segmentStart) continue;
             var session = tape.DayAt(periods[p].StartIndex).Session;
-            for (long t = periods[p].TimeMs; t < periods[p].TimeMs + minutes * 60_000L; t += 60_000L)
+            for (long t = periods[p].TimeMs; t < periods[p].TimeMs + minutes * SessionCalendar.MinuteMs; t += SessionCalendar.MinuteMs)
             {
                 // Часы закрытого биржевого дня: ни свечей, ни дыры.
                 if (!SessionCalendar.Contains(session, t)) { run = 0; continue; }

@@ -1,6 +1,7 @@
 using FuturesTester.Data.Calendar;
 using FuturesTester.Data.Instruments;
 using FuturesTester.Engine.Contracts;
+using FuturesTester.Engine.Sessions;
 
 namespace FuturesTester.Web.Lab;
 
@@ -162,7 +163,7 @@ public sealed class MinuteTape
         int minutes = tf switch { LabTimeframe.M1 => 1, LabTimeframe.M5 => 5, LabTimeframe.M15 => 15, LabTimeframe.M30 => 30, LabTimeframe.H1 => 60, LabTimeframe.H4 => 240, _ => 0 };
         if (minutes > 0)
         {
-            long width = minutes * 60_000L;
+            long width = minutes * SessionCalendar.MinuteMs;
             // Buckets count from the session open, not from midnight: with the session open at
             // 18:00 and H4, a 19:30 minute falls in the 18:00 cell.
             long open = sess + ((_time[i] - sess) / width) * width;
