@@ -126,7 +126,7 @@ public sealed class FrontMonthAnalysis
             var date = TradingCalendar.TradingDate(bars[i].OpenTimeMs);
             var first = i;
             long volume = 0;
-            var maxGapMs = 0;
+            var maxGapMinutes = 0;
             // A day's bars must be contiguous. Unsorted input would split one date into runs, and
             // the last run would overwrite the others.
             while (i < bars.Count && TradingCalendar.TradingDate(bars[i].OpenTimeMs) == date)
@@ -134,10 +134,10 @@ public sealed class FrontMonthAnalysis
                 volume += bars[i].Volume;
                 // This counts the missing minutes between consecutive bars, e.g. opens at 10:00
                 // and 10:04 give a gap of 3. Consecutive minutes give 0.
-                if (i > first) maxGapMs = Math.Max(maxGapMs, (int)((bars[i].OpenTimeMs - bars[i - 1].OpenTimeMs) / 60_000) - 1);
+                if (i > first) maxGapMinutes = Math.Max(maxGapMinutes, (int)((bars[i].OpenTimeMs - bars[i - 1].OpenTimeMs) / 60_000) - 1);
                 i++;
             }
-            days[date] = new DayStat(i - first, volume, bars[first].OpenTimeMs, bars[i - 1].OpenTimeMs, maxGapMs);
+            days[date] = new DayStat(i - first, volume, bars[first].OpenTimeMs, bars[i - 1].OpenTimeMs, maxGapMinutes);
         }
         return days;
     }

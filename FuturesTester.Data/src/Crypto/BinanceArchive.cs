@@ -17,12 +17,12 @@ public sealed class BinanceArchive
     public const string FileUrl = "https://data.binance.vision/";
 
     private readonly HttpClient _http;
-    private readonly ArchiveOptions _o;
+    private readonly ArchiveOptions _options;
 
     public BinanceArchive(HttpClient http, ArchiveOptions? options = null)
     {
         _http = http;
-        _o = options ?? new ArchiveOptions();
+        _options = options ?? new ArchiveOptions();
     }
 
     /// <summary>полный листинг префикса (до 1000 записей за запрос, маркерная пагинация)</summary>
@@ -74,29 +74,29 @@ public sealed class BinanceArchive
         while (true)
         {
             string url = $"{ListUrl}?prefix={Uri.EscapeDataString(prefix)}&delimiter=%2F&marker={Uri.EscapeDataString(marker)}";
-            var tekst = await GetTextAsync(url, ct);
-            var doc = XDocument.Parse(tekst);
+            var text = await GetTextAsync(url, ct);
+            var doc = XDocument.Parse(text);
             var root = doc.Root ?? throw new InvalidDataException("empty listing");
 
-            foreach (var prefiks in root.Elements(S3 + "CommonPrefixes").Select(c => (string?)c.Element(S3 + "Prefix")))
+            foreach (var commonPrefix in root.Elements(S3 + "CommonPrefixes").Select(c => (string?)c.Element(S3 + "Prefix")))
             {
                 // Each common prefix must be longer than the parent by at least a one-character
                 // name plus the trailing slash, so the slice below never yields an empty name.
-                if (prefiks is null || !prefiks.StartsWith(prefix, StringComparison.Ordinal)
-                                    || !prefiks.EndsWith('/') || prefiks.Length <= prefix.Length + 1)
-                    throw new InvalidDataException($"listing of {prefix}: a folder «{prefiks}»");
+                if (commonPrefix is null || !commonPrefix.StartsWith(prefix, StringComparison.Ordinal)
+                                         || !commonPrefix.EndsWith('/') || commonPrefix.Length <= prefix.Length + 1)
+                    throw new InvalidDataException($"listing of {prefix}: a folder «{commonPrefix}»");
                 // For a parent "data/" and prefix "data/BTC/", this slice keeps "BTC".
-                all.Add(prefiks[prefix.Length..^1]);
+                all.Add(commonPrefix[prefix.Length..^1]);
             }
             bool truncated = string.Equals((string?)root.Element(S3 + "IsTruncated"), "true", StringComparison.OrdinalIgnoreCase);
             if (!truncated) return all;
             // маркер, который не продвигает страницу, — бесконечное «ещё»
-            var dalshe = (string?)root.Element(S3 + "NextMarker");
+            var nextMarker = (string?)root.Element(S3 + "NextMarker");
             // The next marker must sort strictly after the current one in S3's UTF-8 byte order;
             // an empty or non-advancing marker would request the same page forever.
-            if (string.IsNullOrEmpty(dalshe) || Utf8Order(dalshe, marker) <= 0)
+            if (string.IsNullOrEmpty(nextMarker) || Utf8Order(nextMarker, marker) <= 0)
                 throw new InvalidDataException("listing of " + prefix + " says «more» but not from where");
-            marker = dalshe;
+            marker = nextMarker;
         }
     }
 
@@ -147,7 +147,7 @@ public sealed class BinanceArchive
         string part = target + ".part";
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(target))!);
         string? etag = null;
-        for (int attempt = 1; attempt <= _o.MaxAttempts; attempt++)
+        for (int attempt = 1; attempt <= _options.MaxAttempts; attempt++)
         {
             attempts = Math.Max(attempts, attempt);
             try
@@ -218,7 +218,7 @@ public sealed class BinanceArchive
             }
             catch (Exception ex) when (IsTransient(ex, ct))
             {
-                if (attempt == _o.MaxAttempts)
+                if (attempt == _options.MaxAttempts)
                     return new DownloadResult(DownloadStatus.Failed, key, null, null, 0, etag, attempts, Describe(ex));
                 await Pause(attempt, (ex as Transient)?.RetryAfter, ct);
             }
@@ -236,12 +236,12 @@ public sealed class BinanceArchive
             // A fresh linked source per read makes the timeout cover each single read, not the
             // whole transfer, so a slow but steady download is not cut off.
             using var read = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            read.CancelAfter(TimeSpan.FromSeconds(_o.ReadTimeoutSeconds));
+            read.CancelAfter(TimeSpan.FromSeconds(_options.ReadTimeoutSeconds));
             int n;
             try { n = await input.ReadAsync(buffer, read.Token); }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                throw new Transient(0, null, $"no data for {_o.ReadTimeoutSeconds:0} s"); // зависание сервера — к повтору
+                throw new Transient(0, null, $"no data for {_options.ReadTimeoutSeconds:0} s"); // зависание сервера — к повтору
             }
             // A zero-byte read is end of stream.
             if (n == 0) return;
@@ -278,7 +278,7 @@ public sealed class BinanceArchive
         for (int attempt = 1; ; attempt++)
         {
             try { return await run(attempt); }
-            catch (Exception ex) when (IsTransient(ex, ct) && attempt < _o.MaxAttempts)
+            catch (Exception ex) when (IsTransient(ex, ct) && attempt < _options.MaxAttempts)
             {
                 await Pause(attempt, (ex as Transient)?.RetryAfter, ct);
             }
@@ -290,7 +290,7 @@ public sealed class BinanceArchive
     }
 
     private Task Pause(int attempt, TimeSpan? retryAfter, CancellationToken ct) =>
-        (_o.Delay ?? Task.Delay)(_o.PauseBefore(attempt, retryAfter), ct);
+        (_options.Delay ?? Task.Delay)(_options.PauseBefore(attempt, retryAfter), ct);
 
     private static bool IsTransient(Exception e, CancellationToken ct) =>
         e is Transient or HttpRequestException or IOException || e is TaskCanceledException && !ct.IsCancellationRequested;

@@ -38,7 +38,7 @@ public static class BinanceCsv
 	/// and what is transcribed is open time, OHLC, volume, taker-buy volume and trade count.</summary>
 	public static List<CryptoBar> ReadKlines(Stream zip, string name, CsvFacts? facts = null)
 	{
-		var opens = new List<CryptoBar>();
+		var bars = new List<CryptoBar>();
 		// Twelve columns is the only width a kline row may have; any other count throws in Rows
 		// before a field is read.
 		foreach (var (col, line) in Rows(zip, name, KlineHeader, [12], facts))
@@ -55,11 +55,11 @@ public static class BinanceCsv
 				throw Bad(name, line, "inconsistent bar (high/low/volume)");
 			// Open times must strictly increase, so a repeated minute throws as well as one that
 			// goes backwards.
-			if (opens.Count > 0 && bar.OpenTimeMs <= opens[^1].OpenTimeMs)
+			if (bars.Count > 0 && bar.OpenTimeMs <= bars[^1].OpenTimeMs)
 				throw Bad(name, line, "minutes not in order");
-			opens.Add(bar);
+			bars.Add(bar);
 		}
-		return opens;
+		return bars;
 	}
 
 	/// <summary>A price history's day, as presented: the columns are verified (a one-minute span,
@@ -67,7 +67,7 @@ public static class BinanceCsv
 	/// a minute that has volume is an error.</summary>
 	public static List<CryptoBar> ReadPriceKlines(Stream zip, string name, CsvFacts? facts = null)
 	{
-		var opens = new List<CryptoBar>();
+		var bars = new List<CryptoBar>();
 		foreach (var (col, line) in Rows(zip, name, KlineHeader, [12], facts))
 		{
 			var open = Time(col[0], name, line, facts);
@@ -83,11 +83,11 @@ public static class BinanceCsv
 			// the high/low bounds apply to a price-only minute.
 			if (bar.Low > bar.High || bar.Low > Math.Min(bar.Open, bar.Close) || bar.High < Math.Max(bar.Open, bar.Close))
 				throw Bad(name, line, "inconsistent bar (high/low)");
-			if (opens.Count > 0 && bar.OpenTimeMs <= opens[^1].OpenTimeMs)
+			if (bars.Count > 0 && bar.OpenTimeMs <= bars[^1].OpenTimeMs)
 				throw Bad(name, line, "minutes not in order");
-			opens.Add(bar);
+			bars.Add(bar);
 		}
-		return opens;
+		return bars;
 	}
 
 	/// <summary>The exchange's own aggregation of the day's trades: an id range per row, the price, the size,
@@ -142,7 +142,7 @@ public static class BinanceCsv
 
 	/// <summary>The zip's one CSV file, split into rows. A first row that begins with a letter is a header and
 	/// must match the expected one; every other row must have one of the given widths and cannot be empty.</summary>
-	private static IEnumerable<(string[] Columns, int Line)> Rows(Stream zip, string name, string header, int[] columns, CsvFacts? facts)
+	private static IEnumerable<(string[] Columns, int Line)> Rows(Stream zip, string name, string header, int[] widths, CsvFacts? facts)
 	{
 		using var archive = new ZipArchive(zip, ZipArchiveMode.Read, leaveOpen: true);
 		var entries = archive.Entries.Where(e => e.FullName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase)).ToList();
@@ -171,12 +171,12 @@ public static class BinanceCsv
 			}
 			else
 			{
-				var columns1 = row.Split(',');
-				if (!columns.Contains(columns1.Length))
-					throw Bad(name, line, $"{columns1.Length} columns, expected {string.Join(" or ", columns)}");
+				var cells = row.Split(',');
+				if (!widths.Contains(cells.Length))
+					throw Bad(name, line, $"{cells.Length} columns, expected {string.Join(" or ", widths)}");
 				// Only data rows are counted; the header never adds to Rows.
 				if (facts is not null) facts.Rows++;
-				yield return (columns1, line);
+				yield return (cells, line);
 			}
 		}
 	}

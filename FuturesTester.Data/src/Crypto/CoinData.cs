@@ -4,7 +4,7 @@ using FuturesTester.Data.Instruments;
 using FuturesTester.Data.Storage;
 
 /// <summary>
-/// The order limits of one day, in lots of the instrument (D-157).
+/// The order limits of one day, in lots of the instrument.
 /// </summary>
 /// <param name="QtyStep">quantity step of this day, in lots</param>
 /// <param name="MinQty">minimal quantity, in lots (rounded up)</param>
@@ -14,7 +14,7 @@ using FuturesTester.Data.Storage;
 public sealed record OrderLimits(long QtyStep, long MinQty, long MaxQty, long MarketMaxQty, decimal MinNotional);
 
 /// <summary>
-/// One loaded USDT pair in integer units (D-157): prices in units of <c>10^(8 - PriceDecimals)</c> of 10⁻⁸ USDT,
+/// One loaded USDT pair in integer units: prices in units of <c>10^(8 - PriceDecimals)</c> of 10⁻⁸ USDT,
 /// volumes in lots of <c>10^(8 - QtyDecimals)</c> of 10⁻⁸ of the asset.
 ///
 /// <para>
@@ -27,7 +27,7 @@ public sealed record OrderLimits(long QtyStep, long MinQty, long MaxQty, long Ma
 /// </summary>
 public sealed class CoinData
 {
-    /// <summary>The number of distinct prices a day needs for the step "by prices" (D-157).</summary>
+    /// <summary>The number of distinct prices a day needs for the step "by prices".</summary>
     public const int MinDistinctPrices = 50;
 
     /// <summary>The pair's symbol.</summary>
@@ -89,10 +89,10 @@ public sealed class CoinData
     /// <c>null</c> if there is no parameter history.
     /// </summary>
     public decimal? LiquidationFeeRate =>
-        _params.Count > 0 ? (decimal)_params[^1].Params!.LiquidationFee / 100_000_000m : null;
+        _params.Count > 0 ? (decimal)_params[^1].Params!.LiquidationFee / Fixed8.One : null;
 
     /// <summary>
-    /// The order limits at a moment, by its UTC day, in lots (D-157); <c>null</c> if there is no parameter history.
+    /// The order limits at a moment, by its UTC day, in lots; <c>null</c> if there is no parameter history.
     /// </summary>
     public OrderLimits? LimitsAt(long ms)
     {
@@ -103,7 +103,7 @@ public sealed class CoinData
         lock (_limits) return _limits.TryGetValue(day, out OrderLimits? cached) ? cached : _limits[day] = LimitsOn(day);
     }
 
-    /// <summary>Computes the order limits of one day from the parameter history (D-157).</summary>
+    /// <summary>Computes the order limits of one day from the parameter history.</summary>
     private OrderLimits LimitsOn(DateOnly day)
     {
         // Tries the parameters in force on the day first, then the latest entry at or before it,
@@ -124,17 +124,17 @@ public sealed class CoinData
             (p.MinQty + lot - 1) / lot,
             p.MaxQty / lot,
             p.MarketMaxQty / lot,
-            (decimal)p.MinNotional / 100_000_000m);
+            (decimal)p.MinNotional / Fixed8.One);
     }
 
     /// <summary>10⁻⁸ in one price unit: <c>10^(8 - PriceDecimals)</c>.</summary>
-    public long PriceDivisor => Pow10(8 - PriceDecimals);
+    public long PriceDivisor => Pow10(Fixed8.Decimals - PriceDecimals);
 
     /// <summary>10⁻⁸ in one lot: <c>10^(8 - QtyDecimals)</c>.</summary>
-    public long QtyDivisor => Pow10(8 - QtyDecimals);
+    public long QtyDivisor => Pow10(Fixed8.Decimals - QtyDecimals);
 
     /// <summary>
-    /// Load the pair for dates [<paramref name="from"/>; <paramref name="to"/>] inclusive (D-157).
+    /// Load the pair for dates [<paramref name="from"/>; <paramref name="to"/>] inclusive.
     /// The stored minutes are the main source; the REST tail adds only the days after the last minute.
     ///
     /// <para>
@@ -188,28 +188,28 @@ public sealed class CoinData
 
         // The exchange parameters in force on each day, if known.
         var paramByDay = orderedDays.ToDictionary(d => d, d => SymbolParamsLog.At(history, d, observed));
-        // The price decimals (D-157): from the manifest, but no lower than the floor asked for
+        // The price decimals: from the manifest, but no lower than the floor asked for
         // and the decimals used by any day's tick size.
-        int priceDecimals = Math.Max(Math.Max(man.PriceDecimals, Math.Clamp(minPriceDecimals, 0, 8)),
+        int priceDecimals = Math.Max(Math.Max(man.PriceDecimals, Math.Clamp(minPriceDecimals, 0, Fixed8.Decimals)),
             paramByDay.Values.Where(p => p is not null).Select(p => UsedDecimals(p!.TickSize)).DefaultIfEmpty(0).Max());
         // With 6 price decimals one price unit is 100 in 10⁻⁸, so a stored price of 12345600
         // becomes 123456 units.
-        long divP = Pow10(8 - priceDecimals), divQ = Pow10(8 - man.QtyDecimals);
+        long divP = Pow10(Fixed8.Decimals - priceDecimals), divQ = Pow10(Fixed8.Decimals - man.QtyDecimals);
 
         // The step for days without parameters is settled only after every day is built, because
         // it may come from a neighbouring day.
-        var built = new List<(DateOnly Day, Bar[] Bars, SymbolParams? Params, int? FromPrices, List<long> OpenCents, bool Absent, long[] VoidMs)>(orderedDays.Count);
+        var built = new List<(DateOnly Day, Bar[] Bars, SymbolParams? Params, int? FromPrices, List<long> Prices, bool FromRestTail, long[] VoidMs)>(orderedDays.Count);
         // Buffers reused from day to day.
         var list = new List<Bar>(1440);
         // Room for four prices per bar, one day's worth of minutes.
-        var opens = new List<long>(5760);       // the day's prices for the step "by prices", in units
+        var prices = new List<long>(5760);      // the day's prices for the step "by prices", in units
         var voids = new List<long>();           // minutes without volume
         foreach (var day in orderedDays)
         {
-            bool absent = day > lastDay;        // a day from the REST tail only
+            bool fromRestTail = day > lastDay;  // a day from the REST tail only
             SymbolParams? p = paramByDay[day];
             list.Clear();
-            opens.Clear();
+            prices.Clear();
             voids.Clear();
             // A repeated or earlier open time throws, so a duplicated minute fails the load.
             long prev = long.MinValue;          // minutes must be strictly ascending
@@ -226,7 +226,7 @@ public sealed class CoinData
                     Lots(symbol, b.Volume, divQ, b.OpenTimeMs));
                 // All four prices go into the sample, but only when there are no parameters, since
                 // otherwise the tick size sets the step.
-                if (p is null) { opens.Add(bar.Open); opens.Add(bar.High); opens.Add(bar.Low); opens.Add(bar.Close); }
+                if (p is null) { prices.Add(bar.Open); prices.Add(bar.High); prices.Add(bar.Low); prices.Add(bar.Close); }
                 list.Add(bar);
             }
             // Frees each day's raw minutes as soon as they are converted, so only one raw day is
@@ -244,10 +244,10 @@ public sealed class CoinData
                     throw new InvalidDataException($"{symbol} {day:yyyy-MM-dd}: шаг цены {p.TickSize} (10⁻⁸) не кратен единице {divP}");
             }
 
-            int? fromPrices = p is null && EnoughPrices(opens) ? StepOfPrices(opens) : null;
+            int? fromPrices = p is null && EnoughPrices(prices) ? StepOfPrices(prices) : null;
             // The prices are kept only for a day that may need the strict step "by prices".
-            var opensCopy = p is null && fromPrices is null ? opens.ToList() : null;
-            built.Add((day, list.ToArray(), p, fromPrices, opensCopy!, absent, voids.ToArray()));
+            var pricesCopy = p is null && fromPrices is null ? prices.ToList() : null;
+            built.Add((day, list.ToArray(), p, fromPrices, pricesCopy!, fromRestTail, voids.ToArray()));
         }
 
         // Only steps found from a day's own prices are here; parameter steps are left out, so
@@ -260,8 +260,8 @@ public sealed class CoinData
             (int step, StepSource takenFrom) = b.Params is not null ? (checked((int)(b.Params.TickSize / divP)), StepSource.Parameters)
                 : b.FromPrices is int bp ? (bp, StepSource.Prices)
                 : Nearest(steps, i) is int near ? (near, StepSource.NearDay)
-                : (StepOfPrices(b.OpenCents, strict: true), StepSource.ThinPrices);
-            days.Add(new CoinDay(b.Day, b.Bars, step, takenFrom, b.Absent, b.VoidMs));
+                : (StepOfPrices(b.Prices, strict: true), StepSource.ThinPrices);
+            days.Add(new CoinDay(b.Day, b.Bars, step, takenFrom, b.FromRestTail, b.VoidMs));
         }
         return new CoinData(symbol, priceDecimals, man.QtyDecimals, days, history, observed);
     }
@@ -286,7 +286,7 @@ public sealed class CoinData
         return fixed8 / lot;
     }
 
-    /// <summary>Whether there are at least <see cref="MinDistinctPrices"/> distinct prices (D-157).</summary>
+    /// <summary>Whether there are at least <see cref="MinDistinctPrices"/> distinct prices.</summary>
     public static bool EnoughPrices(IReadOnlyList<long> prices) =>
         prices.Distinct().Take(MinDistinctPrices).Count() >= MinDistinctPrices;
 
@@ -304,7 +304,7 @@ public sealed class CoinData
     /// </summary>
     internal static int UsedDecimals(long fixed8)
     {
-        int dec = 8;
+        int dec = Fixed8.Decimals;
         // A zero value loops until dec reaches 0, so it reports 0 decimals.
         while (dec > 0 && fixed8 % 10 == 0) { fixed8 /= 10; dec--; }
         return dec;

@@ -38,7 +38,7 @@ public sealed class CoinRegistry
                 throw new InvalidDataException($"exchangeInfo: {s.Symbol} twice");
         // Unreadable entries count only when no readable entry has the same name, and of
         // duplicates the first reason is kept.
-        var brokenExists = info.Unreadable.Where(u => !byName.ContainsKey(u.Symbol))
+        var unreadable = info.Unreadable.Where(u => !byName.ContainsKey(u.Symbol))
             .GroupBy(u => u.Symbol).ToDictionary(g => g.Key, g => g.First().Field);
 
         var known = previous?.Coins.ToDictionary(c => c.Symbol) ?? [];
@@ -46,14 +46,14 @@ public sealed class CoinRegistry
         // Every name from the archive, the exchange and the unreadable list appears exactly once,
         // in ordinal order, so the saved file is stable between runs.
         var names = new SortedSet<string>(
-            inM.Concat(inD).Concat(byName.Keys).Concat(brokenExists.Keys),
+            inM.Concat(inD).Concat(byName.Keys).Concat(unreadable.Keys),
             StringComparer.Ordinal);
 
         var coins = new List<CoinEntry>(names.Count);
         foreach (var name in names)
         {
-            var a = inM.Contains(name);
-            var d = inD.Contains(name);
+            var inMonthly = inM.Contains(name);
+            var inDaily = inD.Contains(name);
             // was stays null when there is no previous catalogue or the coin is new, so the
             // unreadable branch carries nulls forward.
             known.TryGetValue(name, out var was);
@@ -61,20 +61,19 @@ public sealed class CoinRegistry
             // Precedence: a current exchange description wins, then an unreadable exchange entry,
             // then the remembered description, and only then a guess from the archive name alone.
             if (byName.TryGetValue(name, out var s))
-                coins.Add(FromExchange(s, a, d, builtUtc));
+                coins.Add(FromExchange(s, inMonthly, inDaily, builtUtc));
             else
-                coins.Add(brokenExists.TryGetValue(name, out var why)
+                coins.Add(unreadable.TryGetValue(name, out var why)
                     ? new CoinEntry(name, CoinState.Unknown, false, false,
-                        "биржа описала неполно: " + why, true, a, d, null,
+                        "биржа описала неполно: " + why, true, inMonthly, inDaily, null,
                         was?.ContractType, was?.UnderlyingType, was?.QuoteAsset,
                         was?.OnboardDateMs, was?.DeliveryDateMs, was?.Params, was?.DescribedUtc)
                     : was is { DescribedUtc: { } described }
-                        ? Remembered(was, described, a, d)
-                        : FromArchiveOnly(name, a, d));
+                        ? Remembered(was, described, inMonthly, inDaily)
+                        : FromArchiveOnly(name, inMonthly, inDaily));
         }
 
-        var result = new CoinRegistry { BuiltUtc = builtUtc, ExchangeServerTimeMs = info.ServerTimeMs, Coins = coins };
-        return result.WithHistoryNotes();
+        return new CoinRegistry { BuiltUtc = builtUtc, ExchangeServerTimeMs = info.ServerTimeMs, Coins = coins }.WithHistoryNotes();
     }
 
     private static CoinEntry FromExchange(ExchangeSymbol s, bool inM, bool inD, DateTime now)
@@ -179,10 +178,9 @@ public sealed class CoinRegistry
     public static async Task<(CoinRegistry Registry, List<string> Changes)> RefreshAsync(
         BinanceArchive archive, CryptoStore store, DateTime nowUtc, CancellationToken ct = default)
     {
-        const string info = "https://fapi.binance.com/fapi/v1/exchangeInfo";
         var m = await archive.ListFoldersAsync(MonthlyKlines, ct);
         var d = await archive.ListFoldersAsync(DailyKlines, ct);
-        var json = await archive.GetTextAsync(info, ct);
+        var json = await archive.GetTextAsync(ExchangeInfo.Url, ct);
         var day = DateOnly.FromDateTime(nowUtc);
         var log = new SymbolParamsLog(store.Root);
         // The raw exchange answer is saved before parsing, so even a response that fails to parse
@@ -194,10 +192,10 @@ public sealed class CoinRegistry
         try { log.KeepRawFundingInfo(day, await archive.GetTextAsync(FundingInfoUrl, ct)); }
         catch (Exception e) when (e is not OperationCanceledException) { noFundingInfo = $"fundingInfo за {day:yyyy-MM-dd} не получен: {e.Message}"; }
         string? noBrackets = null;
-        try { MarginBrackets.Keep(store, day, await archive.GetTextAsync("https://www.binance.com/bapi/futures/v1/friendly/future/common/brackets", ct)); }
+        try { MarginBrackets.Keep(store, day, await archive.GetTextAsync(MarginBrackets.Url, ct)); }
         catch (Exception e) when (e is not OperationCanceledException) { noBrackets = $"ступени маржи за {day:yyyy-MM-dd} не получены: {e.Message}"; }
         string? noTurnover = null;
-        try { CoinTurnover.Keep(store, nowUtc, CoinTurnover.Parse(await archive.GetTextAsync("https://fapi.binance.com/fapi/v1/ticker/24hr", ct))); }
+        try { CoinTurnover.Keep(store, nowUtc, CoinTurnover.Parse(await archive.GetTextAsync(CoinTurnover.Url, ct))); }
         catch (Exception e) when (e is not OperationCanceledException) { noTurnover = $"оборот монет за {day:yyyy-MM-dd} не получен: {e.Message}"; }
         // Parsing and the previous catalogue load come after all downloads, so a network failure
         // leaves symbols.json untouched.

@@ -5,14 +5,14 @@ using System.IO.Compression;
 using System.Text;
 
 /// <summary>
-/// Columns of numbers in one Brotli-compressed file (D-157). The header is the magic (4 ASCII bytes), the version,
+/// Columns of numbers in one Brotli-compressed file. The header is the magic (4 ASCII bytes), the version,
 /// the column count, the row count and the format version; then each column is its byte size followed by
 /// the differences between neighbouring values, each as a zigzag varint.
 /// </summary>
 public static class ColumnFile
 {
     public const int Version = 1;
-    /// <summary>The default Brotli quality (D-157).</summary>
+    /// <summary>The default Brotli quality.</summary>
     public const int DefaultQuality = 9;
 
     /// <summary>

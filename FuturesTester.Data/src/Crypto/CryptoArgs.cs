@@ -35,7 +35,7 @@ public sealed record CryptoArgs(
 
         string? symbol = null;
         DateOnly? from = null, to = null;
-        bool trades = false, tradesSeen = false;
+        bool trades = false, commandSeen = false;
         double? budget = null, hours = null;
 
         for (var i = 0; i < args.Count; i++)
@@ -52,7 +52,7 @@ public sealed record CryptoArgs(
 
             // The command name may appear once among the args and is skipped; a second occurrence
             // falls through and is rejected as a stray word.
-            if (arg == command && !tradesSeen) { tradesSeen = true; continue; }
+            if (arg == command && !commandSeen) { commandSeen = true; continue; }
 
             if (Paths.Contains(arg)) { Next(); continue; }
             if (!arg.StartsWith("--", StringComparison.Ordinal)) throw new ArgumentException($"«{arg}»: лишнее слово");

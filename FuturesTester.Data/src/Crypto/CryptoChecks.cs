@@ -272,9 +272,7 @@ public static class CryptoChecks
         List<string> missing = Completeness(bars, fromMs, toMs);
         if (missing.Count > 0)
         {
-            List<string> add = [];
-            add.AddRange(missing.Select(p => "минутки дня: " + p));
-            return Fail([.. add]);
+            return Fail([.. missing.Select(p => "минутки дня: " + p)]);
         }
 
         for (int i = 0; i < rows.Count; i++)
@@ -299,7 +297,7 @@ public static class CryptoChecks
 
         // the volume and the buys of the trades in each minute, and where those trades lie
         int[] firstOf = new int[minutes], lastOf = new int[minutes];
-        long[] cumulative = new long[minutes], buyQty = new long[minutes];
+        long[] tradeQty = new long[minutes], buyQty = new long[minutes];
         Array.Fill(firstOf, -1);
         for (int i = 0, m = 0; m < minutes; m++)
         {
@@ -311,7 +309,7 @@ public static class CryptoChecks
                     firstOf[m] = i;
                 }
 
-                cumulative[m] = checked(cumulative[m] + rows[i].Qty);
+                tradeQty[m] = checked(tradeQty[m] + rows[i].Qty);
                 if (!rows[i].BuyerIsMaker)
                 {
                     buyQty[m] = checked(buyQty[m] + rows[i].Qty);
@@ -329,7 +327,7 @@ public static class CryptoChecks
         long running = 0;
         for (int m = 0; m < minutes; m++)
         {
-            running = checked(running + cumulative[m] - bars[m].Volume);
+            running = checked(running + tradeQty[m] - bars[m].Volume);
             gap[m] = running;
             long next = fromMs + (m + 1) * MinuteMs;
             bool settled = firstOf[m] >= 0 && rows[lastOf[m]].TimeMs >= next - AggWindowMs;
@@ -371,7 +369,7 @@ public static class CryptoChecks
         for (int m = 0; m < minutes; m++)
         {
             CryptoBar b = bars[m];
-            long froms = m == 0 ? shift : barEnds[m - 1];
+            long carriedIn = m == 0 ? shift : barEnds[m - 1];
             CryptoTrade? prev = m == 0 ? before.LastRow : lastOf[m - 1] < 0 ? null : rows[lastOf[m - 1]];
             long seen = barEnds[m] > 0 && !rows[lastOf[m]].BuyerIsMaker ? barEnds[m] : 0;
             if (checked(buyQty[m] - seen + prevBuyQty) != b.TakerBuyVolume)
@@ -392,7 +390,7 @@ public static class CryptoChecks
                 continue;
             }
 
-            long high = froms > 0 ? prev!.Value.Price : long.MinValue, low = froms > 0 ? prev!.Value.Price : long.MaxValue;
+            long high = carriedIn > 0 ? prev!.Value.Price : long.MinValue, low = carriedIn > 0 ? prev!.Value.Price : long.MaxValue;
             if (firstOf[m] >= 0)
             {
                 for (int i = firstOf[m]; i <= lastOf[m]; i++)
@@ -402,7 +400,7 @@ public static class CryptoChecks
                 }
             }
 
-            if ((froms > 0 ? prev!.Value.Price : rows[firstOf[m]].Price) != b.Open)
+            if ((carriedIn > 0 ? prev!.Value.Price : rows[firstOf[m]].Price) != b.Open)
             {
                 Bad("открытие", b.OpenTimeMs);
             }
@@ -441,8 +439,7 @@ public static class CryptoChecks
             return (carried, carried);
         }
 
-        (int min, long max) = last.TimeMs >= fromMs - AggWindowMs ? (0, last.Qty - 1) : (0, 0L);
-        return (min, max);
+        return last.TimeMs >= fromMs - AggWindowMs ? (0, last.Qty - 1) : (0, 0);
     }
 
     /// <summary>The tail of the previous day must be possible.</summary>

@@ -45,7 +45,7 @@ public sealed class CryptoImporter
         _archive = archive;
         _store = store;
         _clock = clock;
-        _limits = limits ?? new CryptoLimits(21474836480L, 16106127360L, null);
+        _limits = limits ?? new CryptoLimits();
     }
 
     public Action<string, int, int, DateOnly>? Progress { get; init; }
@@ -73,7 +73,7 @@ public sealed class CryptoImporter
     public static string MarkPrefix(string symbol, bool monthly) =>
         $"data/futures/um/{(monthly ? "monthly" : "daily")}/markPriceKlines/{symbol}/1m/";
 
-    private const long Min = 60_000L;
+    private const long MinuteMs = 60_000L;
     private const long Day = 86_400_000L;
     private const long Hour = 3_600_000L;
 
@@ -113,7 +113,7 @@ public sealed class CryptoImporter
 
         var tradeDay = DateOnly.FromDateTime(Now);
         // Монета жива, а минутки в архиве давно кончились: архив отстал или монету не торгуют.
-        if (!delisted && units[^1].to < tradeDay.AddDays(-3))
+        if (!delisted && units[^1].to < tradeDay.AddDays(-ArchiveLagDays))
             rep.Problems.Add($"{symbol}: в архиве нет минуток после {units[^1].to.AddDays(-1):yyyy-MM-dd} —" +
                              $" архив отстаёт больше {ArchiveLagDays} дн. или монета не торгуется");
 
@@ -157,7 +157,7 @@ public sealed class CryptoImporter
             if (i == 0 && bars.Count > 0) lo = Math.Max(lo, bars[0].OpenTimeMs);
 
             // Последний сегмент снятой монеты кончается на её последней минутке.
-            if (i == units.Count - 1 && delisted && bars.Count > 0) hi = Math.Min(hi, bars[^1].OpenTimeMs + Min);
+            if (i == units.Count - 1 && delisted && bars.Count > 0) hi = Math.Min(hi, bars[^1].OpenTimeMs + MinuteMs);
 
             var problems = bars.Count == 0
                 ? new List<string> { "пустой файл" }
@@ -273,18 +273,16 @@ public sealed class CryptoImporter
     /// <summary>Дни диапазона, чьи прежние минутки отличаются от новых.</summary>
     private static List<DateOnly> ChangedDays(List<CryptoBar> before, List<CryptoBar> after, long lo, long hi)
     {
-        var a = before.Where(b => b.OpenTimeMs >= lo && b.OpenTimeMs < hi)
+        var beforeByDay = before.Where(b => b.OpenTimeMs >= lo && b.OpenTimeMs < hi)
             .GroupBy(b => CryptoStore.UtcDay(b.OpenTimeMs))
             .ToDictionary(g => g.Key, g => g.ToList());
-        var b2 = after.Where(b => b.OpenTimeMs >= lo && b.OpenTimeMs < hi)
+        var afterByDay = after.Where(b => b.OpenTimeMs >= lo && b.OpenTimeMs < hi)
             .GroupBy(b => CryptoStore.UtcDay(b.OpenTimeMs))
             .ToDictionary(g => g.Key, g => g.ToList());
 
-        var changed = new List<DateOnly>();
         // Only days present before are compared: a day that has minutes only after the write is
         // not listed, since it had no trades that could disagree.
-        changed.AddRange(a.Where(d => !b2.TryGetValue(d.Key, out var now) || !now.SequenceEqual(d.Value)).Select(d => d.Key));
-        return changed.Order().ToList();
+        return beforeByDay.Where(d => !afterByDay.TryGetValue(d.Key, out var now) || !now.SequenceEqual(d.Value)).Select(d => d.Key).Order().ToList();
     }
 
     /// <summary>
@@ -302,7 +300,7 @@ public sealed class CryptoImporter
             // The bounds are the same as the trade import uses: the day clipped to the first
             // minute and to one minute past the last one.
             var lo = Math.Max(CryptoStore.DayStartMs(day), first!.Value);
-            var hi = Math.Min(CryptoStore.DayStartMs(day) + Day, last!.Value + Min);
+            var hi = Math.Min(CryptoStore.DayStartMs(day) + Day, last!.Value + MinuteMs);
             var bars = _store.ReadMinutes(symbol, day, day)
                 .Where(b => b.OpenTimeMs >= lo && b.OpenTimeMs < hi).ToList();
 
@@ -368,7 +366,7 @@ public sealed class CryptoImporter
         var wanted = new SortedSet<DateOnly>();
         // Every missing minute in [lo, hi) names its UTC day; one day with any hole asks for that
         // whole daily file.
-        for (var t = lo; t < hi; t += Min)
+        for (var t = lo; t < hi; t += MinuteMs)
             if (!have.Contains(t)) wanted.Add(CryptoStore.UtcDay(t));
 
         var merged = bars.ToDictionary(b => b.OpenTimeMs);
@@ -419,10 +417,10 @@ public sealed class CryptoImporter
         if (last == null) return;
 
         // Берутся только закрытые минутки.
-        var from = last.Value + Min;
+        var from = last.Value + MinuteMs;
         // Truncating to a whole minute leaves only closed minutes: at 12:34:56, closed is
         // 12:34:00, so the still-open 12:34 bar is excluded.
-        var closed = new DateTimeOffset(Now).ToUnixTimeMilliseconds() / Min * Min;
+        var closed = new DateTimeOffset(Now).ToUnixTimeMilliseconds() / MinuteMs * MinuteMs;
         var tail = new List<CryptoBar>();
 
         // Each request asks for up to 1500 bars from `from`; the loop moves past the last bar
@@ -443,7 +441,7 @@ public sealed class CryptoImporter
             bars = bars.Where(b => b.OpenTimeMs >= from && b.OpenTimeMs < closed).ToList();
             if (bars.Count == 0) break;
             tail.AddRange(bars);
-            from = bars[^1].OpenTimeMs + Min;
+            from = bars[^1].OpenTimeMs + MinuteMs;
         }
 
         _store.WriteRestTail(symbol, tail);
@@ -464,7 +462,7 @@ public sealed class CryptoImporter
             var time = row[0].GetInt64();
             // A one-minute bar closes at open + 59999 ms; any other close time means a different
             // interval and the whole response is rejected.
-            if (row[6].GetInt64() != time + Min - 1) throw new InvalidDataException($"klines: not a 1-minute bar at {time}");
+            if (row[6].GetInt64() != time + MinuteMs - 1) throw new InvalidDataException($"klines: not a 1-minute bar at {time}");
             var bar = new CryptoBar(time,
                 Fixed8.Parse(row[1].GetString()!), Fixed8.Parse(row[2].GetString()!),
                 Fixed8.Parse(row[3].GetString()!), Fixed8.Parse(row[4].GetString()!),
@@ -537,7 +535,7 @@ public sealed class CryptoImporter
                 rep.Problems.Add($"{symbol}: в архиве нет маркировки с {units[i - 1].to:yyyy-MM-dd}" +
                     $" по {units[i].from.AddDays(-1):yyyy-MM-dd}");
 
-        if (!delisted && units[^1].to < DateOnly.FromDateTime(Now).AddDays(-3))
+        if (!delisted && units[^1].to < DateOnly.FromDateTime(Now).AddDays(-ArchiveLagDays))
             rep.Problems.Add($"{symbol}: в архиве нет маркировки после {units[^1].to.AddDays(-1):yyyy-MM-dd} — архив отстаёт больше {ArchiveLagDays} дн.");
 
         // Первая минутка сдвинулась: первый файл маркировки читается заново.
@@ -581,18 +579,18 @@ public sealed class CryptoImporter
                 // Rows before the first minute but inside the file's own period are counted and
                 // dropped; rows not aligned to a whole minute or before the period are kept for
                 // the completeness check to reject.
-                var chuzhoe = bars.Count(b => b.OpenTimeMs < lo && b.OpenTimeMs >= CryptoStore.DayStartMs(from) && b.OpenTimeMs % Min == 0);
-                if (chuzhoe > 0)
+                var beforeFirstMinute = bars.Count(b => b.OpenTimeMs < lo && b.OpenTimeMs >= CryptoStore.DayStartMs(from) && b.OpenTimeMs % MinuteMs == 0);
+                if (beforeFirstMinute > 0)
                 {
                     bars = bars.Where(b => b.OpenTimeMs >= lo
-                                       || b.OpenTimeMs < CryptoStore.DayStartMs(from) || b.OpenTimeMs % Min != 0).ToList();
-                    rep.Journal.Add($"{obj.Key}: маркировка до первой минутки ({Utc(lo)}) — {chuzhoe} мин., не берётся");
+                                       || b.OpenTimeMs < CryptoStore.DayStartMs(from) || b.OpenTimeMs % MinuteMs != 0).ToList();
+                    rep.Journal.Add($"{obj.Key}: маркировка до первой минутки ({Utc(lo)}) — {beforeFirstMinute} мин., не берётся");
                     if (bars.Count == 0) { Refuse(man, obj, got.Sha, rep, "нет маркировки с первой минутки"); man.Save(_store.ManifestPath(symbol)); continue; }
                 }
             }
 
             // Последний файл снятой монеты кончается на её последней минутке маркировки.
-            if (i == units.Count - 1 && delisted) { var end = hi; hi = Math.Min(end, bars[^1].OpenTimeMs + Min); }
+            if (i == units.Count - 1 && delisted) hi = Math.Min(hi, bars[^1].OpenTimeMs + MinuteMs);
 
             var problems = CryptoChecks.Completeness(bars, lo, hi);
             // Completeness messages starting with "нет " are holes; any other kind of problem
@@ -675,7 +673,7 @@ public sealed class CryptoImporter
     {
         var merged = bars.ToDictionary(b => b.OpenTimeMs);
         var wanted = new SortedSet<DateOnly>();
-        for (var t = lo; t < hi; t += Min)
+        for (var t = lo; t < hi; t += MinuteMs)
             if (!merged.ContainsKey(t)) wanted.Add(CryptoStore.UtcDay(t));
 
         var filled = 0;
@@ -706,7 +704,7 @@ public sealed class CryptoImporter
             // are kept so that Completeness rejects them.
             if (dayLo > CryptoStore.DayStartMs(day))
                 dayBars = dayBars.Where(b => b.OpenTimeMs >= dayLo
-                                             || b.OpenTimeMs < CryptoStore.DayStartMs(day) || b.OpenTimeMs % Min != 0).ToList();
+                                             || b.OpenTimeMs < CryptoStore.DayStartMs(day) || b.OpenTimeMs % MinuteMs != 0).ToList();
             var fillingProblems = CryptoChecks.Completeness(dayBars, dayLo, dayHi)
                 .Where(p => !p.StartsWith("нет ", StringComparison.Ordinal)).ToList();
 
@@ -737,18 +735,18 @@ public sealed class CryptoImporter
         return !m.Success || m.Groups[1].Value is not ("400" or "404");
     }
 
-    private async Task<(List<CryptoBar> bars, int missing, bool complete)> FillMarkFromExchange(
+    private async Task<(List<CryptoBar> bars, int filled, bool complete)> FillMarkFromExchange(
         string symbol, List<CryptoBar> bars, long lo, long hi, CryptoImportReport rep, CancellationToken ct)
     {
         var merged = bars.ToDictionary(b => b.OpenTimeMs);
         var missing = new List<(long from, long to)>();
-        for (var t = lo; t < hi; t += Min)
+        for (var t = lo; t < hi; t += MinuteMs)
         {
             if (merged.ContainsKey(t)) continue;
             // Adjacent missing minutes are merged into ranges [from, to); for example holes at
             // 10:00 and 10:01 become one range from 10:00 to 10:02.
-            if (missing.Count > 0 && missing[^1].to == t) missing[^1] = (missing[^1].from, t + Min);
-            else missing.Add((t, t + Min));
+            if (missing.Count > 0 && missing[^1].to == t) missing[^1] = (missing[^1].from, t + MinuteMs);
+            else missing.Add((t, t + MinuteMs));
         }
 
         var filled = 0;
@@ -767,7 +765,7 @@ public sealed class CryptoImporter
             {
                 // The limit equals the number of minutes left in the range, up to 1500; endTime is
                 // end - 1 so that the bar at `end` is not included.
-                var limit = Math.Min(1500L, (end - from) / Min);
+                var limit = Math.Min(1500L, (end - from) / MinuteMs);
                 var url = $"{RestBase}/fapi/v1/markPriceKlines?symbol={Uri.EscapeDataString(symbol)}" +
                           $"&interval=1m&startTime={from}&endTime={end - 1}&limit={limit}";
                 List<CryptoBar> got;
@@ -786,7 +784,7 @@ public sealed class CryptoImporter
                 if (got.Count == 0) break;
                 // Bars from the exchange only fill empty minutes and never overwrite archive rows.
                 foreach (var b in got) if (merged.TryAdd(b.OpenTimeMs, b)) filled++;
-                from = got[^1].OpenTimeMs + Min;
+                from = got[^1].OpenTimeMs + MinuteMs;
             }
         }
         if (missing.Count > MaxMarkHolesAsked)
@@ -805,8 +803,8 @@ public sealed class CryptoImporter
             int.Parse(stem[5..], CultureInfo.InvariantCulture));
         if (last.Count == 0) return;
 
-        var from = last[^1].OpenTimeMs + Min;
-        var closed = new DateTimeOffset(Now).ToUnixTimeMilliseconds() / Min * Min;
+        var from = last[^1].OpenTimeMs + MinuteMs;
+        var closed = new DateTimeOffset(Now).ToUnixTimeMilliseconds() / MinuteMs * MinuteMs;
         var tail = new List<CryptoBar>();
         while (from < closed)
         {
@@ -826,7 +824,7 @@ public sealed class CryptoImporter
             bars = bars.Where(b => b.OpenTimeMs >= from && b.OpenTimeMs < closed).ToList();
             if (bars.Count == 0) break;
             tail.AddRange(bars);
-            from = bars[^1].OpenTimeMs + Min;
+            from = bars[^1].OpenTimeMs + MinuteMs;
         }
 
         _store.WriteMarkTail(symbol, tail);
@@ -846,17 +844,17 @@ public sealed class CryptoImporter
         {
             if (row.ValueKind != JsonValueKind.Array || row.GetArrayLength() < 7)
                 throw new InvalidDataException("markPriceKlines: a short row");
-            long time, onClose;
+            long time, closeTime;
             CryptoBar mark;
             try
             {
                 time = row[0].GetInt64();
-                onClose = row[6].GetInt64();
+                closeTime = row[6].GetInt64();
                 mark = new CryptoBar(time, Fixed8.Parse(row[1].GetString()!), Fixed8.Parse(row[2].GetString()!),
                     Fixed8.Parse(row[3].GetString()!), Fixed8.Parse(row[4].GetString()!), 0, 0, 0);
             }
             catch (Exception e) when (e is InvalidOperationException or FormatException or ArgumentException or OverflowException) { throw new InvalidDataException("markPriceKlines: a row of wrong values (" + e.Message + ")"); }
-            if (onClose != time + Min - 1) throw new InvalidDataException($"markPriceKlines: not a 1-minute bar at {time}");
+            if (closeTime != time + MinuteMs - 1) throw new InvalidDataException($"markPriceKlines: not a 1-minute bar at {time}");
             // Mark bars have no volume, so they are built with zeros, and a low price of zero or
             // less is rejected.
             if (mark.Low <= 0 || !mark.IsConsistent) throw new InvalidDataException($"markPriceKlines: inconsistent bar at {time}");
@@ -1026,7 +1024,7 @@ public sealed class CryptoImporter
                     var start = gapStart;
                     // The end is widened by a minute so that a raw time just past the hour still
                     // rounds onto gapEnd.
-                    var end = gapEnd < long.MaxValue ? gapEnd + Min : long.MaxValue;
+                    var end = gapEnd < long.MaxValue ? gapEnd + MinuteMs : long.MaxValue;
 
                     // Для хвоста нужен текущий интервал символа; спрашивается один раз.
                     if (gapEnd == long.MaxValue && !intervalAsked) { interval = await CurrentInterval(symbol, rep, ct); intervalAsked = true; }
@@ -1073,8 +1071,8 @@ public sealed class CryptoImporter
             {
                 // A step counts as covered when a confirmed hole spans both of its rows, give or
                 // take a millisecond.
-                var side = filledHoles.Any(h => h.Start <= decoded[i - 1].TimeMs + 1 && h.End >= decoded[i].TimeMs - 1);
-                if (side) rep.Journal.Add($"{symbol}: финансирования {Utc(decoded[i - 1].TimeMs)} → {Utc(decoded[i].TimeMs)} биржа не брала — нет ни в архиве, ни в её списке");
+                var confirmedHole = filledHoles.Any(h => h.Start <= decoded[i - 1].TimeMs + 1 && h.End >= decoded[i].TimeMs - 1);
+                if (confirmedHole) rep.Journal.Add($"{symbol}: финансирования {Utc(decoded[i - 1].TimeMs)} → {Utc(decoded[i].TimeMs)} биржа не брала — нет ни в архиве, ни в её списке");
                 else rep.Problems.Add($"{symbol}: финансирование {Utc(decoded[i - 1].TimeMs)} → {Utc(decoded[i].TimeMs)} — {hours} ч при интервале {decoded[i - 1].IntervalHours} ч");
             }
         }
@@ -1159,7 +1157,7 @@ public sealed class CryptoImporter
             try
             {
                 var lo = Math.Max(CryptoStore.DayStartMs(day), firstMinute.Value);
-                var hi = Math.Min(CryptoStore.DayStartMs(day) + Day, lastMinute!.Value + Min);
+                var hi = Math.Min(CryptoStore.DayStartMs(day) + Day, lastMinute!.Value + MinuteMs);
                 var bars = _store.ReadMinutes(symbol, day, day)
                     .Where(b => b.OpenTimeMs >= lo && b.OpenTimeMs < hi).ToList();
 
@@ -1420,13 +1418,13 @@ public sealed class CryptoImporter
 
     // ============================================================ общая часть
 
-    private static List<(ArchiveObject, DateOnly)> Periods(IReadOnlyList<ArchiveObject> objs, Regex name,
+    private static List<(ArchiveObject, DateOnly)> Periods(IReadOnlyList<ArchiveObject> objs, Regex pattern,
                                                            string format, CryptoImportReport rep)
     {
         var list = new List<(ArchiveObject, DateOnly)>();
         foreach (var o in objs)
         {
-            var m = name.Match(o.Key[(o.Key.LastIndexOf('/') + 1)..]);
+            var m = pattern.Match(o.Key[(o.Key.LastIndexOf('/') + 1)..]);
             if (!m.Success) { rep.Problems.Add("непонятный файл в архиве: " + o.Key); continue; }
             // A month name is given day 01, so months and days are sorted on the same date scale.
             var value = format == "yyyy-MM" ? m.Groups[1].Value + "-01" : m.Groups[1].Value;
@@ -1453,9 +1451,9 @@ public sealed class CryptoImporter
         // budget check adds the size of the file about to be downloaded, so a 1 GB file with 20.5
         // GB used is refused under a 21.5 GB budget.
         _used ??= UsedBytes(man.Symbol);
-        var budget = _used + obj.Size;
+        var usedAfter = _used + obj.Size;
 
-        if (budget > _limits.BudgetBytes)
+        if (usedAfter > _limits.BudgetBytes)
         {
             rep.Problems.Add($"бюджет места на крипту ({Gb(_limits.BudgetBytes)}) исчерпан: занято {Gb(_used.Value)}, файл {obj.Key} не скачан");
             rep.Stopped = true;
@@ -1605,11 +1603,11 @@ public sealed class CryptoImporter
     private void Journal(string symbol, CryptoImportReport rep, string kind)
     {
         var dir = _store.SymbolDir(symbol);
-        var seen = Path.Combine(dir, "import.last-" + kind);
+        var lastProblemsPath = Path.Combine(dir, "import.last-" + kind);
         var now = string.Join("\n", rep.Problems);
         // The problem list is compared, as one joined text, with the one from the last run of the
         // same kind.
-        var old = File.Exists(seen) ? File.ReadAllText(seen) : "";
+        var old = File.Exists(lastProblemsPath) ? File.ReadAllText(lastProblemsPath) : "";
 
         // Те же проблемы, что в прошлый раз, пишутся одной строкой.
         var tape = new List<string>(rep.Journal);
@@ -1625,7 +1623,7 @@ public sealed class CryptoImporter
         Directory.CreateDirectory(dir);
         var stamp = Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         if (tape.Count > 0) File.AppendAllLines(Path.Combine(dir, "import.log"), tape.Select(l => stamp + " " + l));
-        if (now != old) CryptoStore.WriteText(seen, now);
+        if (now != old) CryptoStore.WriteText(lastProblemsPath, now);
     }
 
     /// <summary>
@@ -1668,7 +1666,7 @@ public sealed class CryptoImporter
 
     /// <summary>Время начисления округляется до ближайшего часа.</summary>
     private static FundingRate OnHour(FundingRate r) =>
-        r with { TimeMs = (r.TimeMs + 1_800_000) / Hour * Hour };
+        r with { TimeMs = (r.TimeMs + Hour / 2) / Hour * Hour };
 
     /// <summary>
     /// Интервал для новой записи: расстояние до предыдущей, если оно совпадает с интервалом

@@ -8,14 +8,14 @@ public sealed partial class CryptoRunner
     public async Task<CryptoRunResult> RunAsync(CancellationToken ct = default)
     {
         var result = new CryptoRunResult();
-        var listPath = CoinRegistry.ErrorPathIn(_store);
+        var errorPath = CoinRegistry.ErrorPathIn(_store);
         CoinRegistry registry;
         try
         {
             (registry, _) = await CoinRegistry.RefreshAsync(_archive, _store, Now, ct);
             // A leftover error file from an earlier failed refresh is removed once a refresh
             // succeeds.
-            if (File.Exists(listPath)) File.Delete(listPath);
+            if (File.Exists(errorPath)) File.Delete(errorPath);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -24,7 +24,7 @@ public sealed partial class CryptoRunner
             {
                 // Failing to write the error note must not hide the original failure, so write
                 // errors are swallowed.
-                try { CryptoStore.WriteText(listPath, $"{Now:yyyy-MM-dd HH:mm} UTC: {ex.Message}"); }
+                try { CryptoStore.WriteText(errorPath, $"{Now:yyyy-MM-dd HH:mm} UTC: {ex.Message}"); }
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
                 result.Problems.Add($"список монет не получен: {ex.Message}");
                 return result;
@@ -141,7 +141,7 @@ public sealed partial class CryptoRunner
                     // A kept-up coin resumes trades the day after its last stored day; otherwise
                     // floor is null and only prices are topped up.
                     var floor = flags.TradesKeptUp && trades.Count > 0 && trades[^1] < yesterday ? trades[^1].AddDays(1) : (DateOnly?)null;
-                    bool? optionClean = done.TryGetValue(symbol, out var refreshClean) ? refreshClean : (bool?)null;
+                    bool? optionClean = done.TryGetValue(symbol, out var refreshClean) ? refreshClean : null;
                     var reports = await ImportAsync(coin, floor, yesterday, ct, minutesClean: optionClean, untilArchive: true);
                     // When prices were not reloaded here, the earlier result in done stands for
                     // minute cleanliness.
@@ -180,9 +180,9 @@ public sealed partial class CryptoRunner
                     if (!reports.Any(r => r.Report.Interrupted))
                     {
                         // Всё скачано — в опись ложится время докачки.
-                        var podkach = SymbolManifest.Load(_store.ManifestPath(symbol), symbol);
-                        podkach.TopUpUtc = Now;
-                        podkach.Save(_store.ManifestPath(symbol));
+                        var manifest = SymbolManifest.Load(_store.ManifestPath(symbol), symbol);
+                        manifest.TopUpUtc = Now;
+                        manifest.Save(_store.ManifestPath(symbol));
                     }
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))

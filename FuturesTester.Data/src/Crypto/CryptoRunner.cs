@@ -93,9 +93,7 @@ public sealed partial class CryptoRunner(BinanceArchive archive, CryptoStore sto
                     System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var day)
                 && !haveTrades.Contains(day)) gaps.Add((day, entry.Status));
         }
-        var result = new List<(DateOnly, string)>();
-        result.AddRange(gaps.OrderBy(x => x.Day));
-        return result;
+        return [.. gaps.OrderBy(x => x.Day)];
     }
 
     /// <summary>Дни, сведённые от <paramref name="days"/> в подряд идущие отрезки
@@ -147,8 +145,8 @@ public sealed partial class CryptoRunner(BinanceArchive archive, CryptoStore sto
         {
             // Папка без минуток — не монета хранилища.
             if (!Directory.Exists(Path.Combine(folder, "minutes"))) continue;
-            var books = Path.Combine(folder, "manifest.json");
-            if (!File.Exists(books))
+            var manifestPath = Path.Combine(folder, "manifest.json");
+            if (!File.Exists(manifestPath))
             {
                 problems?.Add($"папка {Path.GetFileName(folder)}: минутки есть, описи нет — не докачиваю;"
                     + " загрузить монету заново (crypto-import)");
@@ -158,7 +156,7 @@ public sealed partial class CryptoRunner(BinanceArchive archive, CryptoStore sto
             try
             {
                 var stored = System.Text.Json.JsonSerializer.Deserialize<SymbolManifest>(
-                    AtomicFile.ReadAllText(books))?.Symbol;
+                    AtomicFile.ReadAllText(manifestPath))?.Symbol;
                 // The folder must match the manifest's own symbol through FolderOf, so a copied or
                 // renamed folder is not topped up under the wrong coin.
                 if (!string.IsNullOrEmpty(stored) && CryptoStore.FolderOf(stored) == Path.GetFileName(folder))

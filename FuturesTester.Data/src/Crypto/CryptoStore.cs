@@ -5,7 +5,7 @@ using FuturesTester.Data.Storage;
 namespace FuturesTester.Data.Crypto;
 
 /// <summary>
-/// Реалізація `crypto-data-layout.md` — сховище котирувань Binance USDⓈ-M,
+/// Сховище котирувань Binance USDⓈ-M,
 /// `crypto/binance-um/` у корені даних.
 /// </summary>
 public sealed class CryptoStore
@@ -62,7 +62,7 @@ public sealed class CryptoStore
             var b = bars[i];
             // A minute must lie in [from, to) and sit exactly on a minute boundary; 60_000 ms is
             // one minute.
-            if (b.OpenTimeMs < from || b.OpenTimeMs >= to || b.OpenTimeMs % 60_000 != 0)
+            if (b.OpenTimeMs < from || b.OpenTimeMs >= to || b.OpenTimeMs % MsPerMinute != 0)
                 throw new ArgumentException($"{symbol} {year}-{month:D2}: minute {b.OpenTimeMs} is not of this month");
             // Strictly increasing: a duplicate open time is rejected as well as a step back. An
             // empty list passes and writes an empty file.
@@ -103,7 +103,7 @@ public sealed class CryptoStore
             var b = bars[i];
             // The tail has no period bounds, only alignment, strict order and consistency, since
             // it lies over months rather than in one.
-            if (b.OpenTimeMs % 60_000 != 0 || (i > 0 && b.OpenTimeMs <= bars[i - 1].OpenTimeMs) || b.IsConsistent == false)
+            if (b.OpenTimeMs % MsPerMinute != 0 || (i > 0 && b.OpenTimeMs <= bars[i - 1].OpenTimeMs) || b.IsConsistent == false)
                 throw new ArgumentException($"{symbol}: a minute of the tail {b.OpenTimeMs} out of order or inconsistent");
         }
         ColumnFile.Write(RestTailPath(symbol), MinuteMagic, 0,
@@ -186,7 +186,7 @@ public sealed class CryptoStore
         for (var i = 0; i < bars.Count; i++)
         {
             var b = bars[i];
-            if (b.OpenTimeMs < from || b.OpenTimeMs >= to || b.OpenTimeMs % 60_000 != 0)
+            if (b.OpenTimeMs < from || b.OpenTimeMs >= to || b.OpenTimeMs % MsPerMinute != 0)
                 throw new ArgumentException($"{symbol}: mark minute {b.OpenTimeMs} is not of this period");
             if (i > 0 && b.OpenTimeMs <= bars[i - 1].OpenTimeMs)
                 throw new ArgumentException($"{symbol}: mark minutes not in order");

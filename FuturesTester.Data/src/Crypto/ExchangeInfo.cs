@@ -3,10 +3,10 @@ namespace FuturesTester.Data.Crypto;
 using System.IO;
 using System.Text.Json;
 
-/// <summary>Биржевые характеристики инструментов (ADR-017).</summary>
+/// <summary>Биржевые характеристики инструментов.</summary>
 public static class ExchangeInfo
 {
-    /// <summary>USDT-M: /fapi/v1/exchangeInfo. COIN-M — отдельная конечная точка (ADR-024).</summary>
+    /// <summary>USDT-M: /fapi/v1/exchangeInfo. COIN-M — отдельная конечная точка.</summary>
     public const string Url = "https://fapi.binance.com/fapi/v1/exchangeInfo";
 
     /// <summary>Parses the snapshot payload.</summary>
@@ -109,7 +109,7 @@ public static class ExchangeInfo
         }
         catch (Exception e) when (e is KeyNotFoundException or InvalidOperationException or FormatException or ArgumentException)
         {
-            /* one symbol without params does not spoil the others (ADR-017, ADR-025) */
+            /* one symbol without params does not spoil the others */
             return null;
         }
     }

@@ -3,7 +3,7 @@ namespace FuturesTester.Data.Crypto;
 using System;
 
 /// <summary>
-/// Fixed-point decimal with exactly <see cref="Decimals"/> decimal places in a long (ADR-024).
+/// Fixed-point decimal with exactly <see cref="Decimals"/> decimal places in a long.
 /// From the exchange’s text; no floating point anywhere.
 /// </summary>
 public static class Fixed8
@@ -44,7 +44,7 @@ public static class Fixed8
         {
             return false;
         }
-        /* trailing "0" decimal places do not add to the check, 0.123456789 is an error (ADR-024) */
+        /* trailing "0" decimal places do not add to the check, 0.123456789 is an error */
         var used = frac.Length;
         // Example: "0.100000000" has 9 decimals but used becomes 1 and passes, while "0.123456789"
         // keeps 9 and fails.
@@ -105,7 +105,7 @@ public static class Fixed8
         return true;
     }
 
-    /// <summary>Inverse of <see cref="Parse"/> for fixed-point values (ADR-024).</summary>
+    /// <summary>Inverse of <see cref="Parse"/> for fixed-point values.</summary>
     public static string Format(long v)
     {
         var sign = v < 0 ? "-" : "";
@@ -113,7 +113,7 @@ public static class Fixed8
         // ulong.
         var a = (ulong)(v < 0 ? -(v + 1) + 1 : v);
         // Trailing zeros are trimmed. Example: 150000000 formats as "1.5", and 100000000 as "1".
-        var fraction = (a % 100_000_000UL).ToString("D8").TrimEnd('0');
-        return sign + (a / 100_000_000UL) + (fraction.Length > 0 ? "." + fraction : "");
+        var fraction = (a % (ulong)One).ToString("D8").TrimEnd('0');
+        return sign + (a / (ulong)One) + (fraction.Length > 0 ? "." + fraction : "");
     }
 }

@@ -3,16 +3,16 @@ namespace FuturesTester.Data.Crypto;
 using System.Globalization;
 using System.IO;
 
-/// <summary>A payment of funding with the mark price at the time of the payment (ADR-028).</summary>
+/// <summary>A payment of funding with the mark price at the time of the payment.</summary>
 public readonly record struct FundingPoint(
     long TimeMs,
     int IntervalHours,
     decimal Rate,
     /* the mark price in the payment minute; if it is missing or simply not there — null.
-       do not completely skip the payment thereby: see ADR-033. */
+       do not completely skip the payment thereby. */
     decimal? Mark);
 
-/// <summary>The symbol’s schedule of funding payments (ADR-021).</summary>
+/// <summary>The symbol’s schedule of funding payments.</summary>
 /// <remarks>
 /// Нулевая ставка — настоящая выплата.
 /// </remarks>
@@ -32,12 +32,12 @@ public static class FundingSchedule
             .OrderBy(f => f.TimeMs)
             .ToList();
 
-        /* a payment off the whole minute or a double payment in the dataset is who knows whose error — do not read it silently (ADR-021) */
+        /* a payment off the whole minute or a double payment in the dataset is who knows whose error — do not read it silently */
         for (var i = 0; i < fundings.Count; i++)
         {
             // Mark prices are keyed by minute open time, so a payment off the minute could never
             // match one.
-            if (fundings[i].TimeMs % 60_000 != 0)
+            if (fundings[i].TimeMs % CryptoStore.MsPerMinute != 0)
             {
                 throw new InvalidDataException($"{symbol}: выплата {fundings[i].TimeMs} не на целой минуте");
             }
@@ -47,7 +47,7 @@ public static class FundingSchedule
             }
         }
 
-        /* settlement minute is never in the file with the minute bars of ordinary prices (ADR-021). */
+        /* settlement minute is never in the file with the minute bars of ordinary prices. */
         var marks = new Dictionary<long, long>();
         // Mark minutes are read one calendar month at a time for months that have payments.
         foreach (var month in fundings.Select(r => CryptoStore.UtcDay(r.TimeMs)).Select(d => new DateOnly(d.Year, d.Month, 1)).Distinct())
@@ -65,13 +65,11 @@ public static class FundingSchedule
             }
         }
 
-        var result = new List<FundingPoint>();
-        result.AddRange(fundings.Select(r => new FundingPoint(
+        return [.. fundings.Select(r => new FundingPoint(
             r.TimeMs,
             r.IntervalHours,
             r.Rate,
-            marks.TryGetValue(r.TimeMs, out var v) ? v / (decimal)Fixed8.One : null)));
-        return result;
+            marks.TryGetValue(r.TimeMs, out var v) ? v / (decimal)Fixed8.One : null))];
     }
 
     /// <summary>

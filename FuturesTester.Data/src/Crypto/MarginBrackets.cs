@@ -47,15 +47,15 @@ public static class MarginBrackets
         // snapshot keeps the venue's page unchanged.
         using (var doc = JsonDocument.Parse(json))
         {
-            var tables = List(doc.RootElement);
+            var coins = List(doc.RootElement);
             // A page that parses but is short or lacks BTCUSDT is rejected before packing, so a
             // cut response never becomes the day's snapshot.
-            if (tables.Count < minCoins
-                || !tables.Any(e => e.TryGetProperty("symbol", out var s)
+            if (coins.Count < minCoins
+                || !coins.Any(e => e.TryGetProperty("symbol", out var s)
                     && s.ValueKind == JsonValueKind.String && s.GetString() == "BTCUSDT"))
                 throw new InvalidDataException(
-                    $"brackets: a cut table ({tables.Count} coins, BTCUSDT " +
-                    $"{(tables.Any(e => e.TryGetProperty("symbol", out var s)
+                    $"brackets: a cut table ({coins.Count} coins, BTCUSDT " +
+                    $"{(coins.Any(e => e.TryGetProperty("symbol", out var s)
                         && s.ValueKind == JsonValueKind.String && s.GetString() == "BTCUSDT") ? "есть" : "нет")})");
         }
 

@@ -40,6 +40,6 @@ public sealed class MarkSeries
         int idx = Array.BinarySearch(_times, openMs);
         // Prices are stored as integers scaled by 10^8; for example, 6512345000000 becomes
         // 65123.45.
-        return idx < 0 ? null : new MarkMinute(_high[idx] / 100_000_000m, _low[idx] / 100_000_000m);
+        return idx < 0 ? null : new MarkMinute(_high[idx] / (decimal)Fixed8.One, _low[idx] / (decimal)Fixed8.One);
     }
 }

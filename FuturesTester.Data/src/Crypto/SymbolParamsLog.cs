@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json;
 using FuturesTester.Data.Storage;
 
-/// <summary>Журнал биржевых характеристик и кладовая снимков (ADR-017).</summary>
+/// <summary>Журнал биржевых характеристик и кладовая снимков.</summary>
 public sealed class SymbolParamsLog(string root)
 {
     /// <summary>Header of csv file.</summary>
@@ -73,15 +73,13 @@ public sealed class SymbolParamsLog(string root)
         {
             return [];
         }
-        var days = new List<DateOnly>();
         // The glob alone can still match a malformed date name, and ParseExact then throws.
-        days.AddRange(Directory.GetFiles(RawDir, "????-??-??.json.br")
+        return [.. Directory.GetFiles(RawDir, "????-??-??.json.br")
             .Select(f => DateOnly.ParseExact(System.IO.Path.GetFileName(f)[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture))
-            .Order());
-        return days;
+            .Order()];
     }
 
-    /// <summary>Which specification the symbol had on the day — see ADR-017.</summary>
+    /// <summary>Which specification the symbol had on the day.</summary>
     public static SymbolParams? At(
         IReadOnlyList<(DateOnly Day, SymbolParams Params)> history,
         DateOnly day,
@@ -109,13 +107,13 @@ public sealed class SymbolParamsLog(string root)
             : null;
     }
 
-    /// <summary>Root for funding schedules (ADR-033).</summary>
+    /// <summary>Root for funding schedules.</summary>
     public string FundingInfoDir => System.IO.Path.Combine(root, "funding-info");
 
     /// <summary>Brotli-compressed raw schedule for one day.</summary>
     public string FundingInfoPath(DateOnly day) => System.IO.Path.Combine(FundingInfoDir, $"{day:yyyy-MM-dd}.json.br");
 
-    /// <summary>No-op if the file exists: the raw snapshot never changes (ADR-033).</summary>
+    /// <summary>No-op if the file exists: the raw snapshot never changes.</summary>
     public void KeepRawFundingInfo(DateOnly day, string rawJson)
     {
         // Parsing only validates the payload; the raw text, not the parsed form, is stored.
@@ -127,7 +125,7 @@ public sealed class SymbolParamsLog(string root)
         Pack(FundingInfoPath(day), rawJson);
     }
 
-    /// <summary>No-op if the file exists: the raw snapshot never changes (ADR-028).</summary>
+    /// <summary>No-op if the file exists: the raw snapshot never changes.</summary>
     public void KeepRaw(DateOnly day, string rawJson) => Pack(RawPath(day), rawJson);
 
     /// <summary>Unpacks. reads a file from the snapshot store.</summary>
@@ -139,14 +137,14 @@ public sealed class SymbolParamsLog(string root)
         return reader.ReadToEnd();
     }
 
-    internal static void Pack(string raw, string rawJson)
+    internal static void Pack(string path, string rawJson)
     {
         // The first snapshot of a day wins; later calls for that day do not overwrite it.
-        if (File.Exists(raw))
+        if (File.Exists(path))
         {
             return;
         }
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(raw)!);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
         var source = Encoding.UTF8.GetBytes(rawJson);
         // This buffer size guarantees TryCompress has room, so failure means an encoder error.
         var packed = new byte[BrotliEncoder.GetMaxCompressedLength(source.Length)];
@@ -155,7 +153,7 @@ public sealed class SymbolParamsLog(string root)
         {
             throw new InvalidOperationException("Brotli could not compress");
         }
-        AtomicFile.Write(raw, packed.AsSpan(0, size), true);
+        AtomicFile.Write(path, packed.AsSpan(0, size), true);
     }
 
     /// <returns>Which symbols were written. the rest are already in the journal (repeating the run is safe).</returns>

@@ -6,9 +6,10 @@ namespace FuturesTester.Data.Import;
 /// One disagreeing minute with the evidence for <c>--closer-to-ticks</c>:
 /// what the store holds, what the cache holds, the tick-built
 /// minute when the day's ticks cover it (null when they don't), and each
-/// value's drift from that minute summed over Open and Close — the pair the
-/// correction's own rule compares, so the audit can be read as the rule's
-/// verdict before it fires. Without ticks nothing is decided, whatever the
+/// value's drift from that minute summed over High, Low, Close and Volume
+/// (<c>ConflictAudit.Distance</c>). The correction's per-minute rule
+/// (<c>BarCorrection.CacheCloser</c>) compares Open and Close instead, so the
+/// two can disagree. Without ticks nothing is decided, whatever the
 /// distances say.
 /// </summary>
 public sealed record AuditedConflict(

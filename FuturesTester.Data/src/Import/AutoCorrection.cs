@@ -6,7 +6,7 @@ using FuturesTester.Data.Storage;
 namespace FuturesTester.Data.Import;
 
 /// <summary>
-/// D-156: when the cache holds the minute the scrape missed and the run's own ticks say
+/// When the cache holds the minute the scrape missed and the run's own ticks say
 /// the replacement is strictly closer to them on every one of the day's conflicting
 /// minutes, the cache value goes in. Every condition is mandatory; any failure leaves the
 /// day for the failure report, with the reason. Deciding reads no storage and writes
@@ -65,10 +65,10 @@ public static class AutoCorrection
 
         // The taken cache minutes must also agree in volume with their own tick minutes, so a
         // day-level match cannot hide offsetting errors between minutes.
-        var expectedSum = take.Sum(c => c.Cache.Volume);
-        var cacheDay = take.Sum(c => c.FromTicks!.Value.Volume);
-        if (!ConflictDays.Within(expectedSum, cacheDay))
-            return (null, $"объём взятых минут кэша не сходится с тиками ({expectedSum} / {cacheDay})");
+        var takenCacheVolume = take.Sum(c => c.Cache.Volume);
+        var takenTickVolume = take.Sum(c => c.FromTicks!.Value.Volume);
+        if (!ConflictDays.Within(takenCacheVolume, takenTickVolume))
+            return (null, $"объём взятых минут кэша не сходится с тиками ({takenCacheVolume} / {takenTickVolume})");
 
         // Summed as long so many minutes' distances cannot overflow int. The day must get strictly
         // closer; an equal total is refused.
@@ -102,8 +102,8 @@ public static class AutoCorrection
             ticks.StoredDistance, distance, total, ticks.Volume), null);
     }
 
-    /// <summary>D-156: applies the plan through the one mutation path, every minute's
-    /// stored value compared against the value the audit classified (ETA-156.2), the
+    /// <summary>Applies the plan through the one mutation path, every minute's
+    /// stored value compared against the value the audit classified, the
     /// backup and the change log like any other write. The caller reports and persists.</summary>
     public static BarCorrectionResult Apply(
         MwContractFolder folder, Instrument instrument, DataStore store, CorrectionPlan plan, string backupDir)
@@ -116,13 +116,13 @@ public static class AutoCorrection
                 && conflict.Cache == cache,
             plan.Take.Count);
 
-    /// <summary>D-156: the day's ticks are complete when their volume makes one of the two
+    /// <summary>The day's ticks are complete when their volume makes one of the two
     /// bars a legitimate reshuffle (gaps and Period2 and Last remove no volume); a day
     /// still arriving is neither.</summary>
     public static bool TicksComplete(long ticksDay, long storedDay, long cacheDay)
         => ConflictDays.Within(ticksDay, storedDay) || ConflictDays.Within(ticksDay, cacheDay);
 
-    /// <summary>D-156: decides and, where the decision is sound, applies for every
+    /// <summary>Decides and, where the decision is sound, applies for every
     /// contract of the run, in the run's order. The minute keys left behind are
     /// re-classified into <paramref name="bars"/>; the caller persists them with the
     /// changed records.</summary>
@@ -178,7 +178,7 @@ public static class AutoCorrection
                     // No tick file counts as zero ticks, which matches neither bar unless the day
                     // itself is empty.
                     var ticksDay = File.Exists(ticksFile) ? TickFile.Read(ticksFile).Sum(t => t.Size) : 0L;
-                    // D-156: a day whose ticks still arrive matches neither bar.
+                    // A day whose ticks still arrive matches neither bar.
                     if (!TicksComplete(ticksDay, stored, value))
                     {
                         outcomes.Add(new CorrectionOutcome(where, day, null, null,

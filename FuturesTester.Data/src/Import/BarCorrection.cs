@@ -79,14 +79,14 @@ public static class BarCorrection
 				result.CachedMinutesInRange++;
 				// Minutes the store lacks are counted but never added: this method only replaces,
 				// it does not extend history.
-				if (!stored.TryGetValue(cachedMinute.OpenTimeMs, out var kept)) { result.MissingInStorage++; continue; }
-				if (kept == cachedMinute) { result.Identical++; continue; }
+				if (!stored.TryGetValue(cachedMinute.OpenTimeMs, out var storedMinute)) { result.MissingInStorage++; continue; }
+				if (storedMinute == cachedMinute) { result.Identical++; continue; }
 				// Without a decider every differing minute is taken; with one, a false answer
 				// keeps the stored minute untouched.
-				if (takeCache is not null && !takeCache(kept, cachedMinute)) { result.KeptStored++; continue; }
+				if (takeCache is not null && !takeCache(storedMinute, cachedMinute)) { result.KeptStored++; continue; }
 				stored[cachedMinute.OpenTimeMs] = cachedMinute;
 				result.Replaced++;
-				result.Changes.Add(new BarConflict(kept, cachedMinute));
+				result.Changes.Add(new BarConflict(storedMinute, cachedMinute));
 			}
 		}
 

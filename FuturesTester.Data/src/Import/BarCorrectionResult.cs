@@ -5,7 +5,7 @@ using FuturesTester.Data.Storage;
 
 namespace FuturesTester.Data.Import;
 
-/// <summary>Outcome of a §16.5 correction pass. Bars are never deleted — only changed:
+/// <summary>Outcome of a correction pass. Bars are never deleted — only changed:
 /// the stored copy goes into the change log, the cached minute takes its place.</summary>
 public sealed class BarCorrectionResult
 {
@@ -32,7 +32,7 @@ public sealed class BarCorrectionResult
     /// </summary>
     public List<BarConflict> Changes { get; } = [];
 
-    /// <summary>D-155: a replacement set was refused because the file changed after the
-    /// bars were read for it (ETA-155.7). Nothing was written; a retry rereads.</summary>
+    /// <summary>A replacement set was refused because the file changed after the
+    /// bars were read for it. Nothing was written; a retry rereads.</summary>
     public bool Refused { get; set; }
 }

@@ -140,7 +140,7 @@ public static class BarsFromTicks
 				if (to >= from)
 				{
 					long market = 0;
-					for (var ms = from; ms <= to; ms += 60_000)
+					for (var ms = from; ms <= to; ms += MinuteMs)
 					{
 						// Minutes in the daily break are not trading time and do not count toward
 						// a gap.

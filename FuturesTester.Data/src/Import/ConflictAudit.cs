@@ -42,17 +42,17 @@ public static class ConflictAudit
             var day = TradingCalendar.TradingDate(conflict.Stored.OpenTimeMs);
             // A day with no tick file is cached as null too, so a missing file is probed only once
             // per day.
-            if (!ticks.TryGetValue(day, out var stored))
+            if (!ticks.TryGetValue(day, out var dayTicks))
             {
                 var path = store?.TickPath(folder.Source, folder.Contract, day);
-                stored = path is not null && File.Exists(path) ? TickFile.Read(path) : null;
-                ticks[day] = stored;
+                dayTicks = path is not null && File.Exists(path) ? TickFile.Read(path) : null;
+                ticks[day] = dayTicks;
             }
 
             // Without ticks there is no rebuilt minute, and both distances are reported as 0
             // rather than as a measured agreement.
-            Bar? built = stored is not null
-                ? Minute(stored, conflict.Stored.OpenTimeMs) : null;
+            Bar? built = dayTicks is not null
+                ? Minute(dayTicks, conflict.Stored.OpenTimeMs) : null;
             audited.Add(new AuditedConflict(day, conflict.Stored, conflict.Cache, built,
                 built.HasValue ? Distance(conflict.Stored, built.Value) : 0,
                 built.HasValue ? Distance(conflict.Cache, built.Value) : 0));

@@ -174,7 +174,7 @@ public static class Importer
         }
         // The minute before the regular close is the edge, for example 15:59 when RthClose is
         // 16:00, both in New York local time.
-        var breakClose = instrument.RthClose.AddMinutes(-1);
+        var lastRthMinute = instrument.RthClose.AddMinutes(-1);
 
         foreach (var conflict in result.Conflicts)
         {
@@ -184,7 +184,7 @@ public static class Importer
             var fl = firstLast[TradingCalendar.TradingDate(t)];
             var local = TimeOnly.FromDateTime(TradingCalendar.ToNewYork(t));
             bool edge = t == fl.First || t == fl.Last
-                        || local == instrument.RthOpen || local == breakClose;
+                        || local == instrument.RthOpen || local == lastRthMinute;
             if (!edge) continue;
             if (conflict.Stored.Open == conflict.Cache.Open
                 && conflict.Stored.Close == conflict.Cache.Close)

@@ -130,7 +130,7 @@ public static class MwTickFileReader
 
     // QSHF98: u32 magic, one byte, i32 record count, i64 hour start, i64 hour end,
     // i64 first tick time, i64 last tick time, u16 fieldCount,
-    // then fieldCount x (u16 fieldID, u16 byteLength), then count x fieldSize records.
+    // then fieldCount x (u16 fieldID, u16 byteLength), then count x recordSize records.
     private static MwTickFile ReadV98(ReadOnlySpan<byte> d)
     {
         // A file with no ticks ends before the field table; all its header times equal the hour start.
@@ -149,26 +149,26 @@ public static class MwTickFileReader
         if (d.Length < 43)
             throw new System.IO.InvalidDataException("V98 header truncated");
 
-        int norecords = BinaryPrimitives.ReadInt32BigEndian(d[5..]);
+        int recordCount = BinaryPrimitives.ReadInt32BigEndian(d[5..]);
         long hourStartMs = BinaryPrimitives.ReadInt64BigEndian(d[9..]);
         int fieldCount = BinaryPrimitives.ReadUInt16BigEndian(d[41..]);
         // Each field table entry is 4 bytes, id then length; for example 8 fields end the table at
         // 43 + 32 = 75.
         int fieldsEndOffset = 43 + fieldCount * 4;
-        if (norecords < 0 || d.Length < fieldsEndOffset)
+        if (recordCount < 0 || d.Length < fieldsEndOffset)
             throw new System.IO.InvalidDataException("V98 field table truncated");
 
         var fields = new Dictionary<ushort, (int Offset, int Len)>();
-        int fieldSize = 0;
+        int recordSize = 0;
         for (int i = 0; i < fieldCount; i++)
         {
             ushort id = BinaryPrimitives.ReadUInt16BigEndian(d[(43 + i * 4)..]);
             ushort len = BinaryPrimitives.ReadUInt16BigEndian(d[(45 + i * 4)..]);
             // Offsets are assigned in table order, so a field's position in the record is the sum
             // of the lengths listed before it; fields with unknown ids still take up their bytes.
-            if (!fields.TryAdd(id, (fieldSize, len)))
+            if (!fields.TryAdd(id, (recordSize, len)))
                 throw new System.IO.InvalidDataException($"V98 duplicate field {id}");
-            fieldSize += len;
+            recordSize += len;
         }
 
         // Fields every record must carry, with their byte lengths.
@@ -188,19 +188,19 @@ public static class MwTickFileReader
 
         // Bytes between the field table and the records are skipped; they must be fewer than
         // one record.
-        long available = d.Length - fieldsEndOffset - (long)norecords * fieldSize;
+        long available = d.Length - fieldsEndOffset - (long)recordCount * recordSize;
         // The record block is aligned to the end of the file, so any short gap after the field
         // table is padding. With no records this check is skipped and any trailing bytes are
         // ignored.
-        if (norecords > 0 && (available < 0 || available >= fieldSize))
+        if (recordCount > 0 && (available < 0 || available >= recordSize))
             throw new System.IO.InvalidDataException(
-                $"V98 size {d.Length} does not fit {norecords} records of {fieldSize} bytes");
-        int fieldsOffset = fieldsEndOffset + (int)Math.Max(available, 0);
+                $"V98 size {d.Length} does not fit {recordCount} records of {recordSize} bytes");
+        int recordsOffset = fieldsEndOffset + (int)Math.Max(available, 0);
 
-        var ticks = new MwTick[norecords];
-        for (int i = 0; i < norecords; i++)
+        var ticks = new MwTick[recordCount];
+        for (int i = 0; i < recordCount; i++)
         {
-            var record = d.Slice(fieldsOffset + i * fieldSize, fieldSize);
+            var record = d.Slice(recordsOffset + i * recordSize, recordSize);
             // Every field read here was checked to exist with its expected length, so the slices
             // stay inside the record.
             int offsetMs = BinaryPrimitives.ReadInt32BigEndian(record[fields[FOffset].Offset..]);
@@ -229,7 +229,7 @@ public static class MwTickFileReader
         // after its start.
         if (headerEnd != hourStartMs + HourMs)
             throw new System.IO.InvalidDataException("V98 header hour end is not one hour after its start");
-        if (norecords > 0)
+        if (recordCount > 0)
         {
             long headerFirst = BinaryPrimitives.ReadInt64BigEndian(d[25..]);
             long headerLast = BinaryPrimitives.ReadInt64BigEndian(d[33..]);
