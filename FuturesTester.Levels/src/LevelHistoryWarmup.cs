@@ -47,7 +47,7 @@ public static class LevelHistoryWarmup
         if (!day.Available || day.Bars.Count == 0) return false;
         // Bars must open strictly after a point one minute before session open, then strictly
         // after the previous bar, so duplicates and out-of-order bars are rejected.
-        var staleBeforeMs = day.Session.OpenMs - 60_000L;
+        var staleBeforeMs = day.Session.OpenMs - SessionCalendar.MinuteMs;
         foreach (var bar in day.Bars)
         {
             if (!bar.IsConsistent || bar.Volume <= 0 || bar.Low <= 0 ||

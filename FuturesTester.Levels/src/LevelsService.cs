@@ -105,7 +105,7 @@ public sealed class LevelsService : IClosedBarObserver
     public LevelSnapshot Snapshot(LevelOptions options)
     {
         options.Validate();
-        if (_activeDay is not { } active || _lastBarMs is not { } current) throw new InvalidOperationException("No closed bar is available for levels");
+        if (_activeDay is not { } active || _lastBarMs is not { } asOfBarMs) throw new InvalidOperationException("No closed bar is available for levels");
         // The cache is rebuilt when bars changed the version or the options differ by record
         // equality; equal options reuse the candidates computed earlier.
         if (_cachedVersion != _version || _cachedOptions != options)
@@ -119,22 +119,22 @@ public sealed class LevelsService : IClosedBarObserver
             _cachedVersion = _version;
             _cachedOptions = options;
         }
-        var current2 = active.Close;
+        var close = active.Close;
         var levels = new List<PriceLevel>();
         foreach (var c in _cachedCandidates)
         {
-            if (!InRange(c.PriceTicks, current2, options.SearchDepthPercent)) continue;
+            if (!InRange(c.PriceTicks, close, options.SearchDepthPercent)) continue;
             int body = c.BodyBreakthroughs, wick = c.WickTouches;
-            levels.Add(new(c.Period, c.Kind, c.PriceTicks, c.CandleDate, body == 0 && wick == 0 ? LevelBreakStatus.Unbroken : LevelBreakStatus.BrokenOnce, body, wick, Distance(c.PriceTicks, current2), false, false));
+            levels.Add(new(c.Period, c.Kind, c.PriceTicks, c.CandleDate, body == 0 && wick == 0 ? LevelBreakStatus.Unbroken : LevelBreakStatus.BrokenOnce, body, wick, Distance(c.PriceTicks, close), false, false));
         }
         // The developing day's high and low are offered as unbroken daily levels marked true,
         // unless a completed level already sits at that exact price.
-        if (active.High > current2 && !levels.Any(x => x.PriceTicks == active.High) && InRange(active.High, current2, options.SearchDepthPercent))
-            levels.Add(new(LevelPeriod.Daily, LevelKind.High, active.High, active.Date, LevelBreakStatus.Unbroken, 0, 0, Distance(active.High, current2), true, false));
-        if (active.Low < current2 && !levels.Any(x => x.PriceTicks == active.Low) && InRange(active.Low, current2, options.SearchDepthPercent))
-            levels.Add(new(LevelPeriod.Daily, LevelKind.Low, active.Low, active.Date, LevelBreakStatus.Unbroken, 0, 0, Distance(active.Low, current2), true, false));
+        if (active.High > close && !levels.Any(x => x.PriceTicks == active.High) && InRange(active.High, close, options.SearchDepthPercent))
+            levels.Add(new(LevelPeriod.Daily, LevelKind.High, active.High, active.Date, LevelBreakStatus.Unbroken, 0, 0, Distance(active.High, close), true, false));
+        if (active.Low < close && !levels.Any(x => x.PriceTicks == active.Low) && InRange(active.Low, close, options.SearchDepthPercent))
+            levels.Add(new(LevelPeriod.Daily, LevelKind.Low, active.Low, active.Date, LevelBreakStatus.Unbroken, 0, 0, Distance(active.Low, close), true, false));
         if (options.MergeTicks is { } merge) levels = Merge(levels, merge);
-        return new(active.Date, current, levels.OrderBy(x => x.Period).ThenBy(x => x.Kind).ThenBy(x => x.DistancePercent).ThenBy(x => x.CandleDate).ToArray(), _completedDailyCandles,
+        return new(active.Date, asOfBarMs, levels.OrderBy(x => x.Period).ThenBy(x => x.Kind).ThenBy(x => x.DistancePercent).ThenBy(x => x.CandleDate).ToArray(), _completedDailyCandles,
             _completedDailyCandles >= options.MinimumCompletedDailyCandles, _cachedDailyHistory, _cachedWeeklyHistory, _cachedMonthlyHistory);
     }
 

@@ -16,7 +16,7 @@ public static class BarAggregator
     /// </summary>
     public static IReadOnlyList<Bar> Build(IReadOnlyList<Bar> bars, TradingSession session, int minutes, long closeMs)
     {
-        var span = checked(minutes * 60_000L);
+        var span = checked(minutes * SessionCalendar.MinuteMs);
         var result = new List<Bar>();
         Bar? pending = null;
         foreach (var bar in bars)

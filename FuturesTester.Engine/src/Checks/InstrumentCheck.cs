@@ -9,8 +9,8 @@ using FuturesTester.Engine.Sessions;
 namespace FuturesTester.Engine.Checks;
 
 /// <summary>
-/// §8 шаг 1ж: «Проверить этот инструмент» — ничего лишнего не спрашивается, судьба — только
-/// из минутки и корня. Находки по уровням (D-131): красный — чинить сразу, жёлтый — смотреть,
+/// «Проверить этот инструмент» — ничего лишнего не спрашивается, судьба — только
+/// из минутки и корня. Находки по уровням: красный — чинить сразу, жёлтый — смотреть,
 /// зелёный — уровнем выше. Ничего не пишет, ничего не удаляет. Отчёт один на инструмент.
 /// </summary>
 public static class InstrumentCheck
@@ -25,7 +25,7 @@ public static class InstrumentCheck
     public const int ShortDayQuietMinutes = 5;
     public const int VolumeRollBusinessDays = 2;
 
-    /// <summary>§8 шаг 3: с этой долей совпалых дней склейка считается проверенной на пересечении с MotiveWave.</summary>
+    /// <summary>С этой долей совпалых дней склейка считается проверенной на пересечении с MotiveWave.</summary>
     public const double DailyMatchShare = 0.95;
 
     public static CheckReport Run(
@@ -176,8 +176,8 @@ public static class InstrumentCheck
             var high = day.Bars.Max(b => b.High);
             var low = day.Bars.Min(b => b.Low);
 
-            if (instrument.TryToTicks(candle.High, out var their) && instrument.TryToTicks(candle.Low, out var theirLow)
-                && their == high && theirLow == low)
+            if (instrument.TryToTicks(candle.High, out var theirHigh) && instrument.TryToTicks(candle.Low, out var theirLow)
+                && theirHigh == high && theirLow == low)
             {
                 matched++;
             }
@@ -268,7 +268,7 @@ public static class InstrumentCheck
     }
 
     /// <summary>
-    /// D-132 в живых данных: один и тот же контракт в нескольких лентах — склейка считается
+    /// В живых данных: один и тот же контракт в нескольких лентах — склейка считается
     /// по лучшей, а данные двух ящиков остаются отдельными файлами, и расхождение мимо них
     /// проскользнуть не должно.
     /// </summary>
@@ -280,7 +280,7 @@ public static class InstrumentCheck
 
         foreach (var duplicated in files.GroupBy(f => f.Contract).Where(g => g.Count() > 1))
         {
-            // На отрезке Rithmic берётся только Rithmic (D-132): минуты других лент на нём
+            // На отрезке Rithmic берётся только Rithmic: минуты других лент на нём
             // только сравниваются с ним.
             var rithmic = duplicated.FirstOrDefault(f => f.Source == "rithmic");
 
@@ -352,7 +352,7 @@ public static class InstrumentCheck
     }
 
     /// <summary>
-    /// §8 шаг 3a: очерёдность переходов, текст правила — из записей старой настройки (D-084).
+    /// Очерёдность переходов, текст правила — из записей старой настройки.
     /// </summary>
     public static CheckItem AgainstMotiveWave(IReadOnlyList<RollSpread> ours, IReadOnlyList<MwRoll> theirs)
     {
@@ -427,13 +427,13 @@ public static class InstrumentCheck
         {
             // The bar's open time plus one minute gives the moment that minute ends, which is what
             // the calendar close is compared with.
-            var last = day.Bars[^1].OpenTimeMs + 60_000L;
+            var last = day.Bars[^1].OpenTimeMs + SessionCalendar.MinuteMs;
 
             if (last == day.Session.CloseMs)
             {
                 onTime++;
             }
-            else if (last < day.Session.CloseMs - ShortDayQuietMinutes * 60_000L)
+            else if (last < day.Session.CloseMs - ShortDayQuietMinutes * SessionCalendar.MinuteMs)
             {
                 lines.Add($"{day.Date:yyyy-MM-dd} {day.Contract}: последняя минута кончается в {Ny(last).Substring(11)}, по календарю закрытие {Ny(day.Session.CloseMs).Substring(11)}");
             }

@@ -13,7 +13,7 @@ namespace FuturesTester.Engine.Contracts;
 public sealed class CoinTape
 {
     private CryptoStore _store;
-    private CoinData _data;
+    private CoinData _coin;
     private int _keepDays;
     
     /// <summary>Последние прочитанные сутки: попадание переносится в начало, вытеснение — с конца.</summary>
@@ -24,11 +24,9 @@ public sealed class CoinTape
     public CoinTape(CryptoStore store, CoinData coin, int keepDays = 3)
     {
         _store = store;
-        _data = coin;
+        _coin = coin;
         _keepDays = keepDays;
-        HashSet<DateOnly> stored = [];
-        foreach (var day in _store.TradeDays(_data.Symbol)) stored.Add(day);
-        _stored = stored;
+        _stored = new HashSet<DateOnly>(_store.TradeDays(_coin.Symbol));
     }
     
     /// <summary>Суток с архивом — по индексу, без чтения дней.</summary>
@@ -61,16 +59,14 @@ public sealed class CoinTape
                 trades = new Lazy<TapeTrade[]>(
                     () =>
                     {
-                        var read = _store.ReadTrades(_data.Symbol, day);
+                        var read = _store.ReadTrades(_coin.Symbol, day);
                         // A missing archive yields null from the lazy value, so the stored index
                         // can claim a day that then reads as null.
                         if (read is null) return null!;
 
-                        (List<CryptoTrade> trades, TradeSource stored) = read.Value;
+                        (List<CryptoTrade> trades, _) = read.Value;
                         
-                        List<TapeTrade> list = [];
-                        list.AddRange(trades.Select(Convert));
-                        return list.ToArray();
+                        return trades.Select(Convert).ToArray();
                     },
                     true);
             
@@ -85,20 +81,20 @@ public sealed class CoinTape
 
     private TapeTrade Convert(CryptoTrade trade)
     {
-        var ticksPerCoin = _data.PriceDivisor;
-        var lotsPerCoin = _data.QtyDivisor;
+        var unitsPerTick = _coin.PriceDivisor;
+        var unitsPerLot = _coin.QtyDivisor;
         
         // Prices must be whole ticks that fit an int, because the tape stores them narrowed.
-        if (trade.Price <= 0 || trade.Price % ticksPerCoin != 0 || trade.Price / ticksPerCoin > int.MaxValue)
+        if (trade.Price <= 0 || trade.Price % unitsPerTick != 0 || trade.Price / unitsPerTick > int.MaxValue)
             throw new InvalidDataException(
-                $"{_data.Symbol} {trade.TimeMs}: цена сделки {trade.Price} (10⁻⁸) не в единицах {ticksPerCoin}");
+                $"{_coin.Symbol} {trade.TimeMs}: цена сделки {trade.Price} (10⁻⁸) не в единицах {unitsPerTick}");
         
         // Quantities must be whole positive lots, so that dividing loses nothing.
-        if (trade.Qty <= 0 || trade.Qty % lotsPerCoin != 0)
+        if (trade.Qty <= 0 || trade.Qty % unitsPerLot != 0)
             throw new InvalidDataException(
-                $"{_data.Symbol} {trade.TimeMs}: объём сделки {trade.Qty} (10⁻⁸) не кратен лоту {lotsPerCoin}");
+                $"{_coin.Symbol} {trade.TimeMs}: объём сделки {trade.Qty} (10⁻⁸) не кратен лоту {unitsPerLot}");
 
-        return new TapeTrade(trade.TimeMs, (int) (trade.Price / ticksPerCoin), trade.Qty / lotsPerCoin,
+        return new TapeTrade(trade.TimeMs, (int) (trade.Price / unitsPerTick), trade.Qty / unitsPerLot,
             trade.BuyerIsMaker);
     }
     

@@ -150,12 +150,12 @@ public sealed class ContinuousSeries
         {
             // Duplicates are caught only because the minutes are sorted first, so equal values
             // arrive next to each other.
-            if (m < open || m >= open + 86_400_000L || m % 60_000L != 0 || m == previousQuiet)
+            if (m < open || m >= open + 86_400_000L || m % SessionCalendar.MinuteMs != 0 || m == previousQuiet)
                 throw new InvalidDataException($"{date:yyyy-MM-dd}: тихая минута {m} вне дня UTC, не на минуте или дважды");
             if (pauses.Count > 0 && pauses[^1].EndMs == m)
-                pauses[^1] = pauses[^1] with { EndMs = m + 60_000L };
+                pauses[^1] = pauses[^1] with { EndMs = m + SessionCalendar.MinuteMs };
             else
-                pauses.Add(new SessionPause(m, m + 60_000L));
+                pauses.Add(new SessionPause(m, m + SessionCalendar.MinuteMs));
             previousQuiet = m;
         }
 
@@ -199,7 +199,7 @@ public sealed class ContinuousSeries
             {
                 // Only completed minutes are included; a bar still open at asOfMs and every later
                 // bar of that day are skipped.
-                if (bar.OpenTimeMs + 60_000L > asOfMs) break;
+                if (bar.OpenTimeMs + SessionCalendar.MinuteMs > asOfMs) break;
                 var adjusted = bar with
                 {
                     Open = checked(bar.Open + adjustment),

@@ -1,6 +1,7 @@
 using FuturesTester.Data.Import;
 using FuturesTester.Data.Instruments;
 using FuturesTester.Data.Storage;
+using FuturesTester.Engine.Sessions;
 
 namespace FuturesTester.Engine.Contracts;
 
@@ -31,7 +32,7 @@ public static class ContractBarSource
                     var b = readBars[i];
                     // Each file must hold positive-volume, minute-aligned bars in strictly rising
                     // order; anything else stops the load.
-                    if (!b.IsConsistent || b.Volume <= 0 || b.OpenTimeMs % 60_000 != 0 || b.OpenTimeMs <= previous)
+                    if (!b.IsConsistent || b.Volume <= 0 || b.OpenTimeMs % SessionCalendar.MinuteMs != 0 || b.OpenTimeMs <= previous)
                         throw new InvalidDataException($"{file.Path}: invalid minute at {b.OpenTimeMs}");
                     if (segmentStart == long.MinValue) segmentStart = b.OpenTimeMs;
                     previous = b.OpenTimeMs;

@@ -69,7 +69,7 @@ public static class ContractRollCalendar
                 var c = new ContractSymbol(root, month, year);
                 var start = new DateOnly(year, ContractSymbol.MonthOf(month), 1);
                 // A metal contract whose delivery month has started is never front.
-                if (observed ? tradingDate >= start : false) continue;
+                if (observed && tradingDate >= start) continue;
                 // For metals, any date before the 14th of the month ahead of delivery keeps this
                 // contract without checking its roll date.
                 if (observed && tradingDate < start.AddMonths(-1).AddDays(14)) return c;

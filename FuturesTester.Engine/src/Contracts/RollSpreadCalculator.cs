@@ -1,6 +1,7 @@
 using FuturesTester.Data.Calendar;
 using FuturesTester.Data.Instruments;
 using FuturesTester.Data.Storage;
+using FuturesTester.Engine.Sessions;
 
 namespace FuturesTester.Engine.Contracts;
 
@@ -14,10 +15,10 @@ public static class RollSpreadCalculator
     private const int MaxSessionLookback = 3;
 
     /// <summary>直前 30 分の一致点がこれ未満なら、 24 時間窓の最新の一致点からこの件数を採る</summary>
-    private const int TwoDayThreshold = 10;
+    private const int MinContinuousSamples = 10;
 
     /// <summary>連続性を見る時間幅(ミリ秒、 30 分)</summary>
-    private const long ContinuityGapMs = 30L * 60_000L;
+    private const long ContinuityGapMs = 30 * SessionCalendar.MinuteMs;
 
     /// <summary>
     /// 換月の対象日 <paramref name="firstNewDate"/> について旧→新限月のスプレッドを推定する。
@@ -63,20 +64,20 @@ public static class RollSpreadCalculator
 
         // 締め時刻の 30 分手前以降の一致点が 10 未満なら、 窓内の最新 10 点を採る
         var continuous = matches.Where(x => x.Time >= priorClose - ContinuityGapMs).ToArray();
-        var twoDay = continuous.Length < TwoDayThreshold
-            ? matches.OrderByDescending(x => x.Time).Take(TwoDayThreshold).ToArray()
+        var samples = continuous.Length < MinContinuousSamples
+            ? matches.OrderByDescending(x => x.Time).Take(MinContinuousSamples).ToArray()
             : continuous;
-        if (twoDay.Length == 0)
+        if (samples.Length == 0)
         {
             return new RollSpread(from, to, firstNewDate, null, 0, null, IsApproximate: true);
         }
 
-        var diffs = twoDay.Select(x => x.Diff).Order().ToArray();
+        var diffs = samples.Select(x => x.Diff).Order().ToArray();
         // With an even count this takes the lower middle value: sorted diffs [1, 2, 5, 9] give
         // index (4 − 1) / 2 = 1, so the median is 2, not 3.5.
         var median = diffs[(diffs.Length - 1) / 2]; // ちょうど偶数の場合は前半側(下側)の中央値を採用。 固定して再現可能
         // The last flag is true whenever the fallback ran, even if it yielded fewer than ten
         // points.
-        return new RollSpread(from, to, firstNewDate, median, twoDay.Length, twoDay.Max(x => x.Time), continuous.Length < TwoDayThreshold);
+        return new RollSpread(from, to, firstNewDate, median, samples.Length, samples.Max(x => x.Time), continuous.Length < MinContinuousSamples);
     }
 }

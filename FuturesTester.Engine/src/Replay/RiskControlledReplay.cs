@@ -53,8 +53,8 @@ public static class RiskControlledReplay
             progress.BeginDay(day.Date, risk.Profile.InitialBalance + execution.RealizedDollars);
             // In Strict mode the engine also gets a hard floor at today's realized start minus the
             // daily limit, for example 1,200 realized and a 1,000 limit gives a floor of 200.
-            var strictLockedThisDay = dailyLossMode == DailyLossMode.Strict;
-            execution.SetDailyLossFloor(strictLockedThisDay && risk.Profile.DailyLossLimit is { } dailyLimit
+            var strict = dailyLossMode == DailyLossMode.Strict;
+            execution.SetDailyLossFloor(strict && risk.Profile.DailyLossLimit is { } dailyLimit
                 ? execution.RealizedDollars - dailyLimit
                 : null);
             var cutoffMs = risk.Profile.AroundTheClock
@@ -91,7 +91,7 @@ public static class RiskControlledReplay
                     return Result(RunHalt.DataGap, day.Date, cutoffMs, execution, risk, locks, progress);
                 // At the cutoff, or once a Strict lock has fired, pending entries are cancelled
                 // and any position is closed at market.
-                if (bar.OpenTimeMs >= cutoffMs || (strictLockedThisDay && equityLockAt != null))
+                if (bar.OpenTimeMs >= cutoffMs || (strict && equityLockAt != null))
                 {
                     execution.CancelEntry();
                     if (execution.Position != null) execution.ExitMarket();
@@ -99,8 +99,8 @@ public static class RiskControlledReplay
 
                 var equityBefore = Equity(instrument, execution.Position, execution.RealizedDollars, bar, risk.Profile.InitialBalance);
                 var realizedBefore = execution.RealizedDollars;
-                IReadOnlyList<ExecutionFill> faults;
-                try { faults = execution.ProcessBar(bar); }
+                IReadOnlyList<ExecutionFill> fills;
+                try { fills = execution.ProcessBar(bar); }
                 catch (InvalidDataException e) { return Result(RunHalt.DataError, day.Date, bar.OpenTimeMs, execution, risk, locks, progress, details: e.Message); }
                 progress.Record(day.Date, bar);
                 try { observer?.OnBarClosed(bar, day.Session, day.Segment, day.AccumulatedAdjustmentTicks); }
@@ -109,13 +109,13 @@ public static class RiskControlledReplay
                 // After a stop, market exit, floor or liquidation fill the closing equity is used;
                 // otherwise the lower of the before and after marks is used, so an intrabar
                 // extreme is not missed.
-                var equity = faults.Any(f => f.Reason is FillReason.Stop or FillReason.MarketExit or FillReason.DailyLossFloor or FillReason.Liquidation)
+                var equity = fills.Any(f => f.Reason is FillReason.Stop or FillReason.MarketExit or FillReason.DailyLossFloor or FillReason.Liquidation)
                     ? equityAfter
                     : Math.Min(equityBefore, equityAfter);
                 progress.ObserveDay(equity);
                 // Each entry starts a new worst-excursion track measured from realized equity
                 // before the bar, keyed by the entry bar time.
-                foreach (var f in faults.Where(f => f.Reason == FillReason.Entry))
+                foreach (var f in fills.Where(f => f.Reason == FillReason.Entry))
                 {
                     equityDeteriorationAt = f.BarOpenMs;
                     equityDeteriorationOpen = risk.Profile.InitialBalance + realizedBefore;
@@ -133,28 +133,27 @@ public static class RiskControlledReplay
                 history.Add((bar, day.AccumulatedAdjustmentTicks, day.Segment));
                 // A target fill or a stop-entry fill on the same bar means the order of events
                 // inside the bar is unknown.
-                var lockedAfterFault = faults.Any(f => f.Reason == FillReason.Target
+                var fillOrderUnknown = fills.Any(f => f.Reason == FillReason.Target
                     || (f.Reason == FillReason.Entry && f.EntryKind.GetValueOrDefault() == EntryKind.Stop));
                 // Only the first touch of the daily floor each day is recorded as a lock.
                 if (equity <= risk.DailyLossFloor && equityLockAt == null)
                 {
                     equityLockAt = bar.OpenTimeMs;
-                    locks.Add(new DailyLock(day.Date, bar.OpenTimeMs, equity, lockedAfterFault));
+                    locks.Add(new DailyLock(day.Date, bar.OpenTimeMs, equity, fillOrderUnknown));
                 }
                 if (outcome == RiskOutcome.AccountBreached)
-                    return Result(lockedAfterFault ? RunHalt.RiskFillUnknown : RunHalt.MaxLossLimit, day.Date, bar.OpenTimeMs, execution, risk, locks, progress);
+                    return Result(fillOrderUnknown ? RunHalt.RiskFillUnknown : RunHalt.MaxLossLimit, day.Date, bar.OpenTimeMs, execution, risk, locks, progress);
 
                 // The strategy is not called at or after the cutoff.
                 if (bar.OpenTimeMs < cutoffMs)
                 {
-                    if (strictLockedThisDay && equityLockAt != null)
+                    if (strict && equityLockAt != null)
                     {
                         execution.CancelEntry();
                         continue;
                     }
                     var currentAccumulated = day.AccumulatedAdjustmentTicks;
-                    var n = history.Count;
-                    strategy.OnBarClosed(new ClosedBarsView(n, i =>
+                    strategy.OnBarClosed(new ClosedBarsView(history.Count, i =>
                     {
                         var (b, acc, _) = history[i];
                         // Older bars are shifted into the current day's adjustment so the strategy
@@ -272,10 +271,10 @@ public static class RiskControlledReplay
             if (progress.LastBar is { } last)
             {
                 var worstPrice = position.Side == TradeSide.Long ? last.Low : last.High;
-                var size = progress.Instrument.TickValue * position.RemainingQuantity * (int)position.Side;
+                var dollarsPerTick = progress.Instrument.TickValue * position.RemainingQuantity * (int)position.Side;
                 open = new OpenPositionSnapshot(position.Side, position.RemainingQuantity, position.EntryPriceTicks, last.OpenTimeMs, last.Close, worstPrice,
-                    (last.Close - position.EntryPriceTicks) * size,
-                    (worstPrice - position.EntryPriceTicks) * size);
+                    (last.Close - position.EntryPriceTicks) * dollarsPerTick,
+                    (worstPrice - position.EntryPriceTicks) * dollarsPerTick);
             }
             else
                 open = new OpenPositionSnapshot(position.Side, position.RemainingQuantity, position.EntryPriceTicks, null, null, null, null, null);
@@ -284,15 +283,15 @@ public static class RiskControlledReplay
         progress.EndDay(risk.Profile.InitialBalance + execution.RealizedDollars);
         var fills = execution.Fills.ToArray();
         var research = ResearchFills(fills, locks);
-        // EffectOnly is set when a breach happens after that day's daily lock, so the breach comes
+        // MllAfterDllSameDay is set when a breach happens after that day's daily lock, so the breach comes
         // from trading after the lock.
-        var entryFault = reason is RunHalt.MaxLossLimit or RunHalt.RiskFillUnknown
+        var mllAfterDllSameDay = reason is RunHalt.MaxLossLimit or RunHalt.RiskFillUnknown
             && date is { } faultDate && atMs is { } faultAt
             && locks.Any(x => x.Date == faultDate && x.AtBarMs < faultAt);
         return new RunResult(reason, date, atMs, fills, execution.RealizedDollars, risk.MaxLossFloor,
             locks.ToArray(), progress.MissingTradeMinutes, progress.AmbiguousMissingTradeMinutes,
             progress.FirstDate, progress.LastDate, progress.FirstBarMs, progress.LastBar?.OpenTimeMs, open, details,
-            execution.RealizedDollars - research.Pnl, research.Pnl, research.Count, entryFault,
+            execution.RealizedDollars - research.Pnl, research.Pnl, research.Count, mllAfterDllSameDay,
             progress.OpeningHistoryGaps.ToArray(),
             progress.Days.ToArray(),
             progress.TradeWorst,

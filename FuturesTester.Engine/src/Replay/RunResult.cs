@@ -46,7 +46,7 @@ public sealed record RunResult(RunHalt Halt, DateOnly? AtDate, long? AtBarMs,
     /// </summary>
     public bool StrategyRuleViolated => DailyLossViolationCount > 0;
 
-    /// <summary>Market entry orders that filled in this run</summary>
+    /// <summary>Entry orders that filled in this run</summary>
     public int EntryTradeCount => Fills.Count(f => f.Reason == FillReason.Entry);
 
     /// <summary>Entry bar times that also closed at least one position on that same minute.</summary>

@@ -110,8 +110,7 @@ public sealed record AccountProfile(
         if (type == "lucid") return LucidFlex50k;
         if (type == "none")
         {
-            var dep = Amount("deposit", "Стартовый депозит", def: 50_000m);
-            return Unlimited(dep!.Value);
+            return Unlimited(Amount("deposit", "Стартовый депозит", def: 50_000m)!.Value);
         }
 
         if (type != "custom") throw new ArgumentException($"Счёт: lucid, none или custom, а не «{type}»");

@@ -29,7 +29,7 @@ internal sealed class CmeSchedule {
     public static readonly DateOnly KnownThrough = LastDate > EnteredThrough ? LastDate : EnteredThrough;
     public static readonly CmeSchedule Equity = new("equity", "cme-equity-2019-2026.csv", new DateOnly(2021, 6, 25),
         new(){{new DateOnly(2025, 11, 28), [(new DateTime(2025, 11, 27, 21, 45, 0), new DateTime(2025, 11, 28, 8, 30, 0))]}});
-    /// <summary>Equity without the daily 16:15-16:30 NY pause (precious metals), D-152.</summary>
+    /// <summary>Equity without the daily 16:15-16:30 NY pause (precious metals).</summary>
     public static readonly CmeSchedule Metals = new("metals", "cme-metals-2019-2026.csv", null,
         new(){{new DateOnly(2025, 11, 28), [(new DateTime(2025, 11, 27, 21, 49, 0), new DateTime(2025, 11, 28, 8, 30, 0))]}});
     /// <summary>
@@ -37,7 +37,7 @@ internal sealed class CmeSchedule {
     /// than the machine's.
     /// </summary>
     private static DateOnly TodayNy() => DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TradingCalendar.NewYork));
-    /// <summary>Last date covered by a pin-forward schedule (D-141).</summary>
+    /// <summary>Last date covered by a pin-forward schedule.</summary>
     public static DateOnly CoveredThrough(DateOnly entered, DateOnly today) =>
         WaitingHoliday(entered, today)?.Date.AddDays(-1) ?? today;
 
@@ -95,7 +95,7 @@ internal sealed class CmeSchedule {
     }
     public IReadOnlyDictionary<DateOnly, (DateTime From, DateTime To)[]> Halts { get; }
     public string Kind { get; }
-    /// <summary>Daily pause applies through this date inclusive, D-152. null = pause never existed (precious metals).</summary>
+    /// <summary>Daily pause applies through this date inclusive. null = pause never existed (precious metals).</summary>
     public DateOnly? DailyPauseUntil { get; }
     public IReadOnlyDictionary<DateOnly, TimeOnly?> SpecialCloses { get; }
     public IReadOnlySet<DateOnly> Holidays { get; }

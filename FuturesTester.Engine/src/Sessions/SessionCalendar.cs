@@ -13,7 +13,7 @@ public sealed class SessionCalendar {
     public const long MinuteMs = 60_000L;
     public static DateOnly LastCoveredDate => CmeSchedule.LastDate;
     public static DateOnly KnownThrough => CmeSchedule.KnownThrough;
-    /// <summary>The observed holiday of the coverage choke, or null (D-141).</summary>
+    /// <summary>The observed holiday of the coverage choke, or null.</summary>
     public static (DateOnly Date, string Name)? WaitingHoliday => CmeSchedule.Waiting;
     public static DateOnly CoveredThrough(DateOnly entered, DateOnly today) => CmeSchedule.CoveredThrough(entered, today);
     public static string? HolidayCandidate(DateOnly date) => CmeSchedule.HolidayCandidate(date);
@@ -36,7 +36,7 @@ public sealed class SessionCalendar {
         CalendarGroup.Crypto => throw new ArgumentException($"{root}: у монеты нет календаря CME — её день 00:00–24:00 UTC (ContinuousSeries.Perpetual, D-157)"),
         var other => throw new ArgumentOutOfRangeException(nameof(root), $"{root}: no CME calendar for {other}")
     };
-    /// <summary>Precious metal without the 16:15–16:30 pause (D-152).</summary>
+    /// <summary>Precious metal without the 16:15–16:30 pause.</summary>
     public static bool IsMetals(string root) => Instrument.ByRoot(root).Calendar == CalendarGroup.Metals;
     public string Kind => _schedule.Kind;
     /// <summary>
@@ -78,5 +78,5 @@ public sealed class SessionCalendar {
     /// A one-minute bar counts only if it fits entirely between open and close and overlaps no
     /// pause; a bar touching a pause edge still counts.
     /// </summary>
-    public static bool Contains(TradingSession session, long barOpenMs) => barOpenMs >= session.OpenMs && barOpenMs + 60_000L <= session.CloseMs && !session.Pauses.Any(p => barOpenMs < p.EndMs && barOpenMs + 60_000L > p.StartMs);
+    public static bool Contains(TradingSession session, long barOpenMs) => barOpenMs >= session.OpenMs && barOpenMs + MinuteMs <= session.CloseMs && !session.Pauses.Any(p => barOpenMs < p.EndMs && barOpenMs + MinuteMs > p.StartMs);
 }

@@ -17,7 +17,7 @@ public sealed class BoxObserver : IClosedBarObserver
     private long _adjustment;
     private long? _lastMinuteMs;
 
-    public BoxObserver(int timeframeMinutes, BoxOptions options) { _options = options; _span = checked(timeframeMinutes * 60_000L); Tracker = new(_options); }
+    public BoxObserver(int timeframeMinutes, BoxOptions options) { _options = options; _span = checked(timeframeMinutes * SessionCalendar.MinuteMs); Tracker = new(_options); }
     public BoxTracker Tracker { get; private set; }
     public IReadOnlyList<Bar> Bars => _bars;
     public IReadOnlyList<BoxState> States => _states;
@@ -31,7 +31,7 @@ public sealed class BoxObserver : IClosedBarObserver
         {
             Tracker = new(_options);
             // After a contract roll the earlier boxes and tracker state are discarded; a partly
-            // built box is dropped without being closed.
+            // built bar is dropped without being closed.
             _bars.Clear(); _states.Clear(); _pending = null; _key = null;
         }
         else if (_segment is not null && accumulatedAdjustmentTicks != _adjustment) ShiftAll(checked((int)(accumulatedAdjustmentTicks - _adjustment)));
@@ -46,9 +46,9 @@ public sealed class BoxObserver : IClosedBarObserver
             _pendingVolume += bar.Volume;
         }
         else { _pending = bar with { OpenTimeMs = key.Item2 }; _pendingVolume = bar.Volume; _key = key; }
-        // The box closes on its final minute, or on the session close when the session ends before
+        // The bar closes on its final minute, or on the session close when the session ends before
         // the span does, instead of waiting for the next bar.
-        if (bar.OpenTimeMs + 60_000 >= Math.Min(key.Item2 + _span, session.CloseMs)) Close();
+        if (bar.OpenTimeMs + SessionCalendar.MinuteMs >= Math.Min(key.Item2 + _span, session.CloseMs)) Close();
     }
 
     private void Close()

@@ -58,10 +58,10 @@ public sealed class BoxTracker
             // A run ends as a trap when the close comes back past the box edge by Back times the
             // box height, e.g. Top 110, Bottom 100, Back 0.3 gives an up-run trap at a close of
             // 107 or lower.
-            var out_ = run.Side == BoxSide.Up
+            var backInside = run.Side == BoxSide.Up
                 ? bar.Close <= box.Top - _options.Back * (box.Top - box.Bottom)
                 : bar.Close >= box.Bottom + _options.Back * (box.Top - box.Bottom);
-            if (out_)
+            if (backInside)
             {
                 trap = TrapOf(run, i, live: false);
                 _items.Add(trap);
@@ -247,12 +247,12 @@ public sealed class BoxTracker
                 continue;
             }
             var tol = TolAt(i);
-            var a = _bars[i].High >= b.Top - tol;
-            var bl = _bars[i].Low <= b.Bottom + tol;
-            if (a && prevAbove == 0) { ++above; }
-            if (bl && prevBelow == 0) { ++below; }
-            prevAbove = a ? 1 : 0;
-            prevBelow = bl ? 1 : 0;
+            var touchesTop = _bars[i].High >= b.Top - tol;
+            var touchesBottom = _bars[i].Low <= b.Bottom + tol;
+            if (touchesTop && prevAbove == 0) { ++above; }
+            if (touchesBottom && prevBelow == 0) { ++below; }
+            prevAbove = touchesTop ? 1 : 0;
+            prevBelow = touchesBottom ? 1 : 0;
         }
         return (above, below);
     }
@@ -263,22 +263,22 @@ public sealed class BoxTracker
         // With no run, touches stop at the box's last taken bar; during a run they run through the
         // latest bar.
         var (above, below) = Touches(box, _run is null ? box.End : i);
-        int? runHigh = null;
+        int? runExtreme = null;
         if (_run is { } run)
         {
-            runHigh = run.Side == BoxSide.Up ? int.MinValue : int.MaxValue;
+            runExtreme = run.Side == BoxSide.Up ? int.MinValue : int.MaxValue;
             for (var j = run.Start; j <= i; ++j)
             {
-                runHigh = run.Side == BoxSide.Up
-                    ? Math.Max(runHigh.Value, _bars[j].High)
-                    : Math.Min(runHigh.Value, _bars[j].Low);
+                runExtreme = run.Side == BoxSide.Up
+                    ? Math.Max(runExtreme.Value, _bars[j].High)
+                    : Math.Min(runExtreme.Value, _bars[j].Low);
             }
         }
         return new BoxState(
             i, _bars[i].OpenTimeMs, box.Start, _bars[box.Start].OpenTimeMs, box.Top, box.Bottom,
             i - box.Start + 1 <= _options.AcceptBars,
             _run?.Side ?? BoxSide.None, _run?.Start ?? -1,
-            _run is null ? 0 : i - _run.Start + 1, runHigh,
+            _run is null ? 0 : i - _run.Start + 1, runExtreme,
             above, below, happened, trap);
     }
 
