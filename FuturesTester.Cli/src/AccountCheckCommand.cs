@@ -16,7 +16,7 @@ using System.Text;
 namespace FuturesTester.Cli;
 
 /// <summary>
-/// A control of the player (D-071): the same engine runs with strict daily-loss mode — a position closed at
+/// A control of the player: the same engine runs with strict daily-loss mode — a position closed at
 /// the limit, no new trades that day — and then with trade rules only (no balance rules), played on Lucid
 /// through <see cref="AccountLayer"/>. Equal totals say the account's discipline cost nothing; differing
 /// totals are the measured price of that discipline, on the same trades.
@@ -58,8 +58,7 @@ internal static class AccountCheckCommand
 
         Console.WriteLine($"Runs done in {sw.Elapsed.TotalSeconds:F0} s");
         Directory.CreateDirectory(opts.ReportsRoot);
-        string dir = opts.ReportsRoot;
-        string path = Path.Combine(dir, $"account-check-{opts.Root}-{strategy}.md");
+        string path = Path.Combine(opts.ReportsRoot, $"account-check-{opts.Root}-{strategy}.md");
         File.WriteAllText(path, Report(opts, strategy, engine, raw, layer));
         Console.WriteLine("Report " + path);
         return 0;
@@ -69,7 +68,7 @@ internal static class AccountCheckCommand
     /// Per entry minute (the account-layer's join key — the control's entries can be earlier waits
     /// before the 16:45 window, so a per-segment start never lines up): the same trade on the engine's
     /// account and on the layer's attempt must close at the same moment the same way — the engine stops
-    /// a position at the limit the way the layer closes it (D-072). Remaining differences are named:
+    /// a position at the limit the way the layer closes it. Remaining differences are named:
     /// the engine restarts the strategy after a bust or a pass and asks the data windows from its own
     /// boxes; a gap in the data ends the engine's account but not the layer's.
     /// </summary>
@@ -81,44 +80,44 @@ internal static class AccountCheckCommand
             "Слой — та же стратегия без правил баланса (только 16:45 и 40 контрактов), счёт сыгран поверх её сделок.").AppendLine();
         // Incomplete trades are left out of the engine's total and counted apart, since a breach
         // inside a trade stops the engine with the trade still open.
-        TradeRecord[] et = engine.AllTrades.Where(t => t.IsComplete && !t.IsResearch).ToArray();
-        int ei = engine.AllTrades.Count(t => !t.IsComplete);
+        TradeRecord[] engineTrades = engine.AllTrades.Where(t => t.IsComplete && !t.IsResearch).ToArray();
+        int engineIncomplete = engine.AllTrades.Count(t => !t.IsComplete);
         // Only trades the layer actually played count; trades after a breach or inside a stopped
         // day are not on its account.
-        LayerTrade[] lt = layer.Trades.Where(t => t.Played).ToArray();
+        LayerTrade[] layerTrades = layer.Trades.Where(t => t.Played).ToArray();
         sb.AppendLine("| | Движок | Слой |").AppendLine("|---|---|---|");
         sb.AppendLine($"| Попыток счёта (с обрывами по данным) | {engine.Segments.Count} | {layer.Attempts.Count} |");
         sb.AppendLine($"| Сдано | {engine.ExamsPassed} | {layer.Passed} |");
         sb.AppendLine($"| Слито | {engine.AccountsBreached} | {layer.Breached} |");
         sb.AppendLine($"| Прервано пропуском в данных | {engine.Segments.Count(s => s.End == AttemptEnd.InterruptedByData)} | {layer.Unknown} (только позиция, открытая во время пропуска) |");
-        sb.AppendLine($"| Сделок на счёте | {et.Length} (+{ei} незавершённых) | {lt.Length} (обрезано: лимит дня {lt.Count(t => t.Fate == LayerFate.CutAtDailyLimit)}, слив {lt.Count(t => t.Fate == LayerFate.CutAtMaxLoss)}, неизвестно {lt.Count(t => t.Fate == LayerFate.Unknown)}) |");
-        sb.AppendLine($"| Итог на счёте | {Money(et.Sum(t => t.NetDollars))} | {Money(layer.Net)} |");
+        sb.AppendLine($"| Сделок на счёте | {engineTrades.Length} (+{engineIncomplete} незавершённых) | {layerTrades.Length} (обрезано: лимит дня {layerTrades.Count(t => t.Fate == LayerFate.CutAtDailyLimit)}, слив {layerTrades.Count(t => t.Fate == LayerFate.CutAtMaxLoss)}, неизвестно {layerTrades.Count(t => t.Fate == LayerFate.Unknown)}) |");
+        sb.AppendLine($"| Итог на счёте | {Money(engineTrades.Sum(t => t.NetDollars))} | {Money(layer.Net)} |");
         sb.AppendLine($"| Дней с дневным лимитом | {engine.DailyLossDays.Count} | {layer.DailyLimitDays} |");
         sb.AppendLine($"| Стратегия без правил баланса: сделок / итог | — | {raw.AllTrades.Count(t => t.IsComplete)} / {Money(raw.AllTrades.Where(t => t.IsComplete).Sum(t => t.NetDollars))} |")
           .AppendLine();
 
         // Trade by trade: the control's trade at a minute the engine's account also traded must end
-        // the same way — the engine stops at the limit the way the layer closes (D-072). Matching by
+        // the same way — the engine stops at the limit the way the layer closes. Matching by
         // entry, not by position in the list: the trades can differ above the account.
-        Dictionary<long, TradeRecord> byEntry = et.GroupBy(t => t.EntryTimeMs).ToDictionary(g => g.Key, g => g.First());
+        Dictionary<long, TradeRecord> engineByEntry = engineTrades.GroupBy(t => t.EntryTimeMs).ToDictionary(g => g.Key, g => g.First());
         // Entry minute is the join key; if two trades share one minute, only the first is kept on
         // each side.
-        Dictionary<long, LayerTrade> byEntryL = lt.GroupBy(t => t.Trade.EntryTimeMs).ToDictionary(g => g.Key, g => g.First());
+        Dictionary<long, LayerTrade> layerByEntry = layerTrades.GroupBy(t => t.Trade.EntryTimeMs).ToDictionary(g => g.Key, g => g.First());
         int agree = 0; int disagree = 0;
         List<TradeRecord> engineOnly = [];
         List<LayerTrade> layerOnly = [];
         var diffs = new List<(TradeRecord E, LayerTrade L)>();
-        foreach (var (t, entry) in byEntry)
+        foreach (var (entryMs, engineTrade) in engineByEntry)
         {
-            if (!byEntryL.TryGetValue(t, out LayerTrade l)) { engineOnly.Add(entry); continue; }
+            if (!layerByEntry.TryGetValue(entryMs, out LayerTrade layerTrade)) { engineOnly.Add(engineTrade); continue; }
             // A cent of tolerance absorbs rounding, so 12.344 against 12.35 still counts as
             // agreeing.
-            if (Math.Abs(l.Net - entry.NetDollars) <= 0.01m) { agree++; continue; }
-            disagree++; diffs.Add((entry, l));
+            if (Math.Abs(layerTrade.Net - engineTrade.NetDollars) <= 0.01m) { agree++; continue; }
+            disagree++; diffs.Add((engineTrade, layerTrade));
         }
         // Layer trades whose entry minute the engine never traded, collected after the loop so
         // each is listed once.
-        layerOnly.AddRange(byEntryL.Where(x => !byEntry.ContainsKey(x.Key)).Select(x => x.Value));
+        layerOnly.AddRange(layerByEntry.Where(x => !engineByEntry.ContainsKey(x.Key)).Select(x => x.Value));
         sb.AppendLine($"**Сделка в сделку** (по минуте входа): совпали {agree}; тот же вход, другой итог {disagree}; только у движка {engineOnly.Count}; только у слоя {layerOnly.Count}.").AppendLine();
         sb.AppendLine("Слой проигрывает каждую сделку по её минутам так же, как строгий движок закрывает на лимите (D-072): цена, где капитал доходит до лимита, гэп — по открытию, издержки — по оставшимся контрактам. " +
             "Почему ещё могут расходиться: (1) после слива или сдачи движок начинает стратегию заново (новые уровни, боксы, ожидание), слой — нет; на пропуске в данных стратегию заново начинают оба; " +

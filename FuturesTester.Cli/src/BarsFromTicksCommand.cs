@@ -5,7 +5,7 @@ using FuturesTester.Data.Instruments;
 namespace FuturesTester.Cli;
 
 /// <summary>
-/// Deepens one source's minutes of one contract with hours the broker never sent (D-069): the missing
+/// Deepens one source's minutes of one contract with hours the broker never sent: the missing
 /// part is built from that source's own ticks on disk, with every inserted line written down. Only the
 /// part after the stored part is filled.
 /// </summary>
@@ -24,8 +24,8 @@ internal static class BarsFromTicksCommand
             .FirstOrDefault(f => f.Contract.ToString() == opts.Contract
                 && string.Equals(f.Source, opts.Source, StringComparison.OrdinalIgnoreCase));
         // The stored entry is a tuple; a default one, meaning no file matched contract and source,
-        // has a null third item.
-        if (stored.Item3 == null)
+        // has a null Path.
+        if (stored.Path == null)
         {
             Console.Error.WriteLine("No stored minutes of " + opts.Source + "/" + opts.Contract);
             return 2;

@@ -6,17 +6,17 @@ using FuturesTester.Data.MotiveWave;
 namespace FuturesTester.Cli;
 
 /// <summary>
-/// The same-day import conflicts — one report for every instrument. For each conflicting
+/// The same-day import conflicts — one report for every instrument. For each conflicting
 /// minute it states which version — the one already stored or the one MotiveWave's cache holds —
-/// is closer to the tick-derived OHLCV, and lists the days that are not a reshuffle (D-096) with
-/// their minutes and the session edges MotiveWave moved on them (D-140). Read-only apart from the
+/// is closer to the tick-derived OHLCV, and lists the days that are not a reshuffle with
+/// their minutes and the session edges MotiveWave moved on them. Read-only apart from the
 /// report file; a summary line per contract goes to the console.
 /// </summary>
 internal static class ConflictsCommand
 {
     public static int Run(Options opts, Instrument instrument)
     {
-        var byInstrument = ConflictAudit.Run(instrument, new DataStore(opts.DataRoot), new MwCache(opts.CacheRoot));
+        var byContract = ConflictAudit.Run(instrument, new DataStore(opts.DataRoot), new MwCache(opts.CacheRoot));
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"# Конфликты минут {instrument.Root}: какая версия ближе к нашим тикам").AppendLine();
         sb.AppendLine($"Собрано {DateTime.Now:yyyy-MM-dd HH:mm}; только чтение. Конфликт — сохранённая у нас минута, " +
@@ -29,9 +29,9 @@ internal static class ConflictsCommand
            .AppendLine();
         // An empty result still produces a report with the header and this line, so a contract set
         // with no conflicts leaves a file behind rather than none.
-        if (byInstrument.Count == 0)
+        if (byContract.Count == 0)
             sb.AppendLine("Конфликтов нет.");
-        foreach (var c in byInstrument)
+        foreach (var c in byContract)
         {
             sb.AppendLine($"## {c.Folder.Source}/{c.Folder.Contract}: {c.Conflicts.Count} минут").AppendLine();
             sb.AppendLine("| Торговый день | Минут | Ближе кэш | Ближе сохранённая | Поровну | Тиков нет | Объём: сохранено / кэш / тики | До тиков: сохр. / кэш | Перестановка |");
@@ -57,7 +57,7 @@ internal static class ConflictsCommand
                               $"| {storedVolume:N0} / {cacheVolume:N0} / {fromTicks} | {ticks} | {reshuffle} |");
             }
             sb.AppendLine();
-            // The minutes of every day that is not a reshuffle (R-029, D-140).
+            // The minutes of every day that is not a reshuffle.
             foreach (var day in c.Conflicts.GroupBy(x => x.Date).OrderBy(g => g.Key)
                          .Where(g => !ConflictDays.Of(g, c.Import).Single().IsReshuffle))
             {
@@ -67,7 +67,7 @@ internal static class ConflictsCommand
                     sb.AppendLine($"| {TradingCalendar.ToNewYork(x.Stored.OpenTimeMs):HH:mm} | {Fingerprint(x.Stored)} | {Fingerprint(x.Cache)} | {(x.FromTicks is { } ft ? Fingerprint(ft) : "—")} |");
                 sb.AppendLine();
             }
-            // The torn days (D-096) — one line per not-a-reshuffle day for tools/known-import-errors.txt (D-029).
+            // The torn days — one line per not-a-reshuffle day for tools/known-import-errors.txt.
             var tornDays = c.Conflicts.GroupBy(x => x.Date).OrderBy(g => g.Key)
                 .Select(g => ConflictDays.Of(g, c.Import).Single())
                 .Where(x => !x.IsReshuffle)
@@ -80,7 +80,7 @@ internal static class ConflictsCommand
                     sb.AppendLine($"    bars {c.Folder.Source}/{c.Folder.Contract} | {day.Describe()} | …");
                 sb.AppendLine();
             }
-            // The session edges whose opening/closing MotiveWave changed (D-140).
+            // The session edges whose opening/closing MotiveWave changed.
             var moved = c.Conflicts.Where(x => c.Import.EdgeChanged.Contains(x.Stored.OpenTimeMs)).ToList();
             if (moved.Count > 0)
             {

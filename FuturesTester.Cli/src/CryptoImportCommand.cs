@@ -105,7 +105,7 @@ internal static class CryptoImportCommand
             }
             // Exit code 1 if any part of the import reported a problem, even though the run
             // finished.
-            return reports.Any(r => r.Item2.Problems.Count > 0) ? 1 : 0;
+            return reports.Any(r => r.Report.Problems.Count > 0) ? 1 : 0;
         }
         catch (Exception e)
         {
@@ -129,7 +129,7 @@ internal static class CryptoImportCommand
         }
         try
         {
-            return CoinRegistry.RefreshAsync(archive, store, DateTime.UtcNow).GetAwaiter().GetResult().Item1;
+            return CoinRegistry.RefreshAsync(archive, store, DateTime.UtcNow).GetAwaiter().GetResult().Registry;
         }
         catch (Exception e) when (File.Exists(path))
         {

@@ -39,10 +39,10 @@ internal static class CryptoSymbolsCommand
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("futures-tester/1.0");
         CoinRegistry registry;
-        List<string> observed;
+        List<string> changed;
         try
         {
-            (registry, observed) = CoinRegistry.RefreshAsync(
+            (registry, changed) = CoinRegistry.RefreshAsync(
                 new BinanceArchive(http), store, DateTime.UtcNow).GetAwaiter().GetResult();
         }
         catch (Exception e)
@@ -68,7 +68,7 @@ internal static class CryptoSymbolsCommand
             Console.WriteLine($"  не берём {g.Count()}: {g.Key} " +
                 $"(например {string.Join(", ", g.Take(3).Select(c => c.Symbol))})");
         }
-        Console.WriteLine($"Параметры записаны или изменились у {observed.Count}. " +
+        Console.WriteLine($"Параметры записаны или изменились у {changed.Count}. " +
             $"Реестр: {CoinRegistry.PathIn(store)}");
         // Промежутки между днями, когда список биржи смотрели: параметры тех дней неизвестны.
         var days = new SymbolParamsLog(store.Root).ObservedDays();

@@ -23,7 +23,7 @@ internal static class CryptoTestCommand
         int sims = 200;
         // Проскальзывание без ленты, в процентах цены.
         decimal slippagePct = 0.0100m;
-        int leverage = 10;
+        int leverage = IsolatedMargin.DefaultLeverage;
         decimal deposit = 10000m;
         for (int i = 0; i < args.Length; i++)
         {
@@ -194,7 +194,7 @@ internal static class CryptoTestCommand
                 Console.WriteLine($"      {count} — {reason}");
             }
             Console.WriteLine("      по годам: " + string.Join(", ",
-                RefusedTrades.ByYear(refused).Select(y => $"{y.Item1} — {y.Item2}")));
+                RefusedTrades.ByYear(refused).Select(y => $"{y.Year} — {y.Count}")));
             int shown = allRefused ? refused.Count : Math.Min(refused.Count, 15);
             foreach (RefusedEntry entry in refused.Take(shown))
             {

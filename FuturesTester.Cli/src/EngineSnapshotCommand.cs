@@ -48,9 +48,9 @@ internal static class EngineSnapshotCommand
                 text.Append($" m{minutes}:{Hash(BarAggregator.Build(day.Bars, day.Session, minutes, day.Session.CloseMs))}");
             foreach (var bar in day.Bars)
                 levels.AddClosedBar(bar, day.Session, day.Segment, day.AccumulatedAdjustmentTicks);
-            var level = levels.Snapshot(new LevelOptions(3, 3, 50, 30, null));
-            text.Append($" L:{level.CompletedDailyCandles},{level.IsReadyForTrading},{level.DailyHistory},{level.WeeklyHistory},{level.MonthlyHistory}");
-            foreach (var item in level.Levels)
+            var snapshot = levels.Snapshot(new LevelOptions(3, 3, 50, 30, null));
+            text.Append($" L:{snapshot.CompletedDailyCandles},{snapshot.IsReadyForTrading},{snapshot.DailyHistory},{snapshot.WeeklyHistory},{snapshot.MonthlyHistory}");
+            foreach (var item in snapshot.Levels)
                 text.Append($" {item.Period.ToString()[0]}{item.Kind.ToString()[0]}{item.PriceTicks}/{item.CandleDate:yyMMdd}/{(int)item.BreakStatus}{item.BodyBreakthroughs}{item.WickTouches}/{item.DistancePercent}/{(item.ExcludeFromTrading ? "x" : "")}{(item.IsProvisional ? "p" : "")}");
             text.AppendLine();
         }

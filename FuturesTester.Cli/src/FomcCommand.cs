@@ -13,7 +13,7 @@ using FuturesTester.Statistics.Research;
 
 namespace FuturesTester.Cli;
 
-// D-083. Does the market overshoot and reverse around the scheduled Fed announcement?
+// Does the market overshoot and reverse around the scheduled Fed announcement?
 // 14:00 Eastern releases, 14:30 press conferences. Only the backtest and forward parts
 // are read; the final part is not.
 internal static class FomcCommand
@@ -43,7 +43,7 @@ internal static class FomcCommand
 
     public static int Run(Options opts, Stopwatch sw)
     {
-        var series = ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root);
+        var barsByContract = ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root);
         var instrument = Instrument.ByRoot(opts.Root);
         var sessions = SessionCalendar.ForRoot(opts.Root);
         // Only the first two parts are ever read here. The third 20 % is left untouched.
@@ -51,7 +51,7 @@ internal static class FomcCommand
 
         // Each contract's bars, grouped by exchange trading day.
         var byDay = new Dictionary<(ContractSymbol, DateOnly), List<Bar>>();
-        foreach (var (c, bars) in series)
+        foreach (var (c, bars) in barsByContract)
             foreach (var b in bars)
             {
                 // Bars are grouped by exchange trading date, not by the UTC calendar date of the
@@ -143,7 +143,7 @@ internal static class FomcCommand
                     $"{Med(g, 5)} | {Med(g, 15)} | {Med(g, 30)} | " +
                     $"{Pct(reversals.Count(r => r!.Value), reversals.Length)} | " +
                     $"{Pct(rejections, settled.Length)} | " +
-                    $"{Median(g.Select(d => (double)(d.After.Max(static b => b.High) - d.After.Min(static b => b.Low)) / d.AtrTicks)):0.0} |");
+                    $"{Median(g.Select(d => (d.After.Max(static b => b.High) - d.After.Min(static b => b.Low)) / d.AtrTicks)):0.0} |");
             }
 
         b.AppendLine().AppendLine("## 2. Входы против рывка — только дни FOMC").AppendLine();
@@ -157,7 +157,7 @@ internal static class FomcCommand
 
         // This is the dollar result after the fixed $1 commission. Slippage is left to the trade's
         // own tick count.
-        decimal Net(FomcTrade t) => (decimal)t.Ticks * instrument.TickValue - 1;
+        decimal Net(FomcTrade t) => t.Ticks * instrument.TickValue - 1;
         // Commission expressed in ticks is subtracted before dividing by ATR. For example, $1 with
         // a $12.50 tick is 0.08 tick, and a 10-tick gain with ATR 20 gives (10 − 0.08) / 20 =
         // 0.496. The t-test therefore runs on ATR units, while the pass test below uses dollars.
@@ -175,18 +175,18 @@ internal static class FomcCommand
                     .Select(x => (x.Day, x.Trade!.Value))
                     .ToList();
 
-            var bk = Part(Back);
-            var fw = Part(Forward);
-            var bt = T(bk.Select(R).ToArray());
-            var ft = T(fw.Select(R).ToArray());
+            var backTrades = Part(Back);
+            var forwardTrades = Part(Forward);
+            var backT = T(backTrades.Select(R).ToArray());
+            var forwardT = T(forwardTrades.Select(R).ToArray());
             // These thresholds must match the numbers printed in the section 2 text.
-            var win = bt >= 2.50 && ft >= 1.65 && AvgNet(bk) > 0 && AvgNet(fw) > 0;
+            var win = backT >= 2.50 && forwardT >= 1.65 && AvgNet(backTrades) > 0 && AvgNet(forwardTrades) > 0;
             if (win) passed.Add(name);
-            b.AppendLine($"| {name} | {bk.Count} | {Pct(bk.Count(x => Net(x.t) > 0), bk.Count)} | " +
-                $"{Usd(AvgNet(bk))} | " +
-                $"{Usd(bk.Count == 0 ? 0 : bk.Min(x => Net(x.t)))} | " +
-                $"{Usd((decimal)Median(bk.Select(x => (double)(x.t.WorstTicks * instrument.TickValue))))} | " +
-                $"{bt:0.00} | {fw.Count} | {Pct(fw.Count(x => Net(x.t) > 0), fw.Count)} | {Usd(AvgNet(fw))} | {ft:0.00} | " +
+            b.AppendLine($"| {name} | {backTrades.Count} | {Pct(backTrades.Count(x => Net(x.t) > 0), backTrades.Count)} | " +
+                $"{Usd(AvgNet(backTrades))} | " +
+                $"{Usd(backTrades.Count == 0 ? 0 : backTrades.Min(x => Net(x.t)))} | " +
+                $"{Usd((decimal)Median(backTrades.Select(x => (double)(x.t.WorstTicks * instrument.TickValue))))} | " +
+                $"{backT:0.00} | {forwardTrades.Count} | {Pct(forwardTrades.Count(x => Net(x.t) > 0), forwardTrades.Count)} | {Usd(AvgNet(forwardTrades))} | {forwardT:0.00} | " +
                 $"{(win ? "✓ преимущество" : "—")} |");
         }
 
@@ -202,7 +202,7 @@ internal static class FomcCommand
             b.AppendLine($"| {d.Date:dd.MM.yyyy} | {part} | " +
                 $"{((d.Price(15) ?? d.Before) - d.Before) / d.AtrTicks:+0.0;−0.0;0} | " +
                 $"{reversed} | " +
-                $"{(t is null ? "—" : Usd((decimal)t.Value.Ticks * instrument.TickValue - 1))} |");
+                $"{(t is null ? "—" : Usd(t.Value.Ticks * instrument.TickValue - 1))} |");
         }
 
         b.AppendLine().AppendLine("## Вывод").AppendLine();

@@ -44,10 +44,10 @@ internal static class NewsSurpriseCommand
         var split = ForwardSplit.Parse("60/20/20").Split(opts.From, opts.To);
 
         var byContractDay = new Dictionary<(ContractSymbol Contract, DateOnly Date), List<Bar>>();
-        foreach (var (symbol, contract) in bars)
-            foreach (var bar in contract)
+        foreach (var (contract, contractBars) in bars)
+            foreach (var bar in contractBars)
             {
-                var key = (symbol, TradingCalendar.TradingDate(bar.OpenTimeMs));
+                var key = (contract, TradingCalendar.TradingDate(bar.OpenTimeMs));
                 // Bars are bucketed by contract and trading date, so one release looks at one
                 // contract-day only.
                 if (!byContractDay.TryGetValue(key, out var list)) byContractDay[key] = list = [];
@@ -57,9 +57,9 @@ internal static class NewsSurpriseCommand
         // Only releases whose main figure has both actual and forecast go on. A surprise cannot be
         // formed without both.
         var surprised = moments.Where(m => m is { Main.Actual: not null, Main.Forecast: not null }).ToArray();
-        // The index in atr lines up with surprised, and the loop below relies on that by reading
-        // atr[i]. 8 is the number of prior releases needed, as the report text states.
-        var atr = NewsSurpriseStudy.Standardize(
+        // The index in zScores lines up with surprised, and the loop below relies on that by reading
+        // zScores[i]. 8 is the number of prior releases needed, as the report text states.
+        var zScores = NewsSurpriseStudy.Standardize(
             surprised.Select(m => (m.Main.Title, m.TimeMs, m.Main.Actual!.Value - m.Main.Forecast!.Value)).ToArray(), 8);
 
         var rows = new List<Row>();
@@ -84,8 +84,8 @@ internal static class NewsSurpriseCommand
             // contract trading that day are ignored.
             var contract = ContractRollCalendar.Front(opts.Root, date, sessions);
             if (!byContractDay.TryGetValue((contract, date), out var day)) continue;
-            var changes = NewsSurpriseStudy.Event(date, day, moment, moment.Main, atr[i]);
-            if (changes is not null) rows.Add(new Row(part, changes));
+            var surpriseEvent = NewsSurpriseStudy.Event(date, day, moment, moment.Main, zScores[i]);
+            if (surpriseEvent is not null) rows.Add(new Row(part, surpriseEvent));
         }
 
         // Group signs come from back rows only, so forward and final results are judged with
@@ -104,7 +104,7 @@ internal static class NewsSurpriseCommand
         return 0;
     }
 
-    // First-minute continuation. D-082: the direction is the sign of
+    // First-minute continuation: the direction is the sign of
     // the price change over the first minute; entry is on the close of that
     // first one-minute bar, exit on the close of minute five; confirmation is
     // back t ≥ 2.0, forward t ≥ 1.65 and positive after the main costs.
@@ -144,20 +144,20 @@ internal static class NewsSurpriseCommand
         md.AppendLine($"## Вердикт: {(confirmed ? "подтвердилось" : "не подтвердилось")}").AppendLine();
         md.AppendLine("| Часть | Сделок | Угадано | $ до издержек | После издержек: вход 2 тика | 4 тика (основные) | 8 тиков | t |");
         md.AppendLine("|---|---|---|---|---|---|---|---|");
-        foreach (var (part, part2, t) in new[] { (Back, back, backT), (Forward, forward, forwardT) })
-            md.AppendLine($"| {part} | {part2.Count} | {Pct(part2.Count(v => v.Gross > 0m), part2.Count)} | {Usd(part2.Count == 0 ? 0m : part2.Average(v => v.Gross))} | {Usd(After(part2, 2))} | {Usd(After(part2, 4))} | {Usd(After(part2, 8))} | {t:0.00} |");
+        foreach (var (part, results, t) in new[] { (Back, back, backT), (Forward, forward, forwardT) })
+            md.AppendLine($"| {part} | {results.Count} | {Pct(results.Count(v => v.Gross > 0m), results.Count)} | {Usd(results.Count == 0 ? 0m : results.Average(v => v.Gross))} | {Usd(After(results, 2))} | {Usd(After(results, 4))} | {Usd(After(results, 8))} | {t:0.00} |");
 
         md.AppendLine().AppendLine("По силе первой минуты (ход в ATR; в вердикт не идёт):").AppendLine();
         md.AppendLine("| Часть | Первая минута | Сделок | $ после основных издержек | t |");
         md.AppendLine("|---|---|---|---|---|");
-        foreach (var (part, part2) in new[] { (Back, back), (Forward, forward) })
+        foreach (var (part, results) in new[] { (Back, back), (Forward, forward) })
         {
             (string Label, double Low, double High)[] bands = [("< 0,5 ATR", 0, 0.5), ("0,5–1 ATR", 0.5, 1), ("≥ 1 ATR", 1, double.MaxValue)];
             foreach (var band in bands)
             {
                 // The band uses the absolute first-minute move from the pre-release price in ATR
                 // units. The upper bound is exclusive, so 0.5 falls into the middle band.
-                var inBand = part2.Where(v => Math.Abs(v.Event.Price(1)!.Value - v.Event.Before) / v.Event.AtrTicks is var m && m >= band.Low && m < band.High).ToList();
+                var inBand = results.Where(v => Math.Abs(v.Event.Price(1)!.Value - v.Event.Before) / v.Event.AtrTicks is var m && m >= band.Low && m < band.High).ToList();
                 if (inBand.Count > 0) md.AppendLine($"| {part} | {band.Label} | {inBand.Count} | {Usd(After(inBand, 4))} | {T(inBand.Select(v => v.Atr).ToArray()):0.00} |");
             }
         }
@@ -297,12 +297,12 @@ internal static class NewsSurpriseCommand
                 // The forward t is multiplied by the back sign, so it must agree in direction.
                 // Only the back t faces the multiple-test threshold; the forward part uses the
                 // one-sided 1.65.
-                var same = Math.Abs(backT) >= threshold && forwardT * sign >= 1.65 && backNet > 0m && forwardNet > 0m;
+                var passed = Math.Abs(backT) >= threshold && forwardT * sign >= 1.65 && backNet > 0m && forwardNet > 0m;
                 var label = $"+{entry} → {Mark(exit)}";
-                if (same) verdicts.Add(name + ", " + label + (sign < 0 ? " — в обратную сторону" : ""));
+                if (passed) verdicts.Add(name + ", " + label + (sign < 0 ? " — в обратную сторону" : ""));
                 // The table's $ columns show the hypothesis direction with no sign flip, so they
                 // can differ from backNet/forwardNet when the sign is negative.
-                md.AppendLine($"| {name} | {label} | {backResults.Count} | {Pct(backResults.Count(x => x.Gross > 0m), backResults.Count)} | {Usd(backResults.Count == 0 ? 0m : backResults.Average(x => x.Gross) - cost)} | {backT:0.00} | {forwardResults.Count} | {Pct(forwardResults.Count(x => x.Gross > 0m), forwardResults.Count)} | {Usd(forwardResults.Count == 0 ? 0m : forwardResults.Average(x => x.Gross) - cost)} | {forwardT:0.00} | {(same ? "✓ преимущество" : Math.Abs(backT) >= threshold ? "✗ не подтвердилось" : "—")} |");
+                md.AppendLine($"| {name} | {label} | {backResults.Count} | {Pct(backResults.Count(x => x.Gross > 0m), backResults.Count)} | {Usd(backResults.Count == 0 ? 0m : backResults.Average(x => x.Gross) - cost)} | {backT:0.00} | {forwardResults.Count} | {Pct(forwardResults.Count(x => x.Gross > 0m), forwardResults.Count)} | {Usd(forwardResults.Count == 0 ? 0m : forwardResults.Average(x => x.Gross) - cost)} | {forwardT:0.00} | {(passed ? "✓ преимущество" : Math.Abs(backT) >= threshold ? "✗ не подтвердилось" : "—")} |");
             }
 
         md.AppendLine().AppendLine("## 5. По группам — только для просмотра (в вердикт не идёт: по 15–60 выпусков на группу — мало)").AppendLine();

@@ -56,13 +56,13 @@ internal static class NewsTrendCommand
         var firstByDate = new Dictionary<DateOnly, NewsMoment>();
         foreach (var moment in moments)
         {
-            var born = TradingCalendar.TradingDate(moment.TimeMs);
+            var tradingDate = TradingCalendar.TradingDate(moment.TimeMs);
             // The cutoff is built from the moment's own trading date in New York time, so it
             // follows daylight-saving shifts.
-            var instant = TradingCalendar.NewYorkToUtcMs(born.ToDateTime(new TimeOnly(15, 30)));
+            var cutoffMs = TradingCalendar.NewYorkToUtcMs(tradingDate.ToDateTime(new TimeOnly(15, 30)));
             // Moments are taken in the order NewsMoments.Build yields them, and the first one
             // before 15:30 wins; later moments that day are ignored even if earlier in time.
-            if (moment.TimeMs < instant && !firstByDate.ContainsKey(born)) firstByDate[born] = moment;
+            if (moment.TimeMs < cutoffMs && !firstByDate.ContainsKey(tradingDate)) firstByDate[tradingDate] = moment;
         }
 
         // 1. How one-directional each day is, with and without news.
@@ -201,7 +201,7 @@ internal static class NewsTrendCommand
                     var set = days.Where(x => x.Part == part && (x.Day.Group is not null) == isNews)
                         .SelectMany(x => x.Day.Signals.Where(s => s.Signal == signal && s.Direction != 0)).ToArray();
                     if (set.Length == 0) continue;
-                    var dollars = set.Select(s => (decimal)s.Ticks * tick).ToArray();
+                    var dollars = set.Select(s => s.Ticks * tick).ToArray();
                     // Rewrites the signal label for control days, whose moment is 10:00, by the
                     // same text replacements.
                     var label = isNews ? signal : signal.Replace(" до новости", "").Replace(" после новости", "").Replace("новости", "10:00");

@@ -11,21 +11,21 @@ using FuturesTester.Statistics;
 using FuturesTester.Statistics.Optimization;
 using FuturesTester.Web;
 
-/// <summary>Режим optimize (D-066). Перебор сочетаний на периоде поиска, отчёт — таблица сочетаний с долями выигрыша, профит-фактором, просадкой и t-статистикой.</summary>
+/// <summary>Режим optimize. Перебор сочетаний на периоде поиска, отчёт — таблица сочетаний с долями выигрыша, профит-фактором, просадкой и t-статистикой.</summary>
 internal static class OptimizeCommand
 {
     private static readonly CultureInfo Ru = CultureInfo.GetCultureInfo("ru-RU");
 
     public static int Run(Options opts, Stopwatch sw)
     {
-        var key = opts.Strategy ?? "NewsFade";
-        var module = CliStrategies.Get(opts.DataRoot, key);
+        var strategy = opts.Strategy ?? "NewsFade";
+        var module = CliStrategies.Get(opts.DataRoot, strategy);
         // Each --set splits at the first '=' only, so values may contain '='; a key without '='
         // gets an empty value, and a repeated key throws in ToDictionary.
         var baseSettings = (opts.Sets ?? []).Select(x => x.Split('=', 2)).ToDictionary(x => x[0], x => x.Length > 1 ? x[1] : "");
         // Fills NewsFade groups from the options default when not given, so parsed ranges and
         // every built variant see the same groups.
-        if (key == "NewsFade" && !baseSettings.ContainsKey("groups"))
+        if (strategy == "NewsFade" && !baseSettings.ContainsKey("groups"))
         {
             baseSettings["groups"] = new FuturesTester.Statistics.Strategies.NewsFadeOptions().Groups;
         }
@@ -39,14 +39,14 @@ internal static class OptimizeCommand
             return 2;
         }
 
-        var series = ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root);
+        var barsByContract = ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root);
         var registry = new RunRegistry(RunRegistry.DefaultPath(opts.DataRoot));
         // Product of the value counts of all ranges, for example 5 × 4 × 3 = 60 combinations;
         // integer multiplication with no overflow check.
         var total = ranges.Aggregate(1, (n, r) => n * r.Values.Count);
         var lastShown = 0;
         var result = Optimizer.Run(new OptimizationSetup(
-            key, series, baseSettings, ranges,
+            strategy, barsByContract, baseSettings, ranges,
             settings => module.Build(settings, opts.Root, null),
             settings =>
             {
@@ -70,7 +70,7 @@ internal static class OptimizeCommand
             }));
 
         Directory.CreateDirectory(opts.ReportsRoot);
-        var path = Path.Combine(opts.ReportsRoot, $"optimize-{opts.Root}-{key}.md");
+        var path = Path.Combine(opts.ReportsRoot, $"optimize-{opts.Root}-{strategy}.md");
         File.WriteAllText(path, Report(opts, result, ranges));
         // Only combinations with enough trades compete for best; with none, best is null and the
         // summary prints an empty value.

@@ -11,7 +11,7 @@ internal sealed record Options(string Command, string Root, string CacheRoot, st
 {
     /// <summary>
     /// Parses the arguments and takes the folder for input and output from the working directory.
-    /// <c>--from/--to</c> default to the calendar's range (D-058): one pass from the split table's first day through the last day the existing D-048 calendars
+    /// <c>--from/--to</c> default to the calendar's range: one pass from the split table's first day through the last day the existing calendars
     /// reach — the span the walk-forward phase reports on.
     /// </summary>
     /// <exception cref="ArgumentException">gone and superseded options (<c>--final-check</c>, <c>--reopen-reason</c>) are rejected loudly rather than silently mis-executed.</exception>
@@ -23,8 +23,8 @@ internal sealed record Options(string Command, string Root, string CacheRoot, st
         var closerToTicks = false;
         var noAutoCorrect = false;
         var strictDll = false;
-        var from = new DateOnly(2020, 1, 2);            // the calendars' first day; anchors every January (D-049)
-        DateOnly to = SessionCalendar.LastCoveredDate;  // end of the D-048 fixture calendars (D-050)
+        var from = new DateOnly(2020, 1, 2);            // the calendars' first day; anchors every January
+        DateOnly to = SessionCalendar.LastCoveredDate;  // end of the fixture calendars
         var simulations = 1000;
         int? cores = null;
         var sets = new List<string>();
@@ -48,7 +48,7 @@ internal sealed record Options(string Command, string Root, string CacheRoot, st
                 // invalid date stops the run.
                 case "--from": from = DateOnly.ParseExact(args[++i], "yyyy-MM-dd"); break;
                 case "--to": to = DateOnly.ParseExact(args[++i], "yyyy-MM-dd"); break;
-                case "--forward": forward = args[++i]; break;   // the forward window: 1/3 (default), 1/2, or a date — D-052
+                case "--forward": forward = args[++i]; break;   // the forward window: 1/3 (default), 1/2, or a date
                 // Checked before parsing continues, so a retired option fails the whole parse even
                 // if other options come after it.
                 case "--final-check" or "--reopen-reason":
@@ -57,8 +57,8 @@ internal sealed record Options(string Command, string Root, string CacheRoot, st
                 // negative count passes through.
                 case "--sims": simulations = int.Parse(args[++i]); break;
                 case "--strict-dll": strictDll = true; break;
-                case "--contract": contract = args[++i]; break;  // the outstanding contract to roll to within this run — never inferred (D-011)
-                case "--source": source = args[++i]; break;      // roll's source family: me50 | legacy
+                case "--contract": contract = args[++i]; break;  // the contract whose stored minutes to correct or fill, e.g. MNQZ26 — never inferred
+                case "--source": source = args[++i]; break;      // the data feed the contract's files come from, e.g. rithmic | cqg
                 case "--reason": reason = args[++i]; break;
                 case "--backup": backupRoot = args[++i]; break;
                 case "--strategy": strategy = args[++i]; break;

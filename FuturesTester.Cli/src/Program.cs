@@ -13,8 +13,8 @@ System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = culture;
 System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture;
 
 // Вывод в файл пишется в UTF-8; переменная — FUTURES_TESTER_LOG_FILE.
-var enLog = Environment.GetEnvironmentVariable("FUTURES_TESTER_LOG_FILE");
-if (enLog is { Length: > 0 }) {
+var logFile = Environment.GetEnvironmentVariable("FUTURES_TESTER_LOG_FILE");
+if (logFile is { Length: > 0 }) {
     // The log file may be held by another process, so opening it is retried three times, waiting
     // 500 ms and then 1000 ms. If all attempts fail, output stays on the console and the run
     // continues.
@@ -23,7 +23,7 @@ if (enLog is { Length: > 0 }) {
             // A synchronized writer with AutoFlush keeps stdout and stderr lines whole and ordered
             // in one file, even if the process is killed.
             var log = TextWriter.Synchronized(new StreamWriter(new FileStream(
-                    enLog, FileMode.Append, FileAccess.Write,
+                    logFile, FileMode.Append, FileAccess.Write,
                     FileShare.ReadWrite | FileShare.Delete),
                 new System.Text.UTF8Encoding(false)) { AutoFlush = true });
             Console.SetOut(log);
@@ -82,7 +82,7 @@ var timer = System.Diagnostics.Stopwatch.StartNew();
 
 switch (opts.Command) {
     case "import": {
-        // Белый список — до замка и до диска (DR-060).
+        // Белый список — до замка и до диска.
         IReadOnlyList<KnownImportProblem> known;
         // An unreadable known-problems file stops the run before any lock is taken or any file is
         // written.
@@ -118,7 +118,7 @@ switch (opts.Command) {
             Console.WriteLine();
         }
 
-        // Починка до отчёта (D-156).
+        // Починка до отчёта.
         var outcomes = opts.NoAutoCorrect || opts.NoTicks
             ? Array.Empty<CorrectionOutcome>()
             : AutoCorrection.Run(barResults, instrument, store,
@@ -139,31 +139,31 @@ switch (opts.Command) {
         // Failed tick corrections join the read and conflict problems before the split. A
         // known-problem entry can therefore silence a repeated correction failure just as it
         // silences a read error.
-        var (news, known_) = ImportProblems.Split(
+        var (newProblems, knownProblems) = ImportProblems.Split(
             [.. ImportProblems.Of(barResults, tickResults, conflictDays),
              .. outcomes.Where(c => c.Failed is not null)
                  .Select(c => new ImportProblem(c.Where, c.Failed!, false))],
             known);
         // Reshuffle days are printed for information but are also passed to ImportProblems.Of,
         // which decides whether they count as problems.
-        foreach (var (day, conflict) in conflictDays.Where(d => d.Item2.IsReshuffle)) {
-            Console.WriteLine($"Reshuffle, not an error (D-140): {day}: {conflict.Describe()}");
+        foreach (var (where, day) in conflictDays.Where(d => d.Day.IsReshuffle)) {
+            Console.WriteLine($"Reshuffle, not an error (D-140): {where}: {day.Describe()}");
         }
-        foreach (var (p, k) in known_) {
+        foreach (var (p, k) in knownProblems) {
             Console.WriteLine($"Known problem ({k.Why}): {p.Where}: {p.Text}");
         }
-        foreach (var p in news) {
+        foreach (var p in newProblems) {
             Console.WriteLine($"NEW PROBLEM: {p.Where}: {p.Text}");
         }
 
-        // Only the three newest groups of stored bar files, keyed by their second tuple item, are
+        // Only the three newest groups of stored bar files, keyed by contract, are
         // read. The last bar of each non-empty file gives a candidate, and the latest one wins. If
         // nothing is found, long.MinValue stands for "no minutes stored" and the summary line
         // below is skipped.
         var last = store.StoredBarFiles(instrument.Root)
-            .GroupBy(f => f.Item2).OrderByDescending(g => g.Key).Take(3)
+            .GroupBy(f => f.Contract).OrderByDescending(g => g.Key).Take(3)
             .SelectMany(g => g)
-            .Select(f => BarFile.Read(f.Item3))
+            .Select(f => BarFile.Read(f.Path))
             .Where(b => b.Length > 0)
             .Select(b => b[^1].OpenTimeMs)
             .DefaultIfEmpty(long.MinValue)
@@ -175,12 +175,12 @@ switch (opts.Command) {
                 + $"{displayEnd:yyyy-MM-dd HH:mm} New York, "
                 + $"{(DateTime.UtcNow - end.UtcDateTime).TotalDays:F1} days ago.");
         }
-        if (news.Count > 0) {
+        if (newProblems.Count > 0) {
             Console.WriteLine("Attention: new read errors or bar conflicts — see the report.");
         }
         // Exit 1 means new problems were found. Known problems alone still give exit 0, lock
         // contention gives 3, and usage errors give 2.
-        return news.Count > 0 ? 1 : 0;
+        return newProblems.Count > 0 ? 1 : 0;
     }
     case "report": {
         var report = Reports.WriteData(opts.ReportsRoot, instrument, store, cache);

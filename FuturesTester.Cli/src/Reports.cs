@@ -259,7 +259,7 @@ internal static class Reports
                         // commonMs is read only when the spread has a value, so the two are
                         // expected to come back together. The age is whole minutes, rounded toward
                         // zero: a common minute 150 000 ms before the roll moment shows as 2.
-                        age = ((r.AtMs - commonMs!.Value) / 60_000).ToString(Ru);
+                        age = ((r.AtMs - commonMs!.Value) / SessionCalendar.MinuteMs).ToString(Ru);
                     }
                 }
                 sb.AppendLine($"| {Ny(r.AtMs)} | {r.Expiring} | {r.DiffPoints.ToString("F2", Ru)} | {ours} | {age} | {delta} |");
@@ -303,18 +303,18 @@ internal static class Reports
                     + "у дальнего контракта сделок единицы.").AppendLine();
         sb.AppendLine("| Источник | Контракт | Дней | Тиков | Дней, когда контракт был основным | Тиков в эти дни | Первый основной день |");
         sb.AppendLine("|---|---|---|---|---|---|---|");
-        foreach (var p in Directory.EnumerateDirectories(ticksRoot).Order(StringComparer.Ordinal))
+        foreach (var providerDir in Directory.EnumerateDirectories(ticksRoot).Order(StringComparer.Ordinal))
         {
-            var root = Path.Combine(p, instrument.Root);
+            var rootDir = Path.Combine(providerDir, instrument.Root);
             // A provider folder with no subfolder for this root is skipped, so that provider gets
             // no rows.
-            if (!Directory.Exists(root)) continue;
-            foreach (var dir in Directory.EnumerateDirectories(root).Order(StringComparer.Ordinal))
+            if (!Directory.Exists(rootDir)) continue;
+            foreach (var dir in Directory.EnumerateDirectories(rootDir).Order(StringComparer.Ordinal))
             {
                 // Folders whose names do not parse as a contract of this root are skipped
                 // silently, not reported.
                 if (!ContractSymbol.TryParseCqg(Path.GetFileName(dir), instrument.Root, out var c)) continue;
-                int days = 0, frontDays2 = 0; long ticks = 0, frontTicks = 0;
+                int days = 0, frontDayCount = 0; long ticks = 0, frontTicks = 0;
                 DateOnly? firstFront = null;
                 foreach (var f in Directory.EnumerateFiles(dir, "*.t1.gz").Order(StringComparer.Ordinal))
                 {
@@ -329,13 +329,13 @@ internal static class Reports
                     // the totals but never as front days.
                     if (frontByDay.TryGetValue(date, out var front) && front == c)
                     {
-                        frontDays2++; frontTicks += n;
+                        frontDayCount++; frontTicks += n;
                         // Files are enumerated in ordinal name order, and the names start with ISO
                         // dates, so the first front date assigned is also the earliest.
                         firstFront ??= date;
                     }
                 }
-                sb.AppendLine($"| {Path.GetFileName(p)} | {c} | {days} | {N(ticks)} | {frontDays2} | {N(frontTicks)} | {firstFront?.ToString("yyyy-MM-dd") ?? "—"} |");
+                sb.AppendLine($"| {Path.GetFileName(providerDir)} | {c} | {days} | {N(ticks)} | {frontDayCount} | {N(frontTicks)} | {firstFront?.ToString("yyyy-MM-dd") ?? "—"} |");
             }
         }
     }

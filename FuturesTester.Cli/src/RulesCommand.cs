@@ -6,7 +6,7 @@ using FuturesTester.Web.Research;
 namespace FuturesTester.Cli;
 
 /// <summary>
-/// D-058, этап 2. Правила открытия сделок против ловушек.
+/// Правила открытия сделок против ловушек.
 /// Перебираются одно условие и до трёх условий, правила выбираются по t на поиске и
 /// сравниваются с порогом, который тот же перебор находит на перемешанных исходах.
 /// Правило годится только если t прошёл порог
@@ -88,7 +88,7 @@ internal static class RulesCommand
         var backtest = all.Where(r => r.Part == "backtest").ToList();
 
         // Проверка на другом инструменте — теми же правилами на его бэктесте.
-        var otherBacktest = TrapsCommand.Build(opts, other).Item1.Where(r => r.Part == "backtest").ToList();
+        var otherBacktest = TrapsCommand.Build(opts, other).Rows.Where(r => r.Part == "backtest").ToList();
 
         // Два прохода: одно условие и до трёх условий.
         var options = new[] { 1, 3 }.Select(n => new RuleSearchOptions(200, 40, 15, 100, 20, 58, "1/3", n)).ToArray();

@@ -31,12 +31,12 @@ internal static class StatsCommand
         var settings = new RunSettings(
             opts.Root, instrument, 0.50m,
             DailyLossMode: opts.StrictDll ? DailyLossMode.Strict : DailyLossMode.Research);
-        var series = ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root);
+        var barsByContract = ContractBarSource.Load(new DataStore(opts.DataRoot), opts.Root);
 
         StrategyTestResult result;
         try
         {
-            result = StrategyTestRunner.Run(series, StrategyCatalog.Diagnostic,
+            result = StrategyTestRunner.Run(barsByContract, StrategyCatalog.Diagnostic,
                 opts.From, opts.To, opts.Forward, settings, registry,
                 opts.Simulations, CodeVersion());
         }

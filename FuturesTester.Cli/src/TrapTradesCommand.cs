@@ -22,27 +22,27 @@ internal static class TrapTradesCommand
 
     public static int Run(Options opts, Instrument instrument)
     {
-        var (traps, _, series) = TrapsCommand.Build(opts, opts.Root);
+        var (traps, _, tape) = TrapsCommand.Build(opts, opts.Root);
 
         // Минутные бары каждого торгового дня внутри окна --from … --to.
         var days = new Dictionary<DateOnly, Bar[]>();
-        for (var index = 0; index < series.Count; index++)
+        for (var index = 0; index < tape.Count; index++)
         {
             // The first index of each date collects the whole day; later indices of that date are
             // skipped by the ContainsKey check.
-            var date = series.DayAt(index).Date;
+            var date = tape.DayAt(index).Date;
             if (date < opts.From || date > opts.To || days.ContainsKey(date)) continue;
             var count = 0;
-            while (index + count < series.Count && series.DayIndexAt(index + count) == series.DayIndexAt(index)) count++;
-            days[date] = Enumerable.Range(index, count).Select(series.RawBar).ToArray();
+            while (index + count < tape.Count && tape.DayIndexAt(index + count) == tape.DayIndexAt(index)) count++;
+            days[date] = Enumerable.Range(index, count).Select(tape.RawBar).ToArray();
         }
 
-        var keep = new List<object>();
+        var trades = new List<object>();
         foreach (var r in traps.Where(r => days.ContainsKey(r.TradingDate) && r.Outcome.Valid))
         {
             var minutes = days[r.TradingDate];
             // May be -1 if no minute opens at the entry time; the result is passed on unchanged.
-            var from = Array.FindIndex(minutes, m => m.OpenTimeMs == r.Outcome.EntryMs);
+            var entryIndex = Array.FindIndex(minutes, m => m.OpenTimeMs == r.Outcome.EntryMs);
             var d = r.Direction;
             var entry = r.Outcome.EntryTicks;
             var risk = r.Outcome.RiskTicks;
@@ -57,7 +57,7 @@ internal static class TrapTradesCommand
                 boundary - entry is { } dist && dist * d > 0 ? boundary : null,
             ];
             var rs = new double?[] { r.Outcome.R1, r.Outcome.R2, r.Outcome.R3, r.Outcome.REdge };
-            keep.Add(new
+            trades.Add(new
             {
                 tf = r.Tf, side = r.Side, dir = d, part = r.Part, time = r.TimeMs, box = r.BoxStartMs,
                 top = instrument.FromTicks(r.BoxTop), bottom = instrument.FromTicks(r.BoxBottom),
@@ -69,7 +69,7 @@ internal static class TrapTradesCommand
                     // Missing targets are dropped from the list, so the targets array in the JSON
                     // can hold fewer than four entries.
                     if (targets[i] is not { } level) return null;
-                    var exit = TrapTrade.ExitOf(minutes, from, r.CutoffMs, d, stop, level, 1);
+                    var exit = TrapTrade.ExitOf(minutes, entryIndex, r.CutoffMs, d, stop, level, 1);
                     return (object)new { name, price = instrument.FromTicks(level), time = minutes[exit.Index].OpenTimeMs, exitPrice = instrument.FromTicks(exit.Ticks), kind = exit.Kind, trappedR = rs[i] };
                 }).Where(x => x != null).ToArray(),
             });
@@ -83,8 +83,8 @@ internal static class TrapTradesCommand
         var folder = TrapsCommand.ResearchFolder(opts);
         var file = $"trap-trades-{opts.Root}-{opts.From:yyyyMMdd}-{opts.To:yyyyMMdd}.json";
         var path = Path.Combine(folder, file);
-        File.WriteAllText(path, JsonSerializer.Serialize(new { symbol = opts.Root, tick = (double)instrument.TickSize, minutes = chartMinutes, trades = keep }));
-        Console.WriteLine($"{keep.Count} trades, {chartMinutes.Length} minutes: {path}");
+        File.WriteAllText(path, JsonSerializer.Serialize(new { symbol = opts.Root, tick = (double)instrument.TickSize, minutes = chartMinutes, trades }));
+        Console.WriteLine($"{trades.Count} trades, {chartMinutes.Length} minutes: {path}");
         return 0;
     }
 }

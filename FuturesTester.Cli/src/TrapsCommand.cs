@@ -10,7 +10,7 @@ using FuturesTester.Web.Research;
 namespace FuturesTester.Cli;
 
 /// <summary>
-/// Исследовательский отчёт D-058: все движения «вынос и возврат» боксов
+/// Исследовательский отчёт: все движения «вынос и возврат» боксов
 /// с признаками и исходом.
 ///
 /// <para>
@@ -52,8 +52,8 @@ internal static class TrapsCommand
     {
         var calendar = SessionCalendar.ForRoot(root);
         var store = new DataStore(opts.DataRoot);
-        var series = ContractBarSource.Load(store, root);
-        var continuous = new ContinuousSeries(root, new DateOnly(2019, 12, 1), opts.To, series, calendar);
+        var barsByContract = ContractBarSource.Load(store, root);
+        var continuous = new ContinuousSeries(root, new DateOnly(2019, 12, 1), opts.To, barsByContract, calendar);
         var tape = new MinuteTape(continuous, RthWindow.ForRoot(root));
         var instrument = Data.Instruments.Instrument.ByRoot(root);
         // Traps are searched on the 5, 15 and 60 minute timeframes; 0.50m is passed through as a
