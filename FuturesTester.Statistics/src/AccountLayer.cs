@@ -77,7 +77,7 @@ public sealed class AccountSim
     private readonly List<LayerTrade> _trades;
 
     private LucidFlex50kRisk _risk = null!;
-    private Attempt? _a;
+    private Attempt? _attempt;
     private int _number;
 
     public AccountSim(AccountProfile profile, LayerCosts costs)
@@ -102,15 +102,15 @@ public sealed class AccountSim
     {
         // A null attempt means the previous one ended, or none has started yet. The next traded
         // day opens a fresh attempt at the initial balance, with new risk state.
-        if (_a is null)
+        if (_attempt is null)
         {
             _number++;
             _risk = new LucidFlex50kRisk(_profile);
-            _a = new(_number, date, _profile.InitialBalance);
+            _attempt = new(_number, date, _profile.InitialBalance);
         }
-        _risk.StartDay(date, _a.Balance);
+        _risk.StartDay(date, _attempt.Balance);
 
-        var opened = _a.Balance;
+        var opened = _attempt.Balance;
         var deepest = 0m;
         var dailyStopped = false;
         var attemptStopped = false;
@@ -135,23 +135,23 @@ public sealed class AccountSim
                 continue;
             }
 
-            var (net, fate, worst) = Trade(t, _a.Balance, _risk.DailyLossFloor, _risk.MaxLossFloor);
+            var (net, fate, worst) = Trade(t, _attempt.Balance, _risk.DailyLossFloor, _risk.MaxLossFloor);
 
             // Relative to the day's opening balance.
-            deepest = Math.Min(deepest, Math.Min(worst, _a.Balance + net) - opened);
+            deepest = Math.Min(deepest, Math.Min(worst, _attempt.Balance + net) - opened);
 
-            _a.Trade(net, worst);
+            _attempt.Trade(net, worst);
 
             if (fate == LayerFate.Unknown)
                 dataEnded = true;
 
-            if (fate == LayerFate.CutAtDailyLimit || _a.Balance <= _risk.DailyLossFloor)
+            if (fate == LayerFate.CutAtDailyLimit || _attempt.Balance <= _risk.DailyLossFloor)
                 dailyStopped = true;
 
             // The risk model sees the lower of the intratrade low and the closing balance, so a
             // drawdown that recovered can still breach the maximum floor.
-            var outcome = _risk.Observe(Math.Min(worst, _a.Balance));
-            if (outcome == RiskOutcome.AccountBreached || _a.Balance <= _risk.MaxLossFloor)
+            var outcome = _risk.Observe(Math.Min(worst, _attempt.Balance));
+            if (outcome == RiskOutcome.AccountBreached || _attempt.Balance <= _risk.MaxLossFloor)
             {
                 attemptStopped = true;
                 // When a cut at the daily floor also crosses the maximum floor, it is relabeled as
@@ -166,15 +166,15 @@ public sealed class AccountSim
         if (dailyStopped)
         {
             DailyLimitDays++;
-            _a.DailyLimitDays++;
+            _attempt.DailyLimitDays++;
         }
 
-        _a.To = date;
+        _attempt.To = date;
 
         // Days cut short by the end of the attempt or by a gap in the data are not closed in the
         // risk model.
         if (!attemptStopped && !dataEnded)
-            _risk.CloseDay(_a.Balance);
+            _risk.CloseDay(_attempt.Balance);
 
         // A maximum loss breach takes priority over a data interruption, and either one takes
         // priority over a pass. When end stays null, the attempt carries on into the next day.
@@ -187,12 +187,12 @@ public sealed class AccountSim
         else
             end = null;
 
-        var pnl = _a.Balance - opened;
+        var pnl = _attempt.Balance - opened;
 
         if (end is { } e)
         {
-            _attempts.Add(_a.Close(e));
-            _a = null;
+            _attempts.Add(_attempt.Close(e));
+            _attempt = null;
         }
 
         return new(end, dailyStopped, pnl, deepest, dataEnded);
@@ -201,16 +201,16 @@ public sealed class AccountSim
     public void Finish()
     {
         // The history ended mid-attempt, so this is not a completed run.
-        if (_a is not null)
+        if (_attempt is not null)
         {
             // An attempt still open when the trades run out is closed as having reached the end,
             // not as passed or failed.
-            _attempts.Add(_a.Close(AttemptEnd.ReachedEnd));
-            _a = null;
+            _attempts.Add(_attempt.Close(AttemptEnd.ReachedEnd));
+            _attempt = null;
         }
     }
 
-    private (decimal Net, LayerFate Fate, decimal Falls) Trade(
+    private (decimal Net, LayerFate Fate, decimal Deepest) Trade(
         TradeRecord t,
         decimal balance,
         decimal dailyFloor,
@@ -223,7 +223,7 @@ public sealed class AccountSim
 
         var side = (int)t.Side;
         var entry = t.EntryPriceTicks;
-        var s = _costs.SlippageTicks;
+        var slippage = _costs.SlippageTicks;
 
         var deepest = balance;
         LayerFate? forced = null;
@@ -276,7 +276,7 @@ public sealed class AccountSim
                 if (side > 0 ? m.Low <= exit : m.High >= exit)
                 {
                     // An exit already in place at the minute's open fills at the open when price gapped through it.
-                    var fill = (m.ExistedAtOpen ? side > 0 ? Math.Min(m.Open, exit.Value) : Math.Max(m.Open, exit.Value) : exit.Value) - side * s;
+                    var fill = (m.ExistedAtOpen ? side > 0 ? Math.Min(m.Open, exit.Value) : Math.Max(m.Open, exit.Value) : exit.Value) - side * slippage;
                     var net = m.RealizedSinceEntry + (fill - entry) * side * m.Remaining * _costs.TickValue - _costs.CommissionPerSide * m.Remaining;
 
                     return (net, byDaily ? LayerFate.CutAtDailyLimit : LayerFate.CutAtMaxLoss, Math.Min(deepest, balance + net));
@@ -312,14 +312,14 @@ public sealed class AccountSim
         return (t.NetDollars, LayerFate.Taken, Math.Min(deepest, balance + t.NetDollars));
     }
 
-    private (decimal Net, LayerFate Fate, decimal Falls) Scalar(
+    private (decimal Net, LayerFate Fate, decimal Deepest) Scalar(
         TradeRecord t,
         decimal balance,
         decimal dailyFloor,
         decimal maxFloor)
     {
         var halfFees = _costs.CommissionPerSide * t.Quantity;
-        var entrySlippage = _costs.SlippageTicks * t.Quantity * _costs.TickValue;
+        var exitSlippage = _costs.SlippageTicks * t.Quantity * _costs.TickValue;
 
         var atAdverse = balance + (t.WorstOpenDollars ?? Math.Min(0m, t.NetDollars));
         var byDaily = atAdverse <= dailyFloor;
@@ -328,10 +328,10 @@ public sealed class AccountSim
         // When both floors are crossed, the daily cut is taken only if the daily floor is the
         // higher of the two, meaning it is reached first.
         if (byDaily && (!byMax || dailyFloor >= maxFloor))
-            return (dailyFloor - halfFees - entrySlippage - balance, LayerFate.CutAtDailyLimit, dailyFloor - halfFees - entrySlippage);
+            return (dailyFloor - halfFees - exitSlippage - balance, LayerFate.CutAtDailyLimit, dailyFloor - halfFees - exitSlippage);
 
         if (byMax)
-            return (maxFloor - halfFees - entrySlippage - balance, LayerFate.CutAtMaxLoss, maxFloor - halfFees - entrySlippage);
+            return (maxFloor - halfFees - exitSlippage - balance, LayerFate.CutAtMaxLoss, maxFloor - halfFees - exitSlippage);
 
         return (t.NetDollars, LayerFate.Taken, atAdverse);
     }

@@ -140,12 +140,11 @@ public sealed record CoinMarket(
     public static RunSettings WithAccount(RunSettings settings, decimal deposit, int leverage, decimal slippageRate)
     {
         CheckAccount(deposit, leverage, slippageRate);
-        var md = settings.Margin;
-        var s = settings with
+        var margin = settings.Margin;
+        return settings with
         {
             Account = AccountProfile.BinanceFutures(deposit), SlippageRate = slippageRate,
-            Margin = md == null ? null : md with { Leverage = leverage, Balance = deposit },
+            Margin = margin == null ? null : margin with { Leverage = leverage, Balance = deposit },
         };
-        return s;
     }
 }

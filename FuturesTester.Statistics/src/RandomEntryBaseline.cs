@@ -50,7 +50,7 @@ public static class RandomEntryBaseline
         var ordered = series.Days.ToList();
         // This maps each date to its position in the full day list, so the walk can start from the
         // trade's day.
-        var following = ordered.Select((d, i) => (d.Date, i)).ToDictionary(x => x.Date, x => x.i);
+        var indexByDate = ordered.Select((d, i) => (d.Date, i)).ToDictionary(x => x.Date, x => x.i);
         var candidates = new List<(TradeRecord Trade, decimal[] Rs)>();
         var skipped = 0;
         foreach (var trade in trades)
@@ -60,20 +60,20 @@ public static class RandomEntryBaseline
             decimal[] outcomes;
             if (settings.Profile.AroundTheClock)
             {
-                var ahead = Following(ordered, following[day.Date]);
+                var ahead = Following(ordered, indexByDate[day.Date]);
                 // The draw may walk only up to the earliest point that any non-blown segment
                 // processed at or beyond this trade's entry. If no segment qualifies, there is no
                 // limit.
                 var halt = run.Segments.Where(s => s.Run.Halt != RunHalt.MaxLossLimit && s.Run.LastProcessedBarMs.HasValue && s.Run.LastProcessedBarMs >= trade.EntryTimeMs)
                     .Select(s => s.Run.LastProcessedBarMs!.Value).DefaultIfEmpty(long.MaxValue).Min();
-                var hour = HalfHour(trade.EntryTimeMs);
+                var halfHour = HalfHour(trade.EntryTimeMs);
                 // Only bars with a successor are drawn, because a market entry placed on bar i
                 // fills at bar i+1's open. The filters therefore test bar i+1's open time. In the
                 // wide pool, a bar whose New York minute ends in 4 fills on a minute divisible by
                 // five, such as 09:34 filling at 09:35.
                 outcomes = Enumerable.Range(0, day.Bars.Count - 1).Where(i => day.Bars[i + 1].OpenTimeMs <= halt &&
                         (sameHalfHour
-                            ? HalfHour(day.Bars[i + 1].OpenTimeMs) == hour
+                            ? HalfHour(day.Bars[i + 1].OpenTimeMs) == halfHour
                             : TradingCalendar.ToNewYork(day.Bars[i].OpenTimeMs).Minute % 5 == 4))
                     .Select(i => SimulateAcross(trade, ahead, i, halt, settings)).Where(r => r.HasValue).Select(r => r!.Value).ToArray();
             }
@@ -81,11 +81,11 @@ public static class RandomEntryBaseline
             {
                 var cutoff = RiskControlledReplay.DayCutoffMs(day.Session, settings.Profile);
                 var limit = limits.TryGetValue(day.Date, out var end) ? end : long.MaxValue;
-                var hour = HalfHour(trade.EntryTimeMs);
+                var halfHour = HalfHour(trade.EntryTimeMs);
                 // The fill minute must lie strictly before the cutoff and no later than the point
                 // this day's run stopped. A day without a finished segment has no such limit.
                 outcomes = Enumerable.Range(0, day.Bars.Count - 1).Where(i => day.Bars[i + 1].OpenTimeMs < cutoff && day.Bars[i + 1].OpenTimeMs <= limit &&
-                        (sameHalfHour ? HalfHour(day.Bars[i + 1].OpenTimeMs) == hour : TradingCalendar.ToNewYork(day.Bars[i].OpenTimeMs).Minute % 5 == 4))
+                        (sameHalfHour ? HalfHour(day.Bars[i + 1].OpenTimeMs) == halfHour : TradingCalendar.ToNewYork(day.Bars[i].OpenTimeMs).Minute % 5 == 4))
                     .Select(i => Simulate(trade, day.Session, day.Bars, i, cutoff, limit, settings)).Where(r => r.HasValue).Select(r => r!.Value).ToArray();
             }
             // A trade whose every draw was refused or dropped contributes nothing and counts as
@@ -99,7 +99,7 @@ public static class RandomEntryBaseline
         // The strategy mean covers only trades that kept at least one draw. The random means use
         // the same set, so skipped trades leave both sides. This assumes every accepted trade has
         // an R multiple.
-        var strategyMean = candidates.Average(p => (decimal)p.Trade.RMultiple!.Value);
+        var strategyMean = candidates.Average(p => p.Trade.RMultiple!.Value);
         // A fixed seed makes the distribution repeat exactly from run to run for the same inputs.
         var random = new Random(seed);
         var means = new decimal[simulations];
@@ -213,7 +213,7 @@ public static class RandomEntryBaseline
         var targets = template.Targets.Select(t => new ProfitTarget(checked(reference + (t.PriceTicks - template.PlannedEntryPriceTicks)), t.Quantity)).ToArray();
         if (!engine.SubmitEntry(new EntryRequest(template.Side, EntryKind.Market, template.Quantity, null, stop, targets, false)))
             return null;
-        var previous = (drawn, days[0].Session);
+        var previous = (Bar: drawn, days[0].Session);
         for (var d = 0; d < days.Count; d++)
         {
             var bars = days[d].Bars;
@@ -222,8 +222,8 @@ public static class RandomEntryBaseline
                 var bar = bars[i];
                 // Across a seam where the session changes, the gap is counted under both sessions,
                 // so a minute open in both counts twice toward the tolerance of three.
-                var missing = MissingMinutes(days[d].Session, previous.drawn.OpenTimeMs, bar.OpenTimeMs)
-                              + (previous.Session == days[d].Session ? 0 : MissingMinutes(previous.Session, previous.drawn.OpenTimeMs, bar.OpenTimeMs));
+                var missing = MissingMinutes(days[d].Session, previous.Bar.OpenTimeMs, bar.OpenTimeMs)
+                              + (previous.Session == days[d].Session ? 0 : MissingMinutes(previous.Session, previous.Bar.OpenTimeMs, bar.OpenTimeMs));
                 if (bar.OpenTimeMs > limitMs || missing > 3)
                     return null;
                 engine.ProcessBar(bar);
@@ -283,20 +283,17 @@ public static class RefusedTrades
 
     public static IReadOnlyList<(string Reason, int Count)> ByReason(IEnumerable<RefusedEntry> refused)
     {
-        var result = new List<(string, int)>();
-        result.AddRange(refused.GroupBy(r => Reason(r.Why))
+        return refused.GroupBy(r => Reason(r.Why))
             .Select(g => (Reason: g.Key, Count: g.Count()))
-            .OrderByDescending(g => g.Count).ThenBy(g => g.Reason, StringComparer.Ordinal));
-        return result.AsReadOnly();
+            .OrderByDescending(g => g.Count).ThenBy(g => g.Reason, StringComparer.Ordinal)
+            .ToList().AsReadOnly();
     }
 
     public static IReadOnlyList<(int Year, int Count)> ByYear(IEnumerable<RefusedEntry> refused)
     {
-        var result = new List<(int, int)>();
         // Years come from the setup minute, not the refusal minute. A refusal stamped at 23:59 UTC
         // on 31 December is therefore counted in the following year.
-        result.AddRange(refused.GroupBy(r => SignalUtc(r).Year).OrderBy(g => g.Key).Select(g => (g.Key, g.Count())));
-        return result.AsReadOnly();
+        return refused.GroupBy(r => SignalUtc(r).Year).OrderBy(g => g.Key).Select(g => (g.Key, g.Count())).ToList().AsReadOnly();
     }
 
     /// <summary>The refusal's minute moved one bar on: a signal sits on the bar that completes the setup and is filled at the next bar's open.</summary>

@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 namespace FuturesTester.Statistics;
 
 /// <summary>The append-only research record. Three permissions only: read, append,
-/// add a view. No update, no delete (EH 6.3).</summary>
+/// add a view. No update, no delete.</summary>
 public sealed record RunRecord(
     string Strategy,
     IReadOnlyDictionary<string, string> Parameters,
@@ -16,7 +16,7 @@ public sealed record RunRecord(
     decimal ExpectancyR,
     string CodeVersion,
     // Shown on the holdout without being claimed as a forward verdict: an option
-    // re-drawn is not the declared holdout (EH 7b), but leaving the date untracked
+    // re-drawn is not the declared holdout, but leaving the date untracked
     // would still let every looked-but-undeclared day stay open.
     bool Shown = false);
 
@@ -66,7 +66,7 @@ public sealed class RunRegistry
             Execute(db, "ALTER TABLE runs ADD COLUMN shown INTEGER NOT NULL DEFAULT 0");
     }
 
-    /// <summary>The registry shared by every path to one data root (EH 6.3: one count
+    /// <summary>The registry shared by every path to one data root (one count
     /// per strategy, wherever it is run). It lives beside the data root as runs.db
     /// — otherwise two roots would show two different counts.</summary>
     public static string DefaultPath(string dataRoot)
@@ -135,20 +135,20 @@ public sealed class RunRegistry
     /// <summary>Declared forward views, or anything shown on the holdout before the
     /// gate existed: every date past either is a day the holdout has been LOOKED at,
     /// whatever the invocation called itself.</summary>
-    public IReadOnlyList<(DateOnly From, DateOnly To, DateTime At, string Strategy)> Viewed(
+    public IReadOnlyList<(DateOnly From, DateOnly To, DateTime At, string Roots)> Viewed(
         string strategy, string root, DateTime beforeUtc, string? exceptCode = null) =>
         Spans(strategy, root, beforeUtc, "final_check = 1 OR shown = 1", exceptCode);
 
     /// <summary>History passes possibly CHOSEN AGAINST THE CLOCK: registry runs, never
-    /// holdout views. Used for the warn-only cross-variant appeal advisory (EH §11).</summary>
-    public IReadOnlyList<(DateOnly From, DateOnly To, DateTime At, string Strategy)> Tried(
+    /// holdout views. Used for the warn-only cross-variant appeal advisory.</summary>
+    public IReadOnlyList<(DateOnly From, DateOnly To, DateTime At, string Roots)> Tried(
         string strategy, string root, DateTime beforeUtc, string? exceptCode = null) =>
         Spans(strategy, root, beforeUtc, "final_check = 0 AND shown = 0", exceptCode);
 
-    private IReadOnlyList<(DateOnly From, DateOnly To, DateTime At, string Strategy)> Spans(
+    private IReadOnlyList<(DateOnly From, DateOnly To, DateTime At, string Roots)> Spans(
         string strategy, string root, DateTime beforeUtc, string which, string? exceptCode)
     {
-        var all = new List<(DateOnly From, DateOnly To, DateTime At, string Strategy)>();
+        var all = new List<(DateOnly From, DateOnly To, DateTime At, string Roots)>();
         using (var db = Open())
         {
             using var command = db.CreateCommand();
@@ -184,7 +184,7 @@ public sealed class RunRegistry
             // example, Jan 1–10 followed by Jan 11–20 yields one segment, Jan 1–20.
             if (merged.Count > 0 && span.From <= merged[^1].To.AddDays(1))
             {
-                merged[^1].Labels.Add(span.Strategy);
+                merged[^1].Labels.Add(span.Roots);
                 // The segment keeps the later end and the earliest timestamp, so At is the first
                 // time any day in the merged span was logged.
                 merged[^1] = (merged[^1].From, span.To > merged[^1].To ? span.To : merged[^1].To,
@@ -192,14 +192,12 @@ public sealed class RunRegistry
             }
             else
             {
-                merged.Add((span.From, span.To, span.At, new SortedSet<string>(StringComparer.Ordinal) { span.Strategy }));
+                merged.Add((span.From, span.To, span.At, new SortedSet<string>(StringComparer.Ordinal) { span.Roots }));
             }
         }
         // Merged labels are joined in ordinal order, for example "A, B", so the same set of
-        // strategies always renders the same way.
-        var result = new List<(DateOnly, DateOnly, DateTime, string)>();
-        result.AddRange(merged.Select(m => (m.From, m.To, m.At, string.Join(", ", m.Labels))));
-        return result;
+        // roots always renders the same way.
+        return merged.Select(m => (m.From, m.To, m.At, string.Join(", ", m.Labels))).ToList();
     }
 
     private int Count(string sql, string strategy)

@@ -66,7 +66,7 @@ public sealed record SegmentedRunResult(
     public int ExamsPassed => Segments.Count(x => x.End == AttemptEnd.Passed);
 
     /// <summary>
-    /// Проходки после нарушения дневного — их как проходку считать нельзя (план, п.2).
+    /// Проходки после нарушения дневного — их как проходку считать нельзя.
     /// </summary>
     public int ExamsPassedOnResearchPath =>
         Segments.Count(x => x.End == AttemptEnd.PassedOnResearchPath);
@@ -123,7 +123,7 @@ public static class SegmentedRunner
         calendar ??= Instrument.IsCoin(settings.Root) ? new SessionCalendar() : SessionCalendar.ForRoot(settings.Root);
         var segments = new List<SegmentResult>();
         var skipped = new List<DateOnly>();
-        var salary = 0m;
+        var carriedPnl = 0m;
         var start = from;
         while (start <= to)
         {
@@ -154,7 +154,7 @@ public static class SegmentedRunner
             var engine = margin == null
                 ? settings.NewEngine()
                 : (settings with { Margin = margin with {
-                    Balance = margin.Balance + salary } }).NewEngine();
+                    Balance = margin.Balance + carriedPnl } }).NewEngine();
             var result = RiskControlledReplay.Run(
                 series.Slice(first.Date, to), strategy, settings.Instrument,
                 new LucidFlex50kRisk(settings.Profile), engine,
@@ -189,9 +189,9 @@ public static class SegmentedRunner
                 end = AttemptEnd.PassedOnResearchPath;
             segments.Add(new SegmentResult(
                 index, first.Date, end, result, trades, warmedThrough));
-            // Salary accumulates every attempt's realized dollars, including losing ones, so a
-            // breached account lowers the next balance.
-            salary += result.RealizedDollars;
+            // Carried P&L accumulates every attempt's realized dollars, including losing ones,
+            // so a breached account lowers the next balance.
+            carriedPnl += result.RealizedDollars;
 
             // Only reaching the last date or a strategy failure ends the chain; breaches, passes,
             // unknown fills and data interruptions all start a new account the next day.

@@ -15,7 +15,7 @@ public sealed class ForwardSplit
 {
     readonly int? _parts;
     readonly DateOnly? _from;
-    readonly (int BackFrom, int BackTo, int Final)? _three;
+    readonly (int Back, int Forward, int Final)? _three;
 
     ForwardSplit(int? parts, DateOnly? from, (int, int, int)? three = null)
     {
@@ -56,7 +56,7 @@ public sealed class ForwardSplit
     }
 
     /// <summary>Правило текстом, как его понял разбор.</summary>
-    public string Text => _three is { } t ? $"{t.BackFrom}/{t.BackTo}/{t.Final}" : _parts != null ? $"1/{_parts}" : $"с {_from:yyyy-MM-dd}";
+    public string Text => _three is { } t ? $"{t.Back}/{t.Forward}/{t.Final}" : _parts != null ? $"1/{_parts}" : $"с {_from:yyyy-MM-dd}";
 
     /// <summary>Сведение к датам: 1/N — последняя 1/N периода форварду, остальное бэктесту; дата — форвард с неё;
     /// три части — по долям дней. Каждой части нужен хотя бы день.</summary>
@@ -69,8 +69,8 @@ public sealed class ForwardSplit
             // Boundaries are rounded down from whole-day counts, and the long cast keeps the
             // product from overflowing. For 100 days at 60/20/20, f1 is from+60 and f2 is from+80,
             // giving backtest days 0–59, forward 60–79 and final 80–99.
-            var f1 = from.AddDays((int)((long)n * t.BackFrom / 100));
-            var f2 = from.AddDays((int)((long)n * (t.BackFrom + t.BackTo) / 100));
+            var f1 = from.AddDays((int)((long)n * t.Back / 100));
+            var f2 = from.AddDays((int)((long)n * (t.Back + t.Forward) / 100));
             // This check turns a split with no days in some part into an error. For a 3-day period
             // at 60/20/20, f1 = from+1 and f2 = from+2, which passes with one day per part.
             if (f1 <= from || f2 <= f1 || f2 > to) // на каждую часть нужен хотя бы день

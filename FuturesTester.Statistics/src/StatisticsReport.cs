@@ -46,7 +46,7 @@ public static class StatisticsReport
 
         sb.AppendLine("## Предупреждения").AppendLine();
         if (!s.Sufficient)
-            sb.AppendLine($"- **Данных недостаточно: {s.Trades} сделок, нужно не меньше {100}. Выводов делать нельзя.**");
+            sb.AppendLine($"- **Данных недостаточно: {s.Trades} сделок, нужно не меньше {StatisticsSummary.MinimumTrades}. Выводов делать нельзя.**");
         if (input.Part == ForwardPart)
             sb.AppendLine("- **Форвард-тест:** правила и параметры выбраны на бэктесте. Если после этого отчёта их поменять, эти дни перестают быть форвардом — проверять придётся на новых.");
         sb.AppendLine($"- Проверено вариантов параметров этой стратегии: {input.VariantsTried}. "
@@ -181,10 +181,8 @@ public static class StatisticsReport
         if (back.Account is { } accountB && forward.Account is { } accountF)
             Pair(sb, "Счёт: итог по всем попыткам, $", Usd(accountB.Net), Usd(accountF.Net));
         sb.AppendLine();
-        // The threshold of 100 trades is repeated here and in the single-part warning; a change in
-        // one place should be made in the other.
         if (!b.Sufficient || !f.Sufficient)
-            sb.AppendLine($"**В одной из частей меньше {100} сделок — сравнивать их нельзя.**").AppendLine();
+            sb.AppendLine($"**В одной из частей меньше {StatisticsSummary.MinimumTrades} сделок — сравнивать их нельзя.**").AppendLine();
         sb.AppendLine("Как читать: форвард заметно хуже бэктеста (ожидание R упало, интервал ушёл к нулю, p выросло) — правила подогнаны под историю. Похожие цифры — первый честный признак, что преимущество может быть настоящим.").AppendLine();
         sb.AppendLine("---").AppendLine();
         // The combined report embeds both single-part reports whole, so each keeps its own
@@ -332,10 +330,10 @@ public static class StatisticsReport
     /// </summary>
     private static string Pct(decimal v) => v.ToString("0.#", Ru) + " %";
 
-    // --- Монте-Карло (D-064) ---
+    // --- Монте-Карло ---
 
     /// <summary>
-    /// Раздел отчёта с разбросом открытого испытания (D-064); пустая строка, если прогон
+    /// Раздел отчёта с разбросом открытого испытания; пустая строка, если прогон
     /// без контуров испытания.
     /// </summary>
     public static string MonteCarloMarkdown(IReadOnlyList<TestPart> parts)

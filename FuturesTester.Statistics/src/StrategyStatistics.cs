@@ -46,8 +46,7 @@ public static class StrategyStatistics
             maxStreak = Math.Max(maxStreak, streak);
         }
 
-        var dayGroups = ordered.GroupBy(t => t.TradingDate);
-        var days = dayGroups
+        var days = ordered.GroupBy(t => t.TradingDate)
             .Select(g => new DayResult(g.Key, g.Count(), g.Sum(t => t.NetDollars), g.Sum(t => t.RMultiple!.Value)))
             .ToArray();
 

@@ -26,7 +26,7 @@ public static partial class StrategyTestRunner
         var split = string.IsNullOrWhiteSpace(forward) ? null : ForwardSplit.Parse(forward);
         var periods = split?.Split(from, to);
 
-        // The strategy runs without the account's balance rules (D-071); the account layer plays
+        // The strategy runs without the account's balance rules; the account layer plays
         // the full profile over its trades.
         var raw = settings with
         {

@@ -127,7 +127,7 @@ public static partial class StrategyTestRunner
         // With no trades the baseline is skipped and stays null; the fixed seed makes repeated
         // runs of the same part give the same baseline.
         var random = summary.Trades > 0
-            ? RandomEntryBaseline.Run(result, context.SeriesOf(partFrom, partTo), context.Raw, context.Simulations, 20261019, true)
+            ? RandomEntryBaseline.Run(result, context.SeriesOf(partFrom, partTo), context.Raw, context.Simulations, RandomEntryBaseline.DefaultSeed, true)
             : null;
         // Every part is recorded before the report is built, so the variant and forward-view
         // counts below already include this part.
@@ -137,11 +137,10 @@ public static partial class StrategyTestRunner
             // Всё, кроме бэктеста, считается просмотренным.
             Shown: name != BacktestPart));
         // The counts are read per strategy name across the whole registry, not just for this run.
-        var report = new ReportInput(context.Strategy.Name, context.Parameters,
+        return new ReportInput(context.Strategy.Name, context.Parameters,
             result, summary, random,
             context.Registry.VariantCount(context.Strategy.Name),
             context.Registry.ForwardViews(context.Strategy.Name), context.Settings, name, layer);
-        return report;
     }
 
     /// <summary>

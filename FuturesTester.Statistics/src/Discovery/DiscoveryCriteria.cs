@@ -29,29 +29,29 @@ public sealed record DiscoveryCriteria(
     /// </summary>
     public (int train, int test, int step) WalkForwardFor(DateOnly from, DateOnly to)
     {
-        var loPeriods = ForwardSplit.Parse(Split).Split(from, to);
-        var bc = loPeriods.BackFrom;
-        var fo = loPeriods.ForwardTo;
+        var periods = ForwardSplit.Parse(Split).Split(from, to);
+        var backFrom = periods.BackFrom;
+        var forwardTo = periods.ForwardTo;
         // The check counts only train and step over the back-to-forward span; the test length
         // plays no part.
-        if (WalkForwardWindows(bc, fo, WfTrainMonths, WfStepMonths) >= MinWfWindows) return (WfTrainMonths, WfTestMonths, WfStepMonths);
+        if (WalkForwardWindows(backFrom, forwardTo, WfTrainMonths, WfStepMonths) >= MinWfWindows) return (WfTrainMonths, WfTestMonths, WfStepMonths);
         // Whole months, minus one when the end day is not yet reached: 2020-01-15 to 2023-01-10
         // gives 35.
-        var lnMonths = (fo.Year - bc.Year) * 12 + fo.Month - bc.Month - (fo.Day < bc.Day ? 1 : 0);
+        var months = (forwardTo.Year - backFrom.Year) * 12 + forwardTo.Month - backFrom.Month - (forwardTo.Day < backFrom.Day ? 1 : 0);
         // For 35 months: train 17, then step (35 - 17) / 4 = 4; Max keeps each at least 1 on short
         // periods.
-        var lcTrain = Math.Max(1, lnMonths / 2);
-        var lcStep = Math.Max(1, (lnMonths - lcTrain) / MinWfWindows);
+        var train = Math.Max(1, months / 2);
+        var step = Math.Max(1, (months - train) / MinWfWindows);
         // The fallback test length is the step, so test windows do not overlap.
-        return (lcTrain, lcStep, lcStep);
+        return (train, step, step);
     }
 
     /// <summary>Число окон walk-forward на периоде.</summary>
     public static int WalkForwardWindows(DateOnly from, DateOnly to, int train, int step)
     {
-        var lnN = 0;
+        var windows = 0;
         // A window counts only when its training part ends on or before the end date.
-        for (var loStart = from; loStart.AddMonths(train) <= to; loStart = loStart.AddMonths(step)) lnN++;
-        return lnN;
+        for (var start = from; start.AddMonths(train) <= to; start = start.AddMonths(step)) windows++;
+        return windows;
     }
 }

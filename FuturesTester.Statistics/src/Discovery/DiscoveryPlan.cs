@@ -42,18 +42,18 @@ public sealed record DiscoveryPlan(string Strategy,
         var distinct = seen.Select(x => x.Why).Distinct().ToList();
         // Reasons that start with neither PriorWhy nor TriedWhy are kept one by one; the two known
         // prefixes are grouped so that repeated prior checks or logged runs give one entry.
-        var prior = distinct.Where(w => !w.StartsWith(PriorWhy, StringComparison.Ordinal) &&
-                                        !w.StartsWith(TriedWhy, StringComparison.Ordinal)).ToList();
+        var reasons = distinct.Where(w => !w.StartsWith(PriorWhy, StringComparison.Ordinal) &&
+                                          !w.StartsWith(TriedWhy, StringComparison.Ordinal)).ToList();
         foreach (var (prefix, text) in new[] { (PriorWhy, "подбор и форвард прошлых проверок"), (TriedWhy, TriedWhy) })
         {
             var group = distinct.Where(w => w.StartsWith(prefix, StringComparison.Ordinal)).ToList();
             // A lone reason is kept word for word; two or more collapse to a label with a count,
             // e.g. three distinct logged-run reasons become "подбор и бэктесты в журнале прогонов
             // (3)".
-            if (group.Count == 1) prior.Add(group[0]);
-            else if (group.Count > 1) prior.Add($"{text} ({group.Count})");
+            if (group.Count == 1) reasons.Add(group[0]);
+            else if (group.Count > 1) reasons.Add($"{text} ({group.Count})");
         }
-        return string.Join("; ", prior);
+        return string.Join("; ", reasons);
     }
 
     /// <summary>Дополняет план днями, уже открывавшимися в журнале прогонов или прошедшими бэктест</summary>
@@ -62,9 +62,9 @@ public sealed record DiscoveryPlan(string Strategy,
     {
         var seen = new List<DiscoverySeen>(Seen ?? []);
         seen.AddRange(registry.Viewed(Strategy, root, beforeUtc, exceptCode)
-            .Select(v => new DiscoverySeen(v.From, v.To, $"журнал прогонов{On(v.Strategy, root)}: первое открытие {v.At.ToLocalTime():dd.MM.yyyy}")));
+            .Select(v => new DiscoverySeen(v.From, v.To, $"журнал прогонов{On(v.Roots, root)}: первое открытие {v.At.ToLocalTime():dd.MM.yyyy}")));
         seen.AddRange(registry.Tried(Strategy, root, beforeUtc, exceptCode)
-            .Select(v => new DiscoverySeen(v.From, v.To, $"{TriedWhy}{On(v.Strategy, root)}: первый {v.At.ToLocalTime():dd.MM.yyyy}", FinalOnly: true)));
+            .Select(v => new DiscoverySeen(v.From, v.To, $"{TriedWhy}{On(v.Roots, root)}: первый {v.At.ToLocalTime():dd.MM.yyyy}", FinalOnly: true)));
         // A new plan is returned and this one is left as it was; the earlier Seen entries stay
         // first, followed by viewed runs, then tried runs.
         return this with { Seen = [.. seen] };

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace FuturesTester.Statistics.Discovery;
 
-/// <summary>Отчёт исследования (D-073): по этапам — что проверялось, что получилось, пройдено или нет.
+/// <summary>Отчёт исследования: по этапам — что проверялось, что получилось, пройдено или нет.
 /// Числа лежат в этапах и проверках, поэтому окно и страница пишут один текст без своих списков.</summary>
 public static class DiscoveryReport
 {
@@ -27,7 +27,7 @@ public static class DiscoveryReport
         _ => "Идёт исследование",
     };
 
-    private static string Wf(DiscoveryState st, DiscoveryCriteria k)
+    private static string Wf(DiscoveryState st, DiscoveryCriteria criteria)
     {
         try
         {
@@ -35,19 +35,19 @@ public static class DiscoveryReport
             // period falls back to the configured months. The step value is dropped because the
             // report shows only train/test.
             var (train, test, _) = st.To > st.From
-                ? k.WalkForwardFor(st.From, st.To)
-                : (k.WfTrainMonths, k.WfTestMonths, k.WfStepMonths);
+                ? criteria.WalkForwardFor(st.From, st.To)
+                : (criteria.WfTrainMonths, criteria.WfTestMonths, criteria.WfStepMonths);
             // For example, 24 training and 6 test months print as "24/6".
             return $"{train}/{test}";
         }
         catch (ArgumentException)
         {
-            return $"{k.WfTrainMonths}/{k.WfTestMonths}";
+            return $"{criteria.WfTrainMonths}/{criteria.WfTestMonths}";
         }
     }
 
     /// <summary>Целиком — окно и файл <c>report.md</c> пишут одно и то же.</summary>
-    public static string Markdown(DiscoveryState st, DiscoveryCriteria k)
+    public static string Markdown(DiscoveryState st, DiscoveryCriteria criteria)
     {
         var sb = new StringBuilder();
         sb.AppendLine($"# Исследование {st.Strategy} на {st.Root} (Discovery, D-073)").AppendLine();
@@ -96,11 +96,11 @@ public static class DiscoveryReport
         }
 
         sb.AppendLine("## Критерии (D-073)").AppendLine();
-        sb.AppendLine($"Части истории {k.Split}: бэктест — подбор, форвард — отсев у каждого сочетания, финальная проверка — один раз для выбранного. "
-            + $"Сделок на бэктесте не меньше {k.MinTradesBack}; форвард в плюсе и не меньше {k.ForwardRatio:P0} от бэктеста; соседи не меньше {k.PlateauRatio:P0}; "
-            + $"значимость {k.Alpha:P0} на все перебранные сочетания; скользящее окно {Wf(st, k)} мес., в плюсе не меньше {k.WfPositiveShare:P0} окон, эффективность не меньше {k.WfEfficiency:P0}; "
-            + $"+{k.CostStressTicks} тика проскальзывания — в плюсе; по годам — не меньше {k.YearsPositiveShare:P0} лет в плюсе, один год не больше {k.MaxYearShare:P0} прибыли; "
-            + $"лучше случайного входа с p ≤ {k.RandomEntryP.ToString("0.00", Ru)}.");
+        sb.AppendLine($"Части истории {criteria.Split}: бэктест — подбор, форвард — отсев у каждого сочетания, финальная проверка — один раз для выбранного. "
+            + $"Сделок на бэктесте не меньше {criteria.MinTradesBack}; форвард в плюсе и не меньше {criteria.ForwardRatio:P0} от бэктеста; соседи не меньше {criteria.PlateauRatio:P0}; "
+            + $"значимость {criteria.Alpha:P0} на все перебранные сочетания; скользящее окно {Wf(st, criteria)} мес., в плюсе не меньше {criteria.WfPositiveShare:P0} окон, эффективность не меньше {criteria.WfEfficiency:P0}; "
+            + $"+{criteria.CostStressTicks} тика проскальзывания — в плюсе; по годам — не меньше {criteria.YearsPositiveShare:P0} лет в плюсе, один год не больше {criteria.MaxYearShare:P0} прибыли; "
+            + $"лучше случайного входа с p ≤ {criteria.RandomEntryP.ToString("0.00", Ru)}.");
         // The same text feeds both the window and report.md, so any format change shows up in
         // both.
         return sb.ToString();
@@ -117,7 +117,7 @@ public sealed class DiscoveryLine
     public bool? Passed { get; set; }
 }
 
-/// <summary>Эту проверку считают и приёмник, и окно Discovery (D-074): написано в одном месте
+/// <summary>Эту проверку считают и приёмник, и окно Discovery: написано в одном месте
 /// и по одному выбранному варианту, а не в двух разных списках.</summary>
 public sealed class DiscoveryCheck
 {
@@ -160,12 +160,12 @@ public sealed class YearResult
     public string Label { get; set; } = "";
 }
 
-/// <summary>Строчка воронки и разбивки по грани (D-073): «сколько перепробовано, сколько выдержало».</summary>
+/// <summary>Строчка воронки и разбивки по грани: «сколько перепробовано, сколько выдержало».</summary>
 public sealed class DiscoveryCount
 {
     public string Label { get; set; } = "";
     public int Count { get; set; }
-    /// <summary>Пробы по этой грани попали в лучшую сотню — награда за соседей (D-076).</summary>
+    /// <summary>Пробы по этой грани попали в лучшую сотню — награда за соседей.</summary>
     public bool Picked { get; set; }
 }
 
@@ -192,7 +192,7 @@ public sealed class DiscoveryStage
         Lines.Add(new DiscoveryLine { Text = text, Passed = passed });
 }
 
-/// <summary>Строчка блока предложения по риску: проценты и медианы дней до сдачи и до слива (D-073).</summary>
+/// <summary>Строчка блока предложения по риску: проценты и медианы дней до сдачи и до слива.</summary>
 public sealed class RiskRow
 {
     public decimal Risk { get; set; }
@@ -219,7 +219,7 @@ public sealed class AccountAdvice
     public string Note { get; set; } = "";
 }
 
-/// <summary>Состояние исследования (D-073).</summary>
+/// <summary>Состояние исследования.</summary>
 public sealed class DiscoveryState
 {
     public string Id { get; set; } = "";

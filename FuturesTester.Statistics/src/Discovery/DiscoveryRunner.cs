@@ -9,7 +9,7 @@ using FuturesTester.Statistics.Optimization;
 namespace FuturesTester.Statistics.Discovery;
 
 /// <summary>
-/// Движок исследования (D-073): период делится по <see cref="DiscoveryCriteria.Split"/> на подбор, форвард и
+/// Движок исследования: период делится по <see cref="DiscoveryCriteria.Split"/> на подбор, форвард и
 /// финальную проверку; основные ключи плана перебираются сеткой, затем второстепенные по одному; выбранный
 /// вариант проходит проверки (соседи, значимость, скользящее окно, издержки, годы, случайный вход), затем один
 /// раз — финальную проверку; по каждому счёту считается лестница риска. Состояние пишется в
@@ -102,8 +102,8 @@ public static class DiscoveryRunner
         private readonly DiscoveryState _st;
         private readonly CancellationToken _cancel;
         private readonly IProgress<DiscoveryProgress>? _progress;
-        private readonly DiscoveryCriteria _k;
-        private readonly SplitPeriods _p;
+        private readonly DiscoveryCriteria _criteria;
+        private readonly SplitPeriods _periods;
         private readonly AccountProfile _account;
 
         public Campaign(DiscoveryContext c, DiscoveryState st, CancellationToken cancel, IProgress<DiscoveryProgress>? progress)
@@ -112,8 +112,8 @@ public static class DiscoveryRunner
             _st = st;
             _cancel = cancel;
             _progress = progress;
-            _k = c.Criteria;
-            _p = ForwardSplit.Parse(_k.Split).Split(c.From, c.To);
+            _criteria = c.Criteria;
+            _periods = ForwardSplit.Parse(_criteria.Split).Split(c.From, c.To);
             // The search runs under the first account's trade rules; the ladder plays every account.
             _account = c.Accounts.FirstOrDefault() ?? AccountProfile.LucidFlex50k;
         }
@@ -127,7 +127,7 @@ public static class DiscoveryRunner
             {
                 _st.Verdict = DiscoveryVerdict.NoEdge;
                 _st.Summary = "Ни одно сочетание не удержалось на форварде: "
-                    + $"нужен форвард в плюсе и не меньше {_k.ForwardRatio:P0} от подбора на сделку.";
+                    + $"нужен форвард в плюсе и не меньше {_criteria.ForwardRatio:P0} от подбора на сделку.";
                 return;
             }
             if (!_st.Done.Contains(Verify)) Verification();
@@ -141,7 +141,7 @@ public static class DiscoveryRunner
                 if (!_st.Done.Contains(Ladder)) Accounts(false);
                 return;
             }
-            if (_p.FinalFrom is not null && !_st.Done.Contains(Final)) FinalCheck();
+            if (_periods.FinalFrom is not null && !_st.Done.Contains(Final)) FinalCheck();
             var final = Check("final");
             _st.Verdict = final is null ? DiscoveryVerdict.Works
                 : !final.Passed ? DiscoveryVerdict.NotConfirmed
@@ -164,11 +164,11 @@ public static class DiscoveryRunner
             if (!_st.Done.Contains("d0"))
             {
                 var stage = Begin("d0", "Подбор: основные параметры", "подбор");
-                stage.Add($"Подбор {_p.BackFrom:dd.MM.yyyy} – {_p.BackTo:dd.MM.yyyy}, форвард {_p.ForwardFrom:dd.MM.yyyy} – {_p.ForwardTo:dd.MM.yyyy}"
-                    + (_p.FinalFrom is { } ff ? $", финальная проверка {ff:dd.MM.yyyy} – {_p.FinalTo:dd.MM.yyyy}" : "") + $"; начало — {_c.StartFrom}.");
-                if (_c.Plan.SeenIn(_p.ForwardFrom, _p.ForwardTo, true) is { } seen)
+                stage.Add($"Подбор {_periods.BackFrom:dd.MM.yyyy} – {_periods.BackTo:dd.MM.yyyy}, форвард {_periods.ForwardFrom:dd.MM.yyyy} – {_periods.ForwardTo:dd.MM.yyyy}"
+                    + (_periods.FinalFrom is { } ff ? $", финальная проверка {ff:dd.MM.yyyy} – {_periods.FinalTo:dd.MM.yyyy}" : "") + $"; начало — {_c.StartFrom}.");
+                if (_c.Plan.SeenIn(_periods.ForwardFrom, _periods.ForwardTo, true) is { } seen)
                 {
-                    var words = DiscoveryPlan.Words(_c.Plan.Touching(_p.ForwardFrom, _p.ForwardTo, true));
+                    var words = DiscoveryPlan.Words(_c.Plan.Touching(_periods.ForwardFrom, _periods.ForwardTo, true));
                     _st.SeenParts.Add($"форвард {seen.From:dd.MM.yyyy} – {seen.To:dd.MM.yyyy}: {words}");
                     stage.Add($"Форвард уже видели ({seen.From:dd.MM.yyyy} – {seen.To:dd.MM.yyyy}): {words}.", false);
                 }
@@ -180,8 +180,8 @@ public static class DiscoveryRunner
                     var most = result.Rows.Where(r => r.Error is null).Select(r => r.Trades).DefaultIfEmpty(0).Max();
                     var errors = result.Rows.Where(r => r.Error is not null).ToList();
                     _st.Verdict = DiscoveryVerdict.RejectedNoTrades;
-                    _st.Summary = $"Ни одно из {result.Rows.Count} сочетаний не набрало {_k.MinTradesBack} сделок на подборе "
-                        + $"({_p.BackFrom:dd.MM.yyyy} – {_p.BackTo:dd.MM.yyyy}); больше всего — {most}."
+                    _st.Summary = $"Ни одно из {result.Rows.Count} сочетаний не набрало {_criteria.MinTradesBack} сделок на подборе "
+                        + $"({_periods.BackFrom:dd.MM.yyyy} – {_periods.BackTo:dd.MM.yyyy}); больше всего — {most}."
                         + (errors.Count > 0 ? $" Ошибок: {errors.Count} ({errors[0].Error})." : "");
                     stage.Add(_st.Summary, false);
                     Done("d0", ranges.Select(r => r.Key));
@@ -189,7 +189,7 @@ public static class DiscoveryRunner
                 }
                 var best = Best(result.Rows)!;
                 Choose(best, ranges.Select(r => r.Key));
-                stage.Add($"Сочетаний {result.Rows.Count}, с {_k.MinTradesBack}+ сделками — {enough.Count}, форвард выдержали — {result.Rows.Count(Passing)}.");
+                stage.Add($"Сочетаний {result.Rows.Count}, с {_criteria.MinTradesBack}+ сделками — {enough.Count}, форвард выдержали — {result.Rows.Count(Passing)}.");
                 stage.Add("Лучшее: " + Picked(best, ranges.Select(r => r.Key)), Passing(best));
                 Done("d0", ranges.Select(r => r.Key));
             }
@@ -215,7 +215,7 @@ public static class DiscoveryRunner
                 // against a current set that holds too, adds at least SecondaryGain per trade.
                 var keep = best is not null && Passing(best)
                     && best.Settings[secondary.Key] != current.GetValueOrDefault(secondary.Key)
-                    && (!held || best.ExpectancyDollars >= was + Math.Abs(was) * (decimal)_k.SecondaryGain);
+                    && (!held || best.ExpectancyDollars >= was + Math.Abs(was) * (decimal)_criteria.SecondaryGain);
                 if (keep)
                 {
                     Choose(best!, [secondary.Key]);
@@ -223,7 +223,7 @@ public static class DiscoveryRunner
                 }
                 else
                     stage.Add($"Оставлено {secondary.Key} = {current.GetValueOrDefault(secondary.Key) ?? "по умолчанию"}: "
-                        + $"прибавки не меньше {_k.SecondaryGain:P0} с удержанным форвардом нет.");
+                        + $"прибавки не меньше {_criteria.SecondaryGain:P0} с удержанным форвардом нет.");
                 Done(key, [secondary.Key]);
             }
             return true;
@@ -237,14 +237,14 @@ public static class DiscoveryRunner
             Report(stage, 0, total, step);
             var result = Optimizer.Run(
                 new OptimizationSetup(_c.Strategy, _c.Bars, start, ranges, _c.Build, s => _c.Settings(s, _account),
-                    _c.From, _c.To, _k.Split, _c.Registry, _c.CodeVersion, _k.MinTradesBack, _c.Parallelism),
+                    _c.From, _c.To, _criteria.Split, _c.Registry, _c.CodeVersion, _criteria.MinTradesBack, _c.Parallelism),
                 _cancel, new Ticks(n => Report(stage, n, total, step)));
             if (result.Cancelled) throw new OperationCanceledException(_cancel);
             _st.Tries[stage] = result.Rows.Count;
             _st.Combinations = _st.Tries.Values.Sum();
             var threshold = Threshold();
             Count("перебрано сочетаний", result.Rows.Count);
-            Count($"не меньше {_k.MinTradesBack} сделок на подборе", result.Rows.Count(r => r.Error is null && r.Enough));
+            Count($"не меньше {_criteria.MinTradesBack} сделок на подборе", result.Rows.Count(r => r.Error is null && r.Enough));
             Count("в плюсе на подборе", result.Rows.Count(r => r.Error is null && r.Enough && r.ExpectancyDollars > 0));
             Count("форвард выдержал", result.Rows.Count(Passing));
             Count("соседи выдержали", result.Rows.Count(r => Passing(r) && Plateau(r)));
@@ -255,10 +255,10 @@ public static class DiscoveryRunner
         private bool Passing(OptimizationRow r) =>
             r.Error is null && r.Enough && r.ExpectancyDollars > 0
             && r.ForwardTrades > 0 && r.ForwardExpectancy is { } f && f > 0
-            && f >= (decimal)_k.ForwardRatio * r.ExpectancyDollars;
+            && f >= (decimal)_criteria.ForwardRatio * r.ExpectancyDollars;
 
         private bool Plateau(OptimizationRow r) =>
-            r.NeighborExpectancy is not { } nb || nb >= (decimal)_k.PlateauRatio * r.ExpectancyDollars;
+            r.NeighborExpectancy is not { } nb || nb >= (decimal)_criteria.PlateauRatio * r.ExpectancyDollars;
 
         /// <summary>
         /// The best row with enough trades: those holding the forward first, then by expectancy
@@ -276,7 +276,7 @@ public static class DiscoveryRunner
         /// so the count is scaled by 5% / Alpha to put the bar at the criteria's alpha.
         /// </summary>
         private double Threshold() =>
-            Optimizer.ChanceThreshold((int)Math.Ceiling(Math.Max(1, _st.Combinations) * 0.05 / _k.Alpha));
+            Optimizer.ChanceThreshold((int)Math.Ceiling(Math.Max(1, _st.Combinations) * 0.05 / _criteria.Alpha));
 
         /// <summary>The row becomes the chosen set: its keys, its figures and the checks read off the search.</summary>
         private void Choose(OptimizationRow r, IEnumerable<string> keys)
@@ -294,8 +294,8 @@ public static class DiscoveryRunner
             {
                 Key = "forward", Title = "Форвард",
                 Value = $"{r.ForwardTrades ?? 0} сделок, {Usd(r.ForwardExpectancy ?? 0)} на сделку — {ratio:P0} от подбора ({Usd(r.ExpectancyDollars)})",
-                Need = $"в плюсе и не меньше {_k.ForwardRatio:P0} от подбора",
-                Passed = Passing(r), Number = ratio, Bar = _k.ForwardRatio, Max = Math.Max(1, ratio),
+                Need = $"в плюсе и не меньше {_criteria.ForwardRatio:P0} от подбора",
+                Passed = Passing(r), Number = ratio, Bar = _criteria.ForwardRatio, Max = Math.Max(1, ratio),
                 Plain = "Форвард в плюсе и держит долю подбора",
                 Detail = "Сочетание выбиралось только по подбору; форвард — дни, которых подбор не видел.",
                 MinLabel = "0%", MaxLabel = $"{Math.Max(1, ratio):P0}",
@@ -305,8 +305,8 @@ public static class DiscoveryRunner
             {
                 Key = "plateau", Title = "Соседи",
                 Value = r.NeighborExpectancy is { } n ? $"{Usd(n)} на сделку у соседних значений — {plateau:P0}" : "соседних значений нет",
-                Need = $"не меньше {_k.PlateauRatio:P0} от выбранного",
-                Passed = Plateau(r), Number = plateau, Bar = _k.PlateauRatio, Max = Math.Max(1, plateau ?? 0),
+                Need = $"не меньше {_criteria.PlateauRatio:P0} от выбранного",
+                Passed = Plateau(r), Number = plateau, Bar = _criteria.PlateauRatio, Max = Math.Max(1, plateau ?? 0),
                 Plain = "Соседние значения держат результат",
                 Detail = "Острый пик среди провалов — подгонка; ровное поле вокруг — свойство рынка.",
                 MinLabel = "0%", MaxLabel = $"{Math.Max(1, plateau ?? 0):P0}",
@@ -330,7 +330,7 @@ public static class DiscoveryRunner
             var definition = _c.Build(settings);
             var raw = Raw(_c.Settings(settings, _account));
             Report(Verify, 0, 5, "прогон");
-            var run = SegmentedRunner.Run(_c.Bars, _p.BackFrom, _p.ForwardTo, definition.Factory, raw);
+            var run = SegmentedRunner.Run(_c.Bars, _periods.BackFrom, _periods.ForwardTo, definition.Factory, raw);
             var trades = run.AccountTrades;
             _cancel.ThrowIfCancellationRequested();
 
@@ -338,7 +338,7 @@ public static class DiscoveryRunner
             var threshold = Threshold();
             var significance = Check("significance")!;
             significance.Bar = threshold;
-            significance.Need = $"t ≥ {threshold.ToString("0.00", Ru)} ({_k.Alpha:P0} на {_st.Combinations} сочетаний)";
+            significance.Need = $"t ≥ {threshold.ToString("0.00", Ru)} ({_criteria.Alpha:P0} на {_st.Combinations} сочетаний)";
             significance.Passed = significance.Number >= threshold;
             significance.Max = Math.Max(2 * threshold, significance.Number ?? 0);
             significance.MaxLabel = significance.Max.ToString("0.0", Ru);
@@ -346,14 +346,14 @@ public static class DiscoveryRunner
                 Line(stage, Check(key)!);
 
             Report(Verify, 1, 5, "скользящее окно");
-            var (train, test, step) = _k.WalkForwardFor(_c.From, _c.To);
-            var backDays = _p.BackTo.DayNumber - _p.BackFrom.DayNumber + 1;
-            var trainDays = _p.BackFrom.AddMonths(train).DayNumber - _p.BackFrom.DayNumber;
+            var (train, test, step) = _criteria.WalkForwardFor(_c.From, _c.To);
+            var backDays = _periods.BackTo.DayNumber - _periods.BackFrom.DayNumber + 1;
+            var trainDays = _periods.BackFrom.AddMonths(train).DayNumber - _periods.BackFrom.DayNumber;
             // The train window asks for as many trades as the search did, in proportion to its days.
-            var wfMin = Math.Max(1, (int)((long)_k.MinTradesBack * trainDays / backDays));
+            var wfMin = Math.Max(1, (int)((long)_criteria.MinTradesBack * trainDays / backDays));
             var ranges = _c.Plan.Core.Select(x => OptimizationGrid.Parse(x.Key, x.Spec, settings)).ToArray();
             var wf = WalkForward.Run(new WalkForwardSetup(_c.Strategy, _c.Bars, settings, ranges, _c.Build,
-                    s => _c.Settings(s, _account), _p.BackFrom, _p.ForwardTo, _c.Registry, _c.CodeVersion,
+                    s => _c.Settings(s, _account), _periods.BackFrom, _periods.ForwardTo, _c.Registry, _c.CodeVersion,
                     new WalkForwardOptions(train, test, step, wfMin), _c.Parallelism),
                 _cancel, new Ticks(n => Report(Verify, 1, 5, "скользящее окно", $"окно {n}")));
             var windows = wf.Windows.Count;
@@ -361,9 +361,9 @@ public static class DiscoveryRunner
             {
                 Key = "walkforward", Title = "Скользящее окно",
                 Value = $"{windows} окон {train}/{test} мес., в плюсе {wf.PositiveShare:P0}, эффективность {wf.Efficiency:P0}",
-                Need = $"не меньше {_k.MinWfWindows} окон, в плюсе не меньше {_k.WfPositiveShare:P0}, эффективность не меньше {_k.WfEfficiency:P0}",
-                Passed = windows >= _k.MinWfWindows && wf.PositiveShare >= _k.WfPositiveShare && wf.Efficiency >= _k.WfEfficiency,
-                Number = wf.PositiveShare, Bar = _k.WfPositiveShare,
+                Need = $"не меньше {_criteria.MinWfWindows} окон, в плюсе не меньше {_criteria.WfPositiveShare:P0}, эффективность не меньше {_criteria.WfEfficiency:P0}",
+                Passed = windows >= _criteria.MinWfWindows && wf.PositiveShare >= _criteria.WfPositiveShare && wf.Efficiency >= _criteria.WfEfficiency,
+                Number = wf.PositiveShare, Bar = _criteria.WfPositiveShare,
                 Plain = "Подбор на прошлом работает на следующих месяцах",
                 Detail = "В каждом окне основные параметры подбираются заново и проверяются на следующих месяцах.",
                 MinLabel = "0%", MaxLabel = "100%",
@@ -377,16 +377,16 @@ public static class DiscoveryRunner
             var total = years.Sum(y => y.NetDollars);
             var positive = years.Count == 0 ? 0 : years.Count(y => y.NetDollars > 0) / (double)years.Count;
             var largest = total > 0 ? (double)(years.Max(y => y.NetDollars) / total) : 1;
-            var enoughYears = years.Count >= _k.MinYearsForYearCheck;
+            var enoughYears = years.Count >= _criteria.MinYearsForYearCheck;
             Line(stage, Put(new DiscoveryCheck
             {
                 Key = "years", Title = "По годам",
                 Value = enoughYears
                     ? $"в плюсе {years.Count(y => y.NetDollars > 0)} из {years.Count} лет, крупнейший год — {largest:P0} прибыли"
-                    : $"лет {years.Count} — меньше {_k.MinYearsForYearCheck}, по годам не судим",
-                Need = $"в плюсе не меньше {_k.YearsPositiveShare:P0} лет, один год не больше {_k.MaxYearShare:P0} прибыли",
-                Passed = !enoughYears || positive >= _k.YearsPositiveShare && largest <= _k.MaxYearShare,
-                Number = positive, Bar = _k.YearsPositiveShare,
+                    : $"лет {years.Count} — меньше {_criteria.MinYearsForYearCheck}, по годам не судим",
+                Need = $"в плюсе не меньше {_criteria.YearsPositiveShare:P0} лет, один год не больше {_criteria.MaxYearShare:P0} прибыли",
+                Passed = !enoughYears || positive >= _criteria.YearsPositiveShare && largest <= _criteria.MaxYearShare,
+                Number = positive, Bar = _criteria.YearsPositiveShare,
                 Plain = "Прибыль не держится на одном годе",
                 Detail = "Годы подбора и форварда вместе.",
                 MinLabel = "0%", MaxLabel = "100%",
@@ -394,9 +394,9 @@ public static class DiscoveryRunner
             }));
 
             Report(Verify, 4, 5, "случайный вход");
-            var series = new ContinuousSeries(_c.Root, _p.BackFrom, _p.ForwardTo, _c.Bars, SessionCalendar.ForRoot(_c.Root));
-            var random = RandomEntryBaseline.Run(run, series, raw, _k.RandomSimulations, RandomEntryBaseline.DefaultSeed, true);
-            var anyTime = RandomEntryBaseline.Run(run, series, raw, _k.RandomSimulations, RandomEntryBaseline.DefaultSeed, false);
+            var series = new ContinuousSeries(_c.Root, _periods.BackFrom, _periods.ForwardTo, _c.Bars, SessionCalendar.ForRoot(_c.Root));
+            var random = RandomEntryBaseline.Run(run, series, raw, _criteria.RandomSimulations, RandomEntryBaseline.DefaultSeed, true);
+            var anyTime = RandomEntryBaseline.Run(run, series, raw, _criteria.RandomSimulations, RandomEntryBaseline.DefaultSeed, false);
             _st.RandomAnyTimeP = decimal.Round(anyTime.PValue, 4);
             var p = (double)random.PValue;
             Line(stage, Put(new DiscoveryCheck
@@ -404,9 +404,9 @@ public static class DiscoveryRunner
                 Key = "random", Title = "Случайный вход",
                 Value = $"p = {p.ToString("0.000", Ru)} ({random.TradesUsed} сделок, {random.Simulations} симуляций); "
                     + $"в любое время дня p = {((double)anyTime.PValue).ToString("0.000", Ru)}",
-                Need = $"p ≤ {_k.RandomEntryP.ToString("0.00", Ru)}",
-                Passed = random.TradesUsed > 0 && p <= _k.RandomEntryP,
-                Number = p, Bar = _k.RandomEntryP, HigherIsBetter = false,
+                Need = $"p ≤ {_criteria.RandomEntryP.ToString("0.00", Ru)}",
+                Passed = random.TradesUsed > 0 && p <= _criteria.RandomEntryP,
+                Number = p, Bar = _criteria.RandomEntryP, HigherIsBetter = false,
                 Plain = "Вход стратегии лучше случайной минуты того же получаса",
                 Detail = "Те же сделки со случайной минутой входа в том же получасе; p — доля случайных не хуже стратегии.",
                 MinLabel = "0", MaxLabel = "1",
@@ -418,7 +418,7 @@ public static class DiscoveryRunner
         /// settings carry it, else on the engine's stop and market slippage.</summary>
         private DiscoveryCheck Cost(Dictionary<string, string> settings, StrategyDefinition definition, RunSettings raw)
         {
-            var extra = _k.CostStressTicks;
+            var extra = _criteria.CostStressTicks;
             if (_c.Plan.SlippageKey is { } key && int.TryParse(settings.GetValueOrDefault(key), NumberStyles.Integer, Inv, out var ticks))
             {
                 var stressed = new Dictionary<string, string>(settings) { [key] = (ticks + extra).ToString(Inv) };
@@ -427,7 +427,7 @@ public static class DiscoveryRunner
             }
             else
                 raw = raw with { StopSlippageTicks = raw.StopSlippageTicks + extra, MarketSlippageTicks = raw.MarketSlippageTicks + extra };
-            var run = SegmentedRunner.Run(_c.Bars, _p.BackFrom, _p.ForwardTo, definition.Factory, raw);
+            var run = SegmentedRunner.Run(_c.Bars, _periods.BackFrom, _periods.ForwardTo, definition.Factory, raw);
             var net = StrategyStatistics.Compute(run.AccountTrades, 5).NetDollars;
             return new DiscoveryCheck
             {
@@ -448,8 +448,8 @@ public static class DiscoveryRunner
             Report(Final, 0, 1, "финальная проверка");
             // The plan is read again: windows seen while this run went on count too.
             var plan = _c.PlanAtFinal?.Invoke() ?? _c.Plan;
-            var from = _p.FinalFrom!.Value;
-            var to = _p.FinalTo!.Value;
+            var from = _periods.FinalFrom!.Value;
+            var to = _periods.FinalTo!.Value;
             if (plan.SeenIn(from, to) is { } seen)
             {
                 var words = DiscoveryPlan.Words(plan.Touching(from, to));
@@ -471,9 +471,9 @@ public static class DiscoveryRunner
             {
                 Key = "final", Title = "Финальная проверка",
                 Value = $"{summary.Trades} сделок, {Usd(summary.ExpectancyDollars)} на сделку, итог {Usd(summary.NetDollars)}",
-                Need = $"в плюсе и не меньше {_k.ForwardRatio:P0} от подбора на сделку",
-                Passed = summary.Trades > 0 && summary.ExpectancyDollars > 0 && ratio >= _k.ForwardRatio,
-                Number = ratio, Bar = _k.ForwardRatio, Max = Math.Max(1, ratio),
+                Need = $"в плюсе и не меньше {_criteria.ForwardRatio:P0} от подбора на сделку",
+                Passed = summary.Trades > 0 && summary.ExpectancyDollars > 0 && ratio >= _criteria.ForwardRatio,
+                Number = ratio, Bar = _criteria.ForwardRatio, Max = Math.Max(1, ratio),
                 Plain = "Выбранный вариант держится на днях, которых не видел никто",
                 Detail = $"Один прогон {from:dd.MM.yyyy} – {to:dd.MM.yyyy}.",
                 MinLabel = "0%", MaxLabel = $"{Math.Max(1, ratio):P0}",
@@ -487,8 +487,8 @@ public static class DiscoveryRunner
         private void Accounts(bool whole)
         {
             var stage = Begin(Ladder, "Риск на счетах", "счета");
-            var from = whole ? _c.From : _p.BackFrom;
-            var to = whole ? _c.To : _p.ForwardTo;
+            var from = whole ? _c.From : _periods.BackFrom;
+            var to = whole ? _c.To : _periods.ForwardTo;
             stage.Add($"История {from:dd.MM.yyyy} – {to:dd.MM.yyyy}; Монте-Карло — 2000 путей блоками по 5 дней.");
             var settings = Settings();
             IReadOnlyList<decimal> steps = _c.Plan.RiskKey is null || _c.Plan.RiskLadder.Count == 0 ? [0m] : _c.Plan.RiskLadder;

@@ -27,8 +27,8 @@ public static class NewsMoments
         var result = new List<NewsMoment>();
         bool InGroups(NewsEvent e)
         {
-            var lgGroup = NewsGroups.Of(e.Title);
-            return lgGroup != null && groups.Contains(lgGroup.Key);
+            var group = NewsGroups.Of(e.Title);
+            return group != null && groups.Contains(group.Key);
         }
 
         // Only events from chosen groups are kept, bucketed by exact minute and emitted in time

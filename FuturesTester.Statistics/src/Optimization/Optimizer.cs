@@ -22,7 +22,7 @@ public static class Optimizer
         // segmented there; the forward half gets its own record on the winner
         // and each combo's forward half is read from the shared segment cache.
         var periods = string.IsNullOrWhiteSpace(setup.Forward)
-            ? (SplitPeriods?)null
+            ? null
             : ForwardSplit.Parse(setup.Forward).Split(setup.From, setup.To);
         var searchTo = periods?.BackTo ?? setup.To;
 
@@ -60,8 +60,8 @@ public static class Optimizer
                         var definition = setup.Build(settings);
                         var configured = setup.Settings(settings);
                         // The search run uses only the trade rules and a realized daily loss. The
-                        // account layer on line 73 replays every trade against the full profile on
-                        // its own.
+                        // account layer below replays every trade against the full profile on its
+                        // own.
                         var runSettings = configured with
                         {
                             Account = configured.Profile.TradeRulesOnly,
@@ -185,7 +185,7 @@ public static class Optimizer
         // a lookup only.
         var byIndices = new Dictionary<string, int>();
         // The lookup key is the comma-joined index vector, such as "2,0". It must be built exactly
-        // as on line 197 or no neighbour is ever found.
+        // as in the neighbour lookup below or no neighbour is ever found.
         for (var i = 0; i < grid.Count; i++)
             if (rows[i] is not null)
                 byIndices[string.Join(',', grid[i].Indices)] = i;

@@ -30,7 +30,7 @@ public sealed record FomcDay(DateOnly Date, bool Fomc, long AnnouncedMs, int Bef
 public readonly record struct FomcTrade(int Ticks, int WorstTicks);
 
 /// <summary>
-/// D-083: overshoot and reversal around the scheduled Fed decision. Rules written before the run:
+/// Overshoot and reversal around the scheduled Fed decision. Rules written before the run:
 /// the price before is the 13:59 close; ATR is over the 14 five-minute bars before 14:00; control
 /// days are measured from 14:00; a limit fills at its own price once price traded one tick
 /// through it; both limits in one minute take the worse outcome; there is no stop.

@@ -42,7 +42,7 @@ public static class NewsSurpriseStudy
     {
         // Entries stay null for the first minPrior publications of each group and while every
         // earlier surprise was zero.
-        var w = new double?[surprises.Count];
+        var standardized = new double?[surprises.Count];
         foreach (var g in Enumerable.Range(0, surprises.Count).GroupBy(i => surprises[i].Group))
         {
             // The scale must use only earlier publications of the same group, so each group is
@@ -54,11 +54,11 @@ public static class NewsSurpriseStudy
                 int i = order[k];
                 // The divisor is the RMS of the k earlier Z values. For example, with k = 8, prior
                 // = 32 and Z = 3, the result is 3 / sqrt(4) = 1.5.
-                if (k >= minPrior && prior > 0) w[i] = surprises[i].Z / Math.Sqrt(prior / k);
+                if (k >= minPrior && prior > 0) standardized[i] = surprises[i].Z / Math.Sqrt(prior / k);
                 prior += surprises[i].Z * surprises[i].Z;
             }
         }
-        return w;
+        return standardized;
     }
 
     /// <summary>Событие публикации: цена до публикации, цены на отметках, закрытие сессии и ATR 5-минутных свечей.</summary>
@@ -110,7 +110,7 @@ public static class NewsSurpriseStudy
                 Drift => implied,
                 InLineFade => e.InLine && Math.Abs(e.Reaction ?? 0) >= e.AtrTicks ? -reaction : 0,
                 Disagree => implied != 0 && reaction != 0 && reaction != implied ? reaction : 0,
-                BigSurprise => e.Z is { } cz && Math.Abs(cz) >= 1.0 ? reaction : 0,
+                BigSurprise => e.Z is { } z && Math.Abs(z) >= 1.0 ? reaction : 0,
                 _ => 0
             };
             foreach (int x in exits)

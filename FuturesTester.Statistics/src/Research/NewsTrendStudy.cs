@@ -50,9 +50,8 @@ public static class NewsTrendStudy
             }
             else
             {
-                var i = bars.Count - 1;
                 // Inside a bucket the high and low widen and the close follows the latest minute.
-                bars[i] = (Math.Max(bars[^1].high, bar.High), Math.Min(bars[^1].low, bar.Low), bar.Close);
+                bars[^1] = (Math.Max(bars[^1].high, bar.High), Math.Min(bars[^1].low, bar.Low), bar.Close);
             }
         }
 
@@ -81,12 +80,12 @@ public static class NewsTrendStudy
 
         // EMA change over the last three bars.
         double emaShift = emas[^1] - emas[^4];
-        double medianShift = 0.1 * range;
+        double minShift = 0.1 * range;
 
         // Both directions require the shift to be strictly nonzero, so a flat EMA with zero range
         // still gives no trend.
-        if (bars[^1].close > ema && emaShift >= medianShift && emaShift > 0) return +1;
-        if (bars[^1].close < ema && -emaShift >= medianShift && emaShift < 0) return -1;
+        if (bars[^1].close > ema && emaShift >= minShift && emaShift > 0) return +1;
+        if (bars[^1].close < ema && -emaShift >= minShift && emaShift < 0) return -1;
         return 0;
     }
 
@@ -110,31 +109,31 @@ public static class NewsTrendStudy
 
         // Без новости момент отсчёта — 10:00 по Нью-Йорку.
         long newsMs = news?.TimeMs ?? TradingCalendar.NewYorkToUtcMs(date.ToDateTime(new TimeOnly(10, 0)));
-        int at10 = IndexAtOrAfter(minutes, newsMs);
+        int atMoment = IndexAtOrAfter(minutes, newsMs);
         // The reference minute must start within 5 minutes of the moment, and the moment must be
         // at least 30 minutes before the close, or the day is skipped.
-        if (at10 < 0 || minutes[at10].OpenTimeMs - newsMs > 5 * Minute || newsMs >= rthClose - 30 * Minute)
+        if (atMoment < 0 || minutes[atMoment].OpenTimeMs - newsMs > 5 * Minute || newsMs >= rthClose - 30 * Minute)
             return null;
 
-        int at10Open = minutes[at10].Open;
-        // Nonempty, since minutes[at10] opens before rthClose by the check above.
-        var onward = minutes.Skip(at10).Where(b => b.OpenTimeMs < rthClose).ToArray();
+        int momentOpen = minutes[atMoment].Open;
+        // Nonempty, since minutes[atMoment] opens before rthClose by the check above.
+        var onward = minutes.Skip(atMoment).Where(b => b.OpenTimeMs < rthClose).ToArray();
         int onwardHigh = onward.Max(b => b.High);
         int onwardLow = onward.Min(b => b.Low);
 
         var signals = new List<SignalOutcome>
         {
-            new(M5, Trend(minutes, newsMs, 5), at10Open, lastClose),
-            new(M15, Trend(minutes, newsMs, 15), at10Open, lastClose),
-            new(Session, Math.Sign(at10Open - minutes[0].Open), at10Open, lastClose),
+            new(M5, Trend(minutes, newsMs, 5), momentOpen, lastClose),
+            new(M15, Trend(minutes, newsMs, 15), momentOpen, lastClose),
+            new(Session, Math.Sign(momentOpen - minutes[0].Open), momentOpen, lastClose),
         };
 
         // «Разгон»: только если есть бары за 120 минут до новости.
         int twoHoursEarlier = IndexAtOrAfter(minutes, newsMs - 120 * Minute);
         // Requires a bar strictly between two hours before and the news minute; otherwise this
         // signal is left out for the day.
-        if (twoHoursEarlier >= 0 && twoHoursEarlier < at10)
-            signals.Add(new(Run, Math.Sign(at10Open - minutes[twoHoursEarlier].Open), at10Open, lastClose));
+        if (twoHoursEarlier >= 0 && twoHoursEarlier < atMoment)
+            signals.Add(new(Run, Math.Sign(momentOpen - minutes[twoHoursEarlier].Open), momentOpen, lastClose));
 
         foreach (var (name, firstMinutes) in new[] { (First5, 5), (First15, 15) })
         {
@@ -145,7 +144,7 @@ public static class NewsTrendStudy
             // закрытие первой же сессии открытия и назовётся приростом после выхода.
             if (b < 0 || minutes[b].OpenTimeMs != newsMs + (firstMinutes - 1) * Minute) continue;
             int at = minutes[b].Close;
-            signals.Add(new(name, Math.Sign(at - at10Open), at, lastClose));
+            signals.Add(new(name, Math.Sign(at - momentOpen), at, lastClose));
         }
 
         return new StudyDay(
@@ -154,7 +153,7 @@ public static class NewsTrendStudy
             newsMs,
             (double)Math.Abs(lastClose - open) / (dayHigh - dayLow),
             onwardHigh > onwardLow
-                ? (double)Math.Abs(lastClose - at10Open) / (onwardHigh - onwardLow)
+                ? (double)Math.Abs(lastClose - momentOpen) / (onwardHigh - onwardLow)
                 : 0,
             dayHigh - dayLow,
             signals);

@@ -51,10 +51,10 @@ public sealed class BoxTrapStrategy : IBarStrategy, IClosedBarObserver
 
     public BoxTrapStrategy(BoxTrapOptions options, LevelsService levels, ICollection<BoxTrapSetup>? log = null)
     {
-        _o = options;
+        _options = options;
         _levels = levels;
         _log = log;
-        _boxes = new BoxObserver(_o.Tf, _o.BoxRule);
+        _boxes = new BoxObserver(_options.Tf, _options.BoxRule);
         _lines = new SessionLines();
         _atr = [];
     }
@@ -72,7 +72,7 @@ public sealed class BoxTrapStrategy : IBarStrategy, IClosedBarObserver
             // The engine filled or dropped the entry, so there is nothing left to cancel.
             if (!execution.HasPendingEntry)
                 _waiting = null;
-            else if (_boxes.States.Count - wait.Since >= _o.EntryWaitBars
+            else if (_boxes.States.Count - wait.Since >= _options.EntryWaitBars
                      || (wait.Side == TradeSide.Short ? now.High >= wait.Line : now.Low <= wait.Line))
             {
                 // The wait counts box states, not bars, and a touch of the stop line before fill
@@ -98,28 +98,28 @@ public sealed class BoxTrapStrategy : IBarStrategy, IClosedBarObserver
         bool up = trap.Side == BoxSide.Up;
         // && binds tighter than ||, so each side check stands alone and the session check applies
         // to both.
-        if (up && _o.Sides == TrapSides.Down || !up && _o.Sides == TrapSides.Up || !SessionAllowed(now.OpenTimeMs))
+        if (up && _options.Sides == TrapSides.Down || !up && _options.Sides == TrapSides.Up || !SessionAllowed(now.OpenTimeMs))
             return;
 
         // d is the trade direction: -1 short after an up trap, +1 long after a down trap.
         int d = up ? -1 : 1;
         TradeSide side = up ? TradeSide.Short : TradeSide.Long;
-        int top = up ? trap.Top : trap.Bottom;
+        int extreme = up ? trap.Top : trap.Bottom;
         // Floor, not truncation, so negative sums round down too: top 10, bottom -1 gives 4.
-        int block = (int)Math.Floor((state.Top + state.Bottom) / 2.0);
-        (EntryKind kind, int? line) = _o.Entry switch
+        int middle = (int)Math.Floor((state.Top + state.Bottom) / 2.0);
+        (EntryKind kind, int? line) = _options.Entry switch
         {
             TrapEntry.Edge => (EntryKind.Stop, up ? state.Top : state.Bottom),
-            TrapEntry.Middle => (EntryKind.Stop, block),
+            TrapEntry.Middle => (EntryKind.Stop, middle),
             _ => (EntryKind.Market, (int?)null),
         };
         int entry = line ?? now.Close;
         // With no range yet, an ATR stop falls back to one tick.
         double range = _atr.Count > 0 ? _atr[^1] : 0.0;
-        int stop = _o.Stop switch
+        int stop = _options.Stop switch
         {
-            TrapStop.Atr => entry - d * Math.Max(1, (int)Math.Round(_o.StopAtr * range)),
-            _ => top - d * _o.StopBuffer(top),
+            TrapStop.Atr => entry - d * Math.Max(1, (int)Math.Round(_options.StopAtr * range)),
+            _ => extreme - d * _options.StopBuffer(extreme),
         };
         // Risk is in ticks toward the stop; zero or negative means the stop sits on the wrong side
         // of entry.
@@ -127,20 +127,20 @@ public sealed class BoxTrapStrategy : IBarStrategy, IClosedBarObserver
         if (risk <= 0)
             return;
 
-        (string name, int? target) = Target(state, entry, d, risk, block);
+        (string name, int? target) = Target(state, entry, d, risk, middle);
         // The target must be at least one tick beyond entry in the trade direction.
         if (target is not { } t || (t - entry) * d < 1)
             return;
-        if (_o.MinRr > 0 && (t - entry) * d < _o.MinRr * risk)
+        if (_options.MinRr > 0 && (t - entry) * d < _options.MinRr * risk)
             return;
 
-        int contracts = _o.Contracts;
-        if (_o.Sizing == TrapSizing.Risk)
+        int contracts = _options.Contracts;
+        if (_options.Sizing == TrapSizing.Risk)
         {
             // Cost is priced as of one minute after the bar open.
             decimal cost = CostModel.PerContract(execution, side, entry, stop, kind, now.OpenTimeMs + 60_000L);
             // Example: 500 dollars at 120 per contract gives 4 contracts.
-            contracts = (int)Math.Floor(_o.RiskDollars / cost);
+            contracts = (int)Math.Floor(_options.RiskDollars / cost);
             if (contracts < 1)
                 return;
         }
@@ -151,14 +151,14 @@ public sealed class BoxTrapStrategy : IBarStrategy, IClosedBarObserver
 
         if (kind != EntryKind.Market)
             _waiting = (_boxes.States.Count, stop, side);
-        _log?.Add(new BoxTrapSetup(now.OpenTimeMs, _o.Tf, up ? "up" : "down", state.BoxStartMs, trap.StartMs,
-            state.Top, state.Bottom, top, kind, entry, stop, t, name, contracts));
+        _log?.Add(new BoxTrapSetup(now.OpenTimeMs, _options.Tf, up ? "up" : "down", state.BoxStartMs, trap.StartMs,
+            state.Top, state.Bottom, extreme, kind, entry, stop, t, name, contracts));
     }
 
-    private (string Name, int? Target) Target(BoxState state, int entry, int d, int risk, int middle) => _o.Target switch
+    private (string Name, int? Target) Target(BoxState state, int entry, int d, int risk, int middle) => _options.Target switch
     {
         TrapTarget.Middle => ("middle", middle),
-        TrapTarget.R => ($"{_o.TargetR.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)}R", entry + d * (int)Math.Round(_o.TargetR * risk)),
+        TrapTarget.R => ($"{_options.TargetR.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)}R", entry + d * (int)Math.Round(_options.TargetR * risk)),
         TrapTarget.MedianDay => ("median_day", Line(_lines.MedianDay, d)),
         TrapTarget.MedianWeek => ("median_week", Line(_lines.MedianWeek, d)),
         TrapTarget.MedianMonth => ("median_month", Line(_lines.MedianMonth, d)),
@@ -188,8 +188,8 @@ public sealed class BoxTrapStrategy : IBarStrategy, IClosedBarObserver
         int minute = et.Hour * 60 + et.Minute;
         // Minutes are New York time; 18:00 to 03:00 is Asia, 03:00 to 09:30 Europe, after that US.
         if (minute >= 18 * 60 || minute < 3 * 60)
-            return _o.Asia;
-        return minute >= 9 * 60 + 30 ? _o.Us : _o.Europe;
+            return _options.Asia;
+        return minute >= 9 * 60 + 30 ? _options.Us : _options.Europe;
     }
 
     private void ExtendAtr()
@@ -219,7 +219,7 @@ public sealed class BoxTrapStrategy : IBarStrategy, IClosedBarObserver
         }
     }
 
-    private readonly BoxTrapOptions _o;
+    private readonly BoxTrapOptions _options;
     private readonly LevelsService _levels;
     private readonly ICollection<BoxTrapSetup>? _log;
     private readonly BoxObserver _boxes;

@@ -54,7 +54,7 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
     /// </summary>
     private const long M = 60_000;
 
-    private readonly NewsFadeOptions _o;
+    private readonly NewsFadeOptions _options;
     private readonly IReadOnlyList<NewsMoment> _moments;
     private readonly Func<IReadOnlyList<int>> _levels;
     private readonly ICollection<NewsSetup>? _log;
@@ -76,7 +76,7 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
         Func<IReadOnlyList<int>> levels,
         ICollection<NewsSetup>? log = null)
     {
-        _o = options;
+        _options = options;
         _moments = moments;
         _levels = levels;
         _log = log;
@@ -123,7 +123,7 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
             }
         }
 
-        var lead = _o.LeadMinutes * M;
+        var lead = _options.LeadMinutes * M;
         while (_next < _moments.Count && _moments[_next].TimeMs - lead <= open) _next++;
         // Every moment's anchor has already passed, so nothing is left to trade.
         if (_next >= _moments.Count) return;
@@ -149,7 +149,7 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
         if (atr <= 0) return;
 
         // The run window: the bars of the last WindowMinutes minutes, by their highs and lows.
-        var start = now.OpenTimeMs - (_o.WindowMinutes - 1) * M;
+        var start = now.OpenTimeMs - (_options.WindowMinutes - 1) * M;
         var high = int.MinValue;
         var low = int.MaxValue;
         // If no bar is in the window, high stays int.MinValue and low stays int.MaxValue.
@@ -160,22 +160,22 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
         }
 
         var anchorPrice = now.Close;
-        var away = anchorPrice - low;
-        var toward = high - anchorPrice;
+        var rise = anchorPrice - low;
+        var fall = high - anchorPrice;
         int side;
 
         // A tie between the two moves goes to the short side.
-        if (away >= toward && away >= _o.RunAtr * atr) side = -1;       // an up move, faded
-        else if (toward > away && toward >= _o.RunAtr * atr) side = 1;  // a down move, faded
+        if (rise >= fall && rise >= _options.RunAtr * atr) side = -1;   // an up move, faded
+        else if (fall > rise && fall >= _options.RunAtr * atr) side = 1; // a down move, faded
         else return;                                                    // no run worth trading
 
         var extreme = side < 0 ? high : low; // the run's end — a stop candidate
 
         var levels = _levels();
 
-        if (_o.RequireLevel &&
-            !levels.Any(l => Math.Abs(l - anchorPrice) <= _o.LevelAtr * atr ||
-                             Math.Abs(l - extreme) <= _o.LevelAtr * atr)) return;
+        if (_options.RequireLevel &&
+            !levels.Any(l => Math.Abs(l - anchorPrice) <= _options.LevelAtr * atr ||
+                             Math.Abs(l - extreme) <= _options.LevelAtr * atr)) return;
 
         var entry = anchorPrice;
 
@@ -184,20 +184,20 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
         // the entry. A short's stop is above the entry.
         var nearest = levels
             .Append(extreme)
-            .Where(l => (l - entry) * -side >= _o.StopMinAtr * atr)
+            .Where(l => (l - entry) * -side >= _options.StopMinAtr * atr)
             .OrderBy(l => Math.Abs(l - entry))
             .ToArray();
         // The cap is never below one tick. For example, with StopMaxAtr 1.5 and an ATR of 8 it is
         // 12 ticks.
-        var cap = Math.Max(1, (int)Math.Round(_o.StopMaxAtr * atr));
+        var cap = Math.Max(1, (int)Math.Round(_options.StopMaxAtr * atr));
         int stop;
 
-        if (_o.Stop == NewsStop.Level)
+        if (_options.Stop == NewsStop.Level)
         {
             // A level beyond the cap is ignored and the stop sits exactly cap ticks past the
             // entry. The buffer is at least one tick past the level.
             stop = nearest.Length > 0 && Math.Abs(nearest[0] - entry) <= cap
-                ? nearest[0] - side * Math.Max(1, (int)Math.Round(_o.StopBufferAtr * atr))
+                ? nearest[0] - side * Math.Max(1, (int)Math.Round(_options.StopBufferAtr * atr))
                 : entry - side * cap;
         }
         else stop = side < 0 ? entry + Math.Max(entry / 5, 1) : Math.Max(1, entry - entry / 5);
@@ -205,30 +205,30 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
         // Target: the nearest level at least TargetMinAtr into the trade's direction.
         int? target = null;
         // Without a target the trade leaves only by stop or clock.
-        if (_o.Exit == NewsExit.Level)
+        if (_options.Exit == NewsExit.Level)
         {
             // Levels nearer than one tick or TargetMinAtr ATRs ahead are skipped, so the target is
             // never at the entry.
             var ahead = levels
-                .Where(l => (l - entry) * side >= Math.Max(1, _o.TargetMinAtr * atr))
+                .Where(l => (l - entry) * side >= Math.Max(1, _options.TargetMinAtr * atr))
                 .OrderBy(l => Math.Abs(l - entry))
                 .ToArray();
             if (ahead.Length > 0) target = ahead[0];
         }
 
-        var contracts = _o.Contracts;
+        var contracts = _options.Contracts;
 
-        if (_o.Sizing == TrapSizing.Risk)
+        if (_options.Sizing == TrapSizing.Risk)
         {
             // Contracts = risk budget / per-contract cost of being stopped out.
-            var distance = _o.Stop == NewsStop.Level ? Math.Abs(entry - stop) : Math.Max(1, (int)Math.Round(atr));
+            var distance = _options.Stop == NewsStop.Level ? Math.Abs(entry - stop) : Math.Max(1, (int)Math.Round(atr));
             var perContract = CostModel.PerContract(
                 execution, side > 0 ? TradeSide.Long : TradeSide.Short, entry,
                 checked(entry - side * distance), EntryKind.Market, now.OpenTimeMs + M);
 
             // The result is rounded down, so risk per trade never exceeds RiskDollars at the
             // modelled cost.
-            contracts = (int)Math.Floor(_o.RiskDollars / perContract);
+            contracts = (int)Math.Floor(_options.RiskDollars / perContract);
             if (contracts < 1) return; // the budget does not buy one contract
         }
 
@@ -248,7 +248,7 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
 
         // The exit bar opens one minute before ExitMinutes after the news. For example,
         // ExitMinutes 10 gives news + 9 minutes.
-        _exitAfterMs = moment.TimeMs + (_o.ExitMinutes - 1) * M;
+        _exitAfterMs = moment.TimeMs + (_options.ExitMinutes - 1) * M;
 
         var main = moment.Main;
         _log?.Add(new NewsSetup(
@@ -261,8 +261,8 @@ public sealed class NewsFadeStrategy : IBarStrategy, IClosedBarObserver
             main?.Forecast,
             main?.Previous,
             side < 0 ? "short" : "long",
-            side < 0 ? away : toward,
-            Math.Round((side < 0 ? away : toward) / atr, 2),
+            side < 0 ? rise : fall,
+            Math.Round((side < 0 ? rise : fall) / atr, 2),
             Math.Round(atr, 2),
             entry,
             stop,
