@@ -1,3 +1,5 @@
+using FuturesTester.Engine.Sessions;
+
 namespace FuturesTester.Web.Research;
 
 /// <summary>
@@ -80,7 +82,7 @@ public static class OrderLogic
             "median_month" => m.MedianMonth,
             "vwap" => m.Vwap,
             "poc" => m.Poc,
-            _ => (double?)null,
+            _ => null,
         }) ?? double.NaN;
     }
 
@@ -155,14 +157,14 @@ public static class OrderLogic
 
             var mineG = mine.Where(o => o.Side == g.Side && o.Kind == g.Kind)
                 .Select(o => o with { Ref = Nearest(places[byIndex[o.Index]], g.Side, g.Kind, o.OffsetAtr, options.Band)?.Ref ?? "" }).ToList();
-            var maxN = mineG.Count(o => o.Fate == "filled");
-            var maxC = mineG.Count(o => o.Fate == "cancelled");
-            var maxE = mineG.Count(o => o.Fate == "expired");
+            var filled = mineG.Count(o => o.Fate == "filled");
+            var cancelled = mineG.Count(o => o.Fate == "cancelled");
+            var expired = mineG.Count(o => o.Fate == "expired");
             // Lifetime is reported only when it is shorter than a full day of 1440 minutes and the
             // group has orders.
-            int? lifeMin = mineG.Count > 0 && g.Lifetime < 1440 ? g.Lifetime : (int?)null;
+            int? lifeMin = mineG.Count > 0 && g.Lifetime < OrderLogicService.UntilCutoff ? g.Lifetime : null;
             var result = new OrderGroupResult(g.Key, g.Name, g.Side > 0 ? "buy" : "sell", g.Kind,
-                mineG.Count, maxN, maxC, maxE, lifeMin, null, null, new Dictionary<string, int>(),
+                mineG.Count, filled, cancelled, expired, lifeMin, null, null, new Dictionary<string, int>(),
                 null, null, g.Exit?.StopAtr, g.Exit?.TargetR, g.From.ToString("HH:mm"), g.To.ToString("HH:mm"),
                 [], [], null, [], [], null, null,
                 MedianMinutes(mineG.Where(o => o.Fate == "filled")),
@@ -199,7 +201,7 @@ public static class OrderLogic
             double PeerShare(LogicOrder o) => mineG.Count(p =>
                 p.Index != o.Index && SetupRules.Devs(places[byIndex[p.Index]], g.Side, o.Price) <= 0.5) / (double)(mineG.Count - 1);
             var placebo = mineG.Average(LearnShare);
-            double? placeboPrice = mineG.Count >= 2 ? Math.Round(mineG.Average(PeerShare), 3) : (double?)null;
+            double? placeboPrice = mineG.Count >= 2 ? Math.Round(mineG.Average(PeerShare), 3) : null;
             var refs = labeled.Where(x => x.Near != null).GroupBy(x => x.Near!.Value.Ref)
                 .ToDictionary(x => x.Key, x => x.Count());
             var refPeriods = labeled.Where(x => x.Near is { } n && n.Ref.StartsWith("level_"))
@@ -214,7 +216,7 @@ public static class OrderLogic
             var shift = shifts.Length == 0 ? 0 : Math.Round(SetupRules.Quantile(shifts, 0.5), 3);
             // Места, где пользователь мог бы поставить, но не ставил: вдали от его же заявок.
             var neg = hisPlaces.Where(k => !sent.Any(e => places[e].TradingDate == places[k].TradingDate
-                && Math.Abs(places[e].TimeMs - places[k].TimeMs) <= lo.Near * 60000L)).ToArray();
+                && Math.Abs(places[e].TimeMs - places[k].TimeMs) <= lo.Near * SessionCalendar.MinuteMs)).ToArray();
 
             var featsOf = new Dictionary<string, (double[] Numbers, string[] Categories)[]>();
             void AddFeatures(string r, IEnumerable<int> rows)
@@ -285,13 +287,13 @@ public static class OrderLogic
                     var (take, seen, made) = Robot(back, backHolds, backO, s, places, g.Lifetime);
                     // The forward robot runs on the same scale as the backtest; its trades feed
                     // the forward stats.
-                    var app = Robot(forward, forwardHolds, forwardO, s, places, g.Lifetime).Take;
+                    var forwardTake = Robot(forward, forwardHolds, forwardO, s, places, g.Lifetime).Take;
                     var outcome = backO.Select(o => o.Outcome[s]).ToArray();
-                    var arm = PartStats.Of(take.Select(j => outcome[j]).ToList());
-                    var atr = PartStats.Of(app.Select(j => forwardO[j].Outcome[s]).ToList());
-                    var bt = new OrderTradedRule(rule, scales[s], seen, made, arm, atr, false, false, 0, 0, false, null);
-                    if (baseline) traded0.Add(bt);
-                    else traded.Add((groupNo, bt, take, outcome, back, dayOf, at, (backHolds, backO, s, g.Lifetime)));
+                    var backStats = PartStats.Of(take.Select(j => outcome[j]).ToList());
+                    var forwardStats = PartStats.Of(forwardTake.Select(j => forwardO[j].Outcome[s]).ToList());
+                    var tradedRule = new OrderTradedRule(rule, scales[s], seen, made, backStats, forwardStats, false, false, 0, 0, false, null);
+                    if (baseline) traded0.Add(tradedRule);
+                    else traded.Add((groupNo, tradedRule, take, outcome, back, dayOf, at, (backHolds, backO, s, g.Lifetime)));
                 }
             }
 
@@ -339,26 +341,26 @@ public static class OrderLogic
         for (var b = 0; b < results.Count; b++)
         {
             var g = results[b];
-            var day = traded.Where(x => x.Group == b).Select(x =>
+            var graded = traded.Where(x => x.Group == b).Select(x =>
             {
                 var (q, total) = TraderLogic.QuartersOf(x.Trades, x.Outcome, x.DayOf, lo.F);
-                var point = g.Baselines.FirstOrDefault(bl => bl.Rule.Ref == x.Traded.Rule.Ref && bl.StopScale == x.Traded.StopScale)?.Forward;
+                var baseForward = g.Baselines.FirstOrDefault(bl => bl.Rule.Ref == x.Traded.Rule.Ref && bl.StopScale == x.Traded.StopScale)?.Forward;
                 // ChanceTrades is the median trade count across shuffles, taken as the element at
                 // Length / 2.
-                var first = chanceTrades[traded.IndexOf(x)].OrderBy(n => n).ToArray();
+                var sortedCounts = chanceTrades[traded.IndexOf(x)].OrderBy(n => n).ToArray();
                 return x.Traded with
                 {
-                    ChanceTrades = first.Length != 0 ? (double?)first[first.Length / 2] : null,
+                    ChanceTrades = sortedCounts.Length != 0 ? sortedCounts[sortedCounts.Length / 2] : null,
                     BeatsChance = bar is { } need && x.Traded.Backtest.TStat > need,
                     Steady = total >= lo.F.MinQuarters && q * 3 >= total * 2,
                     QuartersUp = q,
                     Quarters = total,
                     // Держит вперёд: хватает сделок, средний R выше нуля и выше пробы без условий.
                     HoldsForward = x.Traded.Forward.Trades >= lo.F.MinForwardTrades && x.Traded.Forward.MeanR > 0
-                        && x.Traded.Forward.MeanR > (point?.MeanR ?? 0),
+                        && x.Traded.Forward.MeanR > (baseForward?.MeanR ?? 0),
                 };
             }).OrderByDescending(r => r.Passed).ThenByDescending(r => r.Backtest.TStat ?? double.NegativeInfinity).ToList();
-            results[b] = g with { Rules = day };
+            results[b] = g with { Rules = graded };
         }
 
         return new OrderLogicResult(orders.Count, mine.Count, traded.Count, bar, results,
@@ -448,8 +450,8 @@ public static class OrderLogic
             cost += ok.Count(Holds);
         }
         return (new ImitationCheck(folds, caught, outs,
-            outs == 0 ? null : (double?)Math.Round((double)caught / outs, 4),
-            refCost == 0 ? null : (double?)Math.Round((double)cost / refCost, 4)), which);
+            outs == 0 ? null : Math.Round((double)caught / outs, 4),
+            refCost == 0 ? null : Math.Round((double)cost / refCost, 4)), which);
     }
 
     /// <summary>Для каждой строки: выполнены ли все условия правила.</summary>
@@ -494,7 +496,7 @@ public static class OrderLogic
                 // A trade with a NaN outcome on this scale is not taken, and the robot then waits
                 // as after a failure.
                 if (o[k].Then && !double.IsNaN(o[k].Outcome[s])) { made++; take.Add(k); taken = true; }
-                else answerUntil = p.TimeMs + 60000L + lifetime * 60000L;
+                else answerUntil = p.TimeMs + SessionCalendar.MinuteMs + lifetime * SessionCalendar.MinuteMs;
             }
         }
         return (take, seen, made);

@@ -98,7 +98,7 @@ namespace FuturesTester.Web.Research
             var learnIn = logicOrders.Where(o => o.TradingDate <= parts.BackTo).ToList();
 
             var orderGroups = new List<OrderGroupSpec>();
-            int estart = int.MaxValue, eend = int.MinValue;
+            int windowStart = int.MaxValue, windowEnd = int.MinValue;
             foreach (int side in new[] { -1, 1 })
                 foreach (string kind in new[] { "limit", "stop" })
                 {
@@ -111,22 +111,22 @@ namespace FuturesTester.Web.Research
                     var exit = TraderLogicService.ExitOf(
                         pool.Select(x => (x.Trade, x.Session.AtrM5At(x.Trade.SignalIndex))).ToList());
                     // Срок заявки — по кривой отмен (Lifetime); нет срока — до конца суток.
-                    int? since = Lifetime(mine.Select(o => (Minutes: o.Minutes, Cancel: o.Fate == "cancelled")).ToList());
-                    var forms = mine.Select(o => Since18(TimeOnly.FromDateTime(
+                    int? lifetime = Lifetime(mine.Select(o => (Minutes: o.Minutes, Cancel: o.Fate == "cancelled")).ToList());
+                    var placedMinutes = mine.Select(o => Since18(TimeOnly.FromDateTime(
                         TradingCalendar.ToNewYork(tape.TimeAt(o.Index))))).ToList();
                     // The window snaps to 5-minute steps and is capped at 1380 minutes after
-                    // 18:00; forms 33..61 give 30..65.
-                    int estake = (forms.Min() / 5) * 5;
-                    int eend5 = Math.Min((forms.Max() / 5) * 5 + 5, 1380);
+                    // 18:00; placedMinutes 33..61 give 30..65.
+                    int groupStart = (placedMinutes.Min() / 5) * 5;
+                    int groupEnd = Math.Min((placedMinutes.Max() / 5) * 5 + 5, 1380);
                     // The scan window is the union over all groups, so one scan covers every
                     // group.
-                    estart = Math.Min(estart, estake);
-                    eend = Math.Max(eend, eend5);
+                    windowStart = Math.Min(windowStart, groupStart);
+                    windowEnd = Math.Max(windowEnd, groupEnd);
                     orderGroups.Add(new OrderGroupSpec(
                         (side > 0 ? "buy" : "sell") + "-" + kind,
                         (side > 0 ? "Покупки" : "Продажи") + " " + KindNames[kind],
-                        side, kind, At18(estake), At18(eend5), exit is (var sa, var sb) && sa is not null
-                            ? new SetupExit(sa.Value, sb.GetValueOrDefault(), scales) : null, since ?? UntilCutoff));
+                        side, kind, At18(groupStart), At18(groupEnd), exit is (var stopAtr, var targetR) && stopAtr is not null
+                            ? new SetupExit(stopAtr.Value, targetR.GetValueOrDefault(), scales) : null, lifetime ?? UntilCutoff));
                 }
             // Ни одной заявки — вида нет: прогон по безвесным местам тратит минуты на ноль.
             if (learnIn.Count == 0 || orderGroups.Count == 0)
@@ -137,7 +137,7 @@ namespace FuturesTester.Web.Research
 
             // Места — в окне от первой до последней заявки, отсчёт от 18:00.
             var places = SetupScan.Run(tape, series, calendar, instrument, bigTrades,
-                At18(estart), At18(eend),
+                At18(windowStart), At18(windowEnd),
                 Array.Empty<SetupExit>(),
                 logicOrders.Select(o => o.Index).ToHashSet(), parts.ForwardTo, 0.50m, 1, true);
 
@@ -152,15 +152,15 @@ namespace FuturesTester.Web.Research
                 int price = tape.RawBar(place.Index).Close + (int)Math.Round(offsetAtr * atr);
                 // The order cannot live past the trading cutoff or one minute before session
                 // close, whichever comes first.
-                long cutoff = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - 60_000L);
+                long cutoff = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - SessionCalendar.MinuteMs);
                 return OrderModel.Outcome(day.Bars, day.Session, place.Index - first, cutoff,
                     new OrderPlan(g.Side, g.Kind, price, g.Lifetime), atr, g.Exit, instrument, 0.50m, 1);
             }
 
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            var loy = OrderLogic.Search(places, logicOrders, orderGroups, scales, parts, options, Outcome);
+            var result = OrderLogic.Search(places, logicOrders, orderGroups, scales, parts, options, Outcome);
             Console.WriteLine($"orders: {places.Count} places, search {sw.Elapsed.TotalSeconds:0.0} s");
-            return loy;
+            return result;
         }
 
         /// <summary>Срок заявки в минутах: когда по кривой доживания отменена половина заявок;

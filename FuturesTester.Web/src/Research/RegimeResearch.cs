@@ -1,6 +1,7 @@
 namespace FuturesTester.Web.Research;
 
 using FuturesTester.Data.Calendar;
+using FuturesTester.Engine.Sessions;
 
 /// <summary>
 /// Исследование совокупности условий. <c>fade</c> — заявка лимита на уровне
@@ -46,7 +47,7 @@ public static class RegimeResearch
     /// <summary>В какой момент по Нью-Йорку исполняется выбор: в конце минуты
     /// места.</summary>
     public static TimeOnly DecidedAt(ScanPlace p)
-        => TimeOnly.FromDateTime(TradingCalendar.ToNewYork(p.TimeMs + 60_000L));
+        => TimeOnly.FromDateTime(TradingCalendar.ToNewYork(p.TimeMs + SessionCalendar.MinuteMs));
 
     /// <summary>Исход варианта за день по местам <c>[from, to)</c>: приращение,
     /// если вход состоялся; NaN, если вход упёрся в ограничение или заявка узнана;
@@ -57,7 +58,7 @@ public static class RegimeResearch
         IReadOnlyList<ScanPlace> places, int from, int to,
         IReadOnlyDictionary<long, int> trapAt,
         Func<int, int, (double Move, bool Blocked)> market,
-        Func<int, int, string, double, (double Move, bool Traded, bool Recognized)> order)
+        Func<int, int, string, double, (double Move, bool Traded, bool Unresolved)> order)
     {
         var live = long.MinValue;                   // до этого времени ждёт выставленная заявка
 
@@ -69,25 +70,25 @@ public static class RegimeResearch
             // place's minute. A place stamped 10:59 therefore belongs to "mid", not "am".
             if (decided < x.From || decided >= x.To) continue;
 
-            bool fires, stopped;
+            bool fires, isLimit;
             switch (x.Family)
             {
                 case "fade" or "breakout":
                     if (p.TimeMs < live) continue;
-                    stopped = x.Family == "fade";
-                    var on = LevelOnItsWay(p, x.Side, stopped ? "limit" : "stop", x.Period);
-                    if (on is null) continue;
-                    var placed = order(i, x.Side, stopped ? "limit" : "stop", on.Value);
-                    // A recognized order makes the whole day unknown (NaN), the same as a blocked
+                    isLimit = x.Family == "fade";
+                    var offset = LevelOnItsWay(p, x.Side, isLimit ? "limit" : "stop", x.Period);
+                    if (offset is null) continue;
+                    var placed = order(i, x.Side, isLimit ? "limit" : "stop", offset.Value);
+                    // An unresolved order makes the whole day unknown (NaN), the same as a blocked
                     // entry, so KnownSum later fills it from the known days instead of counting it
                     // as zero.
-                    if (placed.Recognized) return (double.NaN, false);
+                    if (placed.Unresolved) return (double.NaN, false);
                     if (placed.Traded)
                         return double.IsNaN(placed.Move) ? (double.NaN, false) : (placed.Move, true);
                     // After an unfilled order, new places are skipped until the order expires.
                     // That is the end of the placing minute plus OrderLifetime minutes, 61 minutes
                     // in all, so a second order is never placed while one still waits.
-                    live = p.TimeMs + 60_000L + OrderLifetime * 60_000L;
+                    live = p.TimeMs + SessionCalendar.MinuteMs + OrderLifetime * SessionCalendar.MinuteMs;
                     continue;
                 case "with":    fires = p.Market.Move60 is { } mv && Math.Sign(mv) == x.Side; break;
                 case "against": fires = p.Market.Move60 is { } ma && Math.Sign(ma) == -x.Side; break;
@@ -142,7 +143,7 @@ public static class RegimeResearch
         IReadOnlyList<ScanPlace> places,
         IReadOnlyDictionary<long, int> trapAt,
         Func<int, int, (double Move, bool Blocked)> market,
-        Func<int, int, string, double, (double Move, bool Traded, bool Recognized)> order)
+        Func<int, int, string, double, (double Move, bool Traded, bool Unresolved)> order)
     {
         var firstReady = 0;
         while (firstReady < places.Count && !places[firstReady].Market.LevelsReady) firstReady++;
@@ -458,19 +459,19 @@ public static class RegimeResearch
         // "Год-Qn" по порядку, в котором они идут, не по имени.
         foreach (var g in Enumerable.Range(0, end).GroupBy(d => (dates[d].Year, (dates[d].Month - 1) / 3 + 1)))
         {
-            var by = new Dictionary<string, double>();
+            var perFamily = new Dictionary<string, double>();
             foreach (var f in Families)
             {
-                var of = Enumerable.Range(0, variants.Count).Where(v => variants[v].Family == f).ToArray();
+                var familyVariants = Enumerable.Range(0, variants.Count).Where(v => variants[v].Family == f).ToArray();
                 var span = g.ToArray();
-                by[f] = Math.Round(of.Average(v => KnownSum(r[v], span, 0, span.Length)), 3);
+                perFamily[f] = Math.Round(familyVariants.Average(v => KnownSum(r[v], span, 0, span.Length)), 3);
             }
 
             var last = dates[g.Last()];
             list.Add(new RegimeQuarter(
                 $"{g.Key.Year} Q{g.Key.Item2}",
                 dates[g.First()] > parts.BackTo ? "forward" : last > parts.BackTo ? "both" : "back",
-                by));
+                perFamily));
         }
 
         return list;

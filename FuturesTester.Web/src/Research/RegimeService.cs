@@ -166,12 +166,12 @@ public static class RegimeService
                 // of 7 adds 4.
                 int signal = tape.RawBar(p.Index).Close + (int)Math.Round(offsetAtr * atr.Value);
 
-                var (outcome, entered, fill) = OrderModel.Outcome(
+                var (outcome, entered, unresolved) = OrderModel.Outcome(
                     day.Bars, day.Session, p.Index - first, CutoffMs(day),
-                    new OrderPlan(side, kind, signal, 60),
+                    new OrderPlan(side, kind, signal, RegimeResearch.OrderLifetime),
                     atr.Value, Exit, instrument, 0.50m, 1);
 
-                return (outcome[0], entered, fill);
+                return (outcome[0], entered, unresolved);
             });
 
         Console.WriteLine(
@@ -186,5 +186,5 @@ public static class RegimeService
     /// a close at 16:00 with no earlier cutoff, this gives 15:59.
     /// </summary>
     internal static long CutoffMs(ContractDay day) =>
-        Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - 60_000);
+        Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - SessionCalendar.MinuteMs);
 }

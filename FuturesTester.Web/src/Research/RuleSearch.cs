@@ -112,7 +112,7 @@ public static class RuleSearch
         // Endauswahl + Vergleich auf der Forward-Teilstrecke
         var all = Enumerable.Range(0, search.Length).ToArray();
         var others = other is null ? null : other.Select(r => (Row: r, F: TrapFeatures.Of(r))).ToArray();
-        var cs = check.Select(r => (Row: r, F: TrapFeatures.Of(r))).ToArray();
+        var checkSeen = check.Select(r => (Row: r, F: TrapFeatures.Of(r))).ToArray();
         var trainSeen = search.Select((r, i) => (Row: r, F: features[i])).ToArray();
         var looked = 0;
         var rules = new List<FoundRule>();
@@ -132,12 +132,12 @@ public static class RuleSearch
                 // Baseline without conditions, using the same Tf/Side filter, so each rule can be
                 // compared with simply taking every trade.
                 var alone = SeenStats(trainSeen, []);
-                baselines.Add(new GroupBaseline(g.Tf, g.Side, target, alone, SeenStats(cs, [])));
+                baselines.Add(new GroupBaseline(g.Tf, g.Side, target, alone, SeenStats(checkSeen, [])));
                 foreach (var found in acc.Where(f => f.Target == t))
                 {
                     var condList = found.Conds.Select(i => g.Conds[i].Rule).ToArray();
                     var searchStats = SeenStats(trainSeen, condList);
-                    var checkStats = SeenStats(cs, condList);
+                    var checkStats = SeenStats(checkSeen, condList);
                     // Each year counts only with at least 5 matching trades that have a finite
                     // outcome, so thin years cannot tip the share.
                     var years = trainSeen

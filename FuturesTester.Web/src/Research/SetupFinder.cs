@@ -29,11 +29,11 @@ public sealed record RuleStats(int Trades, double MeanR, double TStat, double Wi
         double mean = r.Average();
         // Sample variance divides by m - 1; a single trade has no spread and is given variance 0,
         // which then yields a NaN t-statistic.
-        double var = m > 1 ? r.Sum(x => (x - mean) * (x - mean)) / (m - 1) : 0;
-        double se = Math.Sqrt(var / m);
+        double variance = m > 1 ? r.Sum(x => (x - mean) * (x - mean)) / (m - 1) : 0;
+        double se = Math.Sqrt(variance / m);
         // When the variance is near zero, t = mean / se would blow up, so NaN is used instead.
-        // Example: R values 1, 3 give mean 2, var 2, se 1, t 2.
-        return new RuleStats(m, mean, var > 1e-12 ? mean / se : Double.NaN, (double)r.Count(x => x > 0) / m, r.Sum());
+        // Example: R values 1, 3 give mean 2, variance 2, se 1, t 2.
+        return new RuleStats(m, mean, variance > 1e-12 ? mean / se : Double.NaN, (double)r.Count(x => x > 0) / m, r.Sum());
     }
 }
 

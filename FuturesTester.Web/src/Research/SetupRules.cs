@@ -95,7 +95,7 @@ public static class SetupRules
                 var y = yOf(back, s);
                 var bits = new ulong[(back.Length + 63) / 64];
                 // C# masks a ulong shift count to its low six bits, so 1UL << i sets bit i % 64 of
-                // word i >> 6. The same holds on lines 99 and 243.
+                // word i >> 6. The same holds for the forward mask below.
                 for (var i = 0; i < back.Length; i++) if (!double.IsNaN(y[i])) bits[i >> 6] |= 1UL << i;
                 // Only the first eligible row of each day counts, so one trade per day.
                 var first = Firsts(bits, starts, back.Length);
@@ -122,17 +122,17 @@ public static class SetupRules
                 }
                 foreach (var (rule, _, picks) in ranked.Take(options.Keep))
                 {
-                    var rows2 = (ulong[])fwdBits.Clone();
+                    var fwdMask = (ulong[])fwdBits.Clone();
                     foreach (var c in rule)
-                        And(rows2, Mask(c.Rule, forward, feats));
-                    var backtest = PartStats.Of(Firsts(rows2, fwdStarts, forward.Length).Select(j => fwdY[j]).ToList());
-                    var (plusHalf, quarters) = Quarters(picks, y, dayOf, options);
+                        And(fwdMask, Mask(c.Rule, forward, feats));
+                    var forwardStats = PartStats.Of(Firsts(fwdMask, fwdStarts, forward.Length).Select(j => fwdY[j]).ToList());
+                    var (quartersUp, quarters) = Quarters(picks, y, dayOf, options);
                     // To pass, a rule needs enough forward trades and a positive mean above the
                     // unfiltered forward baseline.
-                    var passed = backtest.Trades >= options.MinForwardTrades && backtest.MeanR > 0 && backtest.MeanR > (fwdBase.MeanR ?? 0);
+                    var holdsForward = forwardStats.Trades >= options.MinForwardTrades && forwardStats.MeanR > 0 && forwardStats.MeanR > (fwdBase.MeanR ?? 0);
                     all.Add(new SetupRule(side > 0 ? "buy" : "sell", scales[s], rule.Select(c => c.Rule).ToArray(),
-                        PartStats.Of(picks.Select(j => y[j]).ToList()), backtest, false, passed,
-                        quarters >= options.MinQuarters && 3 * plusHalf >= 2 * quarters, plusHalf, quarters));
+                        PartStats.Of(picks.Select(j => y[j]).ToList()), forwardStats, false, holdsForward,
+                        quarters >= options.MinQuarters && 3 * quartersUp >= 2 * quarters, quartersUp, quarters));
                 }
             }
         }
@@ -143,7 +143,7 @@ public static class SetupRules
         // produced a finite t.
         var bar = best.Where(double.IsFinite).OrderBy(x => x).ToArray() is { Length: > 0 } sorted
             ? Math.Round(sorted[Math.Min(sorted.Length - 1, (int)Math.Ceiling(0.95 * sorted.Length) - 1)], 3) : (double?)null;
-        // BeatsChance compares the forward-period t with a bar built from training-period
+        // BeatsChance compares the training-period t with a bar built from training-period
         // permutations.
         var hits = all.Select(r => r with { BeatsChance = bar is { } c && r.Backtest.TStat > c })
             .OrderByDescending(r => r.Passed).ThenByDescending(r => r.Backtest.TStat).Take(options.Keep).ToArray();
@@ -203,20 +203,20 @@ public static class SetupRules
          "vwap_ahead", "median_ahead", "poc_ahead", "flow"];
     public static readonly string[] Categories = ["session", "value_area"];
 
-    private static (int PlusHalf, int Quarters) Quarters(List<int> picks, double[] y, int[] dayOf, SetupRulesOptions options)
+    private static (int QuartersUp, int Quarters) Quarters(List<int> picks, double[] y, int[] dayOf, SetupRulesOptions options)
     {
         // Quarters are runs of QuarterDays back-days counted by day index, not by calendar.
         var groups = picks.Where(j => !double.IsNaN(y[j])).GroupBy(j => dayOf[j] / options.QuarterDays);
-        var plusHalf = 0;
+        var quartersUp = 0;
         var quarters = 0;
         foreach (var g in groups)
         {
-            var picks2 = g.Select(j => y[j]).ToList();
-            if (picks2.Count < options.MinQuarterTrades) continue;
+            var quarterR = g.Select(j => y[j]).ToList();
+            if (quarterR.Count < options.MinQuarterTrades) continue;
             quarters++;
-            if (picks2.Average() > 0) plusHalf++;
+            if (quarterR.Average() > 0) quartersUp++;
         }
-        return (plusHalf, quarters);
+        return (quartersUp, quarters);
     }
 
     private static List<Cond> Conditions(
@@ -226,10 +226,10 @@ public static class SetupRules
         void add(SetupRuleCondition c)
         {
             var mask = Mask(c, rows, feats);
-            var right = mask.Sum(w => System.Numerics.BitOperations.PopCount(w));
+            var marked = mask.Sum(w => System.Numerics.BitOperations.PopCount(w));
             // A condition that marks 2% of rows or fewer, or 98% or more, hardly splits anything
             // and is dropped.
-            if (right > rows.Length * 0.02 && right < rows.Length * 0.98) conds.Add(new Cond(c, mask));
+            if (marked > rows.Length * 0.02 && marked < rows.Length * 0.98) conds.Add(new Cond(c, mask));
         }
 
         for (var k = 0; k < Numbers.Length; k++)
@@ -238,8 +238,8 @@ public static class SetupRules
             if (values.Length < 8) continue;
             // >= at the 20% quantile and <= at the 80% quantile each keep about four fifths of the
             // winners.
-            add(new("" + Numbers[k] + "", ">=", Math.Round(Quantile(values, 0.2), 3), null));
-            add(new("" + Numbers[k] + "", "<=", Math.Round(Quantile(values, 0.8), 3), null));
+            add(new(Numbers[k], ">=", Math.Round(Quantile(values, 0.2), 3), null));
+            add(new(Numbers[k], "<=", Math.Round(Quantile(values, 0.8), 3), null));
         }
         for (var k = 0; k < Categories.Length; k++)
         {
@@ -247,7 +247,7 @@ public static class SetupRules
             // A category becomes a condition only when one non-empty value covers at least 60% of
             // winners.
             if (common.Key != "" && common.Count() >= winners.Length * 0.6)
-                add(new("" + Categories[k] + "", "=", 0, common.Key));
+                add(new(Categories[k], "=", 0, common.Key));
         }
         return conds;
     }

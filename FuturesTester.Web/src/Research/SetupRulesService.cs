@@ -63,14 +63,14 @@ public static class SetupRulesService
         List<(LabSession S,LabHandTrade T)> usable=[..samples.Where(x=>Usable(x.T))];
         List<(LabSession S,LabHandTrade T)> learn=[..usable.Where(x=>x.T.TradingDate<=parts.BackTo)];
         IReadOnlyList<double> scales=SetupExit.DefaultScales;
-        List<(LabHandTrade T,double? Atr)> outcomes=[..learn.Select(x=>(x.T,Atr:x.S.AtrM5At(x.T.Index))).Where(x=>x.Atr.HasValue&&x.Atr.Value>0)];
+        List<(LabHandTrade T,double? Atr)> withAtr=[..learn.Select(x=>(x.T,Atr:x.S.AtrM5At(x.T.Index))).Where(x=>x.Atr.HasValue&&x.Atr.Value>0)];
         // Stop size is the median stop distance in ticks divided by the five-minute ATR at entry.
         // Trades without a positive ATR are skipped, so the divisor is never zero.
-        double? stopAtr=outcomes.Count==0?null:Median(outcomes.Select(x=>Math.Abs(x.T.EntryTicks-x.T.StopTicks)/x.Atr!.Value));
+        double? stopAtr=withAtr.Count==0?null:Median(withAtr.Select(x=>Math.Abs(x.T.EntryTicks-x.T.StopTicks)/x.Atr!.Value));
         List<double> ratios=[..learn.Where(x=>x.T.TargetTicks.HasValue&&x.T.EntryTicks!=x.T.StopTicks).Select(x=>(double)Math.Abs(x.T.TargetTicks!.Value-x.T.EntryTicks)/Math.Abs(x.T.EntryTicks-x.T.StopTicks))];
         // Target ratio is null with no learning trades, and 0 when under half of them record a
         // target; otherwise it is the median target-to-stop distance ratio.
-        double? targetR=ratios.Count*2<learn.Count||ratios.Count<=0?learn.Count<=0?(double?)null:0:Median(ratios);
+        double? targetR=ratios.Count*2<learn.Count||ratios.Count<=0?learn.Count<=0?null:0:Median(ratios);
         // With too few learning trades or no stop size, the time window and scan are skipped.
         if (learn.Count<options.Needed||!stopAtr.HasValue)return new(root,setup,count,Round(stopAtr),Round(targetR),null,null,scales,SetupRules.NotEnough(learn.Count,options.Needed,usable.Count-learn.Count,parts.BackTo));
         List<TimeOnly> atTimes=[..learn.Select(x=>TimeOnly.FromDateTime(TradingCalendar.ToNewYork(tape.TimeAt(x.T.Index))))];

@@ -115,7 +115,7 @@ public static class SetupScan
         var widths = exit.StopScales.Count;
         var outcome = new double[widths];
         Array.Fill(outcome, double.NaN);
-        var next = day[placed].OpenTimeMs + 60_000L;
+        var next = day[placed].OpenTimeMs + SessionCalendar.MinuteMs;
         if (atr is not { } a || a <= 0 || next >= cutoffMs) return (outcome, false, false);
         // The entry minute must be the one right after the place; without it the outcome is unknown.
         if (placed + 1 >= day.Count || day[placed + 1].OpenTimeMs != next) return (outcome, false, true);
@@ -139,9 +139,9 @@ public static class SetupScan
         {
             var bar = day[b];
             var gap = 0;
-            for (var t = scan; t < bar.OpenTimeMs && t < cutoffMs; t += 60_000L)
+            for (var t = scan; t < bar.OpenTimeMs && t < cutoffMs; t += SessionCalendar.MinuteMs)
                 if (SessionCalendar.Contains(session, t) && ++gap > 3) return (outcome, true, true);
-            scan = bar.OpenTimeMs + 60_000L;
+            scan = bar.OpenTimeMs + SessionCalendar.MinuteMs;
             for (var w = 0; w < widths; w++)
             {
                 if (exits[w] is not null) continue;

@@ -1,3 +1,5 @@
+using FuturesTester.Engine.Sessions;
+
 namespace FuturesTester.Web.Research;
 
 /// <summary>Логика трейдера по его сделкам: ищем условия рынка, которые отличают его входы
@@ -8,17 +10,17 @@ public static class TraderLogic
 		IReadOnlyList<ScanPlace> places, IReadOnlyList<LogicExample> examples,
 		IReadOnlyList<LogicGroupSpec> groups, IReadOnlyList<double> scales,
 		HistoryParts parts, TraderLogicOptions options,
-		Func<LogicGroupSpec, (double? Short, double? Long, LogicExitStyle Style)>? described = null, int impulsive = 0)
+		Func<LogicGroupSpec, (double? Stop, double? Target, LogicExitStyle Style)>? described = null, int impulsive = 0)
 	{
 		var rulesOptions = options.F;
-		var traders = examples.Where(e => e.TradingDate <= parts.BackTo).ToList();
+		var learning = examples.Where(e => e.TradingDate <= parts.BackTo).ToList();
 		var hisDays = examples.Select(e => e.TradingDate).ToHashSet();
-		var learnDays = traders.Select(e => e.TradingDate).ToHashSet();
+		var learnDays = learning.Select(e => e.TradingDate).ToHashSet();
 		var byIndex = new Dictionary<int, int>();
 		for (var k = 0; k < places.Count; k++) byIndex[places[k].Index] = k;
 
-		var entries = traders.Where(e => byIndex.ContainsKey(e.Index)).Select(e => byIndex[e.Index]).ToArray();
-		var parting = new[] { $"{parts.BackFrom:dd.MM.yyyy}–{parts.BackTo:dd.MM.yyyy}",
+		var entries = learning.Where(e => byIndex.ContainsKey(e.Index)).Select(e => byIndex[e.Index]).ToArray();
+		var ranges = new[] { $"{parts.BackFrom:dd.MM.yyyy}–{parts.BackTo:dd.MM.yyyy}",
 			$"{parts.ForwardFrom:dd.MM.yyyy}–{parts.ForwardTo:dd.MM.yyyy}",
 			$"{parts.FinalFrom:dd.MM.yyyy}–{parts.FinalTo:dd.MM.yyyy} (закрыт)" };
 
@@ -28,14 +30,14 @@ public static class TraderLogic
 			.Select(p => p.TradingDate).Distinct().OrderBy(d => d).ToArray();
 		var dayNo = histories.Select((d, i) => (d, i)).ToDictionary(x => x.d, x => x.i);
 		var moves = DayMoves(histories.Length, rulesOptions);
-		var models = new List<(int Group, ImitationRule Rule, int Arm, List<int> Picks, double[] Y, int[] Known, int[] KnownDays, (Dictionary<(int Dir, int Slot), int> Start, PartStats Forward) Scored)>();
+		var models = new List<(int Group, ImitationRule Rule, int Scale, List<int> Picks, double[] Y, int[] Rows, int[] DayOf, (Dictionary<(int Day, int Slot), int> Start, PartStats Forward) Scored)>();
 		var groupResults = new List<(LogicGroupSpec Spec, List<ImitationRule> Rules, ImitationCheck? Bias, List<SetupBaseline> Baselines, string? Note, int NTraders, int NPositive, double? Back)>();
 		var newScans = 0;
 		var scanned = new HashSet<int>();
 
 		foreach (var g in groups)
 		{
-			var match = traders.Where(e => e.Side == g.Side && (g.Kind is null || e.Kind == g.Kind)
+			var match = learning.Where(e => e.Side == g.Side && (g.Kind is null || e.Kind == g.Kind)
 				&& byIndex.ContainsKey(e.Index)).ToList();
 			var positive = match.Count(e => e.R > 0);
 			double? back = match.Count == 0 ? null : Math.Round(match.Average(e => e.R), 3);
@@ -51,7 +53,7 @@ public static class TraderLogic
 			var picks = match.Select(e => byIndex[e.Index]).ToArray();
 			var learn = Enumerable.Range(0, places.Count).Where(k => learnDays.Contains(places[k].TradingDate)
 				&& SetupScan.IsPlace(places[k].TimeMs, g.From, g.To) && !entries.Any(e => places[e].TradingDate == places[k].TradingDate
-				&& Math.Abs(places[e].TimeMs - places[k].TimeMs) <= options.Near * 60000L)).ToArray();
+				&& Math.Abs(places[e].TimeMs - places[k].TimeMs) <= options.Near * SessionCalendar.MinuteMs)).ToArray();
 			var rules = Imitate(picks, learn, all, options).Take(options.Show).ToList();
 			var bias = CrossCheck(picks, learn, places, all, options);
 			var test = Enumerable.Range(0, places.Count).Where(k => places[k].TradingDate <= parts.BackTo
@@ -65,7 +67,7 @@ public static class TraderLogic
 			var forwardDays = SetupRules.DayStarts(forward, places);
 			double[] Side(int k) => g.Side > 0 ? places[k].BuyR : places[k].SellR;
 			var dayOf = test.Select(k => dayNo[places[k].TradingDate]).ToArray();
-			var start = new Dictionary<(int Dir, int Slot), int>();
+			var start = new Dictionary<(int Day, int Slot), int>();
 			// Index by (day number, slot) so a permutation can look up the same slot on another
 			// day. If a key repeats, the later place replaces the earlier one.
 			for (var k = 0; k < test.Length; k++) start[(dayOf[k], SetupRules.Slot(places[test[k]].Market))] = k;
@@ -76,24 +78,24 @@ public static class TraderLogic
 				// * scales.Count + n.
 				var o = g.Exit * scales.Count + n;
 				var y = test.Select(k => Side(k)[o]).ToArray();
-				var by = forward.Select(k => Side(k)[o]).ToArray();
-				var here = Known(y);
-				var there = Known(by);
-				var toMe2 = PartStats.Of(SetupRules.Firsts(there, forwardDays, forward.Length).Select(j => by[j]).ToList());
+				var forwardY = forward.Select(k => Side(k)[o]).ToArray();
+				var testKnown = Known(y);
+				var forwardKnown = Known(forwardY);
+				var forwardBase = PartStats.Of(SetupRules.Firsts(forwardKnown, forwardDays, forward.Length).Select(j => forwardY[j]).ToList());
 				baselines.Add(new SetupBaseline(g.Side > 0 ? "buy" : "sell", scales[n],
-					PartStats.Of(SetupRules.Firsts(here, testDays, test.Length).Select(j => y[j]).ToList()), toMe2));
+					PartStats.Of(SetupRules.Firsts(testKnown, testDays, test.Length).Select(j => y[j]).ToList()), forwardBase));
 
 				foreach (var rule in rules.Take(options.Trade))
 				{
 					// Start from the places whose result is known, so places with a NaN result are
 					// never chosen as the first trade of the day.
-					var mineMask = (ulong[])here.Clone();
-					foreach (var term in rule.Conditions) SetupRules.And(mineMask, SetupRules.Mask(term, test, all));
-					var mine = SetupRules.Firsts(mineMask, testDays, test.Length);
-					var toMeMask = (ulong[])there.Clone();
-					foreach (var term in rule.Conditions) SetupRules.And(toMeMask, SetupRules.Mask(term, forward, all));
-					var toMe = PartStats.Of(SetupRules.Firsts(toMeMask, forwardDays, forward.Length).Select(j => by[j]).ToList());
-					models.Add((groupResults.Count, rule, n, mine, y, test, dayOf, (start, toMe)));
+					var testMask = (ulong[])testKnown.Clone();
+					foreach (var term in rule.Conditions) SetupRules.And(testMask, SetupRules.Mask(term, test, all));
+					var testPicks = SetupRules.Firsts(testMask, testDays, test.Length);
+					var forwardMask = (ulong[])forwardKnown.Clone();
+					foreach (var term in rule.Conditions) SetupRules.And(forwardMask, SetupRules.Mask(term, forward, all));
+					var forwardStats = PartStats.Of(SetupRules.Firsts(forwardMask, forwardDays, forward.Length).Select(j => forwardY[j]).ToList());
+					models.Add((groupResults.Count, rule, n, testPicks, y, test, dayOf, (start, forwardStats)));
 				}
 			}
 
@@ -103,8 +105,8 @@ public static class TraderLogic
 		}
 
 		// Для каждой перестановки дней — лучший t среди всех правил.
-		var worst = new double[moves.Count];
-		Array.Fill(worst, double.NegativeInfinity);
+		var bestT = new double[moves.Count];
+		Array.Fill(bestT, double.NegativeInfinity);
 		// For each day permutation keep the best t over every rule of every group, so the
 		// threshold accounts for the number of rules searched, not just one rule.
 		for (var w = 0; w < moves.Count; w++)
@@ -113,53 +115,53 @@ public static class TraderLogic
 				var y = new double[m.Picks.Count];
 				for (var k = 0; k < y.Length; k++)
 				{
-					var day = m.Picks[k];
+					var row = m.Picks[k];
 					// A permuted day maps to the same slot on another day; a day pushed past the
 					// end (-1) or a missing slot gives NaN, so that pick drops out of the
 					// t-statistic instead of counting as zero.
-					var dir = moves[w][m.KnownDays[day]];
-					y[k] = dir < 0 ? double.NaN : m.Scored.Start.TryGetValue((dir, SetupRules.Slot(places[m.Known[day]].Market)), out var i) ? m.Y[i] : double.NaN;
+					var movedDay = moves[w][m.DayOf[row]];
+					y[k] = movedDay < 0 ? double.NaN : m.Scored.Start.TryGetValue((movedDay, SetupRules.Slot(places[m.Rows[row]].Market)), out var i) ? m.Y[i] : double.NaN;
 				}
 				var t = SetupRules.T(Enumerable.Range(0, y.Length).ToList(), y, rulesOptions.MinTrades);
-				if (t > worst[w]) worst[w] = t;
+				if (t > bestT[w]) bestT[w] = t;
 			}
-		var surv = worst.Where(double.IsFinite).OrderBy(v => v).ToArray();
+		var sorted = bestT.Where(double.IsFinite).OrderBy(v => v).ToArray();
 		// Порог — 95-й перцентиль; без перестановок он неизвестен.
-		double? Threshold = surv.Length == 0 ? null
-			: Math.Round(surv[Math.Min(surv.Length - 1, (int)Math.Ceiling(0.95 * surv.Length) - 1)], 3);
+		double? Threshold = sorted.Length == 0 ? null
+			: Math.Round(sorted[Math.Min(sorted.Length - 1, (int)Math.Ceiling(0.95 * sorted.Length) - 1)], 3);
 
-		var nets = new List<LogicGroupResult>();
+		var groupRows = new List<LogicGroupResult>();
 		for (var j = 0; j < groupResults.Count; j++)
 		{
-			var (g, rules, bias, baselines, note, n1, n2, back) = groupResults[j];
+			var (g, rules, bias, baselines, note, trades, positive, back) = groupResults[j];
 			var results = new List<LogicRule>();
 			foreach (var m in models.Where(x => x.Group == j))
 			{
 				var backtest = PartStats.Of(m.Picks.Where(p => !double.IsNaN(m.Y[p])).Select(p => m.Y[p]).ToList());
-				var quarters = Quarters(m.Picks, m.Y, m.KnownDays, rulesOptions);
-				var baseline = baselines[m.Arm].Forward;
-				var held = Threshold.HasValue && backtest.TStat is { } t && t > Threshold.Value;
+				var quarters = Quarters(m.Picks, m.Y, m.DayOf, rulesOptions);
+				var baseline = baselines[m.Scale].Forward;
+				var beatsChance = Threshold.HasValue && backtest.TStat is { } t && t > Threshold.Value;
 				// Only quarters that have enough trades count. At least two thirds of them must be
 				// positive: with 6 counted, 4 are needed.
-				var ok = quarters.Of >= rulesOptions.MinQuarters && quarters.Done * 3 >= quarters.Of * 2;
+				var steady = quarters.Counted >= rulesOptions.MinQuarters && quarters.Up * 3 >= quarters.Counted * 2;
 				// The forward mean has to be positive and also beat the mean of taking the first
 				// place of each forward day with no conditions.
-				var passed = m.Scored.Forward.Trades >= rulesOptions.MinForwardTrades && m.Scored.Forward.MeanR is > 0
+				var holdsForward = m.Scored.Forward.Trades >= rulesOptions.MinForwardTrades && m.Scored.Forward.MeanR is > 0
 					&& m.Scored.Forward.MeanR > (baseline.MeanR ?? 0);
-				results.Add(new(m.Rule, scales[m.Arm], backtest, m.Scored.Forward, held, ok,
-					quarters.Done, quarters.Of, passed));
+				results.Add(new(m.Rule, scales[m.Scale], backtest, m.Scored.Forward, beatsChance, steady,
+					quarters.Up, quarters.Counted, holdsForward));
 			}
 
 			var exit = described?.Invoke(g);
-			nets.Add(new(g.Key, g.Name, g.Side > 0 ? "buy" : "sell", g.Kind, n1, n2, back, exit?.Short, exit?.Long,
+			groupRows.Add(new(g.Key, g.Name, g.Side > 0 ? "buy" : "sell", g.Kind, trades, positive, back, exit?.Stop, exit?.Target,
 				g.From.ToString("HH:mm"), g.To.ToString("HH:mm"), exit?.Style, rules, bias,
 				results.OrderByDescending(r => r.Passed).ThenByDescending(r => r.Backtest.TStat ?? double.NegativeInfinity).ToList(),
 				baselines, note));
 		}
 
-		var trainNote = traders.Count == 0 ? $"Ваших сделок до {parts.BackTo:dd.MM.yyyy} нет: учиться не на чем." : null;
-		return (new(root, examples.Count, traders.Count, examples.Count - traders.Count, impulsive,
-			parts.BackTo.ToString("dd.MM.yyyy"), parting, models.Count, Threshold, nets, newScans, trainNote), newScans);
+		var trainNote = learning.Count == 0 ? $"Ваших сделок до {parts.BackTo:dd.MM.yyyy} нет: учиться не на чем." : null;
+		return (new(root, examples.Count, learning.Count, examples.Count - learning.Count, impulsive,
+			parts.BackTo.ToString("dd.MM.yyyy"), ranges, models.Count, Threshold, groupRows, newScans, trainNote), newScans);
 	}
 
 	private static ulong[] Known(double[] y)
@@ -179,10 +181,10 @@ public static class TraderLogic
 		FeatureNames? names = null, int? total = null)
 	{
 		if (pos.Length == 0 || neg.Length == 0) return new();
-		var field = names ?? FeatureNames.Default;
+		var featureNames = names ?? FeatureNames.Default;
 		var all = Math.Max(total ?? pos.Length, pos.Length);
 
-		var conds = Conditions(pos, neg, feats, field);
+		var conds = Conditions(pos, neg, feats, featureNames);
 		// A rule must catch at least half of the entries, rounded up (7 entries need 4), and never
 		// fewer than MinCaught.
 		var need = Math.Max(options.MinCaught, (pos.Length + 1) / 2);
@@ -231,11 +233,11 @@ public static class TraderLogic
 
 		void Keep(SetupRuleCondition c)
 		{
-			var betweenN = names.Mask(c, neg, feats);
-			var found = betweenN.Sum(w => System.Numerics.BitOperations.PopCount(w));
+			var negMask = names.Mask(c, neg, feats);
+			var found = negMask.Sum(w => System.Numerics.BitOperations.PopCount(w));
 			// Conditions that hit fewer than 2% or more than 98% of other places cannot tell
 			// entries apart and are discarded.
-			if (found > neg.Length * 0.02 && found < neg.Length * 0.98) conds.Add(new(c, betweenN, names.Mask(c, pos, feats)));
+			if (found > neg.Length * 0.02 && found < neg.Length * 0.98) conds.Add(new(c, negMask, names.Mask(c, pos, feats)));
 		}
 
 		const string axis = "atr_m5";
@@ -251,11 +253,11 @@ public static class TraderLogic
 		}
 		for (var i = 0; i < names.Categories.Length; i++)
 		{
-			var counts = pos.Select(k => feats[k].Categories[i]).GroupBy(x => x)
+			var common = pos.Select(k => feats[k].Categories[i]).GroupBy(x => x)
 				.OrderByDescending(x => x.Count()).First();
 			// An empty category is never used as a condition, even when it is the most common one.
-			if (counts.Key != "" && counts.Count() >= pos.Length * 0.6)
-				Keep(new(names.Categories[i], "=", 0, counts.Key));
+			if (common.Key != "" && common.Count() >= pos.Length * 0.6)
+				Keep(new(names.Categories[i], "=", 0, common.Key));
 		}
 		return conds;
 	}
@@ -266,7 +268,7 @@ public static class TraderLogic
 		(double[] Numbers, string[] Categories)[] feats, TraderLogicOptions options,
 		FeatureNames? names = null, IReadOnlyList<DateOnly>? away = null)
 	{
-		var field = names ?? FeatureNames.Default;
+		var featureNames = names ?? FeatureNames.Default;
 		away ??= Array.Empty<DateOnly>();
 		var days = pos.Concat(neg).Select(k => places[k].TradingDate).Distinct().OrderBy(d => d).ToArray();
 		var folds = Math.Min(options.Folds, days.Length);
@@ -292,12 +294,12 @@ public static class TraderLogic
 			// only those that matched a place.
 			var best = Imitate(trainPos, trainNeg, feats,
 				options with { MinCaught = FoldNeed(options.MinCaught, trainPos.Length, pos.Length) },
-				field, trainPos.Length + away.Count - awayHere).FirstOrDefault();
+				featureNames, trainPos.Length + away.Count - awayHere).FirstOrDefault();
 			tested += testPos.Length + awayHere;
 			others += testNeg.Length;
 			if (best is not null)
 			{
-				bool Fits(int k) => best.Conditions.All(c => field.Mask(c, new[] { k }, feats)[0] != 0);
+				bool Fits(int k) => best.Conditions.All(c => featureNames.Mask(c, new[] { k }, feats)[0] != 0);
 				caught += testPos.Count(Fits);
 				beside += testNeg.Count(Fits);
 			}
@@ -314,24 +316,24 @@ public static class TraderLogic
 
 	internal static List<int[]> DayMovesFor(int dayCount, SetupRulesOptions options) => DayMoves(dayCount, options);
 
-	internal static (int Done, int Of) QuartersOf(List<int> picks, double[] y, int[] dayOf, SetupRulesOptions options) => Quarters(picks, y, dayOf, options);
+	internal static (int Up, int Counted) QuartersOf(List<int> picks, double[] y, int[] dayOf, SetupRulesOptions options) => Quarters(picks, y, dayOf, options);
 
 	/// <summary>Перестановки дней блоками по BlockDays с фиксированным seed; день, ушедший
 	/// за конец истории, получает -1.</summary>
 	private static List<int[]> DayMoves(int dayCount, SetupRulesOptions options)
 	{
-		var parts = (dayCount + options.BlockDays - 1) / options.BlockDays;
+		var blocks = (dayCount + options.BlockDays - 1) / options.BlockDays;
 		// A fixed seed makes the permutations, and so the threshold, the same on every run with
 		// the same days.
-		var compared = new Random(options.Seed);
+		var random = new Random(options.Seed);
 		var moves = new List<int[]>(options.Permutations);
-		for (var side = 0; side < options.Permutations; side++)
+		for (var p = 0; p < options.Permutations; p++)
 		{
-			var part = Enumerable.Range(0, parts).ToArray();
-			for (var k = part.Length - 1; k > 0; k--)
+			var order = Enumerable.Range(0, blocks).ToArray();
+			for (var k = order.Length - 1; k > 0; k--)
 			{
-				var j = compared.Next(k + 1);
-				(part[k], part[j]) = (part[j], part[k]);
+				var j = random.Next(k + 1);
+				(order[k], order[j]) = (order[j], order[k]);
 			}
 			var map = new int[dayCount];
 			for (var k = 0; k < dayCount; k++)
@@ -340,7 +342,7 @@ public static class TraderLogic
 				// of neighbouring days stay together. With 10 days, blocks of 4 and block order
 				// 2,0,1, day 1 goes to 9 and day 2 goes to 10, which does not exist and becomes
 				// -1.
-				var to = part[k / options.BlockDays] * options.BlockDays + k % options.BlockDays;
+				var to = order[k / options.BlockDays] * options.BlockDays + k % options.BlockDays;
 				map[k] = to < dayCount ? to : -1;
 			}
 			moves.Add(map);
@@ -350,18 +352,18 @@ public static class TraderLogic
 
 	/// <summary>Сколько отрезков по QuarterDays дней дали положительный средний результат
 	/// и сколько отрезков вообще учтено.</summary>
-	private static (int Done, int Of) Quarters(List<int> picks, double[] y, int[] dayOf, SetupRulesOptions options)
+	private static (int Up, int Counted) Quarters(List<int> picks, double[] y, int[] dayOf, SetupRulesOptions options)
 	{
-		var done = 0;
-		var of = 0;
+		var up = 0;
+		var counted = 0;
 		foreach (var part in picks.Where(j => !double.IsNaN(y[j])).GroupBy(j => dayOf[j] / options.QuarterDays))
 		{
 			var got = part.Select(j => y[j]).ToList();
 			if (got.Count < options.MinQuarterTrades) continue; // горсточку сделок не считают
-			of++;
-			if (got.Average() > 0) done++;
+			counted++;
+			if (got.Average() > 0) up++;
 		}
-		return (done, of);
+		return (up, counted);
 	}
 
 }

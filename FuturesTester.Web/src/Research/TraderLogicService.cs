@@ -180,9 +180,8 @@ List<LogicGroupSpec> placed = groups.Where(g => g.Exit >= 0).ToList();
 if (past.Count == 0 || placed.Count == 0)
 {
 TraderLogicResult empty = TraderLogic.Search(root, Array.Empty<ScanPlace>(), Array.Empty<LogicExample>(), Array.Empty<LogicGroupSpec>(), grid, parts, options, null, news).Result;
-var none = empty with { Trades = mine.Count, Later = mine.Count - past.Count,
+return empty with { Trades = mine.Count, Later = mine.Count - past.Count,
 Note = "Ваших сделок до " + parts.BackTo.ToString("dd.MM.yyyy") + ": " + past.Count + ". Учиться не на чем — торгуйте в «Реплее» на датах раньше этой." };
-return none;
 }
 
 var stopwatch = System.Diagnostics.Stopwatch.StartNew();
@@ -207,11 +206,10 @@ return null;
 }
 
 var held = closed.Where(t => t.MinutesHeld is not null).Select(t => (double)t.MinutesHeld!.Value).ToList();
-int n = closed.Count;
 // Shares are of closed trades with a recorded exit, rounded to 3 decimals.
 double Share(System.Func<LabHandTrade, bool> f) => Math.Round((double)closed.Count(f) / closed.Count, 3);
 return new LogicExitStyle(
-n,
+closed.Count,
 Share(t => t.Exit == "target"),
 Share(t => t.Exit == "stop"),
 Share(t => t.Exit == "manual"),

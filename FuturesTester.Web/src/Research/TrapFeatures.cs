@@ -50,19 +50,19 @@ public sealed class TrapFeatures
             ((r.HourNy * 60 + r.MinuteNy - 18 * 60) % (24 * 60) + 24 * 60) % (24 * 60)
         };
 
-        var prev15 = Parse(r.HigherRun);
-        var last15 = Parse(r.HigherLastTrap);
+        var higherRuns = Parse(r.HigherRun);
+        var higherLastTraps = Parse(r.HigherLastTrap);
         // Comparison binds before the second ternary: above a short trap, or below a long one,
         // counts as "ahead".
-        var outside = r.ValueArea == "inside" ? "inside" : r.ValueArea == "above" == d < 0 ? "ahead" : "behind";
+        var valueArea = r.ValueArea == "inside" ? "inside" : r.ValueArea == "above" == d < 0 ? "ahead" : "behind";
         var categories = new[]
         {
             Relative(r.PreviousSide, r.Side),
-            Relative(prev15.GetValueOrDefault("15"), r.Side),
-            Relative(prev15.GetValueOrDefault("60"), r.Side),
-            Relative(last15.GetValueOrDefault("15"), r.Side),
-            Relative(last15.GetValueOrDefault("60"), r.Side),
-            outside, r.Session, r.Weekday
+            Relative(higherRuns.GetValueOrDefault("15"), r.Side),
+            Relative(higherRuns.GetValueOrDefault("60"), r.Side),
+            Relative(higherLastTraps.GetValueOrDefault("15"), r.Side),
+            Relative(higherLastTraps.GetValueOrDefault("60"), r.Side),
+            valueArea, r.Session, r.Weekday
         };
         return new TrapFeatures(numbers, categories);
     }

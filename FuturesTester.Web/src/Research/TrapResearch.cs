@@ -39,16 +39,16 @@ public static class TrapResearch
         var vwap = tape.Indicators.Vwap(VwapAnchor.Cme);
         var rows = new List<TrapRow>();
 
-        var dayFirst = -1;
+        var currentDay = -1;
         var dayStart = 0;
         Data.Storage.Bar[] dayBars = [];
         for (var i = 0; i < tape.Count; i++)
         {
             // Days are in tape order, so the first bar past the limit ends the pass.
             if (through is { } limit && tape.DayAt(i).Date > limit) { break; }
-            if (tape.DayIndexAt(i) != dayFirst)
+            if (tape.DayIndexAt(i) != currentDay)
             {
-                dayFirst = tape.DayIndexAt(i);
+                currentDay = tape.DayIndexAt(i);
                 dayStart = i;
                 // The whole day's bars are copied once per day so the trade simulation can look
                 // forward past the trap within that day; the levels, ATR and observers still see
@@ -82,12 +82,12 @@ public static class TrapResearch
                         // previous trap of this timeframe, not itself.
                         rows.Add(Row(tf, observer, atrCache[tf], state, i, dayStart, dayBars, tape, day, levels, medians, vwap, all, lastTrap, instrument, commissionPerSide));
                     }
-                    var (previous, previousIndex, position) = lastTrap[tf];
+                    var (previous, previousIndex, alternations) = lastTrap[tf];
                     var side = state.Trap.Side == BoxSide.Up ? "up" : "down";
                     // The alternation count grows only when the side flips from a known previous
                     // side; a repeat of the same side or the first trap after a reset restarts it
                     // at zero.
-                    lastTrap[tf] = (side, state.BarIndex, previous != "" && previous != side ? position + 1 : 0);
+                    lastTrap[tf] = (side, state.BarIndex, previous != "" && previous != side ? alternations + 1 : 0);
                 }
             }
         }
@@ -110,7 +110,7 @@ public static class TrapResearch
     private static TrapRow Row(int tf, BoxObserver observer, List<double> atrs, BoxState state, int i,
         int dayFirst, Data.Storage.Bar[] dayBars, MinuteTape tape, ContractDay day, LevelsService levels,
         IndicatorLine[] medians, IndicatorLine vwap, Dictionary<int, BoxObserver> all,
-        Dictionary<int, (string side, int barIndex, int position)> lastTrap,
+        Dictionary<int, (string side, int barIndex, int alternations)> lastTrap,
         Data.Instruments.Instrument instrument, decimal commission)
     {
         var trap = state.Trap!;
@@ -137,7 +137,7 @@ public static class TrapResearch
             // day's accumulated adjustment puts them on the same continuous scale as the bars.
             return double.IsNaN(raw) ? double.NaN : raw / 2d + accumulation;
         }
-        var snapshot = levels.Snapshot(new LevelOptions(3, 3, 50, 30, null));
+        var snapshot = levels.Snapshot(MarketFeatures.Levels);
         var known = snapshot.Levels.Where(l => l.BreakStatus == LevelBreakStatus.Unbroken && !l.ExcludeFromTrading).ToArray();
         var aboveKnown = known.Where(l => l.PriceTicks > price);
         var belowKnown = known.Where(l => l.PriceTicks < price);
@@ -158,7 +158,7 @@ public static class TrapResearch
             : higherState.RunSide == BoxSide.Up ? "up" : "down";
         string HigherRun() => string.Join('/', higher.Select(h => $"{h}:{Side(all[h].Current)}"));
         string HigherTrap() => string.Join('/', higher.Select(h => $"{h}:{(lastTrap[h].side == "" ? "-" : lastTrap[h].side)}"));
-        var (lastSide, lastBar, lastPosition) = lastTrap[tf];
+        var (lastSide, lastBar, lastAlternations) = lastTrap[tf];
         var sideName = up ? "up" : "down";
         var localTime = Data.Calendar.TradingCalendar.ToNewYork(tape.TimeAt(i));
         var minute = localTime.Hour * 60 + localTime.Minute;
@@ -167,7 +167,7 @@ public static class TrapResearch
         var session = minute >= 18 * 60 || minute < 3 * 60 ? "Asia" : minute < 9 * 60 + 30 ? "Europe" : "US";
         // The trade must close by the earlier of the trading cutoff and one minute before the
         // session close.
-        var cutoff = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - 60_000);
+        var cutoff = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - Engine.Sessions.SessionCalendar.MinuteMs);
         // Entry starts on the bar after the trap's closing minute. The stop sits one tick beyond
         // the trap's extreme, and the target is the opposite box edge.
         var outcome = TrapTrade.Simulate(dayBars, i - dayFirst + 1, cutoff,
@@ -191,7 +191,7 @@ public static class TrapResearch
             AtrRatio = atrMedian > 0 ? Math.Round(atr / atrMedian, 4) : double.NaN,
             PreviousSide = lastSide == "" ? "-" : lastSide,
             BarsSincePrevious = lastBar < 0 ? -1 : state.BarIndex - lastBar,
-            Alternations = lastSide != "" && lastSide != sideName ? lastPosition + 1 : 0,
+            Alternations = lastSide != "" && lastSide != sideName ? lastAlternations + 1 : 0,
             HigherRun = HigherRun(),
             HigherLastTrap = HigherTrap(),
             LevelAboveAtr = Round(Atr(aboveKnown.Select(l => (double)l.PriceTicks).DefaultIfEmpty(double.NaN).Min())),

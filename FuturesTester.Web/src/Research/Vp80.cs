@@ -2,6 +2,7 @@ using FuturesTester.Data.Calendar;
 using FuturesTester.Data.Instruments;
 using FuturesTester.Engine.Contracts;
 using FuturesTester.Engine.Replay;
+using FuturesTester.Engine.Sessions;
 using FuturesTester.Web.Lab;
 
 namespace FuturesTester.Web.Research;
@@ -36,9 +37,9 @@ public static class Vp80
     {
         var bars = day.Bars;
         var openMs = TradingCalendar.NewYorkToUtcMs(day.Date.ToDateTime(tape.Rth.Open));
-        var closeHalf = TradingCalendar.NewYorkToUtcMs(day.Date.ToDateTime(tape.Rth.Close));
+        var closeMs = TradingCalendar.NewYorkToUtcMs(day.Date.ToDateTime(tape.Rth.Close));
         // Sessions ending before the regular close, such as early closes, are skipped.
-        if (day.Session.CloseMs < closeHalf) return null;
+        if (day.Session.CloseMs < closeMs) return null;
         int start = -1;
         for (var i = 0; i < bars.Count; i++) if (bars[i].OpenTimeMs == openMs) { start = i; break; }
         if (start < 0) return null;
@@ -54,17 +55,17 @@ public static class Vp80
         var open = bars[start].Open;
         int side = open > r.Vah ? -1 : open < r.Val ? 1 : 0;
         if (side == 0) return null;
-        var rthCutoffMs = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - 60_000);
+        var rthCutoffMs = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - SessionCalendar.MinuteMs);
         // The signal scan stops before any minute that ends later than two half-hours before the
         // close.
-        var cutoff = closeHalf - 2 * HalfHour;
+        var cutoff = closeMs - 2 * HalfHour;
         var hi = new Dictionary<int, int>();
         var lo = new Dictionary<int, int>();
-        var fullyBeyond = new Dictionary<int, bool>();
+        var closedInside = new Dictionary<int, bool>();
         for (var a = start; a < bars.Count; a++)
         {
             var b = bars[a];
-            if (b.OpenTimeMs >= rthCutoffMs || b.OpenTimeMs + 60_000 > cutoff) break;
+            if (b.OpenTimeMs >= rthCutoffMs || b.OpenTimeMs + SessionCalendar.MinuteMs > cutoff) break;
             // Reaching the far edge before any signal means the move already happened, so the day
             // is dropped rather than traded.
             if (side < 0 ? b.Low <= r.Val : b.High >= r.Vah) return null;
@@ -73,13 +74,13 @@ public static class Vp80
             lo[k] = Math.Min(lo.GetValueOrDefault(k, int.MaxValue), b.Low);
             // Only the minute ending exactly on a half-hour boundary judges that half-hour's
             // close. The high and low still gather every minute of it.
-            if (b.OpenTimeMs + 60_000 != openMs + (k + 1) * HalfHour) continue;
-            fullyBeyond[k] = b.Close > r.Val && b.Close < r.Vah;
+            if (b.OpenTimeMs + SessionCalendar.MinuteMs != openMs + (k + 1) * HalfHour) continue;
+            closedInside[k] = b.Close > r.Val && b.Close < r.Vah;
             // Every required half-hour, ending with the current one, must have closed strictly
             // inside the area.
-            var at = k - (o.HalfHours - 1) >= 0
-                && Enumerable.Range(k - (o.HalfHours - 1), o.HalfHours).All(x => fullyBeyond.GetValueOrDefault(x));
-            if (!at) continue;
+            var signal = k - (o.HalfHours - 1) >= 0
+                && Enumerable.Range(k - (o.HalfHours - 1), o.HalfHours).All(x => closedInside.GetValueOrDefault(x));
+            if (!signal) continue;
             var first = k - (o.HalfHours - 1);
             // The stop sits one tick beyond both the near edge and the extreme of the qualifying
             // half-hours, so it is never inside the area.
@@ -92,28 +93,28 @@ public static class Vp80
             if (!entry.Filled || entry.Unknown) return null;
             // Random entries start at the earliest time a signal could complete, which is the open
             // plus the required half-hours, whatever time the real signal came.
-            var filledMs = openMs + o.HalfHours * HalfHour;
+            var randomFromMs = openMs + o.HalfHours * HalfHour;
             // This rounds the cutoff down to a whole half-hour from the open. For example, an
             // offset of 20,000,000 ms gives 11 half-hours, or 19,800,000 ms.
             var exitCutoff = openMs + (cutoff - openMs) / HalfHour * HalfHour;
-            int from0 = -1, to0 = -1;
+            int randomFrom = -1, randomTo = -1;
             for (var i = start; i < bars.Count; i++)
             {
                 var t = bars[i].OpenTimeMs;
-                if (t + 60_000 < filledMs) continue;
-                if (t + 60_000 > exitCutoff || t >= rthCutoffMs) break;
-                if (from0 < 0) from0 = i;
-                to0 = i;
+                if (t + SessionCalendar.MinuteMs < randomFromMs) continue;
+                if (t + SessionCalendar.MinuteMs > exitCutoff || t >= rthCutoffMs) break;
+                if (randomFrom < 0) randomFrom = i;
+                randomTo = i;
             }
             return new Vp80Trade(day.Date, side, b.OpenTimeMs, entry.EntryTicks, stop, target, entry.R,
-                entry.Exit ?? "", entry.ExitMs, r.Val, r.Vah, a, from0, to0, Math.Max(1, entry.StopTicks), Math.Max(1, entry.TargetTicks));
+                entry.Exit ?? "", entry.ExitMs, r.Val, r.Vah, a, randomFrom, randomTo, Math.Max(1, entry.StopTicks), Math.Max(1, entry.TargetTicks));
         }
         return null;
     }
 
     /// <summary>Mean R of randomly timed entries per run, averaged over runs, and the share of runs whose mean R
     /// reaches the actual average. Null when the actual set is empty.</summary>
-    public static (double? MedianR, double? Frequency) Random(MinuteTape tape, Instrument instrument,
+    public static (double? MeanR, double? P) Random(MinuteTape tape, Instrument instrument,
         IReadOnlyList<Vp80Trade> trades, int seed, int runs = 200)
     {
         if (trades.Count == 0) return (null, null);
@@ -129,7 +130,7 @@ public static class Vp80
                 if (t.RandomFrom < 0 || !days.TryGetValue(t.Date, out var day)) continue;
                 // The pick is uniform over the inclusive bar range recorded for the trade.
                 var decision = t.RandomFrom + rng.Next(t.RandomTo - t.RandomFrom + 1);
-                var cutoff = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - 60_000);
+                var cutoff = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - SessionCalendar.MinuteMs);
                 // Stored distances are used when positive. Otherwise they are rebuilt from prices,
                 // with a floor of one tick. Here the order carries distances, not prices.
                 var risk = t.Risk > 0 ? t.Risk : Math.Max(1, t.Side * (t.Entry - t.Stop));

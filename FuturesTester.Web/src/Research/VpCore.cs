@@ -84,32 +84,32 @@ public static class VpCore
             var m = minutes[i];
             while (p + 1 < periods.Count && periods[p + 1].StartIndex <= m) p++;
             // By default the profile is the one for the period before the current minute's period.
-            var h = p - 1;
+            var profilePeriod = p - 1;
             // Берётся предыдущий период; час, закончившийся на этой минуте, уже целиком известен.
-            if (kind == ProfileKind.Hour && periods[p].EndIndex == m && tape.TimeAt(m) + 60_000L == periods[p].TimeMs + 3_600_000L)
-                h = p;
+            if (kind == ProfileKind.Hour && periods[p].EndIndex == m && tape.TimeAt(m) + SessionCalendar.MinuteMs == periods[p].TimeMs + 3_600_000L)
+                profilePeriod = p;
             // There is no profile when no earlier period exists or when it lies in another tape
             // segment than the minute.
-            if (h < 0 || tape.Segment(periods[h].EndIndex) != tape.Segment(m)) continue;
-            if (!builds.TryGetValue(h, out var rows))
+            if (profilePeriod < 0 || tape.Segment(periods[profilePeriod].EndIndex) != tape.Segment(m)) continue;
+            if (!builds.TryGetValue(profilePeriod, out var profile))
             {
                 // For the hour profile the count is minutes in the period, not days, which is why
                 // MinDays for Hour is 30.
-                var days = kind == ProfileKind.Hour ? periods[h].EndIndex - periods[h].StartIndex + 1
-                    : Enumerable.Range(periods[h].StartIndex, periods[h].EndIndex - periods[h].StartIndex + 1).Select(tape.DayIndexAt).Distinct().Count();
+                var days = kind == ProfileKind.Hour ? periods[profilePeriod].EndIndex - periods[profilePeriod].StartIndex + 1
+                    : Enumerable.Range(periods[profilePeriod].StartIndex, periods[profilePeriod].EndIndex - periods[profilePeriod].StartIndex + 1).Select(tape.DayIndexAt).Distinct().Count();
                 // A too-short period is cached as null, so it is neither rebuilt nor used for any
                 // later minute.
-                builds[h] = rows = days < need ? null : tape.Profiles.Build(kind, periods[h].StartIndex, periods[h].EndIndex, finished: true);
+                builds[profilePeriod] = profile = days < need ? null : tape.Profiles.Build(kind, periods[profilePeriod].StartIndex, periods[profilePeriod].EndIndex, finished: true);
             }
-            if (rows is null) continue;
+            if (profile is null) continue;
             // The adjustment of the decision minute, not of the profile period, shifts the levels;
             // checked throws if it overflows int.
             var adjust = checked((int)tape.Adjustment(m));
-            var first = rows.FromTicks + adjust;
-            var bin = rows.BinTicks;
+            var first = profile.FromTicks + adjust;
+            var bin = profile.BinTicks;
             // VAH is the top edge of its bin and POC the middle of its bin. Example: FromTicks
             // 1000, bin 4, ValRow 2, VahRow 5, PocRow 3 give VAL 1008, VAH 1024, POC 1014.
-            result[i] = new VpLevels(first + rows.ValRow * bin, first + (rows.VahRow + 1) * bin, first + rows.PocRow * bin + bin / 2);
+            result[i] = new VpLevels(first + profile.ValRow * bin, first + (profile.VahRow + 1) * bin, first + profile.PocRow * bin + bin / 2);
         }
         return result;
     }
@@ -127,11 +127,11 @@ public static class VpCore
         var miss = new VpOutcome(double.NaN, false, false, null, 0, 0, 0, 0, 0, 0);
 
         // Следующая минута уже за отсечкой — входить некуда.
-        if (day[decided].OpenTimeMs + 60_000 >= cutoffMs) return miss;
+        if (day[decided].OpenTimeMs + SessionCalendar.MinuteMs >= cutoffMs) return miss;
 
         var side = order.Side;
-        var firstMs = day[decided].OpenTimeMs + 60_000;
-        var endMs = firstMs + lifetimeMinutes * 60_000L;
+        var firstMs = day[decided].OpenTimeMs + SessionCalendar.MinuteMs;
+        var endMs = firstMs + lifetimeMinutes * SessionCalendar.MinuteMs;
         int? fill = null;
         var fillMs = 0L;
         var stop = order.Stop;
@@ -143,11 +143,11 @@ public static class VpCore
             long from = firstMs, to;
             // Before the fill, a market order looks only at the first minute and a limit order
             // looks to the end of its lifetime; after the fill, the window runs to the cutoff.
-            if (fill is null) to = Math.Min(order.Limit is null ? firstMs + 60_000L : endMs, cutoffMs);
+            if (fill is null) to = Math.Min(order.Limit is null ? firstMs + SessionCalendar.MinuteMs : endMs, cutoffMs);
             else to = cutoffMs;
             // Пропущенные минуты считаются только внутри торговой сессии.
             int missing = 0;
-            for (long m = from; m < bar.OpenTimeMs && m < to; m += 60_000L)
+            for (long m = from; m < bar.OpenTimeMs && m < to; m += SessionCalendar.MinuteMs)
                 if (SessionCalendar.Contains(session, m) && ++missing > 3) { miss.Unknown = true; return miss; }
             if (fill is null)
             {
@@ -155,7 +155,7 @@ public static class VpCore
                 {
                     // A market order fills only on the bar right after the decision minute; if
                     // that bar is absent the result is unknown.
-                    if (bar.OpenTimeMs != day[decided].OpenTimeMs + 60_000) { miss.Unknown = true; return miss; }
+                    if (bar.OpenTimeMs != day[decided].OpenTimeMs + SessionCalendar.MinuteMs) { miss.Unknown = true; return miss; }
                     fill = bar.Open + side * slippageTicks;
                 }
                 else
@@ -163,7 +163,7 @@ public static class VpCore
                     if (bar.OpenTimeMs >= cutoffMs || bar.OpenTimeMs >= endMs) return miss;
                     // The limit fills only when price goes strictly through it, not when it merely
                     // touches.
-                    if (!(side > 0 ? bar.Low < order.Limit : bar.High > order.Limit)) { firstMs = bar.OpenTimeMs + 60_000L; continue; }
+                    if (!(side > 0 ? bar.Low < order.Limit : bar.High > order.Limit)) { firstMs = bar.OpenTimeMs + SessionCalendar.MinuteMs; continue; }
                     fill = order.Limit;
                 }
                 fillMs = bar.OpenTimeMs;
@@ -173,22 +173,22 @@ public static class VpCore
                 // planned from the decision close and at least 1 tick, and a limit order is
                 // treated as a miss.
                 if (side * (fill.Value - stop) <= 0)
-                    return order.Limit is null ? stopped(fill.Value, bar.Open - side * slippageTicks, "stop", bar.OpenTimeMs, Math.Max(1, side * (day[decided].Close - stop))) : miss;
-                if (side * (target - fill.Value) <= 0) return stopped(fill.Value, bar.Open, "target", bar.OpenTimeMs);
+                    return order.Limit is null ? Closed(fill.Value, bar.Open - side * slippageTicks, "stop", bar.OpenTimeMs, Math.Max(1, side * (day[decided].Close - stop))) : miss;
+                if (side * (target - fill.Value) <= 0) return Closed(fill.Value, bar.Open, "target", bar.OpenTimeMs);
                 // Бар, открывшийся уже за лимитом, исполняет стоп как рыночный.
                 bool marketNow = order.Limit is null || (side > 0 ? bar.Open < order.Limit : bar.Open > order.Limit);
                 // On the fill bar, a touch of the stop counts as stopped in the same minute.
                 if (side > 0 ? bar.Low <= stop : bar.High >= stop)
-                    return stopped(fill.Value, (marketNow ? (side > 0 ? Math.Min(bar.Open, stop) : Math.Max(bar.Open, stop)) : stop) - side * slippageTicks, "stop", bar.OpenTimeMs);
-                firstMs = bar.OpenTimeMs + 60_000L;
+                    return Closed(fill.Value, (marketNow ? (side > 0 ? Math.Min(bar.Open, stop) : Math.Max(bar.Open, stop)) : stop) - side * slippageTicks, "stop", bar.OpenTimeMs);
+                firstMs = bar.OpenTimeMs + SessionCalendar.MinuteMs;
                 continue;
             }
             // A bar at or after the cutoff closes the trade at its open, less slippage.
-            if (bar.OpenTimeMs >= cutoffMs) return stopped(fill.Value, bar.Open - side * slippageTicks, "cutoff", bar.OpenTimeMs);
+            if (bar.OpenTimeMs >= cutoffMs) return Closed(fill.Value, bar.Open - side * slippageTicks, "cutoff", bar.OpenTimeMs);
             if (side > 0 ? bar.Low <= stop : bar.High >= stop)
-                return stopped(fill.Value, (side > 0 ? Math.Min(bar.Open, stop) : Math.Max(bar.Open, stop)) - side * slippageTicks, "stop", bar.OpenTimeMs);
-            if (side > 0 ? bar.High > target : bar.Low < target) return stopped(fill.Value, target, "target", bar.OpenTimeMs);
-            firstMs = bar.OpenTimeMs + 60_000L;
+                return Closed(fill.Value, (side > 0 ? Math.Min(bar.Open, stop) : Math.Max(bar.Open, stop)) - side * slippageTicks, "stop", bar.OpenTimeMs);
+            if (side > 0 ? bar.High > target : bar.Low < target) return Closed(fill.Value, target, "target", bar.OpenTimeMs);
+            firstMs = bar.OpenTimeMs + SessionCalendar.MinuteMs;
         }
         // Only an unfilled limit order whose window fully ran out is a clean miss; every other end
         // is unknown.
@@ -196,7 +196,7 @@ public static class VpCore
         else { miss.Unknown = true; return miss; }
         return miss;
 
-        VpOutcome stopped(int entry, int exit, string why, long exitMs, int? planned = null)
+        VpOutcome Closed(int entry, int exit, string why, long exitMs, int? planned = null)
         {
             // Risk in ticks is measured from the actual entry unless a planned risk is passed in.
             var risk = planned ?? side * (entry - stop);

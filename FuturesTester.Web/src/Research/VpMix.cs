@@ -25,11 +25,11 @@ public static class VpMix
     {
         var parts = (key ?? "").Trim().Split('-');
         if (parts.Length != 3 || !Enum.TryParse(parts[0], out VpScenario s) ||
-            !Enum.TryParse(parts[1], out VpStopRule r) || !Enum.TryParse(parts[2], out VpReduce g))
+            !Enum.TryParse(parts[1], out VpStopRule stop) || !Enum.TryParse(parts[2], out VpReduce reduce))
             return null;
         // Only the three key parts come from the text; every other option gets a fixed default, so
         // the result is accepted only when one of All(from) has the same key.
-        var wanted = new VpScenarioOptions(s, r, g, 0.5, 5d,
+        var wanted = new VpScenarioOptions(s, stop, reduce, 0.5, 5d,
             VpSessions.America, 1, from, VpProtect.None, VpLevelSource.Day, false);
         return VpScenarioOptions.All(from).Any(x => x.Key == wanted.Key) ? wanted : null;
     }
@@ -73,7 +73,7 @@ public static class VpMix
         for (var m = new DateOnly(from.Year, from.Month, 1); m <= to; m = m.AddMonths(1)) months.Add(m);
         var trades = variants.ToDictionary(v => v.Key, v => tradesOf(v.Key));
         var all = new List<VpMixTrade>();
-        var out_ = new List<VpMixMonth>();
+        var monthRows = new List<VpMixMonth>();
         // The first window months serve only as history, so no trades are picked for them.
         for (int i = window; i < months.Count; i++)
         {
@@ -100,9 +100,9 @@ public static class VpMix
             got.Sort((a, b) => a.EntryMs.CompareTo(b.EntryMs));
             all.AddRange(got);
             // chosen records null for groups that did not trade that month.
-            out_.Add(new VpMixMonth(month.ToString("yyyy-MM"), got.Count, Math.Round(got.Sum(t => t.R), 3), Math.Round(got.Sum(t => t.NetDollars), 2), chosen));
+            monthRows.Add(new VpMixMonth(month.ToString("yyyy-MM"), got.Count, Math.Round(got.Sum(t => t.R), 3), Math.Round(got.Sum(t => t.NetDollars), 2), chosen));
         }
-        return (all, out_);
+        return (all, monthRows);
     }
 
     /// <summary>Помесячная разбивка по дате сделки.</summary>

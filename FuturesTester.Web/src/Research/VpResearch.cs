@@ -82,17 +82,17 @@ public sealed record VpQuery(
     /// <summary>Разбор дат/RR из строк формы; при ошибке бросает ArgumentException с осмысленным текстом</summary>
     public static VpQuery Parse(string from, string to, string sessions, string minRR, string maxRR, DateOnly lastDay, string? protect = null)
     {
-        var to_ = ParseDate(to, "") ?? lastDay;
-        var frm = ParseDate(from, "") ?? to_.AddYears(-2);
-        if (to_ > lastDay) to_ = lastDay;
-        if (frm >= to_) throw new ArgumentException("«С» должно быть раньше «по»");
-        if (to_.DayNumber - frm.DayNumber < 28) throw new ArgumentException("Период — не меньше четырёх недель");
+        var toDate = ParseDate(to, "") ?? lastDay;
+        var fromDate = ParseDate(from, "") ?? toDate.AddYears(-2);
+        if (toDate > lastDay) toDate = lastDay;
+        if (fromDate >= toDate) throw new ArgumentException("«С» должно быть раньше «по»");
+        if (toDate.DayNumber - fromDate.DayNumber < 28) throw new ArgumentException("Период — не меньше четырёх недель");
 
-        var mr = ParseNum(minRR, 0.5, "Мин RR");
-        var xr = ParseNum(maxRR, 5, "Макс RR");
-        if (mr <= 0 || xr < mr || xr > 50) throw new ArgumentException("RR: минимум больше нуля, максимум не меньше минимума и не больше 50");
+        var min = ParseNum(minRR, 0.5, "Мин RR");
+        var max = ParseNum(maxRR, 5, "Макс RR");
+        if (min <= 0 || max < min || max > 50) throw new ArgumentException("RR: минимум больше нуля, максимум не меньше минимума и не больше 50");
 
-        return new VpQuery(frm, to_, ParseSessions(sessions), mr, xr, ParseProtect(protect!));
+        return new VpQuery(fromDate, toDate, ParseSessions(sessions), min, max, ParseProtect(protect!));
     }
 
     internal static DateOnly? ParseDate(string x, string name)

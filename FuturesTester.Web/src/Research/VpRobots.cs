@@ -11,7 +11,7 @@ public static class VpRobots
 {
     public const string Name = "VolumeProfile";
 
-    /// <summary>D-113: общие параметры, одинаковые для всех сценариев и для всех типов микса.</summary>
+    /// <summary>Общие параметры, одинаковые для всех сценариев и для всех типов микса.</summary>
     public static (VpSessions Sessions, double MinRR, double MaxRR, int Contracts, VpProtect Protect) Common(
         IReadOnlyDictionary<string, string>? s)
     {
@@ -98,7 +98,7 @@ public static class VpRobots
                + $"{(protect == VpProtect.None ? "" : $"; защита прибыли {protect}")}; {contracts} контр.; одна сделка в день, выход в 16:45.";
     }
 
-    /// <summary>Период, итоги за который уже смотрели (D-113 – D-117).</summary>
+    /// <summary>Период, итоги за который уже смотрели.</summary>
     public static readonly DateOnly SeenFrom = new(2024, 10, 23), SeenTo = new(2026, 10, 23);
 
     public static DiscoveryPlan DiscoveryPlan() => new(Name,
@@ -106,7 +106,7 @@ public static class VpRobots
         [new DiscoverySecondary("minRR", "0.5:2:0.5"),
          new DiscoverySecondary("maxRR", "2:6:1"),
          new DiscoverySecondary("protect", "None|P1|P2|P3|P4"),
-         // Три наборных фильтра сессий (D-114) — готовые варианты.
+         // Три наборных фильтра сессий — готовые варианты.
          new DiscoverySecondary("sessions", "america|europe,america|asia,europe,america")],
         RiskKey: null, SlippageKey: null, RiskLadder: [],
         Seen: [new DiscoverySeen(SeenFrom, SeenTo, "итоги volume profile за 2 года смотрели в D-113 – D-117")]);

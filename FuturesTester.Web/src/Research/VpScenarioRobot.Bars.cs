@@ -1,6 +1,7 @@
 using FuturesTester.Data.Calendar;
 using FuturesTester.Engine.Execution;
 using FuturesTester.Engine.Replay;
+using FuturesTester.Engine.Sessions;
 
 namespace FuturesTester.Web.Research;
 
@@ -26,7 +27,7 @@ public sealed partial class VpScenarioRobot
         if (day != _day)
         {
             _day = day;
-            _f = null;
+            _dayFacts = null;
             _known = _traded = _waiting = _be = _exitSent = _ibDone = false;
             _pendingSide = _pendingLevel = _risk = _best = 0;
             _ibHigh = _ibLow = null;
@@ -43,7 +44,7 @@ public sealed partial class VpScenarioRobot
         // The IB is complete once its last minute (10:29) has closed, or any later bar arrives.
         if (!_ibDone && _ibHigh is not null && (ny >= IbTo || ny.AddMinutes(1) == IbTo)) _ibDone = true;
 
-        if (!_known) (_known, _f) = DayFacts(i);
+        if (!_known) (_known, _dayFacts) = DayFacts(i);
 
         var position = execution.Position;
         if (_waiting && position is not null)
@@ -55,7 +56,7 @@ public sealed partial class VpScenarioRobot
             _best = 0;
             int side = position.Side == TradeSide.Long ? 1 : -1;
             _risk = side * (position.EntryPriceTicks - position.StopPriceTicks);
-            if (_o.Reduce is VpReduce.R1 or VpReduce.R2 && _f is { } facts)
+            if (_o.Reduce is VpReduce.R1 or VpReduce.R2 && _dayFacts is { } facts)
             {
                 if (Bracket(facts, side, position.EntryPriceTicks, i) is not { } b)
                 {
@@ -85,8 +86,8 @@ public sealed partial class VpScenarioRobot
             if (!_exitSent) Manage(position, i, t, ny, execution);
             return;
         }
-        if (_traded || _waiting || _f is not { } d || !d.Fits(_o.Scenario)) return;
-        int session = VpCore.SessionOf(t + 60_000L);
+        if (_traded || _waiting || _dayFacts is not { } d || !d.Fits(_o.Scenario)) return;
+        int session = VpCore.SessionOf(t + SessionCalendar.MinuteMs);
         if (session < 0 || !_o.Sessions.HasFlag((VpSessions)(1 << session))) return;
         EnterByClose(d, i, bar.Close, ny, execution);
     }

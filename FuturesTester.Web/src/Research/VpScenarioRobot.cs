@@ -1,6 +1,7 @@
 using FuturesTester.Data.Calendar;
 using FuturesTester.Engine.Execution;
 using FuturesTester.Engine.Replay;
+using FuturesTester.Engine.Sessions;
 using FuturesTester.Web.Lab;
 
 namespace FuturesTester.Web.Research;
@@ -32,7 +33,7 @@ public sealed partial class VpScenarioRobot : IBarStrategy
 
     // day state
     private DateOnly _day;
-    private VpDayFacts? _f;
+    private VpDayFacts? _dayFacts;
     private bool _known, _traded, _waiting, _be, _exitSent;
     private int _pendingSide, _pendingLevel, _risk, _best;
     private int? _ibHigh, _ibLow;
@@ -97,19 +98,19 @@ public sealed partial class VpScenarioRobot : IBarStrategy
             // below-then-above / above-then-below
             if (side * (close - level) <= 0 || side * (prev - level) > 0) continue;
 
-            int? entry = _o.Stop == VpStopRule.Bar
+            int? stopPrice = _o.Stop == VpStopRule.Bar
                 ? side > 0 ? Extreme(i, 5, -1) - 1 : Extreme(i, 5, 1) + 1
                 : StopOf(d, side, close, i);
             // When the stop rule cannot be applied, the next probe is tried instead.
-            if (entry is not int stop) continue;
+            if (stopPrice is not int stop) continue;
             int risk = side * (close - stop);
             if (risk < 2) continue;
 
-            int t2 = Target(d, side, close, risk, i);
+            int target = Target(d, side, close, risk, i);
             execution.SubmitEntry(new EntryRequest(
                 side > 0 ? TradeSide.Long : TradeSide.Short, EntryKind.Market, _o.Contracts, null,
                 StopPriceTicks: stop,
-                Targets: [new ProfitTarget(t2, _o.Contracts)]));
+                Targets: [new ProfitTarget(target, _o.Contracts)]));
 
             // The first qualifying probe wins and later probes in the list are not tried on this
             // bar.
@@ -228,19 +229,19 @@ public sealed partial class VpScenarioRobot : IBarStrategy
         int currentStop = p.StopPriceTicks;
         if (_o.Reduce == VpReduce.R4 && (ny.Minute + 1) % 5 == 0)
         {
-            int loose = side > 0 ? Extreme(i, 30, -1) - 1 : Extreme(i, 30, 1) + 1;
+            int trail = side > 0 ? Extreme(i, 30, -1) - 1 : Extreme(i, 30, 1) + 1;
             // only ever toward profit: the stop may not loosen past what the trade has kept
-            if (side * (loose - p.StopPriceTicks) > 0 && side * (close - loose) > 0)
+            if (side * (trail - p.StopPriceTicks) > 0 && side * (close - trail) > 0)
             {
-                execution.ModifyBracket(NewStopPriceTicks: loose);
+                execution.ModifyBracket(NewStopPriceTicks: trail);
                 // Later checks this bar compare against this value, so P1..P4 do not re-send a
                 // stop that is not tighter.
-                currentStop = loose;   // mirror what was just sent: no second order this bar
+                currentStop = trail;   // mirror what was just sent: no second order this bar
             }
         }
 
         // reduce R5: less than half a risk in hand after an hour → close it
-        if (_o.Reduce == VpReduce.R5 && !_exitSent && t - _entryMs >= 60L * 60_000
+        if (_o.Reduce == VpReduce.R5 && !_exitSent && t - _entryMs >= 60 * SessionCalendar.MinuteMs
             && side * (close - entry) < 0.5 * _risk)
         {
             execution.ExitMarket();
@@ -255,10 +256,10 @@ public sealed partial class VpScenarioRobot : IBarStrategy
         var bar = _tape.RawBar(i);
         // On the entry bar only the close counts, since the bar's extreme may have come before the
         // fill.
-        int movedBar = bar.OpenTimeMs == p.EntryBarMs ? close : side > 0 ? bar.High : bar.Low;
+        int reached = bar.OpenTimeMs == p.EntryBarMs ? close : side > 0 ? bar.High : bar.Low;
         // _best only grows, so a protection level once reached stays reached even after price
         // returns.
-        _best = Math.Max(_best, side * (movedBar - entry));
+        _best = Math.Max(_best, side * (reached - entry));
         if (Protected(_o.Protect, side, entry, way, _best) is not int next) return;
         // only ever toward profit: the stop may not loosen past what the trade has kept
         if (side * (next - currentStop) <= 0 || side * (close - next) <= 0) return;
@@ -271,12 +272,12 @@ public sealed partial class VpScenarioRobot : IBarStrategy
         if (way <= 0) return null;
         // Integer comparisons avoid rounding: with way 10, half holds from best 5 and
         // three-quarters from best 8 (4*8 >= 30).
-        bool half = 2 * best >= way, three = 4 * best >= 3 * way;
+        bool half = 2 * best >= way, threeQuarters = 4 * best >= 3 * way;
         return protect switch
         {
             VpProtect.P1 => half ? entry : null,
-            VpProtect.P2 => three ? entry : null,
-            VpProtect.P3 => three ? entry + side * (way / 2) : half ? entry : null,
+            VpProtect.P2 => threeQuarters ? entry : null,
+            VpProtect.P3 => threeQuarters ? entry + side * (way / 2) : half ? entry : null,
             VpProtect.P4 => half ? entry + side * (best / 2) : null,
             _ => null,
         };
@@ -292,10 +293,9 @@ public sealed partial class VpScenarioRobot : IBarStrategy
     public static (bool Known, VpDayFacts? Facts) Facts(
         MinuteTape tape, int i, VpLevelSource source = VpLevelSource.Day)
     {
-        int start = source == VpLevelSource.Rth
+        int baseIndex = source == VpLevelSource.Rth
             ? tape.LastAtOrBefore(TradingCalendar.NewYorkToUtcMs(tape.DayAt(i).Date.ToDateTime(tape.Rth.Open)) - 1) + 1
             : tape.LastAtOrBefore(tape.DayAt(i).Bars[0].OpenTimeMs);
-        int baseIndex = start;
         // A start outside the tape means the level source has no boundary bar to use.
         if (baseIndex < 0 || baseIndex >= tape.Count) return (false, null);
         // Advances to the first bar whose New York minute closes a five-minute slot, without

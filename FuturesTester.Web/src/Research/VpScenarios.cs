@@ -132,8 +132,8 @@ public static class VpScenarios
             bool anchored = origin >= 0 && tape.TimeAt(origin) == day.Bars[0].OpenTimeMs;
             // Entries stop at the earlier of the replay's trading cutoff and one minute before the
             // session close, leaving the close bar for the forced exit.
-            long cutoff = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - 60_000L);
-            bool extra = anchored && day.Date >= from && (to == null || day.Date <= to);
+            long cutoff = Math.Min(RiskControlledReplay.TradingCutoffMs(day.Date), day.Session.CloseMs - SessionCalendar.MinuteMs);
+            bool replayed = anchored && day.Date >= from && (to == null || day.Date <= to);
             // Facts are keyed by tape index and hold only the current day, so the robot never sees
             // levels or ATR from an earlier day.
             facts.LevelsAt.Clear(); facts.AtrAt.Clear();
@@ -141,7 +141,7 @@ public static class VpScenarios
             for (int j = 0; j < day.Bars.Count; j++)
             {
                 Bar b = day.Bars[j]; levels.AddClosedBar(b, day.Session, day.Segment, day.AccumulatedAdjustmentTicks);
-                if (!extra) continue;
+                if (!replayed) continue;
                 TimeOnly nyc = TimeOnly.FromDateTime(TradingCalendar.ToNewYork(b.OpenTimeMs));
                 // Bars past the cutoff or outside the session window still build levels above but
                 // get no facts and are not replayed.
@@ -151,13 +151,13 @@ public static class VpScenarios
                 facts.LevelsAt[i] = s.IsReadyForTrading ? [.. s.Levels.Where(l => l.BreakStatus == LevelBreakStatus.Unbroken && !l.ExcludeFromTrading).Select(l => l.PriceTicks)] : [];
                 facts.AtrAt[i] = robotMarket.AtrM5Exact(i);
             }
-            if (!extra || minutes.Count == 0) continue;
+            if (!replayed || minutes.Count == 0) continue;
             days++; last = day.Date;
             dayBars[day.Date] = (day, origin, cutoff);
             // If the last bar does not end at the session close the day is treated as cut short,
             // so every bar halts; otherwise the first gap of more than three missing minutes sets
             // the halt time.
-            long halt = day.Bars[^1].OpenTimeMs + 60_000L != day.Session.CloseMs ? long.MinValue : long.MaxValue;
+            long halt = day.Bars[^1].OpenTimeMs + SessionCalendar.MinuteMs != day.Session.CloseMs ? long.MinValue : long.MaxValue;
             for (int j = 1, at = 0; halt == long.MaxValue && j < day.Bars.Count; j++)
             {
                 if (RiskControlledReplay.MissingMinutes(day.Session, day.Bars[at].OpenTimeMs, day.Bars[j].OpenTimeMs).Missing > 3)
@@ -191,7 +191,7 @@ public static class VpScenarios
         // Random-entry baseline: each trade's day, side, stop and target distances are replayed
         // from a random eligible minute, 20 passes per trade; seeds are fixed per variant so the
         // figure is repeatable. Returns null when nothing fills.
-        double? BlockBootstrap(List<VpTrade> list, int seed)
+        double? RandomEntryMeanR(List<VpTrade> list, int seed)
         {
             if (list.Count == 0) return null;
             Random rng = new(seed);
@@ -204,10 +204,10 @@ public static class VpScenarios
                     (ContractDay cd, _, long dayCutoff) = found;
                     int[] eligible = [.. Enumerable.Range(0, cd.Bars.Count).Where(k =>
                     {
-                        int hour = VpCore.SessionOf(cd.Bars[k].OpenTimeMs + 60_000L);
+                        int session = VpCore.SessionOf(cd.Bars[k].OpenTimeMs + SessionCalendar.MinuteMs);
                         // Eligible minutes belong to a selected session and leave at least five
                         // minutes before the cutoff.
-                        return hour >= 0 && sessions.HasFlag((VpSessions)(1 << hour)) && cd.Bars[k].OpenTimeMs + 300_000L < dayCutoff;
+                        return session >= 0 && sessions.HasFlag((VpSessions)(1 << session)) && cd.Bars[k].OpenTimeMs + 300_000L < dayCutoff;
                     })];
                     if (eligible.Length == 0) continue;
                     int side = trade.Side == "Long" ? 1 : -1;
@@ -225,11 +225,11 @@ public static class VpScenarios
 
         var rows = variants.Select((v, n) =>
         {
-            List<VpTrade> trade = trades[n];
+            List<VpTrade> variantTrades = trades[n];
             return new VpScenarioRow(v.Key, v.Scenario.ToString(), v.Stop.ToString(), v.Reduce.ToString(),
-                trade.Count, trade.Count == 0 ? null : Math.Round(trade.Count(x => x.NetDollars > 0) / (double)trade.Count, 4),
-                trade.Count == 0 ? null : Math.Round(trade.Average(x => x.R), 4), Math.Round(trade.Sum(x => x.R), 3), Math.Round(trade.Sum(x => x.NetDollars), 2), BlockBootstrap(trade, seed: 113 + n),
-                trade.GroupBy(x => x.Date.ToString("yyyy-MM")).OrderBy(g => g.Key)
+                variantTrades.Count, variantTrades.Count == 0 ? null : Math.Round(variantTrades.Count(x => x.NetDollars > 0) / (double)variantTrades.Count, 4),
+                variantTrades.Count == 0 ? null : Math.Round(variantTrades.Average(x => x.R), 4), Math.Round(variantTrades.Sum(x => x.R), 3), Math.Round(variantTrades.Sum(x => x.NetDollars), 2), RandomEntryMeanR(variantTrades, seed: 113 + n),
+                variantTrades.GroupBy(x => x.Date.ToString("yyyy-MM")).OrderBy(g => g.Key)
                     .Select(g => new VpScenarioMonth(g.Key, g.Count(), Math.Round(g.Sum(x => x.R), 3))).ToList());
         }).ToList();
         var result = new VpScenarioResult(root, from, last, (double)instrument.TickSize,
@@ -279,7 +279,7 @@ public static class VpScenarios
             // A market exit before the cutoff is labelled a time exit; at or after it, a market
             // exit.
             string how = exit.Reason switch { FillReason.Stop => "Stop", FillReason.Target => "Target", _ => exit.BarOpenMs < cutoff ? "TimeExit" : "MarketExit" };
-            int session = VpCore.SessionOf((entry.EntrySubmittedAtMs ?? entry.BarOpenMs) + 60000);
+            int session = VpCore.SessionOf((entry.EntrySubmittedAtMs ?? entry.BarOpenMs) + SessionCalendar.MinuteMs);
             // A session index below zero falls back to the first session name.
             trades.Add(new(tape.DayAt(origin).Date, "", VpCore.SessionNames[Math.Max(0, session)], sign > 0 ? "Long" : "Short",
                 entry.BarOpenMs, entry.PriceTicks, entry.Plan.InitialStopPriceTicks, entry.Plan.Targets.Count > 0 ? entry.Plan.Targets[0].PriceTicks : null,

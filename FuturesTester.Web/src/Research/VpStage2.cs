@@ -4,8 +4,8 @@ using FuturesTester.Web.Lab;
 
 namespace FuturesTester.Web.Research;
 
-/// Правило 80 % — готовая вероятность (противоречия A5) и стадия 2 гипотез A7/A8:
-/// узкая область → пробой (заключение A-9) и широкая область → возврат (B-2).
+/// Правило 80 % — готовая вероятность и стадия 2 гипотез:
+/// узкая область → пробой и широкая область → возврат.
 public static class VpStage2
 {
     /// <summary>Достаточность правила 80 %: всего и внутри ячейки.</summary>
@@ -16,7 +16,7 @@ public static class VpStage2
 
     public static VpStage2Report Compute(LabCatalog lab, CancellationToken ct = default)
     {
-        // ---- Готовая вероятность A5 ---------------------------------------------
+        // ---- Готовая вероятность ------------------------------------------------
         var rows = new (string Id, string Title, bool Sight, Vp80Options O)[]
         {
             ("rule", "Правило 80 %: область дневной сессии, два получаса", false,
@@ -68,10 +68,10 @@ public static class VpStage2
         CancellationToken ct = default)
     {
         var trades = Vp80.Run(tape, instrument, VpSwitches.From, VpSwitches.To, o, ct);
-        var (chance, exact) = Vp80.Random(tape, instrument, trades, seed, 200);
-        var medians = trades.Select(t => (double)(t.Side * (t.Target - t.Entry)) /
+        var (randomMeanR, p) = Vp80.Random(tape, instrument, trades, seed, 200);
+        var rewardRisks = trades.Select(t => (double)(t.Side * (t.Target - t.Entry)) /
             Math.Max(1, t.Side * (t.Entry - t.Stop))).OrderBy(x => x).ToList();
-        var exactTrades = trades.Where(t => t.Side * (t.Target - t.Entry) >= 0.5 *
+        var rr05Trades = trades.Where(t => t.Side * (t.Target - t.Entry) >= 0.5 *
             Math.Max(1, t.Side * (t.Entry - t.Stop))).ToList();
         var cells = VpSwitches.Years().Select(y =>
         {
@@ -79,13 +79,13 @@ public static class VpStage2
             return new Vp80Cell(root, y.Year, a.Count, Mean(a.Select(t => t.R)),
                 a.Count == 0 ? null : a.Average(t => t.R));
         }).ToList();
-        return (new Vp80Root(root, trades.Count, Mean(trades.Select(t => t.R)), chance, exact,
-            medians.Count == 0 ? null : Math.Round(Median(medians)!.Value, 3), exactTrades.Count,
-            Mean(exactTrades.Select(t => t.R)), trades), cells);
+        return (new Vp80Root(root, trades.Count, Mean(trades.Select(t => t.R)), randomMeanR, p,
+            rewardRisks.Count == 0 ? null : Math.Round(Median(rewardRisks)!.Value, 3), rr05Trades.Count,
+            Mean(rr05Trades.Select(t => t.R)), trades), cells);
     }
 
     /// <summary>Вердикт функции правила 80 % по (root × год). При недостатке сделок
-    /// — few; иначе holds | no (противоречие, заключение A5).</summary>
+    /// — few; иначе holds | no.</summary>
     public static string Verdict80(IReadOnlyList<Vp80Root> roots, IReadOnlyList<Vp80Cell> cells)
     {
         // Any root under 40 trades or any year cell under 10 makes the whole result "few", even
@@ -95,12 +95,12 @@ public static class VpStage2
             return "few";
         // Every root needs Exact above zero with P at most MaxP, and every year cell needs Exact
         // above zero; a single failure gives "no".
-        var bad = roots.All(r => r.Exact > 0 && r.P <= MaxP) &&
+        var holds = roots.All(r => r.Exact > 0 && r.P <= MaxP) &&
             cells.All(c => c.Exact > 0);
-        return bad ? "holds" : "no";
+        return holds ? "holds" : "no";
     }
 
-    /// <summary>Ширина области (VAH − VAL) на каждый день по правилу B-2 и режим
+    /// <summary>Ширина области (VAH − VAL) на каждый день и режим
     /// узкой области по ней.</summary>
     public static (Dictionary<DateOnly, bool> Narrow, int Days) Widths(
         MinuteTape tape, DateOnly from, DateOnly to)
