@@ -1582,7 +1582,7 @@ public sealed class CryptoImporter
         man.QtyDecimals = Math.Max(man.QtyDecimals, facts.QtyDecimals);
     }
 
-    /// <summary>Место, занятое хранилищем; чужие символы считаются один раз за прогон.</summary>
+    /// <summary>Место, занятое хранилищем; чужие символы считаются один раз на каждый символ.</summary>
     private long UsedBytes(string symbol)
     {
         if (!Directory.Exists(_store.Root)) return 0;
